@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using System.Collections;
+using DataValues.Interfaces;
+
+namespace NET6Data
+{
+    public partial class Data : IData
+    {
+        public async Task<EquipmentChartInfo> GetEquipmentChartInfo(Guid equipmentId)
+        {
+            EquipmentChartInfo inf;
+            await using QCDataEntities entity = GetEntity();
+            // Rows are ordered newest first and the last one is taken, so this returns the oldest
+            // result for the equipment. It returns null when the equipment has no results.
+            inf = await entity.ResultsSources.AsNoTracking().OrderByDescending(p => p.DateTime).Where(p => p.EquipmentId == equipmentId).Select(p => new EquipmentChartInfo()
+            {
+                ControlstripName = p.AimsSource.ControlStrip.Name,
+                EquipmentName = p.Equipment.Name,
+                EquipmentType = p.Equipment.NPR
+            }).LastOrDefaultAsync();
+
+            return inf;
+        }
+
+        public async Task<EquipmentDetails> GetEquipmentDetails(Guid resultid)
+        {
+            EquipmentDetails el;
+            using QCDataEntities entity = GetEntity();
+            // Returns null when no result has this id.
+            el = await entity.ResultsSources.Where(p => p.Id == resultid).Select(p => new EquipmentDetails(p.EquipmentId, p.AimsSource.ControlStripId, p.AimsSourceId) 
+            {
+                LabName = p.Equipment.LabDetail.LabName,
+                Name = p.Equipment.Name,
+                Type = p.Equipment.NPR,
+                Aim = p.AimsSource.Aim,
+                ControlStripName = p.AimsSource.ControlStrip.Name
+            }).FirstOrDefaultAsync();
+
+            return el;
+        }
+
+        public async Task<LabData> GetLab(Guid id)
+        {
+            LabData lab;
+            using QCDataEntities entity = GetEntity();
+            lab = await entity.LabDetails.Where(p => p.Id == id).Select(p => new LabData()
+            {
+                Id = p.Id,
+                Name = p.LabName,
+                Address = p.LabAddress,
+                Email = p.Email,
+                Contact = p.ContactName,
+                LabGroupId = p.LabGroupId,
+                SiteId = p.SiteDetailId,
+            }).FirstOrDefaultAsync();
+            // SiteOwner stays unset when the lab has no site. The second query runs only when a
+            // site id exists.
+            if (lab != null && lab.SiteId != null)
+            {
+                LabData l = lab; //to avoid compiler warning
+
+                l.SiteOwner = await entity.SiteDetails.Where(p => p.Id == lab.SiteId).Select(p => p.Name).FirstOrDefaultAsync();
+            }
+
+            return lab;
+        }
+
+        public async Task<KeyValuePair<Guid,string>> GetLabName(Guid labId)
+        {
+            using QCDataEntities entity = GetEntity();
+            var lab = await entity.LabDetails.Where(p => p.Id == labId).Select(p => new {p.Id, p.LabName }).FirstOrDefaultAsync();
+            // An unknown id throws instead of returning a default pair, so callers always get a
+            // real id and name.
+            if (lab == null)
+                throw new NullReferenceException("Invalid lab");
+
+            return new KeyValuePair<Guid, string>(lab.Id, lab.LabName);
+        }
+
+        public async Task<IList<LabData>> GetLabs(int maxLabs = 0)
+        {
+            LabData ld;
+            await using QCDataEntities entity = GetEntity();
+            // Labs missing a name or an address are left out. Sorting by name happens in the
+            // query, before any cap is applied.
+            List<LabData> el = await entity.LabDetails.Where(p => !string.IsNullOrEmpty(p.LabName) && !string.IsNullOrEmpty(p.LabAddress)).
+                Select(p => new LabData()
+                {
+                    Id = p.Id, Name = p.LabName, Address = p.LabAddress, Email = p.Email, Contact = p.ContactName,
+                    LabGroupId = p.LabGroupId, SiteId = p.SiteDetailId,
+                }).
+                OrderBy(p => p.Name).ToListAsync();
+
+            if (el != null && el.Count > 0)
+            {
+                // The cap is applied after sorting, so the first maxLabs labs by name are kept.
+                // For example, 10 labs with maxLabs 3 keeps the first 3. Zero or a negative value
+                // means no cap.
+                if (maxLabs > 0 && el.Count > maxLabs)
+                    el.RemoveRange(maxLabs, el.Count - maxLabs);
+
+                // This runs one site-name query per lab that has a site, so cost grows with the
+                // list length.
+                for (int i = 0; i < el.Count; i++)
+                {
+                    ld = el[i];
+                    if (ld.SiteId != null)
+                        ld.SiteOwner = await entity.SiteDetails.Where(p => p.Id == ld.SiteId).Select(p => p.Name).FirstOrDefaultAsync();
+
+                    el[i] = ld;
+                }
+            }
+
+            return el;
+        }
+    }
+}

@@ -1,0 +1,87 @@
+using Microsoft.EntityFrameworkCore;
+using DataValues.Observables;
+namespace NET6Data;
+
+public static class ReferenceAdjustments
+{
+    public static async Task<Guid?> AddOrUpdateAdjusts(QCDataEntities qcData3Entities, Guid? adjustId, IList<DensityReading>? referenceAdjustReading,
+        Guid controlStripId, string adjustName, string description, DateTime dateTime)
+    {
+        if (referenceAdjustReading == null)
+        {
+            return null;
+        }
+        // A null or Guid.Empty id both create a new source, so an unsaved default id never reaches
+        // the update lookup.
+        var nrefOffsetId = adjustId is null || adjustId == Guid.Empty ? await AddAdjustsSource(qcData3Entities, controlStripId, adjustName, description, dateTime) 
+            : await UpdateAdjustsSource(qcData3Entities, adjustId.Value, controlStripId, adjustName, description, dateTime);
+        // Steps are written only after the source id is known, so each factor row points at the
+        // new or existing source.
+        await AddOrUpdateAdjusts(qcData3Entities, nrefOffsetId, referenceAdjustReading);
+        return nrefOffsetId;
+    }
+
+    private static async Task<Guid> AddAdjustsSource(QCDataEntities qratOffsetEntity, Guid controlStripId, string adjustName,
+        string description, DateTime dateTime)
+    {
+        var refOffset = new AdjustmentSource()
+        {
+            Id = Guid.NewGuid(),
+            ControlStripId = controlStripId,
+            AdjustName = adjustName,
+            Description = description,
+            DateTime = dateTime
+        };
+        // AddAsync only tracks the entity; nothing is written until the caller saves the context.
+        await qratOffsetEntity.AdjustmentSources.AddAsync(refOffset);
+        return refOffset.Id;
+    }
+    private static async Task<Guid> UpdateAdjustsSource(QCDataEntities qratOffsetEntity, Guid id,  Guid controlStripId, string adjustName,
+        string description, DateTime dateTime)
+    {
+        // Throws when the id is not found, leaving any earlier tracked changes unsaved but still
+        // in the context.
+        var refOffset = await qratOffsetEntity.AdjustmentSources.FirstOrDefaultAsync(p => p.Id == id) ?? throw new Exception("Invalid id"); 
+        refOffset.ControlStripId = controlStripId;
+        refOffset.AdjustName = adjustName;
+        refOffset.Description = description;
+        refOffset.DateTime = dateTime;
+        return refOffset.Id;
+    }
+
+    /// <summary>
+    /// Upserts one factor per step: an existing row with the same source and step is overwritten,
+    /// otherwise one is added.
+    /// </summary>
+    private static async Task AddOrUpdateAdjusts(QCDataEntities qcData3Entities, Guid adjustSourceId, IList<DensityReading> referenceOffsetsReading)
+    {
+        foreach (var densityReading in referenceOffsetsReading)
+        {
+            // The query reads the database, not rows added earlier in this loop, so two readings
+            // with the same step both insert a row.
+            var refOffset = await qcData3Entities.AdjustmentFactors.FirstOrDefaultAsync(p => 
+                p.AdjustmentSourceId == adjustSourceId && p.Step == densityReading.Step);
+            if (refOffset == null)
+            {
+                refOffset = new AdjustmentFactor
+                {
+                    Id = Guid.NewGuid(),
+                    AdjustmentSourceId = adjustSourceId,
+                    Step = densityReading.Step
+                };
+                qcData3Entities.AdjustmentFactors.Add(refOffset);
+            }
+            // Runs for new and existing rows alike, so all four channel values always come from
+            // the reading.
+            UpdateAdjust(refOffset, densityReading);
+        }
+    }
+
+    private static void UpdateAdjust(AdjustmentFactor refOffset, DensityReading densityReading)
+    {
+        refOffset.Blue = densityReading.BDensityValue;
+        refOffset.Green = densityReading.GDensityValue;
+        refOffset.Red = densityReading.RDensityValue;
+        refOffset.Density = densityReading.DDensityValue;
+    }
+}

@@ -1,0 +1,13 @@
+using DataTransfer6;
+using DataValues.Calculation;
+using DataValues.Records;
+using System.Windows;
+
+namespace PhotoLabQc.Input
+{
+    /// <summary>
+    /// Tells the caller how the input window was closed.
+    /// </summary>
+    public enum CloseAction { Cancel, Close, Chart, Next, Delete }
+    public delegate void Focus(object sender, PositionEventArgs positionEventArgs);
+}

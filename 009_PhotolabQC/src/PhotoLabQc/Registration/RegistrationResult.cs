@@ -1,0 +1,7 @@
+namespace PhotoLabQc.Registration
+{
+/// <summary>
+/// Three outcomes; NeedsVerify means registration is neither completed nor rejected.
+/// </summary>
+public enum RegistrationResult { Success, NeedsVerify, Failure }
+}
