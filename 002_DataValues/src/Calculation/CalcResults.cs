@@ -96,7 +96,7 @@ namespace DataValues.Calculation
         /// </summary>
         /// <param name="densitySettingCalcValues1">densities to copy into</param>
         /// <param name="densityReadings">densities to copy from</param>
-        public static void SetDensityValues(IList<DensitySettingValue> densitySettingCalcValues1,
+        public static void SetDensityValues(this IList<DensitySettingValue> densitySettingCalcValues1,
             IList<DensityReading> densityReadings)
         {
             densitySettingCalcValues1.Combine(densityReadings);
