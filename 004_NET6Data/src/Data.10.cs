@@ -69,7 +69,7 @@ namespace NET6Data
                 .Select(static p => new ResultsSourceData
                 {
                     Id = p.Id,
-                    Hidden = p.Hidden,
+                    Hidden = p.Hidden == 1,
                 })
                 .ToListAsync();
             return resultdata;

@@ -6,7 +6,6 @@ using DataValues.Interfaces;
 using DataValues.Observables;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Transfer.Values;
 
 namespace NET6Data;
 

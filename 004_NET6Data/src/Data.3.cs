@@ -43,36 +43,7 @@ public partial class Data : IData
 		return densityResults.ToArray();
 	}
 
-	public async Task<List<ControlResult>> ControlCalcsAsync(Guid csIndex)
-	{
-		// Get the control strip
-		List<ControlResult> results = new();
-		
-		using (QCDataEntities entities = GetEntity())
-		{
-			// Results are ordered by DisplayOrder so they keep the layout the control strip
-			// defines.
-			ControlStripResult[] cControlStripResults = await entities.ControlStripResults.Where(p => p.ControlStrip.Id == csIndex).OrderBy(o => o.DisplayOrder).ToArrayAsync();
-
-			// Get the control strip definitions from the last control strip results
-			foreach (ControlStripResult controlStripResult in cControlStripResults)
-			{
-				results.Add(new ControlResult()
-				{
-					Step = controlStripResult.Step,
-					Parameter = controlStripResult.Parameter,
-					Red = controlStripResult.Red,
-					Green = controlStripResult.Green,
-					Blue = controlStripResult.Blue,
-					Density = controlStripResult.Density,
-					ControlLimit = controlStripResult.ControlLimit,
-					ActionLimit = controlStripResult.ActionLimit,
-				});
-			}
-		}
-
-		return results;
-	}
+	public Task<List<ControlResult>> ControlCalcsAsync(Guid csIndex) => GetControlResultsAsync(csIndex);
 
 	public async Task<IList<DensitySettingValue>> ControlValuesAsync(Guid csId)
 	{
@@ -136,34 +107,10 @@ public partial class Data : IData
 		}
 	}
 
-	public async Task<IList<DensitySettingValue>> EditCalcValuesAsync(Guid resultId)
-	{
-		// Get the values from the calculations table of the row with this id
-		List<DensitySettingValue> densitySettingValues = new();
-		// Any failure is logged and reported through the latest data error message, and whatever
-		// values were collected up to that point are returned, possibly none.
-		try
-		{
-			using (QCDataEntities entities = GetEntity())
-			{
-				// No ordering is applied, so rows come back in whatever order the database gives.
-				var calculationsQ = entities.Calculations.Where(p => p.ResultsSourceId == resultId);
-				Calculation[] calculations = await calculationsQ.ToArrayAsync();
-				foreach (Calculation calculation in calculations)
-				{
-					DensitySettingValue densitySettingValue = new DensitySettingValue(calculation.Step, calculation.CRed, calculation.CGreen,
-						calculation.CBlue, calculation.CDensity);
-					densitySettingValues.Add(densitySettingValue);
-				}
-			}
-		}
-		catch (Exception e)
-		{
-			SetLatestDataErrorMessage($"Edit Calc Data {e.Message}");
-			_logger.LogError(e.Message);
-		}
-		return densitySettingValues;
-	}
+	/// <summary>
+	/// The calculations of a result, from the D columns where SaveHistoryResult stores them.
+	/// </summary>
+	public Task<IList<DensitySettingValue>> EditCalcValuesAsync(Guid resultId) => GetDensitySettingValuesAsync(resultId);
 
 	public IList<DensitySettingValue> EditCalcResultValues(Guid resultId)
 	{

@@ -341,14 +341,23 @@ namespace NET6Data
                           select p).ToDictionaryAsync(p => p.Id, p => p.AdjustName);
         }
 
-        public async Task<IList<DensitySettingValue>> AdjustmentValues(Guid adjustId)
+        public Task<IList<DensitySettingValue>> AdjustmentValues(Guid adjustId) => GetAdjustmentFactorsAsync(adjustId);
+
+        /// <summary>
+        /// Retrieves the density setting values of an adjustment source, ordered by step.
+        /// </summary>
+        /// <param name="adjustId">The unique identifier of the adjustment source.</param>
+        /// <returns>The density setting values of the adjustment source.</returns>
+        public async Task<IList<DensitySettingValue>> GetAdjustmentFactorsAsync(Guid adjustId)
         {
-            using var qcData3Entities = GetEntity();
-            // Readings are ordered by step so callers get the steps in ascending order.
-            return await (from p in qcData3Entities.ReferenceAdjustReadings
-                          where p.AdjustmentSourceId == adjustId
-                          orderby p.Step
-                          select new DensitySettingValue { Step = p.Step, BDensityValue = p.BDensityValue, GDensityValue = p.GDensityValue, RDensityValue = p.RDensityValue, DDensityValue = p.DDensityValue }).ToListAsync();
+            using var context = GetEntity();
+
+            // Results are ordered by Step so index i of the returned array corresponds to the i-th
+            // step.
+            return await context.AdjustmentFactors.Where(p => p.AdjustmentSource.Id == adjustId)
+                .OrderBy(o => o.Step)
+                .Select(g => new DensitySettingValue(g.Step, g.Red, g.Green, g.Blue, g.Density))
+                .ToArrayAsync();
         }
 
         public async Task<Dictionary<Guid, string>> VariantsAsync(Guid csId)
@@ -367,23 +376,9 @@ namespace NET6Data
                           select p).ToDictionaryAsync(p => p.Id, p => p.Code);
         }
 
-        public async Task<IList<DensitySettingValue>> CorrectionFactorsValues(Guid factorId)
-        {
-            using var qcData3Entities = GetEntity();
-            return await (from p in qcData3Entities.RefOffsetsReadings
-                          where p.ReferenceOffsetsSourceId == factorId
-                          orderby p.Step
-                          select new DensitySettingValue { Step = p.Step, BDensityValue = p.BDensity, GDensityValue = p.GDensity, RDensityValue = p.RDensity, DDensityValue = p.Density }).ToListAsync();
-        }
+        public Task<IList<DensitySettingValue>> CorrectionFactorsValues(Guid factorId) => GetDensitySettingsForFactorIdAsync(factorId);
 
-        public async Task<IList<DensitySettingValue>> CorrectionFactorsVariantValues(Guid variantId)
-        {
-            using var qcData3Entities = GetEntity();
-            return await (from p in qcData3Entities.RefOffsetsReadings
-                          where p.VariantId == variantId
-                          orderby p.Step
-                          select new DensitySettingValue { Step = p.Step, BDensityValue = p.BDensity, GDensityValue = p.GDensity, RDensityValue = p.RDensity, DDensityValue = p.Density }).ToListAsync();
-        }
+        public async Task<IList<DensitySettingValue>> CorrectionFactorsVariantValues(Guid variantId) => await GetDensitySettingsForVariantIdAsync(variantId) ?? [];
 
         public IList<ControlStripItem> ControlStrips()
         {
@@ -391,15 +386,15 @@ namespace NET6Data
             var controlStrips = from c in qcData3Entities.ControlStrips.AsNoTracking()
                                 select new ControlStripItem
                                 (
-                                    Id: c.Id,
-                                    Manufacturer: c.Manufacturer,
-                                    Name: c.Name,
-                                    NPR: c.NPR,
-                                    Description: c.Description,
-                                    Index: c.Index,
-                                    Aim: c.Aim,
-                                    Reference: c.Reference,
-                                    Instructions: c.Instructions
+                                    id: c.Id,
+                                    manufacturer: c.Manufacturer,
+                                    name: c.Name,
+                                    npr: c.NPR,
+                                    description: c.Description,
+                                    index: c.Index,
+                                    aim: c.Aim,
+                                    reference: c.Reference,
+                                    instruction: c.Instructions
                                 );
             return controlStrips.ToList();
 
@@ -411,15 +406,15 @@ namespace NET6Data
             IQueryable<ControlStripItem> controlStrips = from c in qcData3Entities.ControlStrips.AsNoTracking()
                                                          select new ControlStripItem
                                                          (
-                                                             Id: c.Id,
-                                                             Manufacturer: c.Manufacturer,
-                                                             Name: c.Name,
-                                                             NPR: c.NPR,
-                                                             Description: c.Description,
-                                                             Index: c.Index,
-                                                             Aim: c.Aim,
-                                                             Reference: c.Reference,
-                                                             Instructions: c.Instructions
+                                                             id: c.Id,
+                                                             manufacturer: c.Manufacturer,
+                                                             name: c.Name,
+                                                             npr: c.NPR,
+                                                             description: c.Description,
+                                                             index: c.Index,
+                                                             aim: c.Aim,
+                                                             reference: c.Reference,
+                                                             instruction: c.Instructions
                                                          );
             return await controlStrips.ToListAsync();
         }

@@ -305,46 +305,9 @@ public partial class Data : IData
 		resultSource.DateSent = null;
 	}
 
-	public async Task<IList<OldData>?> FindOldResults(DateTime dateTime)
-	{
-		using (QCDataEntities qcData3Entities = GetEntity())
-		{
-			try
-			{
-				// Takes results strictly older than dateTime. An aim with no name is listed as
-				// "missing name".
-				IList<OldData>? oldDatas = await qcData3Entities.ResultsSources.Where(p => p.DateTime < dateTime).Select(p => new OldData { Age = p.DateTime, Description = p.AimsSource.Aim ?? "missing name", Id = p.Id }).ToListAsync();
-				return oldDatas;
-			}
-			catch (Exception ex)
-			{
-				// Query failures are logged and reported as null, which is distinct from an empty
-				// list.
-				_logger?.LogError(ex, "Error finding old results");
-				return null;
-			}
-		}
-	}
+	public Task<IList<OldData>> FindOldResults(DateTime dateTime) => GetOldBindingsAsync(dateTime);
 
-	public async Task<IList<OldAimData>?> FindOldAims()
-	{
-		using (QCDataEntities qcData3Entities = GetEntity())
-		{
-			try
-			{
-				// Loads every referenced aim id into memory, then keeps the aims that no results
-				// source points to.
-				List<Guid> resultsSources = await qcData3Entities.ResultsSources.Select(p => p.AimsSourceId).ToListAsync();
-				IList<OldAimData> aims = await qcData3Entities.AimsSources.Where(p => resultsSources.All(pp => pp != p.Id)).Select(p=> new OldAimData { Id = p.Id, Description = p.Aim ?? "missing aim" }).ToListAsync();
-				return aims;
-			}
-			catch (Exception ex)
-			{
-				_logger?.LogError(ex, "Error finding old aims");
-				return null;
-			}
-		}
-	}
+	public Task<IList<OldAimData>> FindOldAims() => GetOldAimsAsync();
 
 	public async Task<bool> DeleteAimAsync(Guid dataId)
 	{
@@ -461,13 +424,13 @@ public partial class Data : IData
 	private static async Task<List<ResultsSourceData>> GetResultsSourcesAsync(Guid equipmentId)
 	{
 		using QCDataEntities qcData3Entities = GetEntity();
-		List<ResultsSource> resultsSources = await qcData3Entities.ResultsSources.Include(p => p.AimsSource).Where(p=>p.EquipmentId == equipmentId).OrderBy(p=>p.DateTime).ToListAsync();
+		List<ResultsSource> resultsSources = await qcData3Entities.ResultsSources.Include(p => p.AimsSource).Include(p => p.Results).Include(p => p.Calculations).Where(p=>p.EquipmentId == equipmentId).OrderBy(p=>p.DateTime).ToListAsync();
 		if (!resultsSources.Any())
 			return new List<ResultsSourceData>();
 		
 		List<ResultsSourceData> resultsSourcesData = new();
 
-		string? siteName = (await qcData3Entities.Equipments.FirstOrDefaultAsync(p=>p.Id == equipmentId))?.SiteDetail.Site.Name;
+		string? siteName = await qcData3Entities.Equipments.Where(p => p.Id == equipmentId).Select(p => p.LabDetail!.SiteDetail!.Name).FirstOrDefaultAsync();
 		// The newest record's control strip is used for names, neighbours and limits across all
 		// records, including older ones on another strip.
 		Guid controlStripId = resultsSources.Select(p => p.AimsSource.ControlStripId).Last();
@@ -478,10 +441,6 @@ public partial class Data : IData
 		
 		foreach (ResultsSource resultsSource in resultsSources)
 		{
-			// Records flagged Hidden, including the neighbours added by GetHiddenResults, are left
-			// out of the chart data.
-			if (resultsSource.Hidden == 1)
-				continue;
 			ParameterData parameterData = new()
 			{ 
 				Error = 0
@@ -494,17 +453,14 @@ public partial class Data : IData
 			Calculation[] calculations = resultsSource.Calculations.ToArray();
 			foreach (Calculation? calculation in calculations)
 			{
-				// The chart value is D plus C for each channel. If either side is null for a
-				// channel, the sum is null for that channel.
-				parameterData.Calculations.Add(calculation.Step, new DensityReading(calculation.DBlue + calculation.CBlue, calculation.DGreen + calculation.CGreen, calculation.DRed + calculation.CRed, calculation.DDensity + calculation.CDensity));
+				// The chart value is the stored result (C: calculation minus aim) for each channel.
+				parameterData.Calculations.Add(calculation.Step, new DensityReading(calculation.CBlue, calculation.CGreen, calculation.CRed, calculation.CDensity));
 				parameterData.Calculations.Last().Step = calculation.Step;
 			}
-			// Limits are always read for step 1 only, whatever steps the record holds.
-			GetLimits(qcData3Entities, parameterData, controlStripId, 1);
 			byte? hidden = resultsSource.Hidden;
 			byte hiddenValue = 1;
-			// Records with Hidden equal to 1 were skipped above, so this is false for every record
-			// that reaches here.
+			// Records flagged Hidden, including the neighbours added by GetHiddenResults, stay in
+			// the chart data as hidden points.
 			int isHidden = (!(hidden.GetValueOrDefault() == hiddenValue & hidden.HasValue) ? 0 : 1);
 			ResultsSourceData resultsSourceData = new()
 			{ 
@@ -540,7 +496,7 @@ public partial class Data : IData
 		return (controlStripName, equimentName, npr);
 	}
 
-	private static void GetLimits(QCDataEntities qcData3Entities, ParameterData parameterData, Guid controlstripId, short step)
+	internal static void GetLimits(QCDataEntities qcData3Entities, ParameterData parameterData, Guid controlstripId, short step)
 	{
 		// Each limit is copied only when it is set, so unset limits keep the defaults of
 		// DataLimits.

@@ -420,23 +420,6 @@ namespace NET6Data
                 return string.Empty;
         }
 
-        /// <summary>
-        /// Retrieves the density setting values of an adjustment source, ordered by step.
-        /// </summary>
-        /// <param name="adjustId">The unique identifier of the adjustment source.</param>
-        /// <returns>The density setting values of the adjustment source.</returns>
-        public async Task<IList<DensitySettingValue>> GetAdjustmentFactorsAsync(Guid adjustId)
-        {
-            using var context = GetEntity();
-
-            // Results are ordered by Step so index i of the returned array corresponds to the i-th
-            // step.
-            return await context.AdjustmentFactors.Where(p => p.AdjustmentSource.Id == adjustId)
-                .OrderBy(o => o.Step)
-                .Select(g => new DensitySettingValue(g.Step, g.Red, g.Green, g.Blue, g.Density))
-                .ToArrayAsync();
-        }
-
         public async Task<string[]> GetAdjustmentSourceListAsync(Guid siteId, Guid deviceId, Guid variantId)
         {
             await using var context = GetEntity();

@@ -99,21 +99,21 @@ namespace NET6Data
             using QCDataEntities myDBContext = GetEntity();
 
             // get variant matching variantId
-            ControlStripVariant? variant = await myDBContext.ControlStripVariants
+            ControlStripVariant? variant = await myDBContext.ControlStripVariants.Include(p => p.RefOffsetsSources)
                 .FirstOrDefaultAsync(p => p.Id == variantId);
 
             // only continue when the variant has reference offset sources
             if (variant?.RefOffsetsSources is not null)
             {
                 // factor id for variantId
-                var offsetId = variant.RefOffsetsSources.FirstOrDefault(p => p.RefOffsetsType == DataValues.DataTypes.RbgOrReferenceOffsets.ReferenceOffsetSource)?.Id;
+                var offsetId = variant.RefOffsetsSources.FirstOrDefault()?.Id;
 
-                // Only the first source whose type is ReferenceOffsetSource is used. When none
+                // Only the variant's first source is used. When it has none,
                 // matches, offsetId is null, nothing equals it and an empty array comes back
                 // rather than null, so null means only that the variant or its sources were not
                 // found.
                 return await myDBContext.ReferenceOffsets
-                    .Where(p => p.Id == offsetId)
+                    .Where(p => p.RefOffsetsSourceId == offsetId)
                     .OrderBy(o => o.Step)
                     .Select(g => new DensitySettingValue
                     (

@@ -11,22 +11,6 @@ namespace NET6Data
 {
     public partial class Data : IData
     {
-        public async Task<EquipmentChartInfo> GetEquipmentChartInfo(Guid equipmentId)
-        {
-            EquipmentChartInfo inf;
-            await using QCDataEntities entity = GetEntity();
-            // Rows are ordered newest first and the last one is taken, so this returns the oldest
-            // result for the equipment. It returns null when the equipment has no results.
-            inf = await entity.ResultsSources.AsNoTracking().OrderByDescending(p => p.DateTime).Where(p => p.EquipmentId == equipmentId).Select(p => new EquipmentChartInfo()
-            {
-                ControlstripName = p.AimsSource.ControlStrip.Name,
-                EquipmentName = p.Equipment.Name,
-                EquipmentType = p.Equipment.NPR
-            }).LastOrDefaultAsync();
-
-            return inf;
-        }
-
         public async Task<EquipmentDetails> GetEquipmentDetails(Guid resultid)
         {
             EquipmentDetails el;

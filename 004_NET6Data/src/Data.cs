@@ -232,25 +232,6 @@ namespace NET6Data
 
         #region Add 1
 
-        public async Task<IList<LabData>> GetLabsAsync(int maxLabs)
-        {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
-            {
-
-                var labs = await qcData3Entities.LabDetails.Take(maxLabs).Select(p => new LabData()
-                {
-                    Id = p.Id,
-                    Name = p.LabName,
-                    Address = p.LabAddress,
-                    Email = p.Email,
-                    Contact = p.ContactName
-                }).ToListAsync();
-
-                return labs;
-
-            }
-        }
-
         public async Task<Dictionary<Guid, string>> GetLabsDictAsync(int maxLabs)
         {
             using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
@@ -281,7 +262,7 @@ namespace NET6Data
                 {
                     Name = lab?.LabName,
                     Id = lab?.Id ?? Guid.NewGuid(),
-                    ContactNumber = lab?.TelephoneNumber,
+                    ContactNumber = lab?.Phone,
                     Address = lab?.LabAddress,
                     Contact = lab?.ContactName,
                     Email = lab?.Email
@@ -567,41 +548,10 @@ namespace NET6Data
         }
 
 
-        public async Task<List<AimVariant>> GetAimsUsed(Guid controlStripId)
-        {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
-            {
-                var aims = await qcData3Entities.AimsSources.Include(p => p.AdjustmentSource)
-                    .Where(p => p.AdjustmentSource.ControlStripId == controlStripId)
-                    .Select(p => new AimVariant()
-                    {
-                        BlueTitle = p.BlueTitle,
-                        GreenTitle = p.GreenTitle,
-                        RedTitle = p.RedTitle,
-                        DensityTitle = p.DensityTitle,
-                        AdjustmentName = p.AdjustmentSource.AdjustName,
-                    }).ToListAsync();
-
-                return aims;
-            }
-        }
+        public Task<List<AimVariant>> GetAimsUsed(Guid controlStripId) => GetControlStripAimsAsync(controlStripId);
 
 
-        public async Task<List<CodeVariant>> GetCodesUsed(Guid controlStripId)
-        {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
-            {
-                var codes = await qcData3Entities.RefOffsetsSources.Where(p => p.ControlStripId == controlStripId)
-                    .Where(p => p.ControlStripVariantId != null)
-                    .Select(p => new CodeVariant()
-                    {
-                        CodeName = p.Code,
-                        VariantName = p.ControlStripVariant!.Name,
-                    }).ToListAsync();
-
-                return codes;
-            }
-        }
+        public Task<List<CodeVariant>> GetCodesUsed(Guid controlStripId) => GetControlStripCodesAsync(controlStripId);
 
 
         public IList<(string name, string npr)> ControlStripName()

@@ -86,11 +86,20 @@ public class DataValue
     public List<PlotData> PlotDatas { get; set; } = new();
 }
 
+/// <summary>
+/// One channel's value; its Name (Red, Green, Blue or Density) gives the colour it is drawn in.
+/// </summary>
 public class PlotData
 {
     public string Name { get; set; } = string.Empty;
     public double Value { get; set; }
-    public Brush? PlotBrush { get; set; }
+    public Brush PlotBrush => Name switch
+    {
+        "Red" => Brushes.Red,
+        "Green" => Brushes.Green,
+        "Blue" => Brushes.Blue,
+        _ => Brushes.Black
+    };
 }
 
 public class Aims

@@ -10,7 +10,7 @@ namespace DataValues.Interfaces;
 public interface IData
 {
     Task<Guid?> AddOrUpdateSiteDetailAsync(Guid siteId, string name, string key);
-    Task<(bool result, Guid siteId)> AddRegistration(string name, string previousName, string key);
+    Task<(bool Success, Guid siteId)> AddRegistration(string name, string previousName, string key);
     Task<Guid?> GetSiteId(string userName);
     /// <summary>
     /// Returns nullable bool, so callers must handle a third, null outcome besides success and
@@ -18,7 +18,7 @@ public interface IData
     /// </summary>
     bool? CopyBackup(string backupFile);
     bool RestoreBackup(string backupFile);
-    Task<(Guid? siteId, int labCount)> GetLabCountAsync();
+    Task<(Guid? labId, int eqipCount)> GetLabCountAsync();
     Task<IList<LabData>> GetLabsAsync(int maxLabs);
     Task<Dictionary<Guid, string>> GetLabsDictAsync(int maxLabs);
     Task<KeyValuePair<Guid, string>> GetLabKeyValueAsync(Guid labId);
@@ -37,11 +37,11 @@ public interface IData
     Guid AimIdFromResult(Guid resultId);
     Task<Guid?> AimAdjustFromResultAsync(Guid resultId);
     Task<string> AdjustNameFromAimAsync(Guid aimId);
-    Task<(string name, string description)?> ControlStripNameAsync(Guid csId);
+    Task<(string? name, string? npr)?> ControlStripNameAsync(Guid csId);
     Task<IList<string>> GetLabsUsingAim(Guid aimId);
     Task<List<AimVariant>> GetAimsUsed(Guid controlStripId);
     Task<List<CodeVariant>> GetCodesUsed(Guid controlStripId);
-    IList<(string name, string description)> ControlStripName();
+    IList<(string name, string npr)> ControlStripName();
     Task<Dictionary<Guid, string>> GetVariantsAsync(int csIndex);
     Task<Dictionary<Guid, string>> GetVariantsAsync(Guid csIndex);
     Task<Dictionary<Guid, string>> GetAdjustsAsync(Guid csIndex);
@@ -81,7 +81,7 @@ public interface IData
     bool SetComment(Guid resultId, string comment);
     Task<IList<DensitySettingValue>> EditCalcValuesAsync(Guid resultId);
     IList<DensitySettingValue> EditCalcResultValues(Guid resultId);
-    Task<(IList<DensitySettingValue> inputValues, string? comment)> EditInputValues(Guid resultId);
+    Task<(IList<DensitySettingValue> values, string? comment)> EditInputValues(Guid resultId);
     Task<ResultData?> GetResultData(Guid resultId);
     Task<bool> DeleteResult(Guid resultId);
     List<LimitData> GetLimits(Guid controlStripId);
@@ -94,10 +94,10 @@ public interface IData
     /// Two overloads: one takes the control strip by id and a type, the other takes it by name.
     /// Both return success and a message.
     /// </summary>
-    Task<(bool, string)> AddNewEquipmentAsync(Guid labDetailsId, Guid controlstripId, string name, string type, string model, string process);
-    Task<(bool, string)> AddNewEquipmentAsync(Guid labDetailsId, string controlstripName, string name, string model, string process);
+    Task<(bool ok, string message)> AddNewEquipmentAsync(Guid labDetailsId, Guid controlstripId, string name, string type, string model, string process);
+    Task<(bool ok, string message)> AddNewEquipmentAsync(Guid labDetailsId, string controlstripName, string name, string model, string process);
     Task<bool> DeleteEquipment(Guid equipId);
-    Task<(bool, string)> RenameEquipment(Guid equipId, string name);
+    Task<(bool ok, string message)> RenameEquipment(Guid equipId, string name);
     Task<bool> AssignEquipmentAimId(Guid equipmentId, Guid aimId);
     Task<IList<EquipmentDetails>> EquipmentList1Async(Guid labId);
     Task<DateTime?> GetLastDateAsync(Guid eqId);
