@@ -163,7 +163,7 @@ namespace Upgrade
             else
             {
                 await dbcxtransaction.RollbackAsync();
-                return (true, "Update failed");
+                return (false, "Update failed");
             }
         }
         /// <summary>
@@ -250,7 +250,7 @@ namespace Upgrade
                 localControlstrip.Category = serverControlstrip.Category;
                 localControlstrip.Manufacturer = serverControlstrip.Manufacturer;
                 localControlstrip.NPR = serverControlstrip.NPR;
-                localControlstrip.Description = serverControlstrip.Description;
+                localControlstrip.Description = serverControlstrip.Description ?? string.Empty;
                 localControlstrip.Instructions = serverControlstrip.Instructions;
                 localControlstrip.Reference = serverControlstrip.Reference;
 
@@ -295,20 +295,20 @@ namespace Upgrade
             {
                 if (!csIds.Contains(serverControlstrip.ControlStripId))
                     continue;
-                // Variants are keyed by ControlStripId plus Index. The server Id is copied onto
-                // the existing row on every run instead of being used as the key.
+                // Variants are keyed by ControlStripId plus Index. The server Id is taken only by a
+                // new row, since an existing row's key cannot change.
                 var localControlstrip = await qcData3Entities.ControlStripVariants.Where(p => p.ControlStripId == serverControlstrip.ControlStripId && p.Index == serverControlstrip.Index).FirstOrDefaultAsync();
                 if (localControlstrip == null)
                 {
                     localControlstrip = new ControlStripVariant
                     {
+                        Id = serverControlstrip.Id,
                         ControlStripId = serverControlstrip.ControlStripId,
                         Index = serverControlstrip.Index,
                     };
                     qcData3Entities.ControlStripVariants.Add(localControlstrip);
                     count++;
                 }
-                localControlstrip.Id = serverControlstrip.Id;
                 localControlstrip.Name = serverControlstrip.Name;
                 localControlstrip.Sort = serverControlstrip.Sort;
             }

@@ -17,9 +17,9 @@ public class DataExchange : IDisposable
 
     /// <summary>
     /// Static and mutable: ControlStripsData also reads this value, so changing it redirects both
-    /// classes.
+    /// classes. The environment variable PHOTOLABQC_API_URL, when set, points it at another server.
     /// </summary>
-    internal static string ApiUrl = "https://qc.example/QCApi/api/";
+    internal static string ApiUrl = Environment.GetEnvironmentVariable("PHOTOLABQC_API_URL") ?? "https://qc.example/QCApi/api/";
 
     private const string LabDetailsurl = "LabDetails/";
     private const string Aimsurl = "Aims/";

@@ -8,11 +8,11 @@ namespace DataTransfer6;
 
 /// <summary>
 /// Creates a new HttpClient for each check and does not reuse DataExchange.ApiUrl, so the base
-/// address must be kept in step by hand.
+/// address must be kept in step by hand; PHOTOLABQC_API_URL, when set, points both at another server.
 /// </summary>
 public class LicenseRegister
 {
-    private string ApiUrl = "https://qc.example/QCApi/api/";
+    private string ApiUrl = Environment.GetEnvironmentVariable("PHOTOLABQC_API_URL") ?? "https://qc.example/QCApi/api/";
 
     public async Task<License6Result> License6Check(License6bTransfer licenseTransfer)
     {

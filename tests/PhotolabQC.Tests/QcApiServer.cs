@@ -1,0 +1,48 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace PhotolabQC.Tests;
+
+/// <summary>
+/// Starts the QC server stand-in from stubs/QcApi on a free loopback port and points the code at
+/// it through PHOTOLABQC_API_URL.
+/// </summary>
+public sealed class QcApiServer : IDisposable
+{
+    private readonly Process _process;
+
+    public QcApiServer()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "PhotolabQC.sln")))
+            root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+        var dll = Directory.GetFiles(Path.Combine(root, "stubs", "QcApi", "bin"), "QcApi.dll", SearchOption.AllDirectories).First();
+        _process = Process.Start(new ProcessStartInfo("dotnet", [dll, "--urls", $"http://127.0.0.1:{port}"]) { RedirectStandardOutput = true })!;
+        Environment.SetEnvironmentVariable("PHOTOLABQC_API_URL", $"http://127.0.0.1:{port}/QCApi/api/");
+        using var client = new HttpClient();
+        for (int i = 0; i < 100; i++)
+        {
+            try
+            {
+                client.GetAsync($"http://127.0.0.1:{port}/QCApi/api/controlstrips/GetControlStrips").Result.EnsureSuccessStatusCode();
+                return;
+            }
+            catch (AggregateException)
+            {
+                Thread.Sleep(100);
+            }
+        }
+        throw new TimeoutException("The QC server stand-in did not start");
+    }
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.Dispose();
+    }
+}
