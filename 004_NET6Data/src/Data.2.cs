@@ -159,6 +159,47 @@ public partial class Data
         return await SaveEntityAsync(dataEntities, nameof(DeleteAdjust));
     }
 
+    /// <summary>
+    /// Deletes a correction-factor set; its ReferenceOffsets rows go with it by cascade.
+    /// </summary>
+    public async Task<bool> DeleteFactors(Guid id)
+    {
+        await using var dataEntities = GetEntity();
+        var source = await dataEntities.RefOffsetsSources.FirstOrDefaultAsync(p => p.Id == id);
+        if (source == null)
+        {
+            return false;
+        }
+        dataEntities.RefOffsetsSources.Remove(source);
+        return await SaveEntityAsync(dataEntities, nameof(DeleteFactors));
+    }
+
+    /// <summary>
+    /// Saves a reference strip on its own; a null refStripId adds a new one. Returns its id, or
+    /// null when the save fails.
+    /// </summary>
+    public async Task<Guid?> SaveReferenceStrip(Guid controlStripId, Guid? refStripId, string code, IList<DensityReading> referenceStripReading)
+    {
+        await using var dataEntities = GetEntity();
+        var refStripsSourceId = await ReferenceStripUpdate.AddOrUpdateRefStrips(dataEntities, refStripId, referenceStripReading, controlStripId, code, DateTime.Now);
+        return await SaveEntityAsync(dataEntities, nameof(SaveReferenceStrip)) ? refStripsSourceId : null;
+    }
+
+    /// <summary>
+    /// Deletes a reference strip and its readings; one that an aim still uses is not deleted.
+    /// </summary>
+    public async Task<bool> DeleteReferenceStrip(Guid refStripId)
+    {
+        await using var dataEntities = GetEntity();
+        var source = await dataEntities.RefStripsSources.FirstOrDefaultAsync(p => p.Id == refStripId);
+        if (source == null)
+        {
+            return false;
+        }
+        dataEntities.RefStripsSources.Remove(source);
+        return await SaveEntityAsync(dataEntities, nameof(DeleteReferenceStrip));
+    }
+
     public async Task<Dictionary<Guid, string>> GetReferencesAsync(Guid csId)
     {
         await using var dataEntities = GetEntity();

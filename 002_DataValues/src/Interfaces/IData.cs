@@ -55,6 +55,9 @@ public interface IData
     Task<List<string>> GetCorrFactorsAimsAsync(Guid id);
     Task<List<string>> GetReferenceAimsAsync(Guid id);
     Task<bool> DeleteAdjust(Guid id);
+    Task<bool> DeleteFactors(Guid id);
+    Task<Guid?> SaveReferenceStrip(Guid controlStripId, Guid? refStripId, string code, IList<DensityReading> referenceStripReading);
+    Task<bool> DeleteReferenceStrip(Guid refStripId);
     Task<Dictionary<Guid, string>> GetReferencesAsync(Guid csId);
     Dictionary<Guid, string> GetControlStrips();
     Task<int> SetupDbData(string dataFile);

@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 using System.ComponentModel;
 using System.Windows;
 using PhotoLabQc.MultiInput;
-using PhotoLabQc.Helpers;
+using PhotoLabQc.ControlStrips;
 using PhotoLabQc.ViewData;
 
 namespace PhotoLabQc.Aims;
@@ -914,7 +914,7 @@ public class CSAimViewData : ObservableObject
             return;
         }
 
-        IList<DensityReading> adjustments = await _data.AdjustmentValues(adjustId.Value);
+        IList<DensitySettingValue> adjustments = await _data.AdjustmentValues(adjustId.Value);
         CalcResults.SetDensityValues(adjustments, AdjustmentValues);
     }
     /// <summary>

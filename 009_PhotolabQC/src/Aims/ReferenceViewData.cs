@@ -30,6 +30,7 @@ namespace PhotoLabQc.Aims
         private Dictionary<Guid, string> _referenceNames = new();
         private bool _isVisible;
         private KeyValuePair<Guid, string>? _selectedReferenceId;
+        private ControlStripItem? _controlStripItem;
         
         public ReferenceViewData()
         {
@@ -111,6 +112,7 @@ namespace PhotoLabQc.Aims
                 throw new System.Exception("Data service not available");
             }
 
+            _controlStripItem = controlStripItem;
             var rf = await data.GetReferencesAsync(controlStripItem.Id);
             ReferenceNames = rf;
             ProcessType = controlStripItem.NPR;
@@ -221,6 +223,42 @@ namespace PhotoLabQc.Aims
         {
             get => _selectedReferenceId;
             private set => SetProperty<KeyValuePair<Guid, string>?>(ref _selectedReferenceId, value);
+        }
+
+        /// <summary>
+        /// Saves the shown values into the selected reference strip.
+        /// </summary>
+        private async void OnSave()
+        {
+            if (SelectedReferenceId == null || _controlStripItem == null)
+            {
+                return;
+            }
+            var data = ServiceHelper.Services.GetRequiredService<IData>();
+            var readings = CalcResults.GetDensityResult(ReferenceValues);
+            if (readings != null)
+            {
+                await data.SaveReferenceStrip(_controlStripItem.Id, SelectedReferenceId.Value.Key, SelectedReferenceId.Value.Value, readings);
+            }
+        }
+
+        /// <summary>
+        /// Deletes the selected reference strip and lists the strip's references again.
+        /// </summary>
+        private async void OnDelete()
+        {
+            if (SelectedReferenceId == null)
+            {
+                return;
+            }
+            var data = ServiceHelper.Services.GetRequiredService<IData>();
+            if (await data.DeleteReferenceStrip(SelectedReferenceId.Value.Key))
+            {
+                SelectedReferenceId = null;
+                ReferenceValues = new List<DensitySettingValue>();
+                AssociatedAims = new List<string>();
+                await GetReferenceNames(_controlStripItem);
+            }
         }
 
         private void DensitySettingValue_PropertyChanged1(object? sender, System.ComponentModel.PropertyChangedEventArgs e)

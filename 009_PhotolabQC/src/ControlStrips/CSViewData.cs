@@ -106,7 +106,10 @@ public class CSViewData : ObservableObject
         loadData.UpdateDb += LoadData_UpdateDb;
         var downloaded = await loadData.GetDownloaded();
         await loadData.UpdateCsData(downloaded, null);
+        var dataFile = NET6Data.DataManager.DataFile;
         var message = await loadData.UpdateCsData(downloaded, db);
+        // The second update points DataManager at db; the program's data file is set back.
+        NET6Data.DataManager.DataFile = dataFile;
         await AddControlStripsAsync();
         MessageBox.Show(message.Item2);
     }

@@ -1,4 +1,4 @@
-using Chart6;
+using QcChart6;
 using System.Windows;
 using CommonValues;
 using Microsoft.Extensions.DependencyInjection;

@@ -5,11 +5,10 @@ using System.Threading.Tasks;
 using DataTransfer6;
 using NET6Data;
 using Transfer;
-using SendData = System.Threading.Tasks.Task<bool>;
 
 namespace PhotoLabQc.DataTransfer;
 
-public delegate void TransferStatus(object sender, TransferEventArgs e);
+using SendData = System.Threading.Tasks.Task<bool>;
 
 /// <summary>
 /// Uploads the site's aims first, then each lab's equipment and results, and reports progress
@@ -220,7 +219,7 @@ public sealed class TransferData2Server
     private async SendData SendResults(ExportData data3,
         DataExchange dataExchange, bool allData, IList<Guid> aimsourceIds)
     {
-        var labsSiteIds = await data3.GetLabDetailsIdSiteIds();
+        var labsSiteIds = await data3.GetLabDetailsIdSiteIds(null);
 
        
         foreach (var labId in labsSiteIds)

@@ -1,5 +1,5 @@
 using DensitometerInput;
-using DensityInputWindow;
+using DensitometerInput;
 using System.Collections.Generic;
 using System.Windows;
 

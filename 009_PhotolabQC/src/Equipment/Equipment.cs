@@ -1,6 +1,5 @@
 using DataValues.Interfaces;
 using DataValues.Observables;
-using EquipInterfaces;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace PhotoLabQc.Equipment

@@ -8,6 +8,6 @@ namespace PhotoLabQc.Input
     /// <summary>
     /// Tells the caller how the input window was closed.
     /// </summary>
-    public enum CloseAction { Cancel, Close, Chart, Next, Delete }
+    public enum CloseAction { Cancel, Close, Chart, Next, Delete, Exit }
     public delegate void Focus(object sender, PositionEventArgs positionEventArgs);
 }

@@ -393,9 +393,9 @@ namespace PhotoLabQc.Input
             ControlFormula = await data.ControlCalcsAsync(controlStripId);
             DensitySettingInputValues = await data.ControlValuesAsync(controlStripId);
             DensitySettingCalcValues = data.ControlResultsValues(controlStripId);
-            // Result values share the calc list instance here; SetCalcValues then writes both
-            // stored sets into that same list.
-            DensitySettingResultValues = DensitySettingCalcValues;
+            // Result values get their own list, so SetCalcValues keeps the stored calculations and
+            // results apart.
+            DensitySettingResultValues = data.ControlResultsValues(controlStripId);
             var dt = lastResult;
             SetDateTime(dt);
         }
@@ -776,12 +776,9 @@ namespace PhotoLabQc.Input
             SetProcessedDateTime();
         }
 
-        /// <summary>
-        /// Changing only the time does not recompute ProcessedDateTime; it is picked up the next
-        /// time the date or DateOnly changes.
-        /// </summary>
         partial void OnSelectedTimeChanged(TimeOnly value)
         {
+            SetProcessedDateTime();
         }
 
         /// <summary>

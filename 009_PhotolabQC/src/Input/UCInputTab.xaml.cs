@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using DataValues.Observables;
 using InputBox;
 using PhotoLabQc.Densitometer;
-using UCs;
 
 namespace PhotoLabQc.Input;
 

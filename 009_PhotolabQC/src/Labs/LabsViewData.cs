@@ -9,7 +9,6 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommonValues;
-using CommonValues.Models;
 using DataValues.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 

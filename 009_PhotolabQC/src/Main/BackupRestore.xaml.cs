@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using PhotoLabQc.DatabaseAccess.Import;
 
 namespace PhotoLabQc.Main;
 

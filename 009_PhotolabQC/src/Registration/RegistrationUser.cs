@@ -164,8 +164,8 @@ public class RegistrationUser(ILogger<RegistrationUser> logger)
         return false;
     }
     /// <summary>
-    /// The install limit is always sent as 1; errors are logged and returned as a null success
-    /// instead of being thrown.
+    /// The request carries this machine's host name, MAC addresses and hardware id; errors are
+    /// logged and returned as a null success instead of being thrown.
     /// </summary>
     async Task<(bool? success, string? message)> CheckRegistryApi(string user, string license, int labs, DateOnly? expiry)
     {
@@ -173,11 +173,14 @@ public class RegistrationUser(ILogger<RegistrationUser> logger)
         try
         {
             LicenseRegister license6Service = licenceService;
-            License6Transfer request = new()
+            var ids = HardwareIds.Reference.GetIds();
+            License6bTransfer request = new()
             {
                 Email = user,
                 License = license,
-                InstallLimit = 1,
+                HostName = ids.HostName,
+                MacAddresses = ids.MacAddresses,
+                HardwareGuid = ids.HardwareUuid,
                 LabLimit = labs,
                 Expiry = expiry?.ToDateTime(new TimeOnly(0, 0))
             };
