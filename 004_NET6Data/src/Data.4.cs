@@ -102,12 +102,11 @@ namespace NET6Data
         public async Task<DateTime?> GetLastDateAsync(Guid eqId)
         {
             using var qcData3Entities = GetEntity();
-            // With no results for the equipment this returns default(DateTime), that is
-            // DateTime.MinValue, not null.
+            // With no results for the equipment this returns null.
             var lastDate = await qcData3Entities.ResultsSources
                 .OrderByDescending(p => p.DateTime)
                 .Where(p => p.EquipmentId == eqId)
-                .Select(p => p.DateTime)
+                .Select(p => (DateTime?)p.DateTime)
                 .FirstOrDefaultAsync();
             return lastDate;
         }

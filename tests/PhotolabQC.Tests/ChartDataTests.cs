@@ -54,4 +54,19 @@ public class ChartDataTests
         Assert.Empty(panels[1].Datavalues[1].PlotDatas);
         Assert.Empty(new ChartData().GetProcessResults(sources, 9, 2));
     }
+
+    [Fact]
+    public async Task TheChartWindowLoadsTheLastPointsIntoTheChartItDraws()
+    {
+        var (data, equipment) = await EquipmentWithReadingsAsync();
+        var chart = new PhotoLabQc.Chart.ChartViewData(data, new ChartData()) { EquipmentId = equipment, LabName = "Lab one", DataPoints = 3 };
+
+        Assert.True(await chart.LoadData());
+
+        Assert.Equal(("Printer 1", "Kodak paper", "Lab one Printer 1"), (chart.ChartData.EqName, chart.ChartData.CsName, chart.ChartData.Title));
+        Assert.Equal(4, chart.ChartData.ParameterDatas.Count);
+        Assert.Equal([true, false, false, false], chart.ChartData.ParameterDatas[0].Datavalues.Select(p => p.Hidden));
+        chart.EquipmentId = Guid.NewGuid();
+        Assert.False(await chart.LoadData());
+    }
 }

@@ -136,4 +136,20 @@ public class DataTests
         Assert.Equal([unused.Id], await data.DeleteAimsAsync([unused.Id]));
         Assert.Single(await data.GetCsAimsAsync(TempData.Paper));
     }
+
+    [Fact]
+    public async Task CorrectionFactorsAreDeletedUnlessAnAimUsesThem()
+    {
+        var (data, _, equipment, aim) = await LabWithEquipmentAndAimAsync();
+        var used = (await data.GetAimAsync(aim)).RefOffsetSourceID!.Value;
+        var free = Guid.NewGuid();
+        Assert.True(await data.SaveFactors(free, TempData.Paper, "F2", null, [new DensitySettingValue(1, 0.1m, 0.1m, 0.1m, null)]));
+
+        Assert.Equal(["Aim A"], await data.GetCorrFactorsAimsAsync(used));
+        Assert.Empty(await data.GetCorrFactorsAimsAsync(free));
+        Assert.True(await data.DeleteFactors(free));
+        Assert.Empty(await data.CorrectionFactorsValues(free));
+        Assert.Single(await data.CorrectionFactorsNamesAsync(TempData.Paper));
+        Assert.Null(await data.GetLastDateAsync(equipment));
+    }
 }

@@ -569,8 +569,7 @@ public class CSAimViewData : ObservableObject
 
             if (_aimDetails.adjustmentId != null)
             {
-                DensityReading[] refAdjValues = await _data.GetReferenceOffsetResultAsync(_aimDetails.adjustmentId.Value);
-                AdjustmentValues.SetDensityValues(refAdjValues);
+                AdjustmentValues.Combine(await _data.AdjustmentValues(_aimDetails.adjustmentId.Value));
             }
 
             // Correction use follows whether the aim has an offset source.
@@ -606,7 +605,7 @@ public class CSAimViewData : ObservableObject
         // count as a clash.
         if (!isCopy && CodesUsed != null)
         {
-            DataValues.Interfaces.CodeVariant? currentCode = CodesUsed.FirstOrDefault(p => p.Code == aimDetails.Aim && p.Variant == aimDetails.ControlStripVariantID);
+            DataValues.Interfaces.CodeVariant? currentCode = CodesUsed.FirstOrDefault(p => p.Code == aimDetails.Code && p.Variant == aimDetails.ControlStripVariantID);
             if (currentCode != default(DataValues.Interfaces.CodeVariant))
             {
                 _ = CodesUsed.Remove(currentCode!);

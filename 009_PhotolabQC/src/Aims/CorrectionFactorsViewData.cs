@@ -122,12 +122,12 @@ public sealed class CorrectionFactorsViewData : ObservableObject
 
     private async Task OnDeleteAsync()
     {
-        // Deletes by the selected variant key, not the selected offset key.
-        if (SelectedVariant is { } variant)
+        // Checks and deletes the selected factor set.
+        if (_selectedOffset is { } offset)
         {
-            string name = variant.Value;
+            string name = offset.Value;
             var data = ServiceHelper.Services.GetService<IData>() ?? throw new Exception("Data service not available");
-            var usedIn = await data.GetCorrFactorsAimsAsync(SelectedVariant.Value.Key);
+            var usedIn = await data.GetCorrFactorsAimsAsync(offset.Key);
             if (usedIn.Any())
             {
                 var aimsList = new StringBuilder();
@@ -148,7 +148,7 @@ public sealed class CorrectionFactorsViewData : ObservableObject
                                            System.Windows.MessageBoxImage.Question, System.Windows.MessageBoxResult.No)
                 != System.Windows.MessageBoxResult.Yes)
                 return;
-            if (await data.DeleteAdjust(SelectedVariant.Value.Key))
+            if (await data.DeleteFactors(offset.Key))
             {
                 await GetDensitySettingValues();
                 _ = System.Windows.MessageBox.Show(name + " Deleted", "Delete",

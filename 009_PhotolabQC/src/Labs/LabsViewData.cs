@@ -203,7 +203,7 @@ public partial class LabsViewData : ObservableObject
     private void UcLabDetailViewData_labSaved(object sender, bool success, string name)
     {
         if (success) SelectedTab?.Header = name;
-        AddLabSelected = success;
+        AddLabSelected = !success;
     }
 
     /// <summary>

@@ -270,6 +270,11 @@ namespace PhotoLabQc.Main
         {
             Guid? id = await _data.AddOrUpdateSiteDetailAsync(siteId, userName, key);
             if (id != null && Settings.Default.SiteId != id.Value) Settings.Default.SiteId = id.Value;
+            // These commands are enabled from UserName and SiteId, which are only now set.
+            OpenFileCommand.NotifyCanExecuteChanged();
+            OptionsCommand.NotifyCanExecuteChanged();
+            AimsCommand.NotifyCanExecuteChanged();
+            SendDataCommand.NotifyCanExecuteChanged();
 
             return id;
         }

@@ -164,7 +164,7 @@ public class OptionsViewData : ObservableObject
             MessageBox.Show("Backup copied to " + backFile, "Backup", MessageBoxButton.OK, MessageBoxImage.Information);
             // Time and path are saved together because LastBackup reads both.
             Settings.Default.LastBackup = DateTime.Now;
-            Settings.Default.BackupLocation = backFile;
+            Settings.Default.LastBackupFile = backFile;
             Settings.Default.Save();
             OnPropertyChanged(nameof(LastBackup));
         }
@@ -181,8 +181,8 @@ public class OptionsViewData : ObservableObject
     {
         OpenFileDialog dlg = new()
         {
-            Filter = "*.db|*.db",
-            FileName = LastBackup,
+            Filter = "*.QCdb|*.QCdb",
+            FileName = Settings.Default.LastBackupFile,
             Title = "Select backup to restore"
         };
         bool? res = dlg.ShowDialog();
@@ -227,12 +227,12 @@ public class OptionsViewData : ObservableObject
     {
         get
         {
-            if (string.IsNullOrWhiteSpace(Settings.Default.BackupLocation))
+            if (string.IsNullOrWhiteSpace(Settings.Default.LastBackupFile))
             {
                 return "No Backup";
             }
 
-            return $"{Settings.Default.BackupLocation}{Environment.NewLine}on {Settings.Default.LastBackup} ";
+            return $"{Settings.Default.LastBackupFile}{Environment.NewLine}on {Settings.Default.LastBackup} ";
         }
     }
 
@@ -328,9 +328,10 @@ public class OptionsViewData : ObservableObject
                 return;
             }
 
-            Settings.Default.ComPort = value;
-            // Also passed to the running densitometer, so the new port applies without a restart.
+            // Passed to the running densitometer first, so its setter sees the change and the new
+            // port applies without a restart.
             Densitometer.Densitometer.Instance.ComPort = value;
+            Settings.Default.ComPort = value;
 #pragma warning disable MVVMTK0034
             OnPropertyChanged(nameof(ComPort));
 #pragma warning restore MVVMTK0034
