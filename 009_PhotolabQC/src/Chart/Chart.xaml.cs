@@ -71,6 +71,11 @@ public partial class Chart : Window
     private void VisualHost_OnCallInput(Guid id)
     {
         var input = new Input.Input(id, Main.MainViewData.Densitometer, _chartViewData.LabName);
+        input.InputFinished += (_, action) =>
+        {
+            if (action.closeAction is Input.CloseAction.Close or Input.CloseAction.Chart)
+                input.Close();
+        };
         input.Closed += async (_, _) => await LoadData();
         input.Show();
     }
