@@ -75,6 +75,7 @@ public class CalcResultsTests
         value.Clear();
         Assert.Null(value.RDensity);
         Assert.False(value.AllSet);
+        Assert.True(new DensitySettingValue(2, 1.2m, 1.3m, 1.4m, null).AllSet);
     }
 
     private static decimal?[] Values(DensityReading r) => [r.RDensityValue, r.GDensityValue, r.BDensityValue, r.DDensityValue];

@@ -27,6 +27,10 @@ public class DensitySettingValue : INotifyPropertyChanged
         Parameter = parameter;
     }
 
+    /// <summary>
+    /// Stored values: a channel stored without a value is one the strip does not use, so it is
+    /// Disabled.
+    /// </summary>
     public DensitySettingValue(short step, decimal? red, decimal? green, decimal? blue, decimal? density)
     {
         Step = step;
@@ -34,6 +38,10 @@ public class DensitySettingValue : INotifyPropertyChanged
         GDensityValue = green;
         BDensityValue = blue;
         DDensityValue = density;
+        _backBrushRed = red == null ? BrushStatus.Disabled : BrushStatus.Blank;
+        _backBrushGrn = green == null ? BrushStatus.Disabled : BrushStatus.Blank;
+        _backBrushBlu = blue == null ? BrushStatus.Disabled : BrushStatus.Blank;
+        _backBrushDen = density == null ? BrushStatus.Disabled : BrushStatus.Blank;
     }
 
     /// <summary>
@@ -50,9 +58,12 @@ public class DensitySettingValue : INotifyPropertyChanged
     }
 
     public DensitySettingValue(DensitySettingValue source)
-        : this(source.Step, source.RDensityValue, source.GDensityValue, source.BDensityValue, source.DDensityValue)
+        : this(source.Step, source.Parameter)
     {
-        Parameter = source.Parameter;
+        RDensityValue = source.RDensityValue;
+        GDensityValue = source.GDensityValue;
+        BDensityValue = source.BDensityValue;
+        DDensityValue = source.DDensityValue;
         _backBrushRed = source.BackBrushRed;
         _backBrushGrn = source.BackBrushGrn;
         _backBrushBlu = source.BackBrushBlu;
