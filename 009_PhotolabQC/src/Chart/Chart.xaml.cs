@@ -45,6 +45,7 @@ public partial class Chart : Window
             return false;
         }
         ChartData = _chartViewData.ChartData;
+        Title = ChartData.Title;
         VisualHost.Refresh();
         return true;
     }
