@@ -531,9 +531,9 @@ namespace PhotoLabQc.Main
                 {
                     await OpenChart(action.EquipmentId, action.LabName);
                 }
-                else if (action.closeAction != CloseAction.Next)
+                if (action.closeAction != CloseAction.Next)
                 {
-                    if (action.closeAction == CloseAction.Close)
+                    if (action.closeAction is CloseAction.Close or CloseAction.Chart)
                     {
                         _input.Close();
                         _input = null;
