@@ -42,11 +42,11 @@ public partial class InputDensViewData : ObservableObject
     }
 
     /// <summary>
-    /// Makes this tab's rows the ones the densitometer fills.
+    /// Makes this tab's rows the ones the densitometer fills; the average tab is never filled.
     /// </summary>
     public void SetDensValues()
     {
-        _densitometerInput?.SetValues(DensitySettingInputValues, ProcessType, ref InputViewData.row);
+        if (!_isAverage) _densitometerInput?.SetValues(DensitySettingInputValues, ProcessType, ref InputViewData.row);
     }
 
     /// <summary>

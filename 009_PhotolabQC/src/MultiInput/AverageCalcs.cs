@@ -225,9 +225,9 @@ public static class AverageCalcs
                         .FirstOrDefault(p => p.Step == step);
                     if (input != null)
                     {
-                        // Cells marked NotRead keep that status; any other cell is reset to None
+                        // Cells marked NotRead or Disabled keep that status; any other cell is reset to None
                         // when it is within range, which clears an earlier Alert.
-                        if (input.BackBrushRed != BrushStatus.NotRead)
+                        if (input.BackBrushRed is not (BrushStatus.NotRead or BrushStatus.Disabled))
                         {
                             if (GetAlert(input.RDensityValue, density.RDensityValue))
                             {
@@ -239,7 +239,7 @@ public static class AverageCalcs
                             }
                         }
 
-                        if (input.BackBrushGrn != BrushStatus.NotRead)
+                        if (input.BackBrushGrn is not (BrushStatus.NotRead or BrushStatus.Disabled))
                         {
                             if (GetAlert(input.GDensityValue, density.GDensityValue))
                             {
@@ -251,7 +251,7 @@ public static class AverageCalcs
                             }
                         }
 
-                        if (input.BackBrushBlu != BrushStatus.NotRead)
+                        if (input.BackBrushBlu is not (BrushStatus.NotRead or BrushStatus.Disabled))
                         {
                             if (GetAlert(input.BDensityValue, density.BDensityValue))
                             {
@@ -263,7 +263,7 @@ public static class AverageCalcs
                             }
                         }
 
-                        if (input.BackBrushDen != BrushStatus.NotRead)
+                        if (input.BackBrushDen is not (BrushStatus.NotRead or BrushStatus.Disabled))
                         {
 
                             if (GetAlert(input.DDensityValue, density.DDensityValue))
