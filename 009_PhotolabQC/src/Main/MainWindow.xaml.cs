@@ -46,6 +46,7 @@ public partial class MainWindow : Window
         // Sets the folder that a |DataDirectory| token in a connection string resolves to: the
         // machine-wide application data folder plus PhotoLabQc. CheckData reads this value back.
         AppDomain.CurrentDomain.SetData("DataDirectory", path);
+        Directory.CreateDirectory(path);
         _mainViewData = mainViewData;
         _mainViewData.CloseEvant += _mainViewData_CloseEvant;
         DataContext = _mainViewData;
@@ -98,7 +99,6 @@ public partial class MainWindow : Window
     private async Task InitializeAsync()
     {
         await _mainViewData.CheckRegistry();
-        await _mainViewData.CheckSiteId(Properties.Settings.Default.SiteId, Properties.Settings.Default.UserName, Properties.Settings.Default.KeyCode);
         // A failed registration shuts the app down and skips the densitometer, lab loading and
         // update check.
         if (!await _mainViewData.CheckRegistrationAsync())
@@ -106,6 +106,8 @@ public partial class MainWindow : Window
             Application.Current.Shutdown();
             return;
         }
+        // Run after the registration check, which may set the user name these commands depend on.
+        await _mainViewData.CheckSiteId(Properties.Settings.Default.SiteId, Properties.Settings.Default.UserName, Properties.Settings.Default.KeyCode);
 
         // A value of zero or less leaves the densitometer unstarted, so Densitometer.Instance may
         // be null at close.
