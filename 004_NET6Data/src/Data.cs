@@ -141,6 +141,9 @@ namespace NET6Data
 
             try
             {
+                // Pooled connections hold recent rows in the -wal file; closing them writes those rows
+                // into the data file first.
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                 // overWrite is true only after the user agreed; with no existing file it stays
                 // false.
                 File.Copy(DataManager.DataFile, backupFile, overWrite);
@@ -164,6 +167,9 @@ namespace NET6Data
 
             try
             {
+                // Pooled connections hold recent rows in the -wal file; closing them writes those rows
+                // into the data file first.
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                 // Overwrites the live database file with the backup; returns false if the backup
                 // is absent or the copy throws.
                 File.Copy(backupFile, DataManager.DataFile, true);

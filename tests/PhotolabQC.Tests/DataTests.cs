@@ -152,4 +152,20 @@ public class DataTests
         Assert.Single(await data.CorrectionFactorsNamesAsync(TempData.Paper));
         Assert.Null(await data.GetLastDateAsync(equipment));
     }
+
+    [Fact]
+    public async Task ARestoreReplacesRowsThatStillSitInTheWal()
+    {
+        var data = await TempData.NewDataAsync();
+        await data.AddOrUpdateSiteDetailAsync(Site, "site", "key");
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        var backup = DataManager.DataFile + ".QCdb";
+        File.Copy(DataManager.DataFile, backup);
+        await data.AddUpdateLabdetailsAsync(Guid.NewGuid(), Site, "L1", "Lab one", "Ann", "a@lab", "Street 1");
+
+        Assert.True(data.RestoreBackup(backup));
+
+        Assert.Empty(await data.GetLabsAsync(10));
+        Assert.Single(Data.GetEntity().SiteDetails.ToList());
+    }
 }

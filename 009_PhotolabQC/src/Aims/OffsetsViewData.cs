@@ -276,7 +276,14 @@ namespace PhotoLabQc.Aims
                 }
 
                 _adjustmentValues = value;
+                // Each value is watched so Save enables once every value reports AllSet; the list is
+                // recreated on each load, so handlers stay on the old items.
+                foreach (var p in AdjustmentValues)
+                {
+                    p.PropertyChanged += DensitySettingValue_PropertyChanged;
+                }
                 OnPropertyChanged();
+                SaveCommand.NotifyCanExecuteChanged();
             }
         }
         public string ProcessType
@@ -390,12 +397,6 @@ namespace PhotoLabQc.Aims
 
             AdjustmentValues = await data.ControlValuesAsync(_selectedControlStrip.Id);
             CalcResults.SetDensityValues(await data.AdjustmentValues(adjustId.Value), AdjustmentValues);
-            // Each value is watched so Save enables once every value reports AllSet; the list is
-            // recreated on each load, so handlers stay on the old items.
-            foreach (var p in AdjustmentValues)
-            {
-                p.PropertyChanged += DensitySettingValue_PropertyChanged;
-            }
 
             SaveCommand.NotifyCanExecuteChanged();
         }

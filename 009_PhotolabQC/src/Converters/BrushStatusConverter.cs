@@ -12,6 +12,8 @@ public class BrushStatusConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
+        // An equipment's stored status byte has BrushStatus's numbering (1 Ok, 2 Action, 3 Control).
+        if (value is byte status) value = (BrushStatus)status;
         return value switch
         {
             BrushStatus.Ok or BrushStatus.Normal or BrushStatus.Average => Brushes.LightGreen,

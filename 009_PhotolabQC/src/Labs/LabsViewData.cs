@@ -203,6 +203,7 @@ public partial class LabsViewData : ObservableObject
     private void UcLabDetailViewData_labSaved(object sender, bool success, string name)
     {
         if (success) SelectedTab?.Header = name;
+        isUpdated |= success;
         AddLabSelected = !success;
     }
 
