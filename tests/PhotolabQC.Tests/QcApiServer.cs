@@ -18,10 +18,7 @@ public sealed class QcApiServer : IDisposable
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "PhotolabQC.sln")))
-            root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        var dll = Directory.GetFiles(Path.Combine(root, "stubs", "QcApi", "bin"), "QcApi.dll", SearchOption.AllDirectories).First();
+        var dll = StubFile("QcApi", "QcApi.dll");
         _process = Process.Start(new ProcessStartInfo("dotnet", [dll, "--urls", $"http://127.0.0.1:{port}"]) { RedirectStandardOutput = true })!;
         Environment.SetEnvironmentVariable("PHOTOLABQC_API_URL", $"http://127.0.0.1:{port}/QCApi/api/");
         using var client = new HttpClient();
@@ -38,6 +35,17 @@ public sealed class QcApiServer : IDisposable
             }
         }
         throw new TimeoutException("The QC server stand-in did not start");
+    }
+
+    /// <summary>
+    /// A file of a stand-in's build output in stubs/.
+    /// </summary>
+    internal static string StubFile(string stub, string file)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "PhotolabQC.sln")))
+            root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+        return Directory.GetFiles(Path.Combine(root, "stubs", stub, "bin"), file, SearchOption.AllDirectories).First();
     }
 
     public void Dispose()
