@@ -27,9 +27,9 @@ public partial class UCChartSettings : UserControl
 
     public UCChartSettings()
     {
-        InitializeComponent();
-
         FolderCommand = new RelayCommand(OnFolder, CanFolder);
+
+        InitializeComponent();
     }
 
     #endregion Constructors

@@ -132,11 +132,11 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
     /// </summary>
     public UCDensitometer()
     {
-        InitializeComponent();
-        GetPorts();
         PortsCommand = new RelayCommand(OnGetPorts, CanGetPorts);
         OpenCommand = new RelayCommand(OnOpenPort, CanOpenPort);
         TestCommand = new RelayCommand(OnTest);
+        InitializeComponent();
+        GetPorts();
     }
 
     private void OnDataReceived(string rawData)

@@ -124,6 +124,7 @@ public class BackupRestoreViewData : ObservableObject
                 MessageBox.Show("Backup suceeded", "Backup", MessageBoxButton.OK, MessageBoxImage.Information);
                 LastBackupDate = DateTime.Now;
                 LastBackupFile = destination;
+                FindOldDataCommand.NotifyCanExecuteChanged();
                 // Persists LastBackup and LastBackupFile, which were only set in memory above.
                 Settings.Default.Save();
             }
