@@ -120,9 +120,8 @@ namespace NET6Data
             foreach (var result in results)
             {
                 short step = result.Step;
-                // Score is assigned, not added, so the returned score is that of the last step
-                // only, while status keeps the worst over all steps.
-                score = CalcScore(limits.Where(p => p.Step == step).ToList(), result.CBlue, result.CGreen, result.CRed, result.CDensity, out int max);
+                // The score adds up over all steps, while status keeps the worst of them.
+                score += CalcScore(limits.Where(p => p.Step == step).ToList(), result.CBlue, result.CGreen, result.CRed, result.CDensity, out int max);
                 status = Math.Max(status, max);
             }
             return (status, score);

@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using System.ComponentModel.DataAnnotations;
 using System.Data;
 using System.Text.Json;
@@ -28,7 +29,9 @@ namespace NET6Data
         {
             Configuration = configuration;
             Database = Configuration["QCDatabase"]!;
-            _logger = configuration.GetValue<ILoggerFactory>(nameof(ILoggerFactory))!.CreateLogger<Data>()!;
+            // The configuration holds strings, so a logger factory is found there only when one
+            // was put in; otherwise nothing is logged.
+            _logger = configuration.GetValue<ILoggerFactory>(nameof(ILoggerFactory))?.CreateLogger<Data>() ?? NullLogger<Data>.Instance;
         }
 
         static IConfiguration? Configuration { get; set; }
@@ -355,13 +358,13 @@ namespace NET6Data
                 while (await r.ReadAsync())  // while there is a record to read
                 {
                     lab.ControlStripId = r.GetGuid(r.GetOrdinal("ControlStripId")); // record Guid
-                    // With the LEFT JOIN, LabDetailId and LabId can be NULL; GetGuid and GetString
-                    // then throw, and the catch below turns that into a null result.
-                    lab.LabDetailId = r.GetGuid(r.GetOrdinal("LabDetailId")); // record Guid
+                    // With the LEFT JOIN, LabDetailId and LabId can be NULL; they are then left
+                    // empty.
+                    lab.LabDetailId = r.IsDBNull(r.GetOrdinal("LabDetailId")) ? Guid.Empty : r.GetGuid(r.GetOrdinal("LabDetailId")); // record Guid
 
                     lab.SiteDetailId = r.GetGuid(r.GetOrdinal("SiteDetailId")); // record Guid
 
-                    lab.LabId = r.GetString(r.GetOrdinal("LabId")); // key to the record
+                    lab.LabId = r.IsDBNull(r.GetOrdinal("LabId")) ? string.Empty : r.GetString(r.GetOrdinal("LabId")); // key to the record
                     lab.LabName = r.IsDBNull(r.GetOrdinal("LabName")) ? string.Empty : r.GetString(r.GetOrdinal("LabName")); // may have null values
 
                     lab.Key = r.IsDBNull(r.GetOrdinal("SiteKey")) ? string.Empty : r.GetString(r.GetOrdinal("SiteKey"));
@@ -536,12 +539,11 @@ namespace NET6Data
                 XmlSerializer serializer = new XmlSerializer(typeof(DeviceSettings));
 
                 // Open the document.
-                FileStream fs;
                 try
                 {
                     // Each file is read and deserialized inside the try, so a malformed or locked
-                    // file is logged and skipped without stopping the import.
-                    fs = new FileStream(file, FileMode.Open);
+                    // file is logged and skipped without stopping the import; the using closes it.
+                    using var fs = new FileStream(file, FileMode.Open);
                     deviceSettings = (DeviceSettings)(serializer.Deserialize(fs)!);
                     //
                     // close the file stream
@@ -573,9 +575,9 @@ namespace NET6Data
                     continue;
                 }
 
-                // If we reach here, it means the file is not a device settings file or does not contain reference strips or offsets sources
-                // so we will log an error and continue to the next file.  
-                _logger.LogWarning("No device settings  file found in {FileName}", file);
+                // If we reach here, the file holds device settings without reference strips or
+                // offsets sources, so the device itself is added or updated.
+                await AddOrUpdateDeviceSettingsAsync(siteId, deviceSettings);
             }
         }
 
@@ -620,10 +622,10 @@ namespace NET6Data
 
                 foreach (var adjustmentSource in deviceSettings.AdjustmentSources!)
                 {
-                    // A new device is added with all adjustment sources attached to its first
-                    // control strip variant; First() throws if the new Device starts with no
-                    // variants.
-                    device.ControlStripVariants.First().AdjustmentSources.Add(new AdjustmentSource
+                    // As for an existing device, a source is attached to the variant of its
+                    // ControlStripType; a new Device has no variants yet, so the source is added
+                    // by a later import, once that variant exists.
+                    device.ControlStripVariants?.FirstOrDefault(p => p.Type == adjustmentSource.ControlStripType)?.AdjustmentSources.Add(new AdjustmentSource
                     {
                         Id = adjustmentSource.Id,
                         Name = adjustmentSource.Name,
@@ -677,8 +679,8 @@ namespace NET6Data
                     var existingAdjustment = Variant.AdjustmentSources!
                         .FirstOrDefault(a => a.Id == adjustmentSource.Id);
 
-                    // Adjustment sources are added or updated below without setting result, so
-                    // these changes are saved only if a device field also changed.
+                    // An added or updated adjustment source is a change too, so it sets result.
+                    result = true;
                     if (existingAdjustment is null)
                     {
                         existingAdjustment = new AdjustmentSource
@@ -839,10 +841,8 @@ ORDER BY CultureDate DESC;";
                 result.DensitySetting = densitySetting;
                 result.Correction = correction;
             }
-            // The save outcome is ignored, so the id is returned even if the save failed.
-            _ = await SaveEntityAsync(_context, nameof(AddOrUpdateControlResultsAsync)); // save the changes to the database
-
-            return result?.Id;
+            // A failed save returns null rather than the id.
+            return await SaveEntityAsync(_context, nameof(AddOrUpdateControlResultsAsync)) ? result?.Id : null; // save the changes to the database
         }
 
         /// <summary>
@@ -873,9 +873,10 @@ ORDER BY CultureDate DESC;";
 
             await using var _context = GetEntity();
 
-            // Strips are matched by culture date and device, not by id; a second strip for the
+            // Strips are matched by id, else by culture date and device; a second strip for the
             // same device and date overwrites the first, and the passed id is then ignored.
-            var test = await _context.ControlStrips.Where(p => p.CultureDate == cultureDate && p.DeviceId == deviceId).FirstOrDefaultAsync();
+            var test = await _context.ControlStrips.FirstOrDefaultAsync(p => p.Id == id)
+                ?? await _context.ControlStrips.Where(p => p.CultureDate == cultureDate && p.DeviceId == deviceId).FirstOrDefaultAsync();
 
             if (test is null)
             {
@@ -909,10 +910,8 @@ ORDER BY CultureDate DESC;";
                 test.DateTime = DateTime.Now;
             }
 
-            _ = await SaveEntityAsync(_context, nameof(AddOrUpdateControlStripAsync));  // save the changes to the database
-
-            // The strip id is returned whether or not the save succeeded.
-            return test.Id;
+            // The strip id is returned only when the save succeeded.
+            return await SaveEntityAsync(_context, nameof(AddOrUpdateControlStripAsync)) ? test.Id : null;  // save the changes to the database
         }
 
         /// <summary>
@@ -961,9 +960,8 @@ ORDER BY CultureDate DESC;";
                 result.Humidity = humidity ?? 50.0; // default to 50 if null
             }
 
-            _ = await SaveEntityAsync(_context, nameof(AddOrUpdateControlStripResultAsync));
-            // save the changes to the database
-            return result.Id;
+            // save the changes to the database; a failed save returns null
+            return await SaveEntityAsync(_context, nameof(AddOrUpdateControlStripResultAsync)) ? result.Id : null;
         }
 
         /// <summary>
@@ -984,9 +982,11 @@ ORDER BY CultureDate DESC;";
 
             if (row is not null)
             {
-                // Control results are deleted before the strip; ExecuteDeleteAsync runs
-                // immediately in the database without SaveChanges.
-                await _context.ControlResults.Where(p => p.ControlStripResultId == CSIndex).ExecuteDeleteAsync();
+                // The control results of the strip's results, then those results, are deleted
+                // before the strip; ExecuteDeleteAsync runs immediately in the database without
+                // SaveChanges.
+                await _context.ControlResults.Where(p => _context.ControlStripResults.Any(r => r.Id == p.ControlStripResultId && r.ControlStripId == CSIndex)).ExecuteDeleteAsync();
+                await _context.ControlStripResults.Where(p => p.ControlStripId == CSIndex).ExecuteDeleteAsync();
 
                 await _context.ControlStrips.Where(p => p.Id == CSIndex).ExecuteDeleteAsync();
             }
@@ -1127,6 +1127,9 @@ ORDER BY CultureDate DESC;";
                         break;
                     case "ReferenceStrips":
                         existingVariant.RefStripsSource = variant.RefStripsSource;
+                        break;
+                    // the type that new variants are given: neither source applies
+                    case "ReferenceValues":
                         break;
                     default:
                         throw new InvalidOperationException("Variant must have either a reference strips source or an adjustment source.");

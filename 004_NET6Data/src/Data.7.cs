@@ -108,8 +108,8 @@ namespace NET6Data
                 // factor id for variantId
                 var offsetId = variant.RefOffsetsSources.FirstOrDefault()?.Id;
 
-                // Only the variant's first source is used. When it has none,
-                // matches, offsetId is null, nothing equals it and an empty array comes back
+                // Only the variant's first source is used. When it has none, offsetId is null,
+                // nothing equals it and an empty array comes back
                 // rather than null, so null means only that the variant or its sources were not
                 // found.
                 return await myDBContext.ReferenceOffsets

@@ -35,8 +35,7 @@ namespace NET6Data
                 siteDetail.Key = key;
                 siteDetail.Name = name;
 
-                await SaveEntityAsync(qcEntities, nameof(AddOrUpdateSiteDetailAsync));
-                return siteDetail.Id;
+                return await SaveEntityAsync(qcEntities, nameof(AddOrUpdateSiteDetailAsync)) ? siteDetail.Id : null;
             }
         }
 

@@ -59,6 +59,7 @@ namespace NET6Data
         {
             try
             {
+                qcData3EntitiesDest?.Dispose();
                 qcData3EntitiesDest = GetmainEntities(_dest);
             }
             catch (System.Exception)
@@ -114,8 +115,10 @@ namespace NET6Data
             {
                 if (_source != null)
                 {
+                    qcData3EntitiesSource?.Dispose();
                     qcData3EntitiesSource = GetQCData3Entities1(_source);
                 }
+                qcData3EntitiesDest?.Dispose();
                 qcData3EntitiesDest = GetmainEntities(_dest);
             }
             catch (System.Exception)

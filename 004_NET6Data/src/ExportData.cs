@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace NET6Data
 
@@ -483,8 +485,9 @@ namespace NET6Data
                 await qcData3Entities.SaveChangesAsync();
                 return true;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                CommonValues.ServiceHelper.Services?.GetService<ILogger<ExportData>>()?.LogError(e, "Error saving entity {caller}", caller);
                 return false;
             }
         }

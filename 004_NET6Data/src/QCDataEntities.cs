@@ -20,10 +20,10 @@ public class QCDataEntities : DbContext
 
         if (!_dataFiles.Contains(_dataFile))
         {
-            _dataFiles.Add(_dataFile);
             // This creates the schema only when the database does not exist yet. It leaves an
-            // existing file unchanged.
+            // existing file unchanged. The path is recorded only once that has worked.
             Database.EnsureCreated();
+            _dataFiles.Add(_dataFile);
         }
     }
 

@@ -118,9 +118,9 @@ namespace Upgrade
             // Name, while AddControlStripsAsync matches them by Id.
             int removed = await RemoveControlstripsAsync(controlStrips, qcData3Entities);
 
-            // csIds holds every downloaded strip, hidden ones included. Child rows whose
-            // ControlStripId is not in this list are skipped.
-            var csIds = controlStrips.Select(p => p.Id).ToList();
+            // csIds holds the downloaded strips that are not hidden, the ones kept above. Child
+            // rows whose ControlStripId is not in this list are skipped.
+            var csIds = controlStrips.Where(p => p.Hidden != 1).Select(p => p.Id).ToList();
             var localCsIds = qcData3Entities.ControlStrips.Select(p => p.Id).ToList();
 
             int varCount = 0;
@@ -270,7 +270,7 @@ namespace Upgrade
                 controlStripDictionary.Add(localControlstrip.Index, localControlstrip.Id);
             }
 
-                return DetectChanges(qcData3Entities);
+                return count;
         }
 
         /// <summary>
@@ -312,7 +312,7 @@ namespace Upgrade
                 localControlstrip.Name = serverControlstrip.Name;
                 localControlstrip.Sort = serverControlstrip.Sort;
             }
-                return DetectChanges(qcData3Entities);
+                return count;
         }
 
         private static async Task<int> AddProcessInputsAsync(IList<ControlStripInputTransfer> serverProcessInputs, List<Guid> csIds, QCDataEntities qcData3Entities)
@@ -344,7 +344,7 @@ namespace Upgrade
                 localProcessInput.StepName = input.StepName;
                 localProcessInput.DisplayOrder = input.DisplayOrder;
             }
-                return DetectChanges(qcData3Entities);
+                return count;
         }
 
         private static async Task<int> AddProcessResultsAsync(IList<ControlStripResultTransfer> serverProcessOutputs, List<Guid> csIds, QCDataEntities qcData3Entities)
@@ -378,7 +378,7 @@ namespace Upgrade
                 localProcessOutput.Parameter = output.Parameter;
                 localProcessOutput.DisplayOrder = output.DisplayOrder;
             }
-                return DetectChanges(qcData3Entities);
+                return count;
         }
 
         private static async Task<int> AddProcessLimitsAsync(IList<ControlStripLimitTransfer> serverProcessLimits, List<Guid> csIds, QCDataEntities qcData3Entities, int divider = 1)
@@ -411,7 +411,7 @@ namespace Upgrade
                 localProcessLimit.SpreadLimit = processLimit.SpreadLimit == 0 ? null : (decimal?)(processLimit.SpreadLimit / divider);
                 localProcessLimit.Step = (short)processLimit.Step;
             }
-                return  DetectChanges(qcData3Entities);
+                return count;
         }
         /// <summary>
         /// Handlers run synchronously on the thread that reports progress. Percent stays within 1

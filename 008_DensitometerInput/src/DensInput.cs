@@ -144,8 +144,8 @@ namespace DensitometerInput
             if (Port.IsOpen && !ClosePort()) return false;
             Port.PortName = portName;
             Port.BaudRate = baud;
-            // Unsubscribed in ClosePort, so a close must come before every reopen or each byte
-            // burst raises the event twice.
+            // Unsubscribed in ClosePort, and again below when the open fails, so that no reopen
+            // raises each byte burst twice.
             Port.DataReceived += _port_DataReceived;
             Port.RtsEnable = true;
             Port.Handshake = Handshake.None;
@@ -162,6 +162,7 @@ namespace DensitometerInput
             }
             catch (Exception)
             {
+                Port.DataReceived -= _port_DataReceived;
                 return false;
             }
         }

@@ -143,7 +143,9 @@ public class DataTests
         var (data, _, equipment, aim) = await LabWithEquipmentAndAimAsync();
         var used = (await data.GetAimAsync(aim)).RefOffsetSourceID!.Value;
         var free = Guid.NewGuid();
-        Assert.True(await data.SaveFactors(free, TempData.Paper, "F2", null, [new DensitySettingValue(1, 0.1m, 0.1m, 0.1m, null)]));
+        var variant = Guid.Parse("e9db04a0-6a71-5ef4-89f7-aaf5a3defcc7");
+        Assert.True(await data.SaveFactors(free, TempData.Paper, "F2", variant, [new DensitySettingValue(1, 0.1m, 0.1m, 0.1m, null)]));
+        Assert.Equal([0.1m], (await data.CorrectionFactorsVariantValues(variant)).Select(p => p.RDensityValue));
 
         Assert.Equal(["Aim A"], await data.GetCorrFactorsAimsAsync(used));
         Assert.Empty(await data.GetCorrFactorsAimsAsync(free));

@@ -24,6 +24,7 @@ public class DensitometerTests
         var pieces = new List<string>();
         dens.DataInReceived += (_, raw) => { lock (pieces) pieces.Add(raw); };
 
+        Assert.False(dens.OpenPort(port + "-missing", 9600));
         Assert.True(dens.OpenPort(port!, 9600));
         foreach (var line in new[] { "C1.69 M1.65 Y1.63", "c0.11", "R111 G222 B333" })
         {
@@ -40,6 +41,7 @@ public class DensitometerTests
         device.StandardInput.Close();
 
         Assert.True(received.Count > 1);
+        Assert.DoesNotContain("", received);
         Assert.Equal("C1.69 M1.65 Y1.63\r\nc0.11\r\nR111 G222 B333\r\n", string.Concat(received));
         var readings = received.SelectMany(DensParse.ParseDens).Select(p => (p.Header, p.Data)).ToList();
         Assert.Equal([("C", "1.69"), ("M", "1.65"), ("Y", "1.63"), ("c", "0.11"), ("R", "111"), ("G", "222"), ("B", "333")], readings);

@@ -18,14 +18,18 @@ public class QcServerTests(QcApiServer server) : IClassFixture<QcApiServer>
         var load = new LoadCsData();
 
         var downloaded = await load.GetDownloaded();
+        var film = downloaded.controlStrips!.Single(p => p.NPR == "N");
+        film.Hidden = 1;
+        Assert.True((await load.UpdateCsData(downloaded, DataManager.DataFile)).Item1);
+        Assert.DoesNotContain(await data.ControlStripsAsync(), p => p.Id == film.Id);
+        film.Hidden = 0;
         var (ok, _) = await load.UpdateCsData(downloaded, DataManager.DataFile);
 
         Assert.True(ok);
         var strips = await data.ControlStripsAsync();
         Assert.Equal(["Agfa C-41 film", "Fuji CR-56/E-6", "Kodak paper"], strips.Select(p => p.Name).Order());
-        var film = strips.Single(p => p.NPR == "N").Id;
-        Assert.Equal(4, data.GetLimits(film).Count);
-        Assert.Equal("R3-R2", (await data.ControlCalcsAsync(film)).Single(p => p.Step == 3).Red);
+        Assert.Equal(4, data.GetLimits(film.Id).Count);
+        Assert.Equal("R3-R2", (await data.ControlCalcsAsync(film.Id)).Single(p => p.Step == 3).Red);
         Assert.Single(await data.VariantsAsync(TempData.Paper));
         Assert.Equal("", strips.Single(p => p.Id == TempData.Paper).Description);
     }
