@@ -502,7 +502,8 @@ public partial class Data : IData
 		using (QCDataEntities entities = GetEntity())
 		{
 			AimsSource? aimSource = await entities.AimsSources.FirstOrDefaultAsync(p => p.Id == aimId);
-			if (aimSource == null)
+			// Guid.Empty clears the equipment's aim; any other unknown id is refused.
+			if (aimSource == null && aimId != Guid.Empty)
 			{
 				return false;
 			}
@@ -511,10 +512,10 @@ public partial class Data : IData
 
 			if (equip != null)
 			{
-				equip.AimsSourceId = aimId;
+				equip.AimsSourceId = aimSource?.Id;
 				// The equipment's control strip is replaced by the aim's own strip so that aim and
-				// strip always belong together.
-				equip.ControlStripId = aimSource.ControlStripId;
+				// strip always belong together; a cleared aim keeps the strip.
+				equip.ControlStripId = aimSource?.ControlStripId ?? equip.ControlStripId;
 				return SaveEntity(entities, nameof(AssignEquipmentAimId));
 			}
 

@@ -48,10 +48,20 @@ namespace PhotolabQC
             // that is not built by the container can still reach services.
             CommonValues.ServiceHelper.Services = Host.Services;
 
-            await Host.StartAsync();
+            // A failed start is shown and ends the app, which otherwise would run on with no window.
+            try
+            {
+                await Host.StartAsync();
 
-            var main = Host.Services.GetRequiredService<MainWindow>();
-            main.Show();
+                var main = Host.Services.GetRequiredService<MainWindow>();
+                main.Show();
+            }
+            catch (Exception ex)
+            {
+                Log.Fatal(ex, "Start failed");
+                MessageBox.Show($"PhotolabQC could not start:{Environment.NewLine}{ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                Shutdown(-1);
+            }
         }
 
         protected override void OnExit(ExitEventArgs e)

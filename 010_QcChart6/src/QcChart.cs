@@ -917,8 +917,8 @@ public class QcChart
     {
         List<XAxisStruct> axisSteps = [];
 
-        // It would loop forever, prevent this ever happening
-        double step = .01 + (80.0 * maxMinusMin / plotYScale);
+        // A step of about 80 pixels; the .01 keeps it above zero, else it would loop forever
+        double step = .01 + (80.0 / plotYScale);
         step = Math.Round(step, 2);
         // Gridlines start one step above zero and climb. Zero and the negative lines come from the
         // second loop, so every line stays on a multiple of step from zero.

@@ -277,9 +277,10 @@ namespace PhotoLabQc.Aims
                 var equipmentAimId = Aims.FirstOrDefault(p => p.Key == SelectedAimSourceId);
                 // Setting SelectedAimItem fires OnSelectedAimItemChanged, which reloads the labs
                 // using the aim and so decides whether delete is allowed.
+                // A source aim that is not among the strip's aims leaves a null item.
                 SelectedAimItem = equipmentAimId.Value;
-                SelectedType = equipmentAimId.Value.Type;
-                SelectedVariant = equipmentAimId.Value.Variant;
+                SelectedType = equipmentAimId.Value?.Type;
+                SelectedVariant = equipmentAimId.Value?.Variant;
             }
 
         }
@@ -330,11 +331,14 @@ namespace PhotoLabQc.Aims
 
             // Preselecting the first variant lets CSCodeEnabled turn true as soon as a strip with
             // variants is loaded.
+            // A strip without variants clears the previous strip's variant.
             if (ControlStripVariants.Any())
             {
                 SelectedVariantId = ControlStripVariants.First().Key;
             }
-            OnPropertyChanged(nameof(selectedControlStripId));
+            else
+                SelectedVariantId = null;
+            OnPropertyChanged(nameof(SelectedControlStripId));
             OnPropertyChanged(nameof(SelectedControlstripName));
             OnPropertyChanged(nameof(SelectedVariantId));
             // Variants arrive after the awaits, so CanNext is evaluated again once they are

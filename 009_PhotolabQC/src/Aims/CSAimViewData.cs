@@ -153,21 +153,26 @@ public class CSAimViewData : ObservableObject
         CalcResultsAim();
     }
     /// <summary>
-    /// Only a KeyValuePair is accepted. The whole pair is compared with a Guid?, which never
-    /// matches, so every selection reloads the strip.
+    /// Only a KeyValuePair is accepted. Its key is compared with the selected id, so reselecting
+    /// the current reference keeps the entered readings.
     /// </summary>
     private async Task OnSelectReference(object? value1)
     {
         if (value1 is not KeyValuePair<Guid, string> value)
             return;
 
-        if (value.Equals(SelectedReferenceId))
+        if (value.Key == SelectedReferenceId)
         {
             return;
         }
 
         IList<DensitySettingValue> refValues = await _data.GetReferenceStripAsync(value.Key);
         RefDensitySettingInputValues = refValues;
+        // The new list is watched, as SetEvents watches the first, so edits recalculate the aim.
+        foreach (DensitySettingValue refValue in refValues)
+        {
+            refValue.PropertyChanged += PaperInputValue_PropertyChanged;
+        }
         CalcResultsAim();
 
         // The id is set after the reference list is replaced and recalculated.
@@ -891,9 +896,9 @@ public class CSAimViewData : ObservableObject
         // A repeated cursor position is ignored, so the highlight is not reset for the same cell.
         if(Equals(cursorEventArgs, _cursorPosition)) { return; }
         _cursorPosition = cursorEventArgs;
-        if (cursorEventArgs.Item1 < 0) { return; }
+        if (cursorEventArgs.Item1 < 1) { return; }
         // The cursor row is one-based here and the reference list zero-based. Cursor row 3 selects
-        // index 2. A negative first item leaves row unchanged.
+        // index 2. A first item below 1 leaves row unchanged, as in InputViewData.
         int currentRow = _cursorPosition.Item1 - 1;
         row = currentRow;
         PhotoLabQc.Input.StatusHelper.SetHighlight(_densitometerInput, RefDensitySettingInputValues, row);

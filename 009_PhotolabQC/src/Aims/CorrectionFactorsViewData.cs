@@ -87,13 +87,13 @@ public sealed class CorrectionFactorsViewData : ObservableObject
     }
 
     /// <summary>
-    /// Needs a strip; when the strip has no variants at all a selected variant is also required,
-    /// otherwise adding is allowed with no variant selected.
+    /// Needs a strip; when the strip has variants a selected variant is also required, otherwise
+    /// adding is allowed with no variant selected.
     /// </summary>
     private bool CanAdd()
     {
         if (_selectedControlStrip == null) return false;
-        if (!VariantNames.Any())
+        if (VariantNames.Any())
         { 
             if (SelectedVariant == null) return false;
         }
@@ -163,7 +163,8 @@ public sealed class CorrectionFactorsViewData : ObservableObject
     private bool CanSave()
     {
         if (OffsetsValues == null) return false;
-        // Every value must be fully set; an empty list passes All and still enables Save.
+        // A name and at least one value are needed, and every value must be fully set.
+        if (!OffsetsValues.Any() || string.IsNullOrEmpty(NewName)) return false;
         if (OffsetsValues.All(p => p.AllSet)) return true;
         return false;
     }
@@ -330,8 +331,11 @@ public sealed class CorrectionFactorsViewData : ObservableObject
             Dictionary<Guid, string> variants = await GetCorrFactorVariantValues(selectedVariant!.Value.Key);
             OffsetNames = variants;
         }
-        // Switching variant starts a blank name; the previous offset stays selected.
+        // Switching variant starts a blank name and drops the offset of the previous variant, so
+        // a save makes a new offset.
         NewName = string.Empty;
+        _selectedOffset = null;
+        OnPropertyChanged(nameof(SelectedOffset));
         _selectedVariant = selectedVariant;
         OnPropertyChanged(nameof(SelectedVariant));
 

@@ -372,6 +372,11 @@ namespace PhotoLabQc.Aims
 
             AdjustmentValues = await data.ControlValuesAsync(csid);
             AdjustNames = await data.GetAdjustsAsync(csid);
+            // The plain control values belong to no offset, so no offset stays selected: a later
+            // save makes a new one, and the same offset can be selected and loaded again.
+            _selectedAdjust = null;
+            OnPropertyChanged(nameof(SelectedAdjust));
+            DeleteCommand.NotifyCanExecuteChanged();
         }
 
         /// <summary>

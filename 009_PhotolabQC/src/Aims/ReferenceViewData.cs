@@ -95,14 +95,15 @@ namespace PhotoLabQc.Aims
         }
 
         /// <summary>
-        /// With no strip the dictionary is cleared in place, which raises no property change, and
-        /// IsVisible stays as it was.
+        /// With no strip the names are replaced by an empty dictionary, so the view sees the change,
+        /// and the references are hidden.
         /// </summary>
         private async Task GetReferenceNames(ControlStripItem? controlStripItem)
         {
             if (controlStripItem == null)
             {
-                ReferenceNames.Clear();
+                ReferenceNames = new Dictionary<System.Guid, string>();
+                IsVisible = false;
                 return;
             }
 

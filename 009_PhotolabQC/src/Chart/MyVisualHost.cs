@@ -179,6 +179,16 @@ public sealed class MyVisualHost : FrameworkElement
 
     protected override Size MeasureOverride(Size availableSize)
     {
+        // A measured size must be finite, so unbounded dimensions fall back to 300, with or
+        // without a visual.
+        if (double.IsPositiveInfinity(availableSize.Width))
+        {
+            availableSize.Width = 300;
+        }
+        if (double.IsPositiveInfinity(availableSize.Height))
+        {
+            availableSize.Height = 300;
+        }
         if (VisualChildrenCount > 0)
         {
             var c = GetVisualChild(0);
@@ -193,16 +203,6 @@ public sealed class MyVisualHost : FrameworkElement
         }
         else
         {
-            // A measured size must be finite, so unbounded dimensions fall back to 300 before any
-            // visual exists.
-            if (double.IsPositiveInfinity(availableSize.Width))
-            {
-                availableSize.Width = 300;
-            }
-            if (double.IsPositiveInfinity(availableSize.Height))
-            {
-                availableSize.Height = 300;
-            }
             return availableSize;
         }
     }

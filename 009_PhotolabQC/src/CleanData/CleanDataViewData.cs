@@ -79,8 +79,9 @@ public class CleanDataViewData : ObservableObject
         }
 
         // Select All for results depends on Results having items, so it must be re-queried after
-        // each reload.
+        // each reload, as must the computed ResultCount.
         SelectAllResultsCommand.NotifyCanExecuteChanged();
+        OnPropertyChanged(nameof(ResultCount));
     }
 
     private async Task GetAimData()
@@ -92,6 +93,7 @@ public class CleanDataViewData : ObservableObject
             Aims.Add(old);
         }
         SelectAllAimsCommand.NotifyCanExecuteChanged();
+        OnPropertyChanged(nameof(AimsCount));
     }
 
     private bool CanSelectAllAims()

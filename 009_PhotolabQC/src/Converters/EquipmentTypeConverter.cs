@@ -40,8 +40,7 @@ public class EquipmentTypeConverter : IValueConverter
     }
 
     /// <summary>
-    /// Static twin for code that is not binding-driven; it has no "R" case, so "R" yields an empty
-    /// string here but "Reversal" through the binding path.
+    /// Static twin for code that is not binding-driven, with the same names as the binding path.
     /// </summary>
     public static string Convert(string type)
     {
@@ -57,6 +56,8 @@ public class EquipmentTypeConverter : IValueConverter
                 return "Black & White Film Processor";
             case "I":
                 return "Printer";
+            case "R":
+                return "Reversal";
             default:
                 return string.Empty;
         }

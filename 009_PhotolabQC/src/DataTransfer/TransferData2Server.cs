@@ -159,7 +159,11 @@ public sealed class TransferData2Server
         var aimTransfers = await data3.GetAimsTransfers(missingAimssIds);
         success =
             await dataExchange.PostAims(aimTransfers);
-        // The ids are stamped as sent after PostAims, whatever count it returns.
+        // The ids are stamped as sent only when PostAims did not report a negative count.
+        if (success < 0)
+        {
+            return null;
+        }
         await data3.SetAimsDateSent(missingAimssIds, DateTime.Now);
         OnTransferStatusEvent($"{success} Aims: Complete");
         return missingAimssIds;

@@ -186,16 +186,17 @@ public sealed partial class Densitometer : INotifyPropertyChanged
 
                 try
                 {
+                    // The row is passed by ref so UpdateDensities can move it. The highlight uses
+                    // the value after that call.
+                    ProcessDensities.UpdateDensities(_densitySettingInputValues, inputDatas, _processType, ref InputViewData.row);
+                    StatusHelper.SetHighlight(null, _densitySettingInputValues, InputViewData.row);
+
+                    // Checked after the update, so the batch that sets the last value fires it.
                     // All is true for an empty list, so OnAllSet then fires on every batch.
                     if (_densitySettingInputValues.All(p => p.AllSet))
                     {
                         OnOnAllSet();
                     }
-
-                    // The row is passed by ref so UpdateDensities can move it. The highlight uses
-                    // the value after that call.
-                    ProcessDensities.UpdateDensities(_densitySettingInputValues, inputDatas, _processType, ref InputViewData.row);
-                    StatusHelper.SetHighlight(null, _densitySettingInputValues, InputViewData.row);
                 }
                 catch (Exception)
                 {

@@ -146,10 +146,10 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
 
     private void UCDensitometer_OnLoaded(object sender, RoutedEventArgs e)
     {
-        // Assigning OpenPort the value it already holds raises no callback. In practice only the
-        // can-execute refresh below takes effect.
-        if (Densitometer > 0 && OpenPort)
-            OpenPort = true;
+        // OpenPort may still be true from before an unload closed the port. Assigning it the value
+        // it already holds raises no callback, so the port is opened again directly.
+        if (Densitometer > 0 && OpenPort && _densDensInput?.IsOpen() != true)
+            OnOpenPort(true);
         ((RelayCommand)OpenCommand).NotifyCanExecuteChanged();
     }
 
@@ -255,6 +255,8 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
             // The DensInput instance is created once and reused for later opens.
             if(_densDensInput==null)
                 _densDensInput = new DensInput();
+            // Unhooked first, so a reopen after an unload hooks the handler once.
+            _densDensInput.DataInReceived -= DensDensInputDataInReceived;
             _densDensInput.DataInReceived += DensDensInputDataInReceived;
             // int.Parse throws on a non-numeric string. Every BaudList entry parses.
             var baud = int.Parse(Baud);
@@ -263,6 +265,10 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
                 OpenContent = "Close port";
                 OpenPort = true;
             }
+            // A failed open sets OpenPort back, which closes through the callback, so the next
+            // click tries again.
+            else
+                OpenPort = false;
         }
 
         ((RelayCommand)OpenCommand).NotifyCanExecuteChanged();

@@ -174,8 +174,11 @@ public partial class EquipmentViewData : ObservableObject
         Guid eqId = SelectedEquipmentDetails.Id;
         var data = ServiceHelper.Services.GetService<IData>();
         if (data is null) throw new Exception("Data service not available");
-        // With no aim selected nothing is written and only the list is reloaded.
-        if (SelectedAimData is not null)
+        // Clear aim writes no aim (Guid.Empty). Otherwise, with no aim selected nothing is written
+        // and only the list is reloaded.
+        if (ClearAim)
+            await data.AssignEquipmentAimId(eqId, Guid.Empty);
+        else if (SelectedAimData is not null)
         {
             Guid csaimId = SelectedAimData.Id;
             await data.AssignEquipmentAimId(eqId, csaimId);

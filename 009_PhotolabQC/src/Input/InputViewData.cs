@@ -291,26 +291,32 @@ namespace PhotoLabQc.Input
             // isLoading stops OnSelectedAimIdChanged from recalculating while fields are filled in
             // a partial state; it must be cleared on every exit path.
             isLoading = true;
-            var data = ServiceHelper.Services.GetService<IData>();
-            if (!await GetEquipmentDataFromResult(data, resultId))
+            try
             {
-                throw new Exception("Invalid Data");
+                var data = ServiceHelper.Services.GetService<IData>();
+                if (!await GetEquipmentDataFromResult(data, resultId))
+                {
+                    throw new Exception("Invalid Data");
+                }
+                // The order matters: input, calc and result lists and limits must exist before aims,
+                // stored readings and calculated values are copied into them.
+                await SetValuesFromResultIdAsync(resultId);
+                await SetAimValues(resultId);
+                await SetResultValues(resultId);
+                await SetEditValues(resultId);
+                await SetCalcValues(resultId);
+                // Handlers are attached only after the stored readings are copied in, so loading does
+                // not trigger a recalculation for each value set.
+                foreach (var item in DensitySettingInputValues)
+                {
+                    item.PropertyChanged += InputViewData_PropertyChanged;
+                }
+                ResultId = resultId;
             }
-            // The order matters: input, calc and result lists and limits must exist before aims,
-            // stored readings and calculated values are copied into them.
-            await SetValuesFromResultIdAsync(resultId);
-            await SetAimValues(resultId);
-            await SetResultValues(resultId);
-            await SetEditValues(resultId);
-            await SetCalcValues(resultId);
-            // Handlers are attached only after the stored readings are copied in, so loading does
-            // not trigger a recalculation for each value set.
-            foreach (var item in DensitySettingInputValues)
+            finally
             {
-                item.PropertyChanged += InputViewData_PropertyChanged;
+                isLoading = false;
             }
-            ResultId = resultId;
-            isLoading = false;
         }
 
         public async Task GetEquipmentDataAsync(EquipmentDetails equipmentDetails, bool getDefaultAim = true)

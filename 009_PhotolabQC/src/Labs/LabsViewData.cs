@@ -129,7 +129,7 @@ public partial class LabsViewData : ObservableObject
             if (res)
             {
                 LabDetailsItems.Remove(SelectedTab);
-
+                isUpdated = true;
             }
 
             OnPropertyChanged("ShowAddLab");
@@ -137,7 +137,6 @@ public partial class LabsViewData : ObservableObject
 
         AddLabCommand.NotifyCanExecuteChanged();
         DeleteLabCommand.NotifyCanExecuteChanged();
-        isUpdated = true;
     }
 
     /// <summary>

@@ -151,7 +151,17 @@ public class BackupRestoreViewData : ObservableObject
             IsBusy = true;
             var dict = GetSettingsDict();
             var destination = Settings.Default.DataFile;
-            if (await CopyData(source, destination, dict, false))
+            var success = false;
+            try
+            {
+                success = await CopyData(source, destination, dict, false);
+            }
+            catch (Exception err)
+            {
+                _logger.LogError(err, "Restore failed for source: {Source}", source);
+            }
+
+            if (success)
             {
                 _logger.LogInformation("Restore succeeded: {Source}", source);
                 MessageBox.Show("Restore suceeded", "Restore", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -188,30 +198,38 @@ public class BackupRestoreViewData : ObservableObject
         // A new source is created per copy and cleared on completion; OnClose treats a non-null
         // value as "copy in progress", so it must be set before the work starts.
         _cancellationTokenSource = new CancellationTokenSource();
-        return await Task.Run(async () =>
+        try
         {
-            if (preCopy)
+            return await Task.Run(async () =>
             {
+                if (preCopy)
+                {
 
-                var message = GetDataFile();
-                // Thrown inside the task, so the awaiting caller sees it; the backup branch
-                // catches it and reports failure, the restore branch does not catch it.
-                if (message != null) throw new Exception(message ?? "");
-            }
+                    var message = GetDataFile();
+                    // Thrown inside the task, so the awaiting caller sees it; both branches catch it
+                    // and report failure.
+                    if (message != null) throw new Exception(message ?? "");
+                }
 
-            using var copy = new DataBackup(source, destination);
-            {
-                copy.progress += Backup_progress;
-                ProgressVisible = true;
-                var ok = await copy.BackUp(settings, _cancellationTokenSource.Token);
-                ProgressVisible = false;
-                copy.progress -= Backup_progress;
-                // Clearing here marks the copy as finished for OnClose. On an exception this line
-                // is skipped and the source stays set.
-                _cancellationTokenSource = null;
-                return ok;
-            }
-        }, _cancellationTokenSource.Token);
+                using var copy = new DataBackup(source, destination);
+                {
+                    copy.progress += Backup_progress;
+                    ProgressVisible = true;
+                    var ok = await copy.BackUp(settings, _cancellationTokenSource.Token);
+                    ProgressVisible = false;
+                    copy.progress -= Backup_progress;
+                    // Clearing here marks the copy as finished for OnClose; on an exception the
+                    // finally below does it.
+                    _cancellationTokenSource = null;
+                    return ok;
+                }
+            }, _cancellationTokenSource.Token);
+        }
+        finally
+        {
+            ProgressVisible = false;
+            _cancellationTokenSource = null;
+        }
     }
 
     private static string? GetDataFile()

@@ -555,7 +555,9 @@ namespace PhotoLabQc.Main
         private async Task Chart_SaveChartImageAsync(object sender, SaveImageEventArgs saveImageEventArgs)
         {
             Chart.Chart chart = (Chart.Chart)sender;
-            chart.SaveChartImage -= Chart_SaveChartImage; // Hack. There seems to be a sender in two different processes maybe
+            // Unhooked and hooked again, so the chart keeps exactly one subscription for its later saves.
+            chart.SaveChartImage -= Chart_SaveChartImage;
+            chart.SaveChartImage += Chart_SaveChartImage;
 
             if (SelectedLabTab is null)
             {

@@ -75,8 +75,8 @@ public partial class MainWindow : Window
     {
         Cursor = Cursors.Wait;
         _logger.LogInformation("Datafile= " + Properties.Settings.Default.DataFile);
-        // Loaded cannot await, so the async work runs here. Its exceptions are caught and logged
-        // inside Initialize1Async.
+        // Loaded cannot await, so the async work runs here. Its exceptions are caught, logged and
+        // shown inside Initialize1Async.
         Initialize1Async();
     }
 
@@ -92,6 +92,8 @@ public partial class MainWindow : Window
         catch (Exception exception)
         {
             _logger.LogCritical(exception, "Error during initialization");
+            Cursor = Cursors.Arrow;
+            MessageBox.Show($"An error occurred while starting:{Environment.NewLine}{exception.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         
     }

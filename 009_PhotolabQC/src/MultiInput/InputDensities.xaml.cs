@@ -26,9 +26,9 @@ public partial class InputDensities
         viewData.InputDensitySettings = inputDensitySettingValues;
         viewData.ProcessType = processType;
 
-        // Opens the first tab on the caller's list itself, not on a copy, so values edited there
-        // go straight into the caller's settings.
-        viewData.AddTab(inputDensitySettingValues, 0);
+        // Opens the first tab on a copy of the caller's values, so, as in every other tab, edits
+        // reach the caller's settings only through Enter.
+        viewData.AddTab(inputDensitySettingValues.Select(p => new DensitySettingValue(p)).ToList(), 0);
         
     }
 

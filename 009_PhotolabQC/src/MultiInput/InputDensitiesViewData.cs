@@ -150,7 +150,8 @@ public class InputDensitiesViewData : ObservableObject
 
     private bool CanAverage()
     {
-        if (TabItems.Count < 2)
+        // Enabled only when GetAverage acts, that is with more than two complete source tabs.
+        if (!CanAddAverage())
         {
             return false;
         }

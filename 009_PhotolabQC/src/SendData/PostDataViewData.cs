@@ -63,13 +63,17 @@ public sealed class PostDataViewData : ObservableObject
         ProgessCollection.Clear();
 
         transfer.TransferStatusEvent += Transfer_TransferStatusEvent;
-        await transfer.SendData(false, PhotoLabQc.Properties.Settings.Default.SiteId);
-        // Unsubscribes so the discarded transfer object holds no reference back to this view data.
-        transfer.TransferStatusEvent -= Transfer_TransferStatusEvent;
-
-        // If SendData throws, this line is skipped and CanPost stays false, keeping the command
-        // disabled.
-        CanPost = true;
+        try
+        {
+            await transfer.SendData(false, PhotoLabQc.Properties.Settings.Default.SiteId);
+        }
+        finally
+        {
+            // Unsubscribes so the discarded transfer object holds no reference back to this view
+            // data, and enables the command again, also when SendData throws.
+            transfer.TransferStatusEvent -= Transfer_TransferStatusEvent;
+            CanPost = true;
+        }
     }
 
     private void Transfer_TransferStatusEvent(object? sender, PhotoLabQc.DataTransfer.TransferEventArgs transferEventArgs)

@@ -23,7 +23,7 @@ public class AppUpdater
     {
         try
         {
-            var result = await CallUpdater("/justcheck");
+            var result = await CallUpdater("/justcheck", silent);
 
             // -1 is this class's own marker for "updater missing or could not run", not an updater
             // exit code.
@@ -43,7 +43,7 @@ public class AppUpdater
                 {
                     _logger.LogInformation("Update available, checking now...");
                     // In silent mode the updater is run but the application is not shut down.
-                    await CallUpdater("/checknow");
+                    await CallUpdater("/checknow", silent);
                     return;
                 }
 
@@ -91,9 +91,10 @@ public class AppUpdater
     }
 
     /// <summary>
-    /// Runs on a pool thread because WaitForExit blocks until the updater finishes.
+    /// Runs on a pool thread because WaitForExit blocks until the updater finishes. When silent,
+    /// its failures are only logged.
     /// </summary>
-    private Task<int> CallUpdater(string arguments)
+    private Task<int> CallUpdater(string arguments, bool silent = false)
     {
         return Task.Run(() =>
         {
@@ -103,7 +104,7 @@ public class AppUpdater
             if (!File.Exists(destPath))
             {
                 _logger.LogError($"{destPath} does not exist");
-                MessageBox.Show($"{destPath} does not exist", "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                if (!silent) MessageBox.Show($"{destPath} does not exist", "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
 
                 return -1;
             }
@@ -115,7 +116,7 @@ public class AppUpdater
                 // Changes the process-wide working directory, which affects relative paths
                 // elsewhere in the app.
                 Directory.SetCurrentDirectory(applicationFolder);
-                var process = Process.Start(new ProcessStartInfo(destPath, arguments));
+                using var process = Process.Start(new ProcessStartInfo(destPath, arguments));
 
                 if (process != null)
                 {
@@ -128,7 +129,7 @@ public class AppUpdater
             catch (Exception v)
             {
                 _logger.LogError(v, $"Error while calling {destPath}");
-                MessageBox.Show($"{v} error", "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                if (!silent) MessageBox.Show($"{v} error", "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
 
                 return -1;
             }
@@ -136,7 +137,7 @@ public class AppUpdater
             // Reached only when Process.Start returns null, for example when no new process was
             // started.
             _logger.LogError($"{destPath} unknown error");
-            MessageBox.Show($"{destPath} unknown error", "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+            if (!silent) MessageBox.Show($"{destPath} unknown error", "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
 
             return -1;
         });
