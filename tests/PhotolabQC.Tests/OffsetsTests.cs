@@ -14,7 +14,7 @@ public class OffsetsTests
     [Fact]
     public async Task ANewAdjustmentEnablesSaveOnceItsValuesAreTyped()
     {
-        var (data, strips, offsets) = await OffsetsOnPaperAsync();
+        var (_, _, offsets) = await OffsetsOnPaperAsync();
 
         await ((IAsyncRelayCommand)offsets.AddCommand).ExecuteAsync(null);
         var saveEnabled = false;
