@@ -38,13 +38,12 @@ public class DataExchange : IDisposable
     {
         // Uses the Results route prefix; a non-success status throws, while a null JSON body is
         // returned as null.
-        var RequestURI = $"{ApiUrl}{Resultsurl}GetResultsData?labId={labId}";
-        using (var result = await client.GetAsync(RequestURI))
+        var requestUri = $"{ApiUrl}{Resultsurl}GetResultsData?labId={labId}";
+        using (var result = await client.GetAsync(requestUri))
         {
             if (result.IsSuccessStatusCode)
             {
-                var labDetails = await result.Content.ReadFromJsonAsync<ResultsDataTransfer>();
-                return labDetails;
+                return await result.Content.ReadFromJsonAsync<ResultsDataTransfer>();
             }
             throw new Exception("Not successful");
         }
@@ -52,13 +51,12 @@ public class DataExchange : IDisposable
     public async Task<AimsDataTransfer> GetAimsData(Guid siteId)
     {
         // Served under the Results route, not Aims, despite returning aims data.
-        var RequestURI = $"{ApiUrl}{Resultsurl}GetAimsData?siteId={siteId}";
-        using (var result = await client.GetAsync(RequestURI))
+        var requestUri = $"{ApiUrl}{Resultsurl}GetAimsData?siteId={siteId}";
+        using (var result = await client.GetAsync(requestUri))
         {
             if (result.IsSuccessStatusCode)
             {
-                var aimsData = await result.Content.ReadFromJsonAsync<AimsDataTransfer>();
-                return aimsData;
+                return await result.Content.ReadFromJsonAsync<AimsDataTransfer>();
             }
             throw new Exception("Not successful");
         }
@@ -108,29 +106,29 @@ public class DataExchange : IDisposable
         return await PostAsync(aims, url);
     }
 
-    public async Task<int> PostRefOffsetsSources(List<RefOffsetsSourceTransfer> list)
+    public async Task<int> PostRefOffsetsSources(List<RefOffsetsSourceTransfer> refOffsetsSources)
     {
         // Literal route; the server endpoint name does not follow this method's name.
         const string url = Aimsurl + "PostOffsetsSources";
-        return await PostAsync(list, url);
+        return await PostAsync(refOffsetsSources, url);
     }
 
-    public async Task<int> PostRefOffsets(List<ReferenceOffsetTransfer> aims)
+    public async Task<int> PostRefOffsets(List<ReferenceOffsetTransfer> refOffsets)
     {
         const string url = Aimsurl + "PostReferenceOffsets";
-        return await PostAsync(aims, url);
+        return await PostAsync(refOffsets, url);
     }
 
-    public async Task<int> PostAdjustmentSources(List<AdjustmentSourceTransfer> aims)
+    public async Task<int> PostAdjustmentSources(List<AdjustmentSourceTransfer> adjustmentSources)
     {
         const string url = Aimsurl + nameof(PostAdjustmentSources);
-        return await PostAsync(aims, url);
+        return await PostAsync(adjustmentSources, url);
     }
 
-    public async Task<int> PostAdjustmentFactors(List<AdjustmentFactorTransfer> aims)
+    public async Task<int> PostAdjustmentFactors(List<AdjustmentFactorTransfer> adjustmentFactors)
     {
         const string url = Aimsurl + nameof(PostAdjustmentFactors);
-        return await PostAsync(aims, url);
+        return await PostAsync(adjustmentFactors, url);
     }
 
     /// <summary>
@@ -179,8 +177,7 @@ public class DataExchange : IDisposable
             {
                 if (result.IsSuccessStatusCode)
                 {
-                    var qty = await result.Content.ReadFromJsonAsync<int>();
-                    return qty;
+                    return await result.Content.ReadFromJsonAsync<int>();
                 }
                 throw new Exception($"Not successful {urlLocal} status returned {result.StatusCode}");
             }
@@ -221,8 +218,7 @@ public class DataExchange : IDisposable
             {
                 if (result.IsSuccessStatusCode)
                 {
-                    var qty = await result.Content.ReadFromJsonAsync<int>();
-                    return qty;
+                    return await result.Content.ReadFromJsonAsync<int>();
                 }
                 throw new Exception("Not successful");
             }

@@ -52,11 +52,11 @@ public class ControlStripsData : IDisposable
     /// Throws on a non-success status and also when the body deserialises to null, so callers never
     /// receive null; an empty JSON array comes back as an empty list.
     /// </summary>
-    private async Task<List<T>> GetControlStripsData<T>(string data)
+    private async Task<List<T>> GetControlStripsData<T>(string endpoint)
     {
-        // The data argument is appended unescaped to the controlstrips/ route, so it must already
+        // The endpoint argument is appended unescaped to the controlstrips/ route, so it must already
         // be a valid path segment.
-        var requestUri = DataExchange.ApiUrl + "controlstrips/" + data;
+        var requestUri = DataExchange.ApiUrl + "controlstrips/" + endpoint;
         using (var result = await client.GetAsync(requestUri))
         {
             if (result.IsSuccessStatusCode)
@@ -76,9 +76,9 @@ public class ControlStripsData : IDisposable
     /// The ids argument is never sent in the request, so this overload issues the same GET as the
     /// one above.
     /// </summary>
-    private async Task<List<T>> GetControlStripsData<T>(string data, List<Guid> ids)
+    private async Task<List<T>> GetControlStripsData<T>(string endpoint, List<Guid> ids)
     {
-        var requestUri = DataExchange.ApiUrl + "controlstrips/" + data;
+        var requestUri = DataExchange.ApiUrl + "controlstrips/" + endpoint;
         using (var result = await client.GetAsync(requestUri))
         {
             if (result.IsSuccessStatusCode)
