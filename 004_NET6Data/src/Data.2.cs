@@ -15,7 +15,7 @@ public partial class Data
     /// Creates or updates an adjustment source and its per-step factors. The result is whatever
     /// SaveEntityAsync reports.
     /// </summary>
-    public async Task<bool> SaveAdjusts(Guid id, Guid controlstipId, string name, string description, IList<DensitySettingValue> inputValues)
+    public async Task<bool> SaveAdjusts(Guid id, Guid controlStripId, string name, string description, IList<DensitySettingValue> inputValues)
     {
         await using var dataEntities = GetEntity();
         var source = await dataEntities.AdjustmentSources.FirstOrDefaultAsync(p => p.Id == id);
@@ -35,7 +35,7 @@ public partial class Data
         // Name, strip and description are overwritten on every save, for new and existing sources
         // alike.
         source.AdjustName = name;
-        source.ControlStripId = controlstipId;
+        source.ControlStripId = controlStripId;
         source.Description = description;
         var list = await dataEntities.AdjustmentFactors.Where(p => p.AdjustmentSourceId == id).ToListAsync();
 
@@ -351,7 +351,7 @@ public partial class Data
     /// Despite the Async suffix this runs synchronously. Entries look like "LabName:
     /// EquipmentName".
     /// </summary>
-    public IList<string> GetAimsUsersAsync(Guid aimId)
+    public IList<string> GetAimsUsers(Guid aimId)
     {
         IList<string> list = new List<string>();
 
@@ -479,7 +479,7 @@ public partial class Data
 
         return new AimDetails
         {
-            adjustmentId = source.AdjustmentSourceId,
+            AdjustmentId = source.AdjustmentSourceId,
             NPR = source.ControlStrip.NPR,
             Aim = source.Aim,
             Code = source.Code,

@@ -43,7 +43,7 @@ public partial class Data : IData
 		return densityResults.ToArray();
 	}
 
-	public Task<List<ControlResult>> ControlCalcsAsync(Guid csIndex) => GetControlResultsAsync(csIndex);
+	public Task<List<ControlResult>> ControlCalcsAsync(Guid csId) => GetControlResultsAsync(csId);
 
 	public async Task<IList<DensitySettingValue>> ControlValuesAsync(Guid csId)
 	{
@@ -239,12 +239,12 @@ public partial class Data : IData
 		}
 	}
 
-	public IList<DensitySettingValue> ControlResultsValues(Guid csIndex)
+	public IList<DensitySettingValue> ControlResultsValues(Guid csId)
 	{
 		using (QCDataEntities entities = GetEntity())
 		{
 			IOrderedQueryable<ControlStripResult> controlStripsQ = from c in entities.ControlStripResults
-				where c.ControlStrip.Id == csIndex
+				where c.ControlStrip.Id == csId
 				orderby c.DisplayOrder
 				select c;
 
@@ -292,7 +292,7 @@ public partial class Data : IData
 
 	}
 
-	public async Task<EquipmentDetails?> GetEqupmentDetailsAsync(Guid id)
+	public async Task<EquipmentDetails?> GetEquipmentDetailsAsync(Guid id)
 	{
 		using (QCDataEntities entities = GetEntity())
 		{
@@ -333,7 +333,7 @@ public partial class Data : IData
 
 	}
 
-	public async Task<string?> GetEqupmentNameAsync(Guid id)
+	public async Task<string?> GetEquipmentNameAsync(Guid id)
 	{
 		using (QCDataEntities entities = GetEntity())
 		{
@@ -344,7 +344,7 @@ public partial class Data : IData
 		}
 	}
 
-	public async Task<EquipmentDetails?> GetEqupmentDetailsFromResultAsync(Guid resultid)
+	public async Task<EquipmentDetails?> GetEquipmentDetailsFromResultAsync(Guid resultid)
 	{
 		using (QCDataEntities entities = GetEntity())
 		{

@@ -14,7 +14,7 @@ namespace NET6Data
     public partial class Data : IData
     {
         #region others
-        public async Task<IList<EquipmentDetails>> EquipmentList1Async(Guid labId)
+        public async Task<IList<EquipmentDetails>> EquipmentListAsync(Guid labId)
         {
             QCDataEntities qcData3Entities = GetEntity();
             try

@@ -12,10 +12,10 @@ namespace NET6Data
     {
 
         /// <summary>
-        /// Returns the results for one control strip sorted by DisplayOrder. An unknown csIndex
+        /// Returns the results for one control strip sorted by DisplayOrder. An unknown csId
         /// gives an empty list, not null.
         /// </summary>
-        public async Task<List<ControlResult>> GetControlResultsAsync(Guid csIndex)
+        public async Task<List<ControlResult>> GetControlResultsAsync(Guid csId)
         {
 
             // The context is disposed when the method returns, so every query must finish with
@@ -24,7 +24,7 @@ namespace NET6Data
 
             // get control results matching index passed in
             return await myDBContext.ControlStripResults
-                .Where(p => p.ControlStrip.Id == csIndex)
+                .Where(p => p.ControlStrip.Id == csId)
                 .OrderBy(o => o.DisplayOrder)
                 .Select(g => new ControlResult
                 (//step, param, dispOrder, red, green, blue, density

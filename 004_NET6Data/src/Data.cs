@@ -182,7 +182,7 @@ namespace NET6Data
         }
 
 
-        public async Task<(Guid? labId, int eqipCount)> GetLabCountAsync()
+        public async Task<(Guid? labId, int equipmentCount)> GetLabCountAsync()
         {
             var qcData3Entities = GetEntity();
 
@@ -209,7 +209,7 @@ namespace NET6Data
             }
         }
 
-        public async Task<(int labCount, int eqipCount)> GetLabCountEqAsync()
+        public async Task<(int labCount, int equipmentCount)> GetLabCountEqAsync()
         {
             var qcData3Entities = GetEntity();
 
@@ -591,12 +591,12 @@ namespace NET6Data
             }
         }
 
-        public async Task<Dictionary<Guid, string>> GetVariantsAsync(Guid csIndex)
+        public async Task<Dictionary<Guid, string>> GetVariantsAsync(Guid csId)
         {
             using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
             {
                 var variants = await qcData3Entities.ControlStripVariants
-                    .Where(p => p.ControlStrip.Id == csIndex).OrderBy(p => p.Sort)
+                    .Where(p => p.ControlStrip.Id == csId).OrderBy(p => p.Sort)
                     .ToDictionaryAsync(p => p.Id, p => p.Name);
 
 
@@ -607,12 +607,12 @@ namespace NET6Data
         }
 
 
-        public async Task<Dictionary<Guid, string>> GetAdjustsAsync(Guid csIndex)
+        public async Task<Dictionary<Guid, string>> GetAdjustsAsync(Guid csId)
         {
             using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
             {
                 var adjusts = await qcData3Entities.AdjustmentSources
-                    .Where(p => p.ControlStrip.Id == csIndex)
+                    .Where(p => p.ControlStrip.Id == csId)
                     .ToDictionaryAsync(p => p.Id, p => p.AdjustName);
 
                 return adjusts;
@@ -621,7 +621,7 @@ namespace NET6Data
         }
 
 
-        public async Task<bool> SaveFactors(Guid id, Guid controlstipId, string name, Guid? variantId, IList<DensitySettingValue> inputValues)
+        public async Task<bool> SaveFactors(Guid id, Guid controlStripId, string name, Guid? variantId, IList<DensitySettingValue> inputValues)
         {
             using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
             {
@@ -638,7 +638,7 @@ namespace NET6Data
                 // Code, control strip and variant are overwritten on every save, whether the
                 // source was found or just created.
                 refOffsetsSource.Code = name;
-                refOffsetsSource.ControlStripId = controlstipId;
+                refOffsetsSource.ControlStripId = controlStripId;
                 refOffsetsSource.ControlStripVariantId = variantId;
 
                 // Loaded after the source row is added or found, but keyed on the id argument, so

@@ -26,14 +26,13 @@ namespace DataValues.Calculation
                 var aim = aims.FirstOrDefault(p => p.Step == calc.Step);
                 if (aim != null)
                 {
-                    var retVal = new DensitySettingValue(calc.Step, calc.Parameter)
+                    returns.Add(new DensitySettingValue(calc.Step, calc.Parameter)
                     {
                         BDensityValue = calc.BDensityValue - aim.BDensityValue,
                         GDensityValue = calc.GDensityValue - aim.GDensityValue,
                         RDensityValue = calc.RDensityValue - aim.RDensityValue,
                         DDensityValue = calc.DDensityValue - aim.DDensityValue
-                    };
-                    returns.Add(retVal);
+                    });
                 }
             }
 
@@ -94,12 +93,12 @@ namespace DataValues.Calculation
         /// <summary>
         /// Set densities back into list.
         /// </summary>
-        /// <param name="densitySettingCalcValues1">densities to copy into</param>
+        /// <param name="densitySettingCalcValuesTarget">densities to copy into</param>
         /// <param name="densityReadings">densities to copy from</param>
-        public static void SetDensityValues(this IList<DensitySettingValue> densitySettingCalcValues1,
+        public static void SetDensityValues(this IList<DensitySettingValue> densitySettingCalcValuesTarget,
             IList<DensityReading> densityReadings)
         {
-            densitySettingCalcValues1.Combine(densityReadings);
+            densitySettingCalcValuesTarget.Combine(densityReadings);
         }
 
         /// <summary>
@@ -207,8 +206,7 @@ namespace DataValues.Calculation
                 // result null through decimal? arithmetic.
                 if (value3 != null)
                 {
-                    var value = value1 - value2;
-                    return value - value3;
+                    return value1 - value2 - value3;
                 }
                 else if (value1 != null)
                 {

@@ -66,11 +66,11 @@ namespace DataValues.Extensions
         /// updates only the steps it has.
         /// </summary>
         public static void Combine(this IList<DensitySettingValue> me,
-            IList<DensityReading> densitySettingValues)
+            IList<DensityReading> densityReadings)
         {
             foreach (var settingValue in me)
             {
-                var densityReading = densitySettingValues.FirstOrDefault(p => p.Step == settingValue.Step);
+                var densityReading = densityReadings.FirstOrDefault(p => p.Step == settingValue.Step);
                 if (densityReading != null)
                 {
                     Combine(settingValue, densityReading);
@@ -81,14 +81,14 @@ namespace DataValues.Extensions
         /// <summary>
         /// Same rule as the setting overload: unmatched target steps keep their current values.
         /// </summary>
-        public static void Combine(this IList<DensityReading> me, IList<DensityReading> densitySettingValues)
+        public static void Combine(this IList<DensityReading> me, IList<DensityReading> densityReadings)
         {
-            foreach (var settingValue in me)
+            foreach (var reading in me)
             {
-                var densityReading = densitySettingValues.FirstOrDefault(p => p.Step == settingValue.Step);
+                var densityReading = densityReadings.FirstOrDefault(p => p.Step == reading.Step);
                 if (densityReading != null)
                 {
-                    Combine(settingValue, densityReading);
+                    Combine(reading, densityReading);
                 }
             }
         }

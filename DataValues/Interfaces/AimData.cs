@@ -18,7 +18,7 @@ public record CodeVariant(string? Code, Guid? Variant);
 
 public class AimDetails
 {
-    public Guid? adjustmentId { get; set; }
+    public Guid? AdjustmentId { get; set; }
     public string? NPR { get; set; }
     public string? Aim { get; set; }
     public string? Code { get; set; }

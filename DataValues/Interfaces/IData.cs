@@ -18,7 +18,7 @@ public interface IData
     /// </summary>
     bool? CopyBackup(string backupFile);
     bool RestoreBackup(string backupFile);
-    Task<(Guid? labId, int eqipCount)> GetLabCountAsync();
+    Task<(Guid? labId, int equipmentCount)> GetLabCountAsync();
     Task<IList<LabData>> GetLabsAsync(int maxLabs);
     Task<Dictionary<Guid, string>> GetLabsDictAsync(int maxLabs);
     Task<KeyValuePair<Guid, string>> GetLabKeyValueAsync(Guid labId);
@@ -43,13 +43,13 @@ public interface IData
     Task<List<CodeVariant>> GetCodesUsed(Guid controlStripId);
     IList<(string name, string npr)> ControlStripName();
     Task<Dictionary<Guid, string>> GetVariantsAsync(int csIndex);
-    Task<Dictionary<Guid, string>> GetVariantsAsync(Guid csIndex);
-    Task<Dictionary<Guid, string>> GetAdjustsAsync(Guid csIndex);
+    Task<Dictionary<Guid, string>> GetVariantsAsync(Guid csId);
+    Task<Dictionary<Guid, string>> GetAdjustsAsync(Guid csId);
     /// <summary>
     /// Stores correction factors for a control strip, optionally tied to a variant.
     /// </summary>
-    Task<bool> SaveFactors(Guid id, Guid controlstipId, string name, Guid? variantId, IList<DensitySettingValue> inputValues);
-    Task<bool> SaveAdjusts(Guid id, Guid controlstipId, string name, string description, IList<DensitySettingValue> inputValues);
+    Task<bool> SaveFactors(Guid id, Guid controlStripId, string name, Guid? variantId, IList<DensitySettingValue> inputValues);
+    Task<bool> SaveAdjusts(Guid id, Guid controlStripId, string name, string description, IList<DensitySettingValue> inputValues);
     Task<Dictionary<Guid, string>> GetOffsetsAsync(Guid variantId);
     Task<List<string>> GetAdjustOffsetAimsAsync(Guid id);
     Task<List<string>> GetCorrFactorsAimsAsync(Guid id);
@@ -64,7 +64,7 @@ public interface IData
     Task<List<AimData>> GetAimsAsync(string npr);
     Dictionary<Guid, AimItem> GetAllAims();
     Dictionary<Guid, AimItem> GetAims(Guid csid);
-    IList<string> GetAimsUsersAsync(Guid aimId);
+    IList<string> GetAimsUsers(Guid aimId);
     Task<List<AimData>> GetSimilarAimsAsync(Guid aimId);
     Task<List<AimData>> GetCsAimsAsync(Guid csId);
     Task<AimDetails> GetAimAsync(Guid aimId);
@@ -75,7 +75,7 @@ public interface IData
     Task<DensityReading[]> GetReferenceStripResultAsync(Guid refsourceId);
     Task<IList<DensitySettingValue>> GetReferenceStripAsync(Guid refstripId);
     Task<DensityReading[]> GetReferenceOffsetResultAsync(Guid offsetsourceId);
-    Task<List<ControlResult>> ControlCalcsAsync(Guid csIndex);
+    Task<List<ControlResult>> ControlCalcsAsync(Guid csId);
     Task<IList<DensitySettingValue>> ControlValuesAsync(Guid csId);
     /// <summary>
     /// Returns the comment and gives its timestamp through the out parameter, which may be null.
@@ -88,11 +88,11 @@ public interface IData
     Task<ResultData?> GetResultData(Guid resultId);
     Task<bool> DeleteResult(Guid resultId);
     List<LimitData> GetLimits(Guid controlStripId);
-    IList<DensitySettingValue> ControlResultsValues(Guid csIndex);
+    IList<DensitySettingValue> ControlResultsValues(Guid csId);
     Task<EqStatus> GetStatusAsync(Guid equipmentId);
-    Task<EquipmentDetails> GetEqupmentDetailsAsync(Guid id);
-    Task<string> GetEqupmentNameAsync(Guid id);
-    Task<EquipmentDetails> GetEqupmentDetailsFromResultAsync(Guid resultid);
+    Task<EquipmentDetails> GetEquipmentDetailsAsync(Guid id);
+    Task<string> GetEquipmentNameAsync(Guid id);
+    Task<EquipmentDetails> GetEquipmentDetailsFromResultAsync(Guid resultid);
     /// <summary>
     /// Two overloads: one takes the control strip by id and a type, the other takes it by name.
     /// Both return success and a message.
@@ -102,7 +102,7 @@ public interface IData
     Task<bool> DeleteEquipment(Guid equipId);
     Task<(bool ok, string message)> RenameEquipment(Guid equipId, string name);
     Task<bool> AssignEquipmentAimId(Guid equipmentId, Guid aimId);
-    Task<IList<EquipmentDetails>> EquipmentList1Async(Guid labId);
+    Task<IList<EquipmentDetails>> EquipmentListAsync(Guid labId);
     Task<DateTime?> GetLastDateAsync(Guid eqId);
     /// <summary>
     /// Marks a results source as sent. GetLabsNoDateSent and GetAimsSourceNoDateSent list what

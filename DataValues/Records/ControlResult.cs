@@ -1,5 +1,3 @@
-using static System.Net.Mime.MediaTypeNames;
-
 namespace  DataValues.Records {
     public record ControlResult(short step, string parameter, int displayOrder, string red, string green, string blue, string density)
     {

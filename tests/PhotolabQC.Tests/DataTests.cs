@@ -61,7 +61,7 @@ public class DataTests
 
         Assert.False((await data.RenameEquipment(equipment, "Film 1")).ok);
         Assert.True((await data.RenameEquipment(equipment, "Printer 2")).ok);
-        var details = await data.GetEqupmentDetailsAsync(equipment);
+        var details = await data.GetEquipmentDetailsAsync(equipment);
         Assert.Equal(("Printer 2", aim, TempData.Paper), (details.Name, details.AimId, details.ControlstripId));
         Assert.True(await data.DeleteEquipment(equipment));
         Assert.Single(Data.GetEntity().Equipments.ToList());

@@ -15,11 +15,11 @@ public class EquipmentTests
     {
         var (data, _, equipment, _) = await DataTests.LabWithEquipmentAndAimAsync();
         CommonValues.ServiceHelper.Services = new ServiceCollection().AddLogging().AddSingleton<IData>(data).BuildServiceProvider();
-        var view = new EquipmentViewData { SelectedEquipmentDetails = await data.GetEqupmentDetailsAsync(equipment), ClearAim = true };
+        var view = new EquipmentViewData { SelectedEquipmentDetails = await data.GetEquipmentDetailsAsync(equipment), ClearAim = true };
 
         await ((IAsyncRelayCommand)view.AssignCommand).ExecuteAsync(null);
 
-        var details = await data.GetEqupmentDetailsAsync(equipment);
+        var details = await data.GetEquipmentDetailsAsync(equipment);
         Assert.Equal((null, TempData.Paper), (details.AimId, details.ControlstripId));
     }
 }

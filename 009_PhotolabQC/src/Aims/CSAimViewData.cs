@@ -572,9 +572,9 @@ public class CSAimViewData : ObservableObject
                 SelectedReferenceId = _aimDetails.RefStripSourceID;
             }
 
-            if (_aimDetails.adjustmentId != null)
+            if (_aimDetails.AdjustmentId != null)
             {
-                AdjustmentValues.Combine(await _data.AdjustmentValues(_aimDetails.adjustmentId.Value));
+                AdjustmentValues.Combine(await _data.AdjustmentValues(_aimDetails.AdjustmentId.Value));
             }
 
             // Correction use follows whether the aim has an offset source.
@@ -604,7 +604,7 @@ public class CSAimViewData : ObservableObject
     private async Task GetData(DataValues.Interfaces.AimDetails aimDetails, bool isCopy)
     {
         await GetData(SiteId, aimDetails.ControlstripId, aimDetails.ControlStripVariantID,
-            aimDetails.adjustmentId);
+            aimDetails.AdjustmentId);
 
         // When editing, the aim's own code and variant are taken out of CodesUsed so they do not
         // count as a clash.

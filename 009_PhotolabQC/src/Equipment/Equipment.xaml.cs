@@ -220,7 +220,7 @@ public partial class EquipmentViewData : ObservableObject
             var data = ServiceHelper.Services.GetService<IData>();
             if (data is null) throw new Exception("Data service not available");
             // On failure the error is logged and the current list is left as it was.
-            equipmentDetails = await data.EquipmentList1Async(_labId);
+            equipmentDetails = await data.EquipmentListAsync(_labId);
         }
         catch (Exception ex)
         {

@@ -366,7 +366,7 @@ namespace PhotoLabQc.Input
             ResultId = resultId;
 
 
-            var equipmentDetails = await data.GetEqupmentDetailsFromResultAsync(resultId);
+            var equipmentDetails = await data.GetEquipmentDetailsFromResultAsync(resultId);
             if (equipmentDetails == null) { return false; }
 
             EquipmentDetails = equipmentDetails;

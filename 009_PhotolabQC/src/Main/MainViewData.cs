@@ -423,7 +423,7 @@ namespace PhotoLabQc.Main
             EquipmentDetails? equipmentDetails = null;
             try
             {
-                equipmentDetails = await _data.GetEqupmentDetailsAsync(equipmentId.EquipmentId);
+                equipmentDetails = await _data.GetEquipmentDetailsAsync(equipmentId.EquipmentId);
             }
             catch (Exception ex)
             {
@@ -671,7 +671,7 @@ namespace PhotoLabQc.Main
             var labName = await data.GetLabNameAsync(labDataId);
             if (labName is null) return;
 
-            IList<EquipmentDetails> eqDetails = await data.EquipmentList1Async(labDataId);
+            IList<EquipmentDetails> eqDetails = await data.EquipmentListAsync(labDataId);
             UCLabEquipmentTab? lab = LabDetailsTabs.SingleOrDefault(p => p.LabId == labDataId);
             if (lab is null)
             {
@@ -726,7 +726,7 @@ namespace PhotoLabQc.Main
             }
             var data = _data;
             labTab.EquipmentDetails = [];
-            foreach (EquipmentDetails equipment in await data.EquipmentList1Async(labDataId))
+            foreach (EquipmentDetails equipment in await data.EquipmentListAsync(labDataId))
             {
                 List<UCEquipmentDetails> list = [];
                 var eq = GetEquipmentDetails(equipment);
