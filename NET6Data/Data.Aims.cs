@@ -37,27 +37,27 @@ public partial class Data
         source.AdjustName = name;
         source.ControlStripId = controlStripId;
         source.Description = description;
-        var list = await dataEntities.AdjustmentFactors.Where(p => p.AdjustmentSourceId == id).ToListAsync();
+        var factors = await dataEntities.AdjustmentFactors.Where(p => p.AdjustmentSourceId == id).ToListAsync();
 
         // When factors already exist for this source they are matched by Step: a matching row is
         // overwritten in place and a new step is added. Stored steps that are absent from
         // inputValues are kept as they were.
-        if (list.Any())
+        if (factors.Any())
         {
             foreach (var densitySettingValue in inputValues)
             {
                 // If several stored rows share a Step, only the first one found is updated.
-                var offset = list.FirstOrDefault(p => p.Step == densitySettingValue.Step);
-                if (offset == null)
+                var factor = factors.FirstOrDefault(p => p.Step == densitySettingValue.Step);
+                if (factor == null)
                 {
                     dataEntities.AdjustmentFactors.Add(AdjustAssign(densitySettingValue, source.Id));
                 }
                 else
                 {               
-                    offset.Blue = densitySettingValue.BDensityValue;
-                    offset.Green = densitySettingValue.GDensityValue;
-                    offset.Red = densitySettingValue.RDensityValue;
-                    offset.Density = densitySettingValue.DDensityValue;
+                    factor.Blue = densitySettingValue.BDensityValue;
+                    factor.Green = densitySettingValue.GDensityValue;
+                    factor.Red = densitySettingValue.RDensityValue;
+                    factor.Density = densitySettingValue.DDensityValue;
                 }
             }
         }
@@ -76,13 +76,13 @@ public partial class Data
     /// <summary>
     /// Builds a ReferenceOffset for the given source with a new random Id.
     /// </summary>
-    private static ReferenceOffset OffsetAssign(DensitySettingValue densitySettingValue, Guid OffsetSourceId)
+    private static ReferenceOffset OffsetAssign(DensitySettingValue densitySettingValue, Guid offsetSourceId)
     {
         return new ReferenceOffset
         {
             Id = Guid.NewGuid(),
             Step = densitySettingValue.Step,
-            RefOffsetsSourceId = OffsetSourceId,
+            RefOffsetsSourceId = offsetSourceId,
             Blue = densitySettingValue.BDensityValue,
             Green = densitySettingValue.GDensityValue,
             Red = densitySettingValue.RDensityValue,
@@ -250,7 +250,7 @@ public partial class Data
     }
     public async Task<List<AimData>> GetAimsAsync(string npr)
     {
-        var aImData = new List<AimData>();
+        var aimData = new List<AimData>();
         await using var dataEntities = GetEntity();
         var aims = await dataEntities.AimsSources
             .Where(p => p.ControlStrip.NPR == npr)
@@ -264,7 +264,7 @@ public partial class Data
             // with an empty Variant and a null VariantId.
             if (source.ControlStripVariant != null)
             {
-                aImData.Add(new AimData
+                aimData.Add(new AimData
                 {
                     Aim = source.Aim,
                     Id = source.Id,
@@ -276,7 +276,7 @@ public partial class Data
             }
             else if (source.ControlStrip != null)
             {
-                aImData.Add(new AimData
+                aimData.Add(new AimData
                 {
                     Aim = source.Aim,
                     Id = source.Id,
@@ -287,7 +287,7 @@ public partial class Data
                 });
             }
         }
-        return aImData;
+        return aimData;
     }
 
     public Dictionary<Guid, AimItem> GetAllAims()
@@ -348,8 +348,7 @@ public partial class Data
     }
 
     /// <summary>
-    /// Despite the Async suffix this runs synchronously. Entries look like "LabName:
-    /// EquipmentName".
+    /// Entries look like "LabName: EquipmentName".
     /// </summary>
     public IList<string> GetAimsUsers(Guid aimId)
     {
@@ -376,7 +375,7 @@ public partial class Data
     }
     public async Task<List<AimData>> GetSimilarAimsAsync(Guid aimId)
     {
-        var aImData = new List<AimData>();
+        var aimData = new List<AimData>();
         await using var dataEntities = GetEntity();
         var id = await dataEntities.AimsSources
             .Where(p => p.Id == aimId)
@@ -386,7 +385,7 @@ public partial class Data
         // covers the case where the aim was not found.
         if (id == Guid.Empty)
         {
-            return aImData;
+            return aimData;
         }
         // Returns every aim on the same control strip, including the given aim itself.
         var aims = await dataEntities.AimsSources
@@ -399,7 +398,7 @@ public partial class Data
         {
             if (source.ControlStripVariant != null)
             {
-                aImData.Add(new AimData
+                aimData.Add(new AimData
                 {
                     Aim = source.Aim,
                     Id = source.Id,
@@ -411,7 +410,7 @@ public partial class Data
             }
             else
             {
-                aImData.Add(new AimData
+                aimData.Add(new AimData
                 {
                     Aim = source.Aim,
                     Id = source.Id,
@@ -422,12 +421,12 @@ public partial class Data
                 });
             }
         }
-        return aImData;
+        return aimData;
     }
 
     public async Task<List<AimData>> GetCsAimsAsync(Guid csId)
     {
-        var aImData = new List<AimData>();
+        var aimData = new List<AimData>();
         await using var dataEntities = GetEntity();
         var aims = await dataEntities.AimsSources
             .Include(p => p.ControlStrip).Include(p => p.ControlStripVariant)
@@ -437,7 +436,7 @@ public partial class Data
         {
             if (source.ControlStripVariant != null)
             {
-                aImData.Add(new AimData
+                aimData.Add(new AimData
                 {
                     Aim = source.Aim,
                     Id = source.Id,
@@ -449,7 +448,7 @@ public partial class Data
             }
             else
             {
-                aImData.Add(new AimData
+                aimData.Add(new AimData
                 {
                     Aim = source.Aim,
                     Id = source.Id,
@@ -460,7 +459,7 @@ public partial class Data
                 });
             }
         }
-        return aImData;
+        return aimData;
     }
 
     public async Task<AimDetails?> GetAimAsync(Guid aimId)

@@ -156,8 +156,7 @@ namespace NET6Data
 
             // Copies the array into a collection expression, so the method never returns null even
             // though its signature allows it; a result with no offsets gives an empty list.
-            IList<DensitySettingValue> returnValues = [.. settingValues];
-            return returnValues;
+            return [.. settingValues];
         }
 
     }

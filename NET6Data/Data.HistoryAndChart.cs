@@ -17,12 +17,12 @@ public partial class Data : IData
 	/// Matches an aim by its name together with its control strip, so the same name on another
 	/// strip creates a separate row. Nothing is saved here; the caller has to call SaveChanges.
 	/// </summary>
-	private static async Task<Guid> AddUpdateAimSource(QCDataEntities qcData3Entities, Guid controlStripId, Guid? refStripSourceID, Guid? adjustmentFactorId, Guid? controlStripVariantId, Guid? refOffsetSourceId, DateTime dateTime, string aim2, string code, string comment, Guid siteId)
+	private static async Task<Guid> AddUpdateAimSource(QCDataEntities qcData3Entities, Guid controlStripId, Guid? refStripSourceID, Guid? adjustmentFactorId, Guid? controlStripVariantId, Guid? refOffsetSourceId, DateTime dateTime, string aimName, string code, string comment, Guid siteId)
 	{
-		AimsSource? aimsSource = await qcData3Entities.AimsSources.FirstOrDefaultAsync(p => p.Aim == aim2 && p.ControlStripId == controlStripId);
+		AimsSource? aimsSource = await qcData3Entities.AimsSources.FirstOrDefaultAsync(p => p.Aim == aimName && p.ControlStripId == controlStripId);
 		if (aimsSource == null)
 		{
-			aimsSource = new AimsSource { Id = Guid.NewGuid(), Aim = aim2, ControlStripId = controlStripId };
+			aimsSource = new AimsSource { Id = Guid.NewGuid(), Aim = aimName, ControlStripId = controlStripId };
 			qcData3Entities.AimsSources.Add(aimsSource);
 		}
 		aimsSource.Code = code;
@@ -111,20 +111,20 @@ public partial class Data : IData
 						return false;
 					UpdateResultSource(resultsource, aimsourceId, datetime, dateEntered, comment);
 					calculationValues = new List<Calculation>();
-					IQueryable<Calculation> calculations2 = qcData3Entities.Calculations.Where(p=>p.ResultsSourceId == resultSourceId);
+					IQueryable<Calculation> storedCalculations = qcData3Entities.Calculations.Where(p=>p.ResultsSourceId == resultSourceId);
 					foreach (DensityReading densityReading in calculations)
 					{
 						// Every step in calculations must already have a row for this source. A
 						// missing step aborts the whole save.
-						Calculation? calculation = calculations2.FirstOrDefault(p=>p.Step == densityReading.Step);
+						Calculation? calculation = storedCalculations.FirstOrDefault(p=>p.Step == densityReading.Step);
 						if (calculation == null)
 							return false;
-						GetCalculationCalc(calculation, (Guid)resultsource.Id, densityReading.BDensityValue, densityReading.GDensityValue, densityReading.RDensityValue, densityReading.DDensityValue);
+						GetCalculationCalc(calculation, resultsource.Id, densityReading.BDensityValue, densityReading.GDensityValue, densityReading.RDensityValue, densityReading.DDensityValue);
 						calculationValues.Add(calculation);
 					}
 					foreach (DensityReading densityReading in results)
 					{
-						Calculation? calculation = calculations2.FirstOrDefault(p=>p.Step == densityReading.Step);
+						Calculation? calculation = storedCalculations.FirstOrDefault(p=>p.Step == densityReading.Step);
 						if (calculation == null)
 							return false;
 						GetCalculationDens(calculation, resultsource.Id, densityReading.BDensityValue, densityReading.GDensityValue, densityReading.RDensityValue, densityReading.DDensityValue);
@@ -225,27 +225,26 @@ public partial class Data : IData
 	}
 
 	/// <summary>
-	/// Writes the D columns. The parameter names say c, but these are the calculation values and
-	/// match the D side used by GetCalculation.
+	/// Writes the D columns from the calculation values, the D side used by GetCalculation.
 	/// </summary>
-	private static void GetCalculationCalc(Calculation calculation, Guid resultssourceId, decimal? cblue, decimal? cgreen, decimal? cred, decimal? cdensity)
+	private static void GetCalculationCalc(Calculation calculation, Guid resultssourceId, decimal? dblue, decimal? dgreen, decimal? dred, decimal? ddensity)
 	{
-		calculation.DBlue = cblue;
-		calculation.DGreen = cgreen;
-		calculation.DRed = cred;
-		calculation.DDensity = cdensity;
+		calculation.DBlue = dblue;
+		calculation.DGreen = dgreen;
+		calculation.DRed = dred;
+		calculation.DDensity = ddensity;
 		calculation.ResultsSourceId = resultssourceId;
 	}
 
 	/// <summary>
 	/// Writes the C columns from the result readings, the counterpart of GetCalculationCalc.
 	/// </summary>
-	private static void GetCalculationDens(Calculation calculation, Guid resultssourceId, decimal? dblue, decimal? dgreen, decimal? dred, decimal? ddensity)
+	private static void GetCalculationDens(Calculation calculation, Guid resultssourceId, decimal? cblue, decimal? cgreen, decimal? cred, decimal? cdensity)
 	{
-		calculation.CBlue = dblue;
-		calculation.CGreen = dgreen;
-		calculation.CRed = dred;
-		calculation.CDensity = ddensity;
+		calculation.CBlue = cblue;
+		calculation.CGreen = cgreen;
+		calculation.CRed = cred;
+		calculation.CDensity = cdensity;
 		calculation.ResultsSourceId = resultssourceId;
 	}
 
@@ -305,7 +304,7 @@ public partial class Data : IData
 		resultSource.DateSent = null;
 	}
 
-	public Task<IList<OldData>> FindOldResults(DateTime dateTime) => GetOldBindingsAsync(dateTime);
+	public Task<IList<OldData>> FindOldResults(DateTime dateTime) => GetOldResultsAsync(dateTime);
 
 	public Task<IList<OldAimData>> FindOldAims() => GetOldAimsAsync();
 
@@ -322,8 +321,7 @@ public partial class Data : IData
 
 		_logger.LogInformation("Deleting aim: {name}", aimsSource.Aim);
 		qcData3Entities.AimsSources.Remove(aimsSource);
-		bool result = await SaveEntityAsync(qcData3Entities);
-		return result;
+		return await SaveEntityAsync(qcData3Entities);
 	}
 
 	/// <summary>
@@ -434,7 +432,7 @@ public partial class Data : IData
 		// The newest record's control strip is used for names, neighbours and limits across all
 		// records, including older ones on another strip.
 		Guid controlStripId = resultsSources.Select(p => p.AimsSource.ControlStripId).Last();
-		(string controlStripName, string equimentName, string npr) = GetChartData(equipmentId, controlStripId);
+		(string controlStripName, string equipmentName, string npr) = GetChartData(equipmentId, controlStripId);
 		// This must run after the empty check above, because GetHiddenResults throws on an empty
 		// list.
 		GetHiddenResults(qcData3Entities, resultsSources, controlStripId);
@@ -457,23 +455,20 @@ public partial class Data : IData
 				parameterData.Calculations.Add(calculation.Step, new DensityReading(calculation.CBlue, calculation.CGreen, calculation.CRed, calculation.CDensity));
 				parameterData.Calculations.Last().Step = calculation.Step;
 			}
-			byte? hidden = resultsSource.Hidden;
-			byte hiddenValue = 1;
 			// Records flagged Hidden, including the neighbours added by GetHiddenResults, stay in
 			// the chart data as hidden points.
-			int isHidden = (!(hidden.GetValueOrDefault() == hiddenValue & hidden.HasValue) ? 0 : 1);
 			ResultsSourceData resultsSourceData = new()
 			{ 
 				EquipmentID = equipmentId,
 				ControlStatus = (ControlStatus) (resultsSource.Status ?? 0),
 				DataID = resultsSource.AimsSource.Id,
 				Date = resultsSource.DateTime,
-				Hidden = isHidden != 0,
+				Hidden = resultsSource.Hidden == 1,
 				Parameters = parameterData,
 				ControlStripID = controlStripId, 
 				ResultSourceId = resultsSource.Id,
 				ControlStripName = controlStripName,
-				EquipmentName = equimentName,
+				EquipmentName = equipmentName,
 				NPR = npr,
 				SiteName = siteName,
 			};
@@ -486,14 +481,14 @@ public partial class Data : IData
 	{
 		using QCDataEntities qcData3Entities = GetEntity();
 		string? controlStripName = qcData3Entities.ControlStrips.FirstOrDefault(p => p.Id == controlStripId)?.Name;
-		string? equimentName = qcData3Entities.Equipments.FirstOrDefault(p => p.Id == equipmentId)?.Name;
+		string? equipmentName = qcData3Entities.Equipments.FirstOrDefault(p => p.Id == equipmentId)?.Name;
 		string? npr = qcData3Entities.Equipments.FirstOrDefault(p => p.Id == equipmentId)?.NPR;
 		// Missing strip or equipment names become empty strings, so the chart never receives null
 		// here.
 		controlStripName ??= string.Empty;
-		equimentName ??= string.Empty;
+		equipmentName ??= string.Empty;
 		npr ??= string.Empty;
-		return (controlStripName, equimentName, npr);
+		return (controlStripName, equipmentName, npr);
 	}
 
 	internal static void GetLimits(QCDataEntities qcData3Entities, ParameterData parameterData, Guid controlstripId, short step)

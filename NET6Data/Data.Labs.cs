@@ -13,10 +13,9 @@ namespace NET6Data
     {
         public async Task<EquipmentDetails> GetEquipmentDetails(Guid resultid)
         {
-            EquipmentDetails el;
             using QCDataEntities entity = GetEntity();
             // Returns null when no result has this id.
-            el = await entity.ResultsSources.Where(p => p.Id == resultid).Select(p => new EquipmentDetails(p.EquipmentId, p.AimsSource.ControlStripId, p.AimsSourceId) 
+            return await entity.ResultsSources.Where(p => p.Id == resultid).Select(p => new EquipmentDetails(p.EquipmentId, p.AimsSource.ControlStripId, p.AimsSourceId) 
             {
                 LabName = p.Equipment.LabDetail.LabName,
                 Name = p.Equipment.Name,
@@ -24,15 +23,12 @@ namespace NET6Data
                 Aim = p.AimsSource.Aim,
                 ControlStripName = p.AimsSource.ControlStrip.Name
             }).FirstOrDefaultAsync();
-
-            return el;
         }
 
         public async Task<LabData> GetLab(Guid id)
         {
-            LabData lab;
             using QCDataEntities entity = GetEntity();
-            lab = await entity.LabDetails.Where(p => p.Id == id).Select(p => new LabData()
+            LabData lab = await entity.LabDetails.Where(p => p.Id == id).Select(p => new LabData()
             {
                 Id = p.Id,
                 Name = p.LabName,
@@ -46,9 +42,7 @@ namespace NET6Data
             // site id exists.
             if (lab != null && lab.SiteId != null)
             {
-                LabData l = lab; //to avoid compiler warning
-
-                l.SiteOwner = await entity.SiteDetails.Where(p => p.Id == lab.SiteId).Select(p => p.Name).FirstOrDefaultAsync();
+                lab.SiteOwner = await entity.SiteDetails.Where(p => p.Id == lab.SiteId).Select(p => p.Name).FirstOrDefaultAsync();
             }
 
             return lab;
@@ -68,11 +62,10 @@ namespace NET6Data
 
         public async Task<IList<LabData>> GetLabs(int maxLabs = 0)
         {
-            LabData ld;
             await using QCDataEntities entity = GetEntity();
             // Labs missing a name or an address are left out. Sorting by name happens in the
             // query, before any cap is applied.
-            List<LabData> el = await entity.LabDetails.Where(p => !string.IsNullOrEmpty(p.LabName) && !string.IsNullOrEmpty(p.LabAddress)).
+            List<LabData> labs = await entity.LabDetails.Where(p => !string.IsNullOrEmpty(p.LabName) && !string.IsNullOrEmpty(p.LabAddress)).
                 Select(p => new LabData()
                 {
                     Id = p.Id, Name = p.LabName, Address = p.LabAddress, Email = p.Email, Contact = p.ContactName,
@@ -80,27 +73,24 @@ namespace NET6Data
                 }).
                 OrderBy(p => p.Name).ToListAsync();
 
-            if (el != null && el.Count > 0)
+            if (labs != null && labs.Count > 0)
             {
                 // The cap is applied after sorting, so the first maxLabs labs by name are kept.
                 // For example, 10 labs with maxLabs 3 keeps the first 3. Zero or a negative value
                 // means no cap.
-                if (maxLabs > 0 && el.Count > maxLabs)
-                    el.RemoveRange(maxLabs, el.Count - maxLabs);
+                if (maxLabs > 0 && labs.Count > maxLabs)
+                    labs.RemoveRange(maxLabs, labs.Count - maxLabs);
 
                 // This runs one site-name query per lab that has a site, so cost grows with the
                 // list length.
-                for (int i = 0; i < el.Count; i++)
+                foreach (LabData lab in labs)
                 {
-                    ld = el[i];
-                    if (ld.SiteId != null)
-                        ld.SiteOwner = await entity.SiteDetails.Where(p => p.Id == ld.SiteId).Select(p => p.Name).FirstOrDefaultAsync();
-
-                    el[i] = ld;
+                    if (lab.SiteId != null)
+                        lab.SiteOwner = await entity.SiteDetails.Where(p => p.Id == lab.SiteId).Select(p => p.Name).FirstOrDefaultAsync();
                 }
             }
 
-            return el;
+            return labs;
         }
     }
 }

@@ -11,7 +11,7 @@ using DataValues.Interfaces;
 namespace NET6Data
 {
     /// <summary>
-    /// Appliction database call methods.
+    /// Application database call methods.
     /// </summary>
     public partial class Data
     {
@@ -62,7 +62,7 @@ namespace NET6Data
             await using QCDataEntities context = GetEntity();
             // Only Id and Hidden are projected, so the included AimsSource is never loaded.
             // Sources sharing a DateTime have no fixed order among themselves.
-            var resultdata = await context.ResultsSources
+            return await context.ResultsSources
                 .Include(static p => p.AimsSource)
                 .Where(p => p.EquipmentId == equipmentId)
                 .OrderBy(static p => p.DateTime)
@@ -72,7 +72,6 @@ namespace NET6Data
                     Hidden = p.Hidden == 1,
                 })
                 .ToListAsync();
-            return resultdata;
         }
     }
 }

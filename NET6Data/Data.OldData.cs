@@ -9,23 +9,21 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Documents;
 using System.Collections.Generic;
+using DataValues.Observables;
 namespace NET6Data;
-    /// <summary>
-    /// Класс для работы с БД
-    /// </summary>
-    public partial class Data : DataValues.Interfaces.IData
+    public partial class Data : IData
     {
         /// <summary>
-        /// Получение объемных масс эталонных образцов для построения графика
+        /// The calculations of a result, from its D columns.
         /// </summary>
-        /// <param name="resultId">Id результата</param>
-        /// <returns>Коллекция объемных масс эталонных образцов</returns>
-        public async Task<IList<DataValues.Observables.DensitySettingValue>> GetDensitySettingValuesAsync(Guid resultId)
+        /// <param name="resultId">Id of the result</param>
+        /// <returns>The calculated values of each step</returns>
+        public async Task<IList<DensitySettingValue>> GetDensitySettingValuesAsync(Guid resultId)
         {
             using var context = GetEntity();
 
             return await context.Calculations.Where(p => p.ResultsSourceId == resultId)
-                .Select(p => new DataValues.Observables.DensitySettingValue(p.Step, p.DRed, p.DGreen, p.DBlue, p.DDensity)).ToArrayAsync();
+                .Select(p => new DensitySettingValue(p.Step, p.DRed, p.DGreen, p.DBlue, p.DDensity)).ToArrayAsync();
         }
         /// <summary>
         /// Lists targets that have no result records and no equipment rows, so they can be offered
@@ -40,7 +38,7 @@ namespace NET6Data;
             return await context.AimsSources.Where(p => !p.ResultsSources.Any() && !p.Equipments.Any())
                 .Select(p => new OldAimData() { Aim = p.Aim, Id = p.Id, DateTime = p.DateTime }).ToListAsync();
         }
-        public async Task<IList<OldData>> GetOldBindingsAsync(DateTime dateTime)
+        public async Task<IList<OldData>> GetOldResultsAsync(DateTime dateTime)
         {
             await using var context = GetEntity();
 

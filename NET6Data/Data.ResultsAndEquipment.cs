@@ -101,7 +101,7 @@ public partial class Data : IData
 			}
 
 			resultsSource.Comment = comment;
-			// Set the dateSend to nll to force the email reader to send an updated result
+			// Set the dateSend to null to force the email reader to send an updated result
 			resultsSource.DateSent = null;
 			return SaveEntity(entities, nameof(SetComment));
 		}
@@ -158,19 +158,18 @@ public partial class Data : IData
 		{
 			// Equipment and its LabDetail are loaded eagerly because both names are copied into
 			// the ResultData.
-			ResultsSource? results = await entities.ResultsSources.Include(p => p.Equipment).ThenInclude(p => p.LabDetail).FirstOrDefaultAsync(p => p.Id == resultId);
-			if (results != null)
+			ResultsSource? resultsSource = await entities.ResultsSources.Include(p => p.Equipment).ThenInclude(p => p.LabDetail).FirstOrDefaultAsync(p => p.Id == resultId);
+			if (resultsSource != null)
 			{
-				ResultData resultData = new ResultData()
+				return new ResultData()
 				{
-					ProcessedDateTime = results.DateTime,
-					SavedDateTime = results.DateEntered,
-					Comment = results.Comment,
-					EquipmentId = results.EquipmentId,
-					EquipmentName = results.Equipment.Name,
-					LabName = results.Equipment.LabDetail.LabName
+					ProcessedDateTime = resultsSource.DateTime,
+					SavedDateTime = resultsSource.DateEntered,
+					Comment = resultsSource.Comment,
+					EquipmentId = resultsSource.EquipmentId,
+					EquipmentName = resultsSource.Equipment.Name,
+					LabName = resultsSource.Equipment.LabDetail.LabName
 				};
-				return resultData;
 			}
 			else
 			{
@@ -286,8 +285,7 @@ public partial class Data : IData
 				// or the aim is blank.
 				aim = "(set aim)";
 			}
-			EqStatus status = new EqStatus() {count = count, lastDate = date, status = statusByte, aim = aim};
-			return status;
+			return new EqStatus() {count = count, lastDate = date, status = statusByte, aim = aim};
 		}
 
 	}
@@ -337,10 +335,9 @@ public partial class Data : IData
 	{
 		using (QCDataEntities entities = GetEntity())
 		{
-			string? name = await (from d in entities.Equipments
+			return await (from d in entities.Equipments
 				where d.Id == id
 				select d.Name).FirstOrDefaultAsync();
-			return name;
 		}
 	}
 
@@ -368,13 +365,11 @@ public partial class Data : IData
 			// null.
 			var equipmentDetailsInner = await details.FirstAsync();
 			// The aim id is always passed as null here, even when the equipment has an aim.
-			var equipmentDetails = new EquipmentDetails(equipmentDetailsInner.id, equipmentDetailsInner.cntrlId, null)
+			return new EquipmentDetails(equipmentDetailsInner.id, equipmentDetailsInner.cntrlId, null)
 			{
 				Type=equipmentDetailsInner.type, Name=equipmentDetailsInner.Name,
 				LabName=equipmentDetailsInner.LabName, ControlStripName = equipmentDetailsInner.controlstripName
 			};
-
-			return equipmentDetails;
 		}
 	}
 	public async Task<(bool ok, string message)> AddNewEquipmentAsync(Guid labDetailsId, Guid controlstripId, string name, string type, string model, string process)

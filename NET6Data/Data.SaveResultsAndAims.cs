@@ -13,7 +13,6 @@ namespace NET6Data
     /// </summary>
     public partial class Data : IData
     {
-        #region others
         public async Task<IList<EquipmentDetails>> EquipmentListAsync(Guid labId)
         {
             QCDataEntities qcData3Entities = GetEntity();
@@ -23,7 +22,7 @@ namespace NET6Data
                 try
                 {
 
-                    var query1 = qcData3Entities.Equipments.AsNoTracking()
+                    var query = qcData3Entities.Equipments.AsNoTracking()
                         .Include(p => p.ControlStrip)
                         .Include(p => p.AimsSource)
                         .Include(p => p.LabDetail)
@@ -31,7 +30,7 @@ namespace NET6Data
 
                     // The per-equipment queries below run on the same context while this query is
                     // being enumerated.
-                    foreach (var equipmentDetail in query1)
+                    foreach (var equipmentDetail in query)
                     {
                         EquipmentDetails equipmentDetails = new(equipmentDetail.Id, equipmentDetail.ControlStripId, equipmentDetail.AimsSourceId)
                         { LabName = equipmentDetail.LabDetail.LabName, Name = equipmentDetail.Name, Type = equipmentDetail.NPR, ControlStripName = null != equipmentDetail.ControlStrip ? equipmentDetail.ControlStrip.Name : string.Empty };
@@ -103,12 +102,11 @@ namespace NET6Data
         {
             using var qcData3Entities = GetEntity();
             // With no results for the equipment this returns null.
-            var lastDate = await qcData3Entities.ResultsSources
+            return await qcData3Entities.ResultsSources
                 .OrderByDescending(p => p.DateTime)
                 .Where(p => p.EquipmentId == eqId)
                 .Select(p => (DateTime?)p.DateTime)
                 .FirstOrDefaultAsync();
-            return lastDate;
         }
 
         private static (int status, int score) CalculateStatus(IList<Calculation> results, List<ControlStripLimit> limits)
@@ -328,7 +326,6 @@ namespace NET6Data
             }
             return calculations;
         }
-        #endregion
 
         public async Task<Dictionary<Guid, string>> AdjustmentNamesAsync(Guid csId)
         {
@@ -462,7 +459,7 @@ namespace NET6Data
 
             var referenceStripSourceId = await ReferenceStripUpdate.AddOrUpdateRefStrips(qcData3Entities, refstripId, referenceStripReading, controlStripId, code, dateTime);
             // An early return disposes the transaction without a commit, so the reference strip
-            // changes saved at 427 are not kept.
+            // changes saved above are not kept.
             if (null == referenceStripSourceId)
             {
                 return false;

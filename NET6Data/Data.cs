@@ -106,8 +106,6 @@ namespace NET6Data
 
         #endregion
 
-        #region Add 0
-
         /// <summary>
         /// Get the user site 
         /// </summary>
@@ -188,15 +186,15 @@ namespace NET6Data
 
             try
             {
-                var labs = await qcData3Entities.LabDetails.FirstOrDefaultAsync();
+                var lab = await qcData3Entities.LabDetails.FirstOrDefaultAsync();
                 // With no labs the equipment count is skipped and reported as zero.
-                if (labs == null)
+                if (lab == null)
                 {
                     return (null, 0);
                 }
 
                 var equips = await qcData3Entities.Equipments.CountAsync();
-                return (labs?.Id, equips);
+                return (lab?.Id, equips);
             }
             finally
             {
@@ -233,9 +231,6 @@ namespace NET6Data
                 }
             }
         }
-        #endregion
-
-        #region Add 1
 
         public async Task<Dictionary<Guid, string>> GetLabsDictAsync(int maxLabs)
         {
@@ -252,8 +247,7 @@ namespace NET6Data
             {
                 // SingleOrDefaultAsync gives a default pair with Guid.Empty and a null name when
                 // the lab is not found.
-                var result = await qcData3Entities.LabDetails.Where(p => p.Id == labId).Select(p => new KeyValuePair<Guid, string>(p.Id, p.LabName)).SingleOrDefaultAsync();
-                return result;
+                return await qcData3Entities.LabDetails.Where(p => p.Id == labId).Select(p => new KeyValuePair<Guid, string>(p.Id, p.LabName)).SingleOrDefaultAsync();
             }
         }
 
@@ -263,7 +257,7 @@ namespace NET6Data
             {
                 var lab = await qcData3Entities.LabDetails.FirstOrDefaultAsync(p => p.Id == id);
 
-                var data = new LabData()
+                return new LabData()
                 {
                     Name = lab?.LabName,
                     Id = lab?.Id ?? Guid.NewGuid(),
@@ -272,8 +266,6 @@ namespace NET6Data
                     Contact = lab?.ContactName,
                     Email = lab?.Email
                 };
-
-                return data;
             }
         }
 
@@ -282,7 +274,7 @@ namespace NET6Data
             using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
             {
                 // Labs with a null DateSent are the ones returned here.
-                var labData = qcData3Entities.LabDetails.Where(p => p.DateSent == null)
+                return qcData3Entities.LabDetails.Where(p => p.DateSent == null)
                     .Select(p => new LabData()
                     {
                         Id = p.Id,
@@ -291,8 +283,6 @@ namespace NET6Data
                         Email = p.Email,
                         Contact = p.ContactName
                     }).ToList();
-
-                return labData;
             }
         }
 
@@ -303,9 +293,7 @@ namespace NET6Data
             try
             {
 
-                var names = await qcData3Entities.LabDetails.Select(p => p.LabName).ToListAsync();
-
-                return names;
+                return await qcData3Entities.LabDetails.Select(p => p.LabName).ToListAsync();
             }
             finally
             {
@@ -323,8 +311,7 @@ namespace NET6Data
                 // SingleOrDefaultAsync throws if more than one lab has this Id.
                 var labData = await qcData3Entities.LabDetails.SingleOrDefaultAsync(p => p.Id == id);
 
-                var name = labData?.LabName;
-                return name;
+                return labData?.LabName;
             }
             finally
             {
@@ -334,27 +321,24 @@ namespace NET6Data
                 }
             }
         }
-        #endregion
-
-        #region Add 2
 
 
         public async Task<bool> AddUpdateSiteDetails(Guid siteId, string key, string name)
         {
             using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
             {
-                var sid = await qcData3Entities.SiteDetails.FirstOrDefaultAsync(p => p.Id == siteId);
+                var siteDetail = await qcData3Entities.SiteDetails.FirstOrDefaultAsync(p => p.Id == siteId);
 
-                if (sid == null)
+                if (siteDetail == null)
                 {
                     // Creates the site with the caller's Id when it is not found; DateTime is set
                     // only here.
-                    sid = new SiteDetail() { Id = siteId, DateTime = DateTime.Now };
-                    await qcData3Entities.SiteDetails.AddAsync(sid);
+                    siteDetail = new SiteDetail() { Id = siteId, DateTime = DateTime.Now };
+                    await qcData3Entities.SiteDetails.AddAsync(siteDetail);
                 }
 
-                sid.Key = key;
-                sid.Name = name;
+                siteDetail.Key = key;
+                siteDetail.Name = name;
 
                 return await SaveEntityAsync(qcData3Entities, nameof(AddUpdateSiteDetails));
             }
@@ -371,24 +355,24 @@ namespace NET6Data
         {
             using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
             {
-                var aimsDetails = qcData3Entities.LabDetails.FirstOrDefault(p => p.Id == id);
+                var labDetail = qcData3Entities.LabDetails.FirstOrDefault(p => p.Id == id);
 
-                if (aimsDetails == null)
+                if (labDetail == null)
                 {
-                    aimsDetails = new LabDetail { Id = id };
+                    labDetail = new LabDetail { Id = id };
 
-                    qcData3Entities.LabDetails.Add(aimsDetails);
+                    qcData3Entities.LabDetails.Add(labDetail);
 
                 }
 
                 // All fields are overwritten on update, so callers must pass every value, not only
                 // changed ones.
-                aimsDetails.SiteDetailId = siteId;
-                aimsDetails.LabId = labId;
-                aimsDetails.LabName = labName;
-                aimsDetails.ContactName = contactName;
-                aimsDetails.Email = email;
-                aimsDetails.LabAddress = labAddress;
+                labDetail.SiteDetailId = siteId;
+                labDetail.LabId = labId;
+                labDetail.LabName = labName;
+                labDetail.ContactName = contactName;
+                labDetail.Email = email;
+                labDetail.LabAddress = labAddress;
 
                 // Returns the id passed in on success and null when the save fails.
                 return await SaveEntityAsync(qcData3Entities, "AddUpdateLabsAsync") ? id : null;
@@ -440,7 +424,6 @@ namespace NET6Data
             return false;
 
         }
-        #endregion
 
         #region Other Methods
         public async Task<(Guid, string, DateTime)> ControlStripIdFromResultAsync(Guid resultId)
@@ -476,10 +459,8 @@ namespace NET6Data
             using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
             {
                 // Gives Guid.Empty when no result matches.
-                var aimId = qcData3Entities.ResultsSources.Where(p => p.Id == resultId).Select(p => p.AimsSource.Id)
+                return qcData3Entities.ResultsSources.Where(p => p.Id == resultId).Select(p => p.AimsSource.Id)
                     .FirstOrDefault();
-
-                return aimId;
             }
         }
 
@@ -512,10 +493,8 @@ namespace NET6Data
         {
             using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
             {
-                var name = await qcData3Entities.AimsSources.Include(p => p.AdjustmentSource)
+                return await qcData3Entities.AimsSources.Include(p => p.AdjustmentSource)
                     .Where(p => p.Id == aimId).Select(p => p.AdjustmentSource.AdjustName).FirstOrDefaultAsync();
-
-                return name;
             }
         }
 
@@ -530,8 +509,7 @@ namespace NET6Data
                 // as a pair.
                 if (controlStrip != null)
                 {
-                    (string name, string npr) name = new(controlStrip.Name, controlStrip.NPR);
-                    return name;
+                    return (controlStrip.Name, controlStrip.NPR);
                 }
                 else
                 {
@@ -546,9 +524,8 @@ namespace NET6Data
             using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
             {
                 // Distinct removes repeats when several equipments of the same lab use this aim.
-                var labs = await qcData3Entities.AimsSources.Where(p => p.Id == aimId)
+                return await qcData3Entities.AimsSources.Where(p => p.Id == aimId)
                     .SelectMany(p => p.Equipments).Select(p => p.LabDetail.LabName).Distinct().ToListAsync();
-                return labs;
             }
         }
 
@@ -581,13 +558,9 @@ namespace NET6Data
         {
             using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
             {
-                var variants = await qcData3Entities.ControlStripVariants
+                return await qcData3Entities.ControlStripVariants
                     .Where(p => p.ControlStrip.Index == csIndex).OrderBy(p => p.Sort)
                     .ToDictionaryAsync(p => p.Id, p => p.Name);
-
-
-
-                return variants;
             }
         }
 
@@ -595,13 +568,9 @@ namespace NET6Data
         {
             using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
             {
-                var variants = await qcData3Entities.ControlStripVariants
+                return await qcData3Entities.ControlStripVariants
                     .Where(p => p.ControlStrip.Id == csId).OrderBy(p => p.Sort)
                     .ToDictionaryAsync(p => p.Id, p => p.Name);
-
-
-
-                return variants;
             }
 
         }
@@ -611,11 +580,9 @@ namespace NET6Data
         {
             using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
             {
-                var adjusts = await qcData3Entities.AdjustmentSources
+                return await qcData3Entities.AdjustmentSources
                     .Where(p => p.ControlStrip.Id == csId)
                     .ToDictionaryAsync(p => p.Id, p => p.AdjustName);
-
-                return adjusts;
             }
 
         }
@@ -653,17 +620,17 @@ namespace NET6Data
                 {
                     foreach (var densitySettingValue in inputValues)
                     {
-                        var dll = offsetList.FirstOrDefault(p => p.Step == densitySettingValue.Step);
-                        if (dll == null)
+                        var offset = offsetList.FirstOrDefault(p => p.Step == densitySettingValue.Step);
+                        if (offset == null)
                         {
                             qcData3Entities.ReferenceOffsets.Add(OffsetAssign(densitySettingValue, refOffsetsSource.Id));
                         }
                         else
                         {
-                            dll.Blue = densitySettingValue.BDensityValue;
-                            dll.Green = densitySettingValue.GDensityValue;
-                            dll.Red = densitySettingValue.RDensityValue;
-                            dll.Density = densitySettingValue.DDensityValue;
+                            offset.Blue = densitySettingValue.BDensityValue;
+                            offset.Green = densitySettingValue.GDensityValue;
+                            offset.Red = densitySettingValue.RDensityValue;
+                            offset.Density = densitySettingValue.DDensityValue;
                         }
 
 

@@ -20,11 +20,11 @@ namespace NET6Data
         /// instance keeps the same cutoff, so the window grows past twelve months the longer it
         /// lives.
         /// </summary>
-        DateTime SendData;
+        DateTime SendDataAfter;
         public ExportData()
         {
             // Measured from construction time, not from each call.
-            SendData = DateTime.Now.AddYears(-1);
+            SendDataAfter = DateTime.Now.AddYears(-1);
         }
 
         private Transfer.AimsSourceTransfer GetAimsSourceTransfer(AimsSource p, DateTime dt)
@@ -76,8 +76,8 @@ namespace NET6Data
             {
                 // This returns null when no lab has this id, because the mapper passes null
                 // through.
-                var p = await qcData3Entities.LabDetails.Where(p => p.Id == labId).FirstOrDefaultAsync();
-                return GetLabDetailTransfer(p);
+                var labDetail = await qcData3Entities.LabDetails.Where(p => p.Id == labId).FirstOrDefaultAsync();
+                return GetLabDetailTransfer(labDetail);
             }
         }
 
@@ -142,7 +142,7 @@ namespace NET6Data
             {
                 // The projection runs inside the query, and ToList must complete before the
                 // context is disposed at the end of the using block.
-                var transfer = qcData3Entities.ControlStrips.Select(p => new Transfer.ControlStripTransfer
+                return qcData3Entities.ControlStrips.Select(p => new Transfer.ControlStripTransfer
                 {
                     Id = p.Id,
                     Aim = p.Aim,
@@ -157,7 +157,6 @@ namespace NET6Data
                     Reference = p.Reference,
                     ReversOffsets = p.ReversOffsets
                 }).ToList();
-                return transfer;
             }
         }
 
@@ -165,7 +164,7 @@ namespace NET6Data
         {
             using (var qcData3Entities = Data.GetEntity())
             {
-                var transfer = qcData3Entities.ControlStripVariants.Select(p => new Transfer.ControlStripVariantTransfer
+                return qcData3Entities.ControlStripVariants.Select(p => new Transfer.ControlStripVariantTransfer
                 {
                     Id = p.Id,
                     ControlStripId = p.ControlStripId,
@@ -173,7 +172,6 @@ namespace NET6Data
                     Index = p.Index,
                     Name = p.Name
                 }).ToList();
-                return transfer;
             }
         }
 
@@ -181,7 +179,7 @@ namespace NET6Data
         {
             using (var qcData3Entities = Data.GetEntity())
             {
-                var transfer = qcData3Entities.ControlStripSteps.Select(p => new Transfer.ControlStripStepTransfer
+                return qcData3Entities.ControlStripSteps.Select(p => new Transfer.ControlStripStepTransfer
                 {
                     Id = p.Id,
                     ControlStripId = p.ControlStripId,
@@ -190,7 +188,6 @@ namespace NET6Data
                     StepName = p.StepName,
                     ProcessName = p.ProcessName
                 }).ToList();
-                return transfer;
             }
         }
 
@@ -198,7 +195,7 @@ namespace NET6Data
         {
             using (var qcData3Entities = Data.GetEntity())
             {
-                var transfer = qcData3Entities.ControlStripInputs.Select(p => new Transfer.ControlStripInputTransfer
+                return qcData3Entities.ControlStripInputs.Select(p => new Transfer.ControlStripInputTransfer
                 {
                     Id = p.Id,
                     ControlStripId = p.ControlStripId,
@@ -211,7 +208,6 @@ namespace NET6Data
                     Step = (byte)p.Step,
                     StepName = p.StepName
                 }).ToList();
-                return transfer;
             }
         }
 
@@ -219,7 +215,7 @@ namespace NET6Data
         {
             using (var qcData3Entities = Data.GetEntity())
             {
-                var transfer = qcData3Entities.ControlStripResults.Select(p => new Transfer.ControlStripResultTransfer
+                return qcData3Entities.ControlStripResults.Select(p => new Transfer.ControlStripResultTransfer
                 {
                     Id = p.Id,
                     ControlStripId = p.ControlStripId,
@@ -232,7 +228,6 @@ namespace NET6Data
                     Step = p.Step,
                     Parameter = p.Parameter
                 }).ToList();
-                return transfer;
             }
         }
 
@@ -240,7 +235,7 @@ namespace NET6Data
         {
             using (var qcData3Entities = Data.GetEntity())
             {
-                var transfer = qcData3Entities.ControlStripLimits.Select(p => new Transfer.ControlStripLimitTransfer
+                return qcData3Entities.ControlStripLimits.Select(p => new Transfer.ControlStripLimitTransfer
                 {
                     Id = p.Id,
                     ControlStripId = p.ControlStripId,
@@ -251,7 +246,6 @@ namespace NET6Data
                     UControl = (double?)p.UControl,
                     SpreadLimit = (double?)p.SpreadLimit
                 }).ToList();
-                return transfer;
             }
         }
 
@@ -259,14 +253,13 @@ namespace NET6Data
         {
             using (var qcData3Entities = Data.GetEntity())
             {
-                var ssss = qcData3Entities.SiteDetails.Select(p => new Transfer.SiteDetailTransfer
+                return qcData3Entities.SiteDetails.Select(p => new Transfer.SiteDetailTransfer
                 {
                     Id = p.Id,
                     Name = p.Name,
                     DateTime = p.DateTime,
                     Key = p.Key
                 }).ToList();
-                return ssss;
             }
         }
 
@@ -274,7 +267,7 @@ namespace NET6Data
         {
             using (var qcData3Entities = Data.GetEntity())
             {
-                var s = await qcData3Entities.RefStripsSources.Select(p => new Transfer.RefStripsSourceTransfer
+                return await qcData3Entities.RefStripsSources.Select(p => new Transfer.RefStripsSourceTransfer
                 {
                     Id = p.Id,
                     DateTime = p.DateTime,
@@ -283,7 +276,6 @@ namespace NET6Data
                     Code = p.Code,
                     Average = p.Average
                 }).ToListAsync();
-                return s;
             }
         }
 
@@ -291,7 +283,7 @@ namespace NET6Data
         {
             using (var qcData3Entities = Data.GetEntity())
             {
-                var s = await qcData3Entities.RefOffsetsSources.Select(p => new Transfer.RefOffsetsSourceTransfer
+                return await qcData3Entities.RefOffsetsSources.Select(p => new Transfer.RefOffsetsSourceTransfer
                 {
                     Id = p.Id,
                     DateTime = p.DateTime,
@@ -299,14 +291,13 @@ namespace NET6Data
                     ControlStripVariantId = p.ControlStripVariantId,
                     Code = p.Code
                 }).ToListAsync();
-                return s;
             }
         }
         public async Task<List<Transfer.ReferenceOffsetTransfer>> GetReferenceOffsetTransfers()
         {
             using (var qcData3Entities = Data.GetEntity())
             {
-                var s = await qcData3Entities.ReferenceOffsets.Select(p => new Transfer.ReferenceOffsetTransfer
+                return await qcData3Entities.ReferenceOffsets.Select(p => new Transfer.ReferenceOffsetTransfer
                 {
                     Id = p.Id,
                     RefOffsetsSourceId = p.RefOffsetsSourceId,
@@ -316,7 +307,6 @@ namespace NET6Data
                     Blue = (double?)p.Blue,
                     Density = (double?)p.Density
                 }).ToListAsync();
-                return s;
             }
         }
 
@@ -324,7 +314,7 @@ namespace NET6Data
         {
             using (var qcData3Entities = Data.GetEntity())
             {
-                var s = await qcData3Entities.ReferenceStrips.Select(p => new Transfer.ReferenceStripTransfer
+                return await qcData3Entities.ReferenceStrips.Select(p => new Transfer.ReferenceStripTransfer
                 {
                     Id = p.Id,
                     RefStripsSourceId = p.RefStripsSourceId,
@@ -334,14 +324,13 @@ namespace NET6Data
                     Blue = p.Blue,
                     Density = p.Density
                 }).ToListAsync();
-                return s;
             }
         }
         public async Task<List<Transfer.AdjustmentSourceTransfer>> GetAdjustmentSourceTransfers()
         {
             using (var qcData3Entities = Data.GetEntity())
             {
-                var s = await qcData3Entities.AdjustmentSources.Select(p => new Transfer.AdjustmentSourceTransfer
+                return await qcData3Entities.AdjustmentSources.Select(p => new Transfer.AdjustmentSourceTransfer
                 {
                     Id = p.Id,
                     DateTime = p.DateTime,
@@ -349,7 +338,6 @@ namespace NET6Data
                     Description = p.Description,
                     AdjustName = p.AdjustName
                 }).ToListAsync();
-                return s;
             }
         }
 
@@ -357,7 +345,7 @@ namespace NET6Data
         {
             using (var qcData3Entities = Data.GetEntity())
             {
-                var s = await qcData3Entities.AdjustmentFactors.Select(p => new Transfer.AdjustmentFactorTransfer
+                return await qcData3Entities.AdjustmentFactors.Select(p => new Transfer.AdjustmentFactorTransfer
                 {
                     Id = p.Id,
                     Step = p.Step,
@@ -367,12 +355,10 @@ namespace NET6Data
                     Density = (double?)p.Density,
                     AdjustmentSourceId = p.AdjustmentSourceId
                 }).ToListAsync();
-
-                return s;
             }
         }
 
-        public async Task<IList<Transfer.AimTransfer>> GetAimsTransfers(IList<Guid> missingAimssIds)
+        public async Task<IList<Transfer.AimTransfer>> GetAimsTransfers(IList<Guid> missingAimsIds)
         {
             IList<Transfer.AimTransfer> aimTransfers = new List<Transfer.AimTransfer>();
             using (var qcData3Entities = Data.GetEntity())
@@ -383,7 +369,7 @@ namespace NET6Data
                 var aims = await qcData3Entities.Aims.ToListAsync();
                 foreach (var aim in aims)
                 {
-                    if (missingAimssIds.Contains(aim.AimsSourceId))
+                    if (missingAimsIds.Contains(aim.AimsSourceId))
                     {
                         aimTransfers.Add(new Transfer.AimTransfer
                         {
@@ -430,19 +416,18 @@ namespace NET6Data
                 {
                     // One query runs per id. Ids with no row are skipped, so the result can be
                     // shorter than aimsSourceIDs.
-                    var r = await qcData3Entities.AimsSources.FirstOrDefaultAsync(p => p.Id == aimsSourceID);
-                    if (r != null)
+                    var aimsSource = await qcData3Entities.AimsSources.FirstOrDefaultAsync(p => p.Id == aimsSourceID);
+                    if (aimsSource != null)
                     {
                         // The DateSent stamp is taken per row at mapping time, so rows in one call
                         // can differ slightly.
-                        var m = GetAimsSourceTransfer(r, DateTime.Now);
-                        aimsSources.Add(m);
+                        aimsSources.Add(GetAimsSourceTransfer(aimsSource, DateTime.Now));
                     }
                 }
                 return aimsSources;
             }
         }
-        public async Task<bool> SetAimsDateSent(IList<Guid> missingAimssIds, DateTime dt)
+        public async Task<bool> SetAimsDateSent(IList<Guid> missingAimsIds, DateTime dt)
         {
             using (var qcData3Entities = Data.GetEntity())
             {
@@ -451,7 +436,7 @@ namespace NET6Data
                 var aims = await qcData3Entities.AimsSources.ToListAsync();
                 foreach (var aim in aims)
                 {
-                    if (missingAimssIds.Contains(aim.Id))
+                    if (missingAimsIds.Contains(aim.Id))
                     {
                         aim.DateSent = dt;
                     }
@@ -468,10 +453,10 @@ namespace NET6Data
                 {
                     // One synchronous lookup runs per id. Ids with no row are skipped without
                     // error.
-                    var aims = qcData3Entities.ResultsSources.FirstOrDefault(p => p.Id == id);
-                    if (aims != null)
+                    var resultsSource = qcData3Entities.ResultsSources.FirstOrDefault(p => p.Id == id);
+                    if (resultsSource != null)
                     {
-                        aims.DateSent = dt;
+                        resultsSource.DateSent = dt;
                     }
                 }
                 return await SaveEntityAsync(qcData3Entities);
@@ -497,10 +482,10 @@ namespace NET6Data
             List<Transfer.EquipmentTransfer> eqs = new List<Transfer.EquipmentTransfer>();
             using (var qcData3Entities = Data.GetEntity())
             {
-                foreach (var guid in eqIds)
+                foreach (var eqId in eqIds)
                 {
 
-                    var r = await qcData3Entities.Equipments.Where(p => p.Id == guid)
+                    var equipment = await qcData3Entities.Equipments.Where(p => p.Id == eqId)
                         .Select(p => new Transfer.EquipmentTransfer
                         {
                             Id = p.Id,
@@ -514,7 +499,7 @@ namespace NET6Data
                         }).FirstOrDefaultAsync();
                     // An id with no matching equipment adds a null entry rather than being
                     // skipped. The list therefore always has the same length and order as eqIds.
-                    eqs.Add(r);
+                    eqs.Add(equipment);
                 }
                 return eqs;
             }
@@ -573,12 +558,12 @@ namespace NET6Data
                 List<ResultsSource> results = new List<ResultsSource>();
                 foreach (var resultsSourceId in resultsSourceIds)
                 {
-                    var res = await qcData3Entities.ResultsSources
-                        .Where(p => p.Id == resultsSourceId && p.DateTime > SendData)
+                    var resultsSource = await qcData3Entities.ResultsSources
+                        .Where(p => p.Id == resultsSourceId && p.DateTime > SendDataAfter)
                         .FirstOrDefaultAsync();
-                    if (res != null)
+                    if (resultsSource != null)
                     {
-                        results.Add(res);
+                        results.Add(resultsSource);
                     }
                 }
                 return GetResultsSourceTransfer(results);
@@ -591,10 +576,10 @@ namespace NET6Data
             {
                 // Contains on the id list runs as a single query, so an empty idList returns an
                 // empty list.
-                var rs = await qcData3Entities.Calculations.Where(p => idList.Contains(p.ResultsSourceId)).ToListAsync();
-                if (rs.Any())
+                var calculations = await qcData3Entities.Calculations.Where(p => idList.Contains(p.ResultsSourceId)).ToListAsync();
+                if (calculations.Any())
                 {
-                    return GetCalculationsTransfer(rs);
+                    return GetCalculationsTransfer(calculations);
                 }
                 return new List<Transfer.CalculationTransfer>();
             }
@@ -619,17 +604,17 @@ namespace NET6Data
 
         public async Task<Transfer.ResultsDataTransfer> GetResultsTransfer(Guid labId)
         {
-            Transfer.ResultsDataTransfer p = new Transfer.ResultsDataTransfer();
+            Transfer.ResultsDataTransfer resultsData = new Transfer.ResultsDataTransfer();
             using (var qcData3Entities = Data.GetEntity())
             {
-                var r = await qcData3Entities.LabDetails.Where(p => p.Id == labId).FirstOrDefaultAsync();
-                p.LabName = r.LabName;
-                p.DateSent = r.DateSent;
+                var lab = await qcData3Entities.LabDetails.Where(p => p.Id == labId).FirstOrDefaultAsync();
+                resultsData.LabName = lab.LabName;
+                resultsData.DateSent = lab.DateSent;
                 // Ids of all equipment registered to this lab, whether or not it has results.
-                p.EquipmentIds = await qcData3Entities.Equipments.Where(p => p.LabDetailId == labId).Select(p => p.Id).ToListAsync();
-                // SiteId comes from a second query on the same lab rather than from r.
-                p.SiteId = await qcData3Entities.LabDetails.Where(p => p.Id == labId).Select(p => p.SiteDetailId).FirstOrDefaultAsync();
-                return p;
+                resultsData.EquipmentIds = await qcData3Entities.Equipments.Where(p => p.LabDetailId == labId).Select(p => p.Id).ToListAsync();
+                // SiteId comes from a second query on the same lab rather than from lab.
+                resultsData.SiteId = await qcData3Entities.LabDetails.Where(p => p.Id == labId).Select(p => p.SiteDetailId).FirstOrDefaultAsync();
+                return resultsData;
             }
         }
 
@@ -652,19 +637,19 @@ namespace NET6Data
 
         public async Task<Transfer.AimsDataTransfer> GetAimsTransfer(Guid siteId)
         {
-            Transfer.AimsDataTransfer p = new Transfer.AimsDataTransfer();
+            Transfer.AimsDataTransfer aimsData = new Transfer.AimsDataTransfer();
             using (var qcData3Entities = Data.GetEntity())
             {
-                p.SiteId = siteId;
+                aimsData.SiteId = siteId;
                 // Only ids are returned here; the aims themselves are fetched later by id.
-                p.AimsSourceIds = await qcData3Entities.AimsSources.Where(p => siteId != null && p.SiteDetailId == siteId).Select(p => p.Id).ToListAsync();
-                return p;
+                aimsData.AimsSourceIds = await qcData3Entities.AimsSources.Where(p => siteId != null && p.SiteDetailId == siteId).Select(p => p.Id).ToListAsync();
+                return aimsData;
             }
         }
 
         public async Task<NewResults> GetNewResults(KeyValuePair<Guid, Guid> labId)
         {
-            // This cutoff is taken per call, independently of SendData.
+            // This cutoff is taken per call, independently of SendDataAfter.
             DateTime dt = DateTime.Now.AddYears(-1);
             using (var qcData3Entities = Data.GetEntity())
             {
@@ -713,10 +698,10 @@ namespace NET6Data
             {
                 // Results are selected by their source id, so one source id can bring back several
                 // step rows.
-                var rs = await qcData3Entities.Results.Where(p => idList.Contains(p.ResultsSourceId)).ToListAsync();
-                if (rs.Any())
+                var results = await qcData3Entities.Results.Where(p => idList.Contains(p.ResultsSourceId)).ToListAsync();
+                if (results.Any())
                 {
-                    return GetResultsTransfer(rs);
+                    return GetResultsTransfer(results);
                 }
                 return new List<Transfer.ResultTransfer>();
             }

@@ -23,8 +23,8 @@ public static class ModelBuilderExtensions
                 Description = string.Empty,
                 Reference = 1,
                 Aim = 1,
-                ReversOffsets = (byte)0,
-                Hidden = (byte)0,
+                ReversOffsets = 0,
+                Hidden = 0,
                 Instructions = "Enter the densities of a printer balance print using densitometer or keyboard",
                 Category = "p"
             },
@@ -38,8 +38,8 @@ public static class ModelBuilderExtensions
                 Description = string.Empty,
                 Reference = 1,
                 Aim = 1,
-                ReversOffsets = (byte)0,
-                Hidden = (byte)0,
+                ReversOffsets = 0,
+                Hidden = 0,
                 Instructions = string.Empty,
                 Category = string.Empty
             });
