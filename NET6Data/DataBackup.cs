@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.Intrinsics.Arm;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -19,8 +18,8 @@ namespace NET6Data
         /// <summary>
         /// Handler signature for progress reports. The percentage runs from 0 to 100 across BackUp.
         /// </summary>
-        public delegate void Progess(object sender, BackupProgress progress);
-        public event Progess progress;
+        public delegate void Progress(object sender, BackupProgress progress);
+        public event Progress progress;
         private readonly string _source;
         private readonly string _dest;
         private QCDataEntities qcData3EntitiesSource;
@@ -42,11 +41,11 @@ namespace NET6Data
             _source = null;
             _dest = dest;
         }
-        private QCDataEntities GetQCData3Entities1(string file)
+        private QCDataEntities GetSourceEntities(string file)
         {
             return new QCDataEntities(file);
         }
-        private QCDataEntities GetmainEntities(string file)
+        private QCDataEntities GetDestEntities(string file)
         {
             return new QCDataEntities(file);
         }
@@ -60,7 +59,7 @@ namespace NET6Data
             try
             {
                 qcData3EntitiesDest?.Dispose();
-                qcData3EntitiesDest = GetmainEntities(_dest);
+                qcData3EntitiesDest = GetDestEntities(_dest);
             }
             catch (System.Exception)
             {
@@ -116,10 +115,10 @@ namespace NET6Data
                 if (_source != null)
                 {
                     qcData3EntitiesSource?.Dispose();
-                    qcData3EntitiesSource = GetQCData3Entities1(_source);
+                    qcData3EntitiesSource = GetSourceEntities(_source);
                 }
                 qcData3EntitiesDest?.Dispose();
-                qcData3EntitiesDest = GetmainEntities(_dest);
+                qcData3EntitiesDest = GetDestEntities(_dest);
             }
             catch (System.Exception)
             {
@@ -259,7 +258,7 @@ namespace NET6Data
         {
             using var transaction = qcData3EntitiesDest.Database.BeginTransaction();
 
-            await BackupProcesNamesAsync();
+            await BackupProcessNamesAsync();
             await BackupProcessesAsync();
             await BackupCsAsync();
             await BackupCsVariantsAsync();
@@ -283,7 +282,7 @@ namespace NET6Data
         {
             using var transaction = qcData3EntitiesDest.Database.BeginTransaction();
 
-            await BackupSitebDetailsAsync();
+            await BackupSiteDetailsAsync();
             await BackupLabDetailsAsync();
 
             if (await SaveAsync())
@@ -415,26 +414,26 @@ namespace NET6Data
                 // One destination query runs per source row, so the time grows with the row count.
                 // An Id added earlier in this same pass would not be found, because the lookup
                 // goes to the database and not to the tracker.
-                var controlStripInput = await qcData3EntitiesDest.ControlStrips.FirstOrDefaultAsync(p => p.Id == controlStrip.Id);
-                if (controlStripInput == null)
+                var destStrip = await qcData3EntitiesDest.ControlStrips.FirstOrDefaultAsync(p => p.Id == controlStrip.Id);
+                if (destStrip == null)
                 {
-                    controlStripInput = new ControlStrip();
+                    destStrip = new ControlStrip();
                     // The source Id is kept so that rows in later tables still point to the right
                     // parent.
-                    controlStripInput.Id = controlStrip.Id;
-                    qcData3EntitiesDest.ControlStrips.Add(controlStripInput);
+                    destStrip.Id = controlStrip.Id;
+                    qcData3EntitiesDest.ControlStrips.Add(destStrip);
                 }
-                controlStripInput.Name = controlStrip.Name;
-                controlStripInput.Description = controlStrip.Description;
-                controlStripInput.Aim = controlStrip.Aim;
-                controlStripInput.Category = controlStrip.Category;
-                controlStripInput.Reference = controlStrip.Reference;
-                controlStripInput.Index = controlStrip.Index;
-                controlStripInput.Hidden = controlStrip.Hidden;
-                controlStripInput.Manufacturer = controlStrip.Manufacturer;
-                controlStripInput.NPR = controlStrip.NPR;
-                controlStripInput.Instructions = controlStrip.Instructions;
-                controlStripInput.ReversOffsets = controlStrip.ReversOffsets;
+                destStrip.Name = controlStrip.Name;
+                destStrip.Description = controlStrip.Description;
+                destStrip.Aim = controlStrip.Aim;
+                destStrip.Category = controlStrip.Category;
+                destStrip.Reference = controlStrip.Reference;
+                destStrip.Index = controlStrip.Index;
+                destStrip.Hidden = controlStrip.Hidden;
+                destStrip.Manufacturer = controlStrip.Manufacturer;
+                destStrip.NPR = controlStrip.NPR;
+                destStrip.Instructions = controlStrip.Instructions;
+                destStrip.ReversOffsets = controlStrip.ReversOffsets;
             }
         }
 
@@ -509,7 +508,7 @@ namespace NET6Data
         /// <summary>
         /// Process names go first because processes refer to them through ProcessNameId.
         /// </summary>
-        private async Task BackupProcesNamesAsync()
+        private async Task BackupProcessNamesAsync()
         {
             var processNames = qcData3EntitiesSource.ProcessNames;
             foreach (var process in processNames)
@@ -530,16 +529,16 @@ namespace NET6Data
             var processes = qcData3EntitiesSource.Processes;
             foreach (var process in processes)
             {
-                var processInput = await qcData3EntitiesDest.Processes.FirstOrDefaultAsync(p => p.Id == process.Id);
-                if (processInput == null)
+                var destProcess = await qcData3EntitiesDest.Processes.FirstOrDefaultAsync(p => p.Id == process.Id);
+                if (destProcess == null)
                 {
-                    processInput = new Process();
-                    processInput.Id = process.Id;
-                    qcData3EntitiesDest.Processes.Add(processInput);
+                    destProcess = new Process();
+                    destProcess.Id = process.Id;
+                    qcData3EntitiesDest.Processes.Add(destProcess);
                 }
-                processInput.DateTime = process.DateTime;
-                processInput.Description = process.Description;
-                processInput.ProcessNameId = process.ProcessNameId;
+                destProcess.DateTime = process.DateTime;
+                destProcess.Description = process.Description;
+                destProcess.ProcessNameId = process.ProcessNameId;
             }
         }
         private async Task BackupCsStepsAsync()
@@ -632,28 +631,28 @@ namespace NET6Data
         /// </summary>
         private async Task BackupAimsSourcesAsync()
         {
-            var AimsSources = qcData3EntitiesSource.AimsSources;
-            foreach (var adjustmentFactor in AimsSources)
+            var aimsSources = qcData3EntitiesSource.AimsSources;
+            foreach (var aimsSource in aimsSources)
             {
-                var s = await qcData3EntitiesDest.AimsSources.FirstOrDefaultAsync(p => p.Id == adjustmentFactor.Id);
+                var s = await qcData3EntitiesDest.AimsSources.FirstOrDefaultAsync(p => p.Id == aimsSource.Id);
                 if (s == null)
                 {
                     s = new AimsSource();
-                    s.Id = adjustmentFactor.Id;
+                    s.Id = aimsSource.Id;
                     qcData3EntitiesDest.AimsSources.Add(s);
                 }
-                s.ControlStripId = adjustmentFactor.ControlStripId;
-                s.ControlStripVariantId = adjustmentFactor.ControlStripVariantId;
-                s.AdjustmentSourceId = adjustmentFactor.AdjustmentSourceId;
-                s.Aim = adjustmentFactor.Aim;
-                s.Code = adjustmentFactor.Code;
-                s.Comment = adjustmentFactor.Comment;
-                s.DateTime = adjustmentFactor.DateTime;
-                s.ExpiryDate = adjustmentFactor.ExpiryDate;
-                s.SiteDetailId = adjustmentFactor.SiteDetailId;
-                s.DateSent = adjustmentFactor.DateSent;
-                s.RefOffsetsSourceId = adjustmentFactor.RefOffsetsSourceId;
-                s.RefStripsSourceId = adjustmentFactor.RefStripsSourceId;
+                s.ControlStripId = aimsSource.ControlStripId;
+                s.ControlStripVariantId = aimsSource.ControlStripVariantId;
+                s.AdjustmentSourceId = aimsSource.AdjustmentSourceId;
+                s.Aim = aimsSource.Aim;
+                s.Code = aimsSource.Code;
+                s.Comment = aimsSource.Comment;
+                s.DateTime = aimsSource.DateTime;
+                s.ExpiryDate = aimsSource.ExpiryDate;
+                s.SiteDetailId = aimsSource.SiteDetailId;
+                s.DateSent = aimsSource.DateSent;
+                s.RefOffsetsSourceId = aimsSource.RefOffsetsSourceId;
+                s.RefStripsSourceId = aimsSource.RefStripsSourceId;
             }
         }
         /// <summary>
@@ -662,29 +661,29 @@ namespace NET6Data
         /// </summary>
         private async Task BackupAimsAsync()
         {
-            var AimsSources = qcData3EntitiesSource.Aims;
-            foreach (var adjustmentFactor in AimsSources)
+            var aims = qcData3EntitiesSource.Aims;
+            foreach (var aim in aims)
             {
-                var s = await qcData3EntitiesDest.Aims.FirstOrDefaultAsync(p => p.Id == adjustmentFactor.Id);
+                var s = await qcData3EntitiesDest.Aims.FirstOrDefaultAsync(p => p.Id == aim.Id);
                 if (s == null)
                 {
                     s = new Aim();
-                    s.Id = adjustmentFactor.Id;
+                    s.Id = aim.Id;
                     qcData3EntitiesDest.Aims.Add(s);
                 }
-                s.Blue = adjustmentFactor.Blue;
-                s.AimsSourceId = adjustmentFactor.AimsSourceId;
-                s.Chemistry = adjustmentFactor.Chemistry;
-                s.Density = adjustmentFactor.Density;
-                s.Green = adjustmentFactor.Green;
-                s.Red = adjustmentFactor.Red;
-                s.Step = adjustmentFactor.Step;
+                s.Blue = aim.Blue;
+                s.AimsSourceId = aim.AimsSourceId;
+                s.Chemistry = aim.Chemistry;
+                s.Density = aim.Density;
+                s.Green = aim.Green;
+                s.Red = aim.Red;
+                s.Step = aim.Step;
             }
         }
         private async Task BackupRefStripsSourcesAsync()
         {
-            var RefStripsSources = qcData3EntitiesSource.RefStripsSources;
-            foreach (var refStripsSource in RefStripsSources)
+            var refStripsSources = qcData3EntitiesSource.RefStripsSources;
+            foreach (var refStripsSource in refStripsSources)
             {
                 var s = await qcData3EntitiesDest.RefStripsSources.FirstOrDefaultAsync(p => p.Id == refStripsSource.Id);
                 if (s == null)
@@ -703,40 +702,40 @@ namespace NET6Data
         }
         private async Task BackupRefOffsetsSourcesAsync()
         {
-            var RefOffsetsSources = qcData3EntitiesSource.RefOffsetsSources;
-            foreach (var refStripsSource in RefOffsetsSources)
+            var refOffsetsSources = qcData3EntitiesSource.RefOffsetsSources;
+            foreach (var refOffsetsSource in refOffsetsSources)
             {
-                var s = await qcData3EntitiesDest.RefOffsetsSources.FirstOrDefaultAsync(p => p.Id == refStripsSource.Id);
+                var s = await qcData3EntitiesDest.RefOffsetsSources.FirstOrDefaultAsync(p => p.Id == refOffsetsSource.Id);
                 if (s == null)
                 {
                     s = new RefOffsetsSource();
-                    s.Id = refStripsSource.Id;
+                    s.Id = refOffsetsSource.Id;
                     qcData3EntitiesDest.RefOffsetsSources.Add(s);
                 }
-                s.Code = refStripsSource.Code;
-                s.ControlStripId = refStripsSource.ControlStripId;
-                s.DateTime = refStripsSource.DateTime;
-                s.ControlStripVariantId = refStripsSource.ControlStripVariantId;
+                s.Code = refOffsetsSource.Code;
+                s.ControlStripId = refOffsetsSource.ControlStripId;
+                s.DateTime = refOffsetsSource.DateTime;
+                s.ControlStripVariantId = refOffsetsSource.ControlStripVariantId;
             }
         }
         private async Task BackupReferenceOffsetsAsync()
         {
-            var ReferenceOffsets = qcData3EntitiesSource.ReferenceOffsets;
-            foreach (var refStripsSource in ReferenceOffsets)
+            var referenceOffsets = qcData3EntitiesSource.ReferenceOffsets;
+            foreach (var referenceOffset in referenceOffsets)
             {
-                var s = await qcData3EntitiesDest.ReferenceOffsets.FirstOrDefaultAsync(p => p.Id == refStripsSource.Id);
+                var s = await qcData3EntitiesDest.ReferenceOffsets.FirstOrDefaultAsync(p => p.Id == referenceOffset.Id);
                 if (s == null)
                 {
                     s = new ReferenceOffset();
-                    s.Id = refStripsSource.Id;
+                    s.Id = referenceOffset.Id;
                     qcData3EntitiesDest.ReferenceOffsets.Add(s);
                 }
-                s.Blue = refStripsSource.Blue;
-                s.Density = refStripsSource.Density;
-                s.Green = refStripsSource.Green;
-                s.Red = refStripsSource.Red;
-                s.Step = refStripsSource.Step;
-                s.RefOffsetsSourceId = refStripsSource.RefOffsetsSourceId;
+                s.Blue = referenceOffset.Blue;
+                s.Density = referenceOffset.Density;
+                s.Green = referenceOffset.Green;
+                s.Red = referenceOffset.Red;
+                s.Step = referenceOffset.Step;
+                s.RefOffsetsSourceId = referenceOffset.RefOffsetsSourceId;
             }
         }
         /// <summary>
@@ -745,43 +744,43 @@ namespace NET6Data
         /// </summary>
         private async Task BackupReferenceStripsAsync()
         {
-            var ReferenceStrips = qcData3EntitiesSource.ReferenceStrips;
-            foreach (var refStripsSource in ReferenceStrips)
+            var referenceStrips = qcData3EntitiesSource.ReferenceStrips;
+            foreach (var referenceStrip in referenceStrips)
             {
-                var s = await qcData3EntitiesDest.ReferenceStrips.FirstOrDefaultAsync(p => p.Id == refStripsSource.Id);
+                var s = await qcData3EntitiesDest.ReferenceStrips.FirstOrDefaultAsync(p => p.Id == referenceStrip.Id);
                 if (s == null)
                 {
                     s = new ReferenceStrip();
-                    s.Id = refStripsSource.Id;
+                    s.Id = referenceStrip.Id;
                     qcData3EntitiesDest.ReferenceStrips.Add(s);
                 }
-                s.Blue = refStripsSource.Blue;
-                s.Density = refStripsSource.Density;
-                s.Green = refStripsSource.Green;
-                s.Red = refStripsSource.Red;
-                s.Step = refStripsSource.Step;
-                s.RefStripsSourceId = refStripsSource.RefStripsSourceId;
+                s.Blue = referenceStrip.Blue;
+                s.Density = referenceStrip.Density;
+                s.Green = referenceStrip.Green;
+                s.Red = referenceStrip.Red;
+                s.Step = referenceStrip.Step;
+                s.RefStripsSourceId = referenceStrip.RefStripsSourceId;
             }
         }
         /// <summary>
         /// Site details are copied before lab details because a LabDetail refers to one through
         /// SiteDetailId.
         /// </summary>
-        private async Task BackupSitebDetailsAsync()
+        private async Task BackupSiteDetailsAsync()
         {
-            var labDetails = qcData3EntitiesSource.SiteDetails;
-            foreach (var labDetail in labDetails)
+            var siteDetails = qcData3EntitiesSource.SiteDetails;
+            foreach (var siteDetail in siteDetails)
             {
-                var lab = await qcData3EntitiesDest.SiteDetails.FirstOrDefaultAsync(p => p.Id == labDetail.Id);
-                if (lab == null)
+                var site = await qcData3EntitiesDest.SiteDetails.FirstOrDefaultAsync(p => p.Id == siteDetail.Id);
+                if (site == null)
                 {
-                    lab = new SiteDetail();
-                    lab.Id = labDetail.Id;
-                    qcData3EntitiesDest.SiteDetails.Add(lab);
+                    site = new SiteDetail();
+                    site.Id = siteDetail.Id;
+                    qcData3EntitiesDest.SiteDetails.Add(site);
                 }
-                lab.DateTime = labDetail.DateTime;
-                lab.Key = labDetail.Key;
-                lab.Name = labDetail.Name;
+                site.DateTime = siteDetail.DateTime;
+                site.Key = siteDetail.Key;
+                site.Name = siteDetail.Name;
             }
         }
         private async Task BackupLabDetailsAsync()
@@ -878,21 +877,21 @@ namespace NET6Data
         private async Task BackupResultsAsync()
         {
             var results = qcData3EntitiesSource.Results;
-            foreach (var resultsSource in results)
+            foreach (var sourceResult in results)
             {
-                var result = await qcData3EntitiesDest.Results.FirstOrDefaultAsync(p => p.Id == resultsSource.Id);
+                var result = await qcData3EntitiesDest.Results.FirstOrDefaultAsync(p => p.Id == sourceResult.Id);
                 if (result == null)
                 {
                     result = new Result();
-                    result.Id = resultsSource.Id;
+                    result.Id = sourceResult.Id;
                     qcData3EntitiesDest.Results.Add(result);
                 }
-                result.RBlue = resultsSource.RBlue;
-                result.RDensity = resultsSource.RDensity;
-                result.RGreen = resultsSource.RGreen;
-                result.RRed = resultsSource.RRed;
-                result.Step = resultsSource.Step;
-                result.ResultsSourceId = resultsSource.ResultsSourceId;
+                result.RBlue = sourceResult.RBlue;
+                result.RDensity = sourceResult.RDensity;
+                result.RGreen = sourceResult.RGreen;
+                result.RRed = sourceResult.RRed;
+                result.Step = sourceResult.Step;
+                result.ResultsSourceId = sourceResult.ResultsSourceId;
             }
         }
         private async Task BackupCalculationsAsync()

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace NET6Data;
 
-// --- Densitometer ---
 public class Densitometer
 {
     [Column(TypeName = "UNIQUEIDENTIFIER")]

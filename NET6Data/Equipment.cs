@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace NET6Data;
 
-// --- Equipment ---
 public class Equipment
 {
     [Column(TypeName = "UNIQUEIDENTIFIER")]

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace NET6Data;
 
-// --- LabDetail ---
 public class LabDetail
 {
     [Column(TypeName = "UNIQUEIDENTIFIER")]

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace NET6Data;
 
-// --- Process ---
 public class Process
 {
     [Column(TypeName = "UNIQUEIDENTIFIER")]

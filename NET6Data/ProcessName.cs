@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace NET6Data;
 
-// --- ProcessName ---
 public class ProcessName
 {
     [Column(TypeName = "UNIQUEIDENTIFIER")]

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace NET6Data;
 
-// --- RefOffsetsSource ---
 public class RefOffsetsSource
 {
     [Column(TypeName = "UNIQUEIDENTIFIER")]

@@ -13,18 +13,18 @@ public static class ReferenceAdjustments
         }
         // A null or Guid.Empty id both create a new source, so an unsaved default id never reaches
         // the update lookup.
-        var nrefOffsetId = adjustId is null || adjustId == Guid.Empty ? await AddAdjustsSource(qcData3Entities, controlStripId, adjustName, description, dateTime) 
+        var adjustSourceId = adjustId is null || adjustId == Guid.Empty ? await AddAdjustsSource(qcData3Entities, controlStripId, adjustName, description, dateTime) 
             : await UpdateAdjustsSource(qcData3Entities, adjustId.Value, controlStripId, adjustName, description, dateTime);
         // Steps are written only after the source id is known, so each factor row points at the
         // new or existing source.
-        await AddOrUpdateAdjusts(qcData3Entities, nrefOffsetId, referenceAdjustReading);
-        return nrefOffsetId;
+        await AddOrUpdateAdjusts(qcData3Entities, adjustSourceId, referenceAdjustReading);
+        return adjustSourceId;
     }
 
-    private static async Task<Guid> AddAdjustsSource(QCDataEntities qratOffsetEntity, Guid controlStripId, string adjustName,
+    private static async Task<Guid> AddAdjustsSource(QCDataEntities qcDataEntities, Guid controlStripId, string adjustName,
         string description, DateTime dateTime)
     {
-        var refOffset = new AdjustmentSource()
+        var adjustSource = new AdjustmentSource()
         {
             Id = Guid.NewGuid(),
             ControlStripId = controlStripId,
@@ -33,55 +33,55 @@ public static class ReferenceAdjustments
             DateTime = dateTime
         };
         // AddAsync only tracks the entity; nothing is written until the caller saves the context.
-        await qratOffsetEntity.AdjustmentSources.AddAsync(refOffset);
-        return refOffset.Id;
+        await qcDataEntities.AdjustmentSources.AddAsync(adjustSource);
+        return adjustSource.Id;
     }
-    private static async Task<Guid> UpdateAdjustsSource(QCDataEntities qratOffsetEntity, Guid id,  Guid controlStripId, string adjustName,
+    private static async Task<Guid> UpdateAdjustsSource(QCDataEntities qcDataEntities, Guid id,  Guid controlStripId, string adjustName,
         string description, DateTime dateTime)
     {
         // Throws when the id is not found, leaving any earlier tracked changes unsaved but still
         // in the context.
-        var refOffset = await qratOffsetEntity.AdjustmentSources.FirstOrDefaultAsync(p => p.Id == id) ?? throw new Exception("Invalid id"); 
-        refOffset.ControlStripId = controlStripId;
-        refOffset.AdjustName = adjustName;
-        refOffset.Description = description;
-        refOffset.DateTime = dateTime;
-        return refOffset.Id;
+        var adjustSource = await qcDataEntities.AdjustmentSources.FirstOrDefaultAsync(p => p.Id == id) ?? throw new Exception("Invalid id"); 
+        adjustSource.ControlStripId = controlStripId;
+        adjustSource.AdjustName = adjustName;
+        adjustSource.Description = description;
+        adjustSource.DateTime = dateTime;
+        return adjustSource.Id;
     }
 
     /// <summary>
     /// Upserts one factor per step: an existing row with the same source and step is overwritten,
     /// otherwise one is added.
     /// </summary>
-    private static async Task AddOrUpdateAdjusts(QCDataEntities qcData3Entities, Guid adjustSourceId, IList<DensityReading> referenceOffsetsReading)
+    private static async Task AddOrUpdateAdjusts(QCDataEntities qcData3Entities, Guid adjustSourceId, IList<DensityReading> referenceAdjustReading)
     {
-        foreach (var densityReading in referenceOffsetsReading)
+        foreach (var densityReading in referenceAdjustReading)
         {
             // The query reads the database, not rows added earlier in this loop, so two readings
             // with the same step both insert a row.
-            var refOffset = await qcData3Entities.AdjustmentFactors.FirstOrDefaultAsync(p => 
+            var adjustFactor = await qcData3Entities.AdjustmentFactors.FirstOrDefaultAsync(p => 
                 p.AdjustmentSourceId == adjustSourceId && p.Step == densityReading.Step);
-            if (refOffset == null)
+            if (adjustFactor == null)
             {
-                refOffset = new AdjustmentFactor
+                adjustFactor = new AdjustmentFactor
                 {
                     Id = Guid.NewGuid(),
                     AdjustmentSourceId = adjustSourceId,
                     Step = densityReading.Step
                 };
-                qcData3Entities.AdjustmentFactors.Add(refOffset);
+                qcData3Entities.AdjustmentFactors.Add(adjustFactor);
             }
             // Runs for new and existing rows alike, so all four channel values always come from
             // the reading.
-            UpdateAdjust(refOffset, densityReading);
+            UpdateAdjust(adjustFactor, densityReading);
         }
     }
 
-    private static void UpdateAdjust(AdjustmentFactor refOffset, DensityReading densityReading)
+    private static void UpdateAdjust(AdjustmentFactor adjustFactor, DensityReading densityReading)
     {
-        refOffset.Blue = densityReading.BDensityValue;
-        refOffset.Green = densityReading.GDensityValue;
-        refOffset.Red = densityReading.RDensityValue;
-        refOffset.Density = densityReading.DDensityValue;
+        adjustFactor.Blue = densityReading.BDensityValue;
+        adjustFactor.Green = densityReading.GDensityValue;
+        adjustFactor.Red = densityReading.RDensityValue;
+        adjustFactor.Density = densityReading.DDensityValue;
     }
 }

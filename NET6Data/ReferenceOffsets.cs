@@ -13,10 +13,10 @@ public static class ReferenceOffsets
         }
         // Unlike adjustments, only null creates a new source; Guid.Empty goes to the update lookup
         // and throws.
-        var nrefOffsetId = refOffsetId is null ? await AddRefOffsetsSource(qcData3Entities, controlStripId, variantId, code, dateTime) 
+        var refOffsetSourceId = refOffsetId is null ? await AddRefOffsetsSource(qcData3Entities, controlStripId, variantId, code, dateTime) 
             : await UpdateRefOffsetsSource(qcData3Entities, refOffsetId.Value, controlStripId, variantId, code, dateTime);
-        await AddOrUpdateRefOffsets(qcData3Entities, nrefOffsetId, referenceOffsetsReading);
-        return nrefOffsetId;
+        await AddOrUpdateRefOffsets(qcData3Entities, refOffsetSourceId, referenceOffsetsReading);
+        return refOffsetSourceId;
     }
 
     private static async Task<Guid> AddRefOffsetsSource(QCDataEntities qcDataEntities, Guid controlStripId, Guid? variantId,

@@ -7,7 +7,7 @@ namespace NET6Data;
 /// </summary>
 public static class ReferenceStripUpdate
 {
-    public static async Task<Guid?> AddOrUpdateRefStrips(QCDataEntities qcData3Entities, Guid? refStriptId, IList<DensityReading>? referenceStripReading,
+    public static async Task<Guid?> AddOrUpdateRefStrips(QCDataEntities qcData3Entities, Guid? refStripId, IList<DensityReading>? referenceStripReading,
         Guid controlStripId, string code, DateTime dateTime)
     {
         // A null reading list changes nothing and returns null; an empty list still creates or
@@ -16,8 +16,8 @@ public static class ReferenceStripUpdate
             return null;
         // Densitometer and Average are always passed as null here, so updating clears any stored
         // values.
-        Guid refStripsSourceId = refStriptId is null ? await AddRefStripsSource(qcData3Entities, controlStripId,null, code, dateTime, null) 
-            : await UpdateRefStripsSource(qcData3Entities, refStriptId.Value, controlStripId, null, code, dateTime, null);
+        Guid refStripsSourceId = refStripId is null ? await AddRefStripsSource(qcData3Entities, controlStripId,null, code, dateTime, null) 
+            : await UpdateRefStripsSource(qcData3Entities, refStripId.Value, controlStripId, null, code, dateTime, null);
         await AddUpdateReferenceStrips(qcData3Entities, referenceStripReading, refStripsSourceId);
         return refStripsSourceId;
     }
