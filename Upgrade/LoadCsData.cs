@@ -82,8 +82,8 @@ namespace Upgrade
             qcDb.ControlStripLimits.RemoveRange(limits);
             List<ControlStripInput> inputs = [.. qcDb.ControlStripInputs];
             qcDb.ControlStripInputs.RemoveRange(inputs);
-            List<ControlStripResult> result = [.. qcDb.ControlStripResults];
-            qcDb.ControlStripResults.RemoveRange(result);
+            List<ControlStripResult> results = [.. qcDb.ControlStripResults];
+            qcDb.ControlStripResults.RemoveRange(results);
             List<ControlStrip> controlStrips = [.. qcDb.ControlStrips];
             qcDb.ControlStrips.RemoveRange(controlStrips);
             qcDb.SaveChanges();
@@ -282,8 +282,7 @@ namespace Upgrade
         {
             if (qcData3Entities.ChangeTracker.HasChanges())
             {
-                var changes = qcData3Entities.ChangeTracker.Entries().Where(p => p.State != EntityState.Unchanged).Count();
-                return changes;
+                return qcData3Entities.ChangeTracker.Entries().Where(p => p.State != EntityState.Unchanged).Count();
             }
             return 0;
         }
@@ -291,26 +290,26 @@ namespace Upgrade
         private static async Task<int> AddControlStripVariantsAsync(IList<ControlStripVariantTransfer> controlstripVariants, List<Guid> csIds, QCDataEntities qcData3Entities)
         {
             int count = 0;
-            foreach (ControlStripVariantTransfer serverControlstrip in controlstripVariants)
+            foreach (ControlStripVariantTransfer serverVariant in controlstripVariants)
             {
-                if (!csIds.Contains(serverControlstrip.ControlStripId))
+                if (!csIds.Contains(serverVariant.ControlStripId))
                     continue;
                 // Variants are keyed by ControlStripId plus Index. The server Id is taken only by a
                 // new row, since an existing row's key cannot change.
-                var localControlstrip = await qcData3Entities.ControlStripVariants.Where(p => p.ControlStripId == serverControlstrip.ControlStripId && p.Index == serverControlstrip.Index).FirstOrDefaultAsync();
-                if (localControlstrip == null)
+                var localVariant = await qcData3Entities.ControlStripVariants.Where(p => p.ControlStripId == serverVariant.ControlStripId && p.Index == serverVariant.Index).FirstOrDefaultAsync();
+                if (localVariant == null)
                 {
-                    localControlstrip = new ControlStripVariant
+                    localVariant = new ControlStripVariant
                     {
-                        Id = serverControlstrip.Id,
-                        ControlStripId = serverControlstrip.ControlStripId,
-                        Index = serverControlstrip.Index,
+                        Id = serverVariant.Id,
+                        ControlStripId = serverVariant.ControlStripId,
+                        Index = serverVariant.Index,
                     };
-                    qcData3Entities.ControlStripVariants.Add(localControlstrip);
+                    qcData3Entities.ControlStripVariants.Add(localVariant);
                     count++;
                 }
-                localControlstrip.Name = serverControlstrip.Name;
-                localControlstrip.Sort = serverControlstrip.Sort;
+                localVariant.Name = serverVariant.Name;
+                localVariant.Sort = serverVariant.Sort;
             }
                 return count;
         }
@@ -322,7 +321,7 @@ namespace Upgrade
             {
                 if (!csIds.Contains(input.ControlStripId))
                     continue;
-                // Inputs are keyed by ControlStripId plus Step. Step is narrowed to short when a
+                // Inputs are keyed by ControlStripId plus Step. Step is widened to short when a
                 // new row is created.
                 var localProcessInput = await qcData3Entities.ControlStripInputs.FirstOrDefaultAsync(p => p.ControlStripId == input.ControlStripId && p.Step == input.Step);
                 if (localProcessInput == null)
@@ -330,7 +329,7 @@ namespace Upgrade
                     localProcessInput = new ControlStripInput
                     {
                         ControlStripId = input.ControlStripId,
-                        Step = (short)input.Step,
+                        Step = input.Step,
                         Id = input.Id
                     };
                     qcData3Entities.ControlStripInputs.Add(localProcessInput);
@@ -373,7 +372,7 @@ namespace Upgrade
                 localProcessOutput.Green = output.Green;
                 localProcessOutput.Red = output.Red;
                 localProcessOutput.Density = output.Density;
-                localProcessOutput.Step = (short)output.Step;
+                localProcessOutput.Step = output.Step;
 
                 localProcessOutput.Parameter = output.Parameter;
                 localProcessOutput.DisplayOrder = output.DisplayOrder;
@@ -397,7 +396,7 @@ namespace Upgrade
                     localProcessLimit = new ControlStripLimit();
                     localProcessLimit.Id = processLimit.Id;
                     localProcessLimit.ControlStripId = processLimit.ControlStripId;
-                    localProcessLimit.Step = (short)processLimit.Step;
+                    localProcessLimit.Step = processLimit.Step;
                     qcData3Entities.ControlStripLimits.Add(localProcessLimit);
                     count++;
                 }
@@ -409,7 +408,7 @@ namespace Upgrade
                 localProcessLimit.UAction = processLimit.UAction == 0 ? null : (decimal?)(processLimit.UAction / divider);
                 localProcessLimit.UControl = processLimit.UControl == 0 ? null : (decimal?)(processLimit.UControl / divider);
                 localProcessLimit.SpreadLimit = processLimit.SpreadLimit == 0 ? null : (decimal?)(processLimit.SpreadLimit / divider);
-                localProcessLimit.Step = (short)processLimit.Step;
+                localProcessLimit.Step = processLimit.Step;
             }
                 return count;
         }
