@@ -20,7 +20,7 @@ namespace DensitometerInput
         public delegate void DataRecDelegate(object sender, string rawData);
         public event DataRecDelegate? DataInReceived;
 
-        private static double offset = 0;
+        private static double testPaperFragment = 0;
 
         public void TestPaperInvert()
         {
@@ -45,7 +45,7 @@ namespace DensitometerInput
             OnDataReceived(sb.ToString());
         }
 
-        public void TestPaper1()
+        public void TestPaperLines()
         {
             StringBuilder sb = new ();
             sb.AppendLine("C222");
@@ -114,20 +114,20 @@ namespace DensitometerInput
         public void TestPaper()
         {
             StringBuilder sb = new();
-            if (offset == 0)
+            if (testPaperFragment == 0)
             {
                 sb.Append("C1.");
-                offset +=1;
+                testPaperFragment +=1;
             }
-            else if (offset == 1)
+            else if (testPaperFragment == 1)
             {
                 sb.Append("69 M1.65");
-                offset +=1;
+                testPaperFragment +=1;
             }
-            else if (offset == 2)
+            else if (testPaperFragment == 2)
             {
                 sb.Append(" Y1.63 ");
-                offset = 0;
+                testPaperFragment = 0;
             }
             OnDataReceived(sb.ToString());
         }
@@ -199,8 +199,7 @@ namespace DensitometerInput
         private void GetData()
         {
             // Returns whatever bytes have arrived, which may be part of a block or several blocks.
-            string sp = Port.ReadExisting();
-            OnDataReceived(sp);
+            OnDataReceived(Port.ReadExisting());
         }
         
         public void Dispose()

@@ -179,7 +179,7 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
 
     public void OnTest()
     {
-        _densDensInput?.TestPaper1();
+        _densDensInput?.TestPaperLines();
     }
 
     private bool CanGetPorts()
