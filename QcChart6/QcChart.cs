@@ -16,7 +16,7 @@ public class QcChart
     private Rect _plotRect;
     /// <summary>
     /// _plotRect, _plotMax, _plotMin, _maxMinusMin and _plotYScale describe only the parameter
-    /// currently being drawn. GetXAxisStructs sets them, and DrawChart, DrawLegend, DrawTitle,
+    /// currently being drawn. GetYAxisStructs sets them, and DrawChart, DrawLegend, DrawTitle,
     /// DrawAims and DrawHorizontalAxesText read them afterwards, so they must be recalculated for
     /// each parameter before any of those calls.
     /// </summary>
@@ -51,7 +51,7 @@ public class QcChart
 
     /// <summary>
     /// Static, so every QcChart instance shares one current value list. DrawParameter repoints it
-    /// at each parameter's list in turn, and DrawValues, GetXAxisStructs and the comment bubble all
+    /// at each parameter's list in turn, and DrawValues, GetYAxisStructs and the comment bubble all
     /// read it.
     /// </summary>
     static List<DataValue> _dataValues = [];
@@ -209,7 +209,7 @@ public class QcChart
     {
         var parameterData = _dataValuesList[index];
 
-        // This must be set before GetXAxisStructs and DrawChart. Both read the shared static list,
+        // This must be set before GetYAxisStructs and DrawChart. Both read the shared static list,
         // not parameterData.
         DataValues = parameterData.Datavalues;
         // A hidden first or last value is left out of the slot count, and the remaining slots are
@@ -221,7 +221,7 @@ public class QcChart
         // field initialisers only apply until the first parameter is drawn.
         var xValues = CalculateXScale(DataValues, chartWidth, out _chartLegendWidth, out _chartAimWidth, 
             hideFirst, hideLast);
-        var yAxisSteps = GetXAxisStructs(individHeight, parameterData.DecimalPlaces, parameterData.DataLimits, voffset);
+        var yAxisSteps = GetYAxisStructs(individHeight, parameterData.DecimalPlaces, parameterData.DataLimits, voffset);
 
         // Only the parameter whose index equals last gets point legends and PointMaps entries. In
         // single-parameter mode that is the chosen parameter.
@@ -348,17 +348,16 @@ public class QcChart
         return imageStream;
     }
 
-    List<XAxisStruct> GetXAxisStructs(double chartHeight, int decimalPlaces, Limits? datalimits, double voffset)
+    List<YAxisStruct> GetYAxisStructs(double chartHeight, int decimalPlaces, Limits? datalimits, double voffset)
     {
         // Calculate the scale to use
         _maxMinusMin = CalculateScale(_dataValues, datalimits, decimalPlaces, out _plotMin, out _plotMax);
         _plotYScale = CalculateYScale(chartHeight, _maxMinusMin);
-        var yAxisSteps = YAxisSteps(_maxMinusMin, _plotYScale, _plotMin, _plotMax, voffset);
-        return yAxisSteps;
+        return YAxisSteps(_maxMinusMin, _plotYScale, _plotMin, _plotMax, voffset);
     }
 
     // ReSharper disable once ClassNeverInstantiated.Local
-    struct XAxisStruct
+    struct YAxisStruct
     {
         public double YAxisValue;
         public double Value;
@@ -372,7 +371,7 @@ public class QcChart
     }
 
     DrawingVisual DrawChart(double chartWidth, double chartHeight, Limits? datalimits, double voffset,
-        List<XAxisStruct> yAxisSteps, List<XValueStruct> xValues)
+        List<YAxisStruct> yAxisSteps, List<XValueStruct> xValues)
     {
         // the drawing visual for this chart (there could be more than one chart visuals including a legend visual)
         var drawingVisual = new DrawingVisual();
@@ -471,7 +470,7 @@ public class QcChart
         return drawingVisual;
     }
 
-    DrawingVisual DrawHorizontalAxesText(List<XAxisStruct> yAxisSteps, double emSize, int decimalPlaces)
+    DrawingVisual DrawHorizontalAxesText(List<YAxisStruct> yAxisSteps, double emSize, int decimalPlaces)
     {
         var drawingVisual = new DrawingVisual();
         var drawingContext = drawingVisual.RenderOpen();
@@ -677,7 +676,7 @@ public class QcChart
         }
     }
 
-    private static void DrawHorizontalAxes(DrawingContext drawingContext, List<XAxisStruct> yAxisSteps, Rect plotRect,
+    private static void DrawHorizontalAxes(DrawingContext drawingContext, List<YAxisStruct> yAxisSteps, Rect plotRect,
         double voffset)
     {
         Pen pen = new(Brushes.Gray, 0.2);
@@ -912,10 +911,10 @@ public class QcChart
         }
     }
 
-    List<XAxisStruct> YAxisSteps(double maxMinusMin, double plotYScale, double plotMin, double plotMax,
+    List<YAxisStruct> YAxisSteps(double maxMinusMin, double plotYScale, double plotMin, double plotMax,
         double vOffset)
     {
-        List<XAxisStruct> axisSteps = [];
+        List<YAxisStruct> axisSteps = [];
 
         // A step of about 80 pixels; the .01 keeps it above zero, else it would loop forever
         double step = .01 + (80.0 / plotYScale);
@@ -926,7 +925,7 @@ public class QcChart
         // Calculate actual points from top to bottom
         while (range < plotMax)
         {
-            XAxisStruct structure = new();
+            YAxisStruct structure = new();
             structure.YAxisValue = YValue(range, plotMax, plotYScale, vOffset);
             structure.Value = range;
             axisSteps.Add(structure);
@@ -939,7 +938,7 @@ public class QcChart
         // The line at zero is drawn here only while plotMin is below zero.
         while (range2 > plotMin)
         {
-            XAxisStruct structure = new();
+            YAxisStruct structure = new();
             structure.YAxisValue = YValue(range2, plotMax, plotYScale, vOffset);
             structure.Value = range2;
             axisSteps.Add(structure);
