@@ -6,7 +6,7 @@ namespace PhotoLabQc
     /// <summary>
     /// P/Invoke into user32 to store and restore window position and size.
     /// </summary>
-    internal static class NativeMethods1
+    internal static class NativeMethods
     {
 
         [DllImport("user32.dll")]

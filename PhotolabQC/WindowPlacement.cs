@@ -47,7 +47,7 @@ public static class WindowPlacement
             xmlPlacement.flags = 0;
             // A window saved while minimized reopens in normal state rather than minimized.
             xmlPlacement.showCmd = xmlPlacement.showCmd == SW_SHOWMINIMIZED ? SW_SHOWNORMAL : xmlPlacement.showCmd;
-            NativeMethods1.SetWindowPlacement(windowHandle, ref xmlPlacement);
+            NativeMethods.SetWindowPlacement(windowHandle, ref xmlPlacement);
         }
         catch (InvalidOperationException)
         {
@@ -64,7 +64,7 @@ public static class WindowPlacement
         var placement = new WINDOWPLACEMENT();
         // Throws rather than returning empty, so callers saving placement on close must handle the
         // exception.
-        if (!NativeMethods1.GetWindowPlacement(windowHandle, out placement))
+        if (!NativeMethods.GetWindowPlacement(windowHandle, out placement))
             throw new Exception("Cannot get placement");
 
         MemoryStream? ms = null;

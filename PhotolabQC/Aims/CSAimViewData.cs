@@ -62,18 +62,18 @@ public class CSAimViewData : ObservableObject
         set => SetProperty(ref ip, value);
     }
 
-    private IList<DensitySettingValue> iq = [];
+    private IList<DensitySettingValue> _refDensitySettingInputValues = [];
     public IList<DensitySettingValue> RefDensitySettingInputValues
     {
-        get => iq;
-        set => SetProperty(ref iq, value);
+        get => _refDensitySettingInputValues;
+        set => SetProperty(ref _refDensitySettingInputValues, value);
     }
 
-    private IList<DensitySettingValue> ir = [];
+    private IList<DensitySettingValue> _correctionValues = [];
     public IList<DensitySettingValue> CorrectionValues
     {
-        get => ir;
-        set => SetProperty(ref ir, value);
+        get => _correctionValues;
+        set => SetProperty(ref _correctionValues, value);
     }
 
     private IList<DensitySettingValue> it = [];
@@ -83,11 +83,11 @@ public class CSAimViewData : ObservableObject
         set => SetProperty(ref it, value);
     }
 
-    private IList<DensitySettingValue> iu = [];
+    private IList<DensitySettingValue> _aimValues = [];
     public IList<DensitySettingValue> AimValues
     {
-        get => iu;
-        set => SetProperty(ref iu, value);
+        get => _aimValues;
+        set => SetProperty(ref _aimValues, value);
     }
 
     private Dictionary<Guid, string> iv = [];
@@ -104,11 +104,11 @@ public class CSAimViewData : ObservableObject
         set => SetProperty(ref iw, value);
     }
 
-    private IList<DensitySettingValue> ix = [];
+    private IList<DensitySettingValue> _aimCalcValues = [];
     public IList<DensitySettingValue> AimCalcValues
     {
-        get => ix;
-        set => SetProperty(ref ix, value);
+        get => _aimCalcValues;
+        set => SetProperty(ref _aimCalcValues, value);
     }
 
     private string? iy;
@@ -123,11 +123,11 @@ public class CSAimViewData : ObservableObject
         }
     }
 
-    private string iz = "Aim must be unique";
+    private string _aimMessage = "Aim must be unique";
     public string AimMessage
     {
-        get => iz;
-        set => SetProperty(ref iz, value);
+        get => _aimMessage;
+        set => SetProperty(ref _aimMessage, value);
     }
 
     private string? ja;
@@ -141,11 +141,11 @@ public class CSAimViewData : ObservableObject
         }
     }
 
-    private Guid? jb;
+    private Guid? _selectedReferenceId;
     public Guid? SelectedReferenceId
     {
-        get => jb;
-        private set => SetProperty(ref jb, value);
+        get => _selectedReferenceId;
+        private set => SetProperty(ref _selectedReferenceId, value);
     }
     private void OnSelectedReferenceChanged(Guid? value)
     {
@@ -156,9 +156,9 @@ public class CSAimViewData : ObservableObject
     /// Only a KeyValuePair is accepted. Its key is compared with the selected id, so reselecting
     /// the current reference keeps the entered readings.
     /// </summary>
-    private async Task OnSelectReference(object? value1)
+    private async Task OnSelectReference(object? arg)
     {
-        if (value1 is not KeyValuePair<Guid, string> value)
+        if (arg is not KeyValuePair<Guid, string> value)
             return;
 
         if (value.Key == SelectedReferenceId)
@@ -179,11 +179,11 @@ public class CSAimViewData : ObservableObject
         SelectedReferenceId = value.Key;
     }
 
-    private Guid? jc;
+    private Guid? _selectedVariantId;
     public Guid? SelectedVariantId
     {
-        get => jc;
-        set => SetProperty(ref jc, value);
+        get => _selectedVariantId;
+        set => SetProperty(ref _selectedVariantId, value);
     }
     private void OnSelectedReferenceChanged(Guid? oldValue, Guid? newValue)
     {
@@ -202,9 +202,9 @@ public class CSAimViewData : ObservableObject
     /// null reloads the control values but keeps nothing from them. Guid.Empty clears the
     /// adjustment and gives a dated default name. Any other key loads that stored adjustment.
     /// </summary>
-    public async Task OnSelectedAdjust(object? value1)
+    public async Task OnSelectedAdjust(object? arg)
     {
-        KeyValuePair<Guid, string>? value = value1 as KeyValuePair<Guid, string>?;
+        KeyValuePair<Guid, string>? value = arg as KeyValuePair<Guid, string>?;
         if (value == null)
         {
             await GetDensitySettingValues();
@@ -229,11 +229,11 @@ public class CSAimViewData : ObservableObject
 
     private List<DataValues.Interfaces.CodeVariant>? CodesUsed { get; set; }
     private static List<DataValues.Interfaces.AimVariant> AimsUsed { get; set; } = [];
-    private string je = string.Empty;
+    private string _csName = string.Empty;
     public string CSName
     {
-        get => je;
-        set => SetProperty(ref je, value);
+        get => _csName;
+        set => SetProperty(ref _csName, value);
     }
 
     private string? jf = string.Empty;
@@ -250,13 +250,13 @@ public class CSAimViewData : ObservableObject
         set => SetProperty(ref jg, value);
     }
 
-    private bool jh;
+    private bool _useCorFactors;
     public bool UseCorFactors
     {
-        get => jh;
+        get => _useCorFactors;
         set
         {
-            SetProperty(ref jh, value);
+            SetProperty(ref _useCorFactors, value);
             OnUseCorFactorsChanged(value);
         }
     }
@@ -285,13 +285,13 @@ public class CSAimViewData : ObservableObject
         CalcResultsAim();
     }
 
-    private bool ji;
+    private bool _useAdjFactors;
     public bool UseAdjFactors
     {
-        get => ji;
+        get => _useAdjFactors;
         set
         {
-            SetProperty(ref ji, value);
+            SetProperty(ref _useAdjFactors, value);
             OnUseAdjFactorsChanged(value);
         }
     }

@@ -261,7 +261,7 @@ public sealed class CorrectionFactorsViewData : ObservableObject
             if (_offsetsValues.Any())
             {
                 foreach (var densitySettingValue in _offsetsValues)
-                    densitySettingValue.PropertyChanged += DensitySettingValue_PropertyChanged1;
+                    densitySettingValue.PropertyChanged += OffsetsValue_PropertyChanged;
             }
             OnPropertyChanged(nameof(OffsetsValues));
             DeleteCommand.NotifyCanExecuteChanged();
@@ -269,19 +269,19 @@ public sealed class CorrectionFactorsViewData : ObservableObject
         }
     }
 
-    private void DensitySettingValue_PropertyChanged1(object sender, PropertyChangedEventArgs e)
+    private void OffsetsValue_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
         SaveCommand.NotifyCanExecuteChanged();
     }
 
-    private IList<string> io = new List<string>();
+    private IList<string> _associatedAims = new List<string>();
     public IList<string> AssociatedAims
     {
-        get => io;
+        get => _associatedAims;
         private set
         {
-            if (Equals(value, io)) return;
-            io = value;
+            if (Equals(value, _associatedAims)) return;
+            _associatedAims = value;
             OnPropertyChanged(nameof(AssociatedAims));
         }
     }

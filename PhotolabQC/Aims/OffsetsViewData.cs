@@ -71,9 +71,9 @@ namespace PhotoLabQc.Aims
         /// </summary>
         private async Task _controlStripsViewData_PropertyChangedAsync(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            ControlStripsViewData? csvd = sender as ControlStripsViewData;
+            ControlStripsViewData? controlStripsViewData = sender as ControlStripsViewData;
 
-            await SelectControlStrip(csvd!.SelectedControlStripItem);
+            await SelectControlStrip(controlStripsViewData!.SelectedControlStripItem);
             NewName = string.Empty;
             NewAdjName = string.Empty;
         }
@@ -144,8 +144,8 @@ namespace PhotoLabQc.Aims
                 }
 
                 // One aim reads "this aim", otherwise the count is shown, e.g. "3 aims".
-                string ai = aims.Count == 1 ? "this aim" : $"{aims.Count} aims";
-                MessageBox.Show($"Cannot delete this adjust offset, it is used in {ai}:{Environment.NewLine}{stringBuilder}", "Delete", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
+                string aimsText = aims.Count == 1 ? "this aim" : $"{aims.Count} aims";
+                MessageBox.Show($"Cannot delete this adjust offset, it is used in {aimsText}:{Environment.NewLine}{stringBuilder}", "Delete", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
                 return;
             }
 
@@ -335,9 +335,9 @@ namespace PhotoLabQc.Aims
         /// The parameter is boxed; a non-KeyValuePair or null yields a null selection, which clears
         /// it without loading values.
         /// </summary>
-        private async Task OnSelectAdjust(object? value1)
+        private async Task OnSelectAdjust(object? arg)
         {
-            var value = value1 as KeyValuePair<Guid, string>?;
+            var value = arg as KeyValuePair<Guid, string>?;
 
             // Reselecting the same key and name is ignored, which avoids reloading and discarding
             // unsaved edits.

@@ -87,10 +87,10 @@ namespace PhotoLabQc.Aims
 
         private async Task _controlStripsViewData_PropertyChangedAsync(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            ControlStripsViewData? csvd = sender as ControlStripsViewData;
-            if (csvd != null)
+            ControlStripsViewData? controlStripsViewData = sender as ControlStripsViewData;
+            if (controlStripsViewData != null)
             {
-                await GetReferenceNames(csvd.SelectedControlStripItem);
+                await GetReferenceNames(controlStripsViewData.SelectedControlStripItem);
             }
         }
 
@@ -114,8 +114,7 @@ namespace PhotoLabQc.Aims
             }
 
             _controlStripItem = controlStripItem;
-            var rf = await data.GetReferencesAsync(controlStripItem.Id);
-            ReferenceNames = rf;
+            ReferenceNames = await data.GetReferencesAsync(controlStripItem.Id);
             ProcessType = controlStripItem.NPR;
             IsVisible = true;
         }
@@ -133,7 +132,7 @@ namespace PhotoLabQc.Aims
                 // items.
                 foreach (var p in _referenceValues)
                 {
-                    p.PropertyChanged += DensitySettingValue_PropertyChanged1;
+                    p.PropertyChanged += DensitySettingValue_PropertyChanged;
                 }
                 OnPropertyChanged();
                 ((CommunityToolkit.Mvvm.Input.RelayCommand)DeleteCommand).NotifyCanExecuteChanged();
@@ -194,9 +193,9 @@ namespace PhotoLabQc.Aims
         /// <summary>
         /// Selecting null clears the selection but leaves the previous values and aims shown.
         /// </summary>
-        private async Task OnSelectReference(object? value1)
+        private async Task OnSelectReference(object? arg)
         {
-            var value = value1 as KeyValuePair<System.Guid, string>?;
+            var value = arg as KeyValuePair<System.Guid, string>?;
 
             // Re-selecting the same pair is ignored, which keeps edits to the loaded values.
             if (value.Equals(SelectedReferenceId))
@@ -262,7 +261,7 @@ namespace PhotoLabQc.Aims
             }
         }
 
-        private void DensitySettingValue_PropertyChanged1(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void DensitySettingValue_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             ((CommunityToolkit.Mvvm.Input.RelayCommand)SaveCommand).NotifyCanExecuteChanged();
         }

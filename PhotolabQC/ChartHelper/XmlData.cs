@@ -16,12 +16,12 @@ public static class XmlData
     /// </summary>
     public static void Save(email data, string path)
     {
-        XmlSerializerNamespaces nsepmty = new XmlSerializerNamespaces();
-        nsepmty.Add("", "");
+        XmlSerializerNamespaces emptyNamespaces = new XmlSerializerNamespaces();
+        emptyNamespaces.Add("", "");
         using (var createfile = File.Create(path))
         {
             XmlSerializer serializer = new XmlSerializer(typeof(email));
-            serializer.Serialize(createfile, data, nsepmty);
+            serializer.Serialize(createfile, data, emptyNamespaces);
         }
     }
 

@@ -180,17 +180,17 @@ public class CleanDataViewData : ObservableObject
     public int AimsCount => Aims.Count;
     public int SelectedAimCount => SelectedAims?.Count ?? 0;
 
-    private DateTime _selecteDateTime = DateTime.Now.AddMonths(-6);
+    private DateTime _selectedDateTime = DateTime.Now.AddMonths(-6);
     public ObservableCollection<OldData> Results { get; set; } = new ObservableCollection<OldData>();
 
 
     public DateTime SelectedDateTime
     {
-        get => _selecteDateTime;
+        get => _selectedDateTime;
         set
         {
-            if (value.Equals(_selecteDateTime)) return;
-            _selecteDateTime = value;
+            if (value.Equals(_selectedDateTime)) return;
+            _selectedDateTime = value;
             OnPropertyChanged();
         }
     }

@@ -27,19 +27,19 @@ public sealed class TransferData2Server
     {
         OnTransferStatusEvent("Preparing...");
 
-        var data3 = new ExportData();
+        var exportData = new ExportData();
         using var dataExchange = new DataExchange();
-        var missingAimssIds = await SendAims(data3,  dataExchange,allData,siteId);
-        await SendResults(data3,dataExchange,allData, missingAimssIds);
+        var missingAimsIds = await SendAims(exportData,  dataExchange,allData,siteId);
+        await SendResults(exportData,dataExchange,allData, missingAimsIds);
     }
 
     /// <summary>
     /// Returns false only when no local lab detail exists. The returned value of PostLabDetail is
     /// only shown in the message.
     /// </summary>
-    private async SendData SendLabDetails(ExportData data3, DataExchange dataExchange, Guid labId)
+    private async SendData SendLabDetails(ExportData exportData, DataExchange dataExchange, Guid labId)
     {
-        var labTransfer = await data3.GetLabDetail(labId);
+        var labTransfer = await exportData.GetLabDetail(labId);
         if (labTransfer == null)
         {
             OnTransferStatusEvent("No items to send");
@@ -53,7 +53,7 @@ public sealed class TransferData2Server
         return true;
     }
 
-    private async SendData SendEquipment(ExportData data3, DataExchange dataExchange,
+    private async SendData SendEquipment(ExportData exportData, DataExchange dataExchange,
         List<EquipmentTransfer> equipmentsTransfer)
     {
         OnTransferStatusEvent("Sending equipment data...");
@@ -74,10 +74,10 @@ public sealed class TransferData2Server
     /// <summary>
     /// A null return means one of the aims steps reported a negative count.
     /// </summary>
-    private async Task<IList<Guid>?> SendAims(ExportData data3, DataExchange dataExchange, List<Guid> missingAimssIds)
+    private async Task<IList<Guid>?> SendAims(ExportData exportData, DataExchange dataExchange, List<Guid> missingAimsIds)
     {
      
-        var success = await SendAims1(data3, dataExchange, missingAimssIds);
+        var success = await SendAimsSteps(exportData, dataExchange, missingAimsIds);
         
         if (success == null)
         {
@@ -89,14 +89,14 @@ public sealed class TransferData2Server
 
     /// <summary>
     /// The steps run in this fixed order and stop at the first negative count. Steps 1 to 7 send
-    /// full reference sets, and only the aims sources and aims are limited to missingAimssIds.
+    /// full reference sets, and only the aims sources and aims are limited to missingAimsIds.
     /// </summary>
-    private async Task<IList<Guid>?> SendAims1(ExportData data3, DataExchange dataExchange, List<Guid> missingAimssIds)
+    private async Task<IList<Guid>?> SendAimsSteps(ExportData exportData, DataExchange dataExchange, List<Guid> missingAimsIds)
     {
         
-        OnTransferStatusEvent($"Sending {missingAimssIds.Count} Aims: Step 1/8..");
+        OnTransferStatusEvent($"Sending {missingAimsIds.Count} Aims: Step 1/8..");
         //refstripsources
-        var refStripsSourceTransfers = await data3.GetRefStripsSourceTransfers();
+        var refStripsSourceTransfers = await exportData.GetRefStripsSourceTransfers();
        
        
         var success = await dataExchange.PostRefStripsSources(refStripsSourceTransfers);
@@ -107,7 +107,7 @@ public sealed class TransferData2Server
             return null;
         }
         //referencestrips
-        var referenceStripTransfers = await data3.GetReferenceStripTransfers();
+        var referenceStripTransfers = await exportData.GetReferenceStripTransfers();
         success = await dataExchange.PostReferenceStrips(referenceStripTransfers);
         OnTransferStatusEvent($"Aims: Step 3/8..");
         if (success < 0)
@@ -115,7 +115,7 @@ public sealed class TransferData2Server
             return null;
         }
         //refoffsetsources
-        var refOffsetsSourceTransfers = await data3.GetRefOffsetsSourceTransfers();
+        var refOffsetsSourceTransfers = await exportData.GetRefOffsetsSourceTransfers();
         success = await dataExchange.PostRefOffsetsSources(refOffsetsSourceTransfers);
         OnTransferStatusEvent($"Aims: Step 4/8..");
         if (success < 0)
@@ -123,7 +123,7 @@ public sealed class TransferData2Server
             return null;
         }
         //referenceoffsets
-        var referenceOffsetTransfers = await data3.GetReferenceOffsetTransfers();
+        var referenceOffsetTransfers = await exportData.GetReferenceOffsetTransfers();
         success =
             await dataExchange.PostRefOffsets(referenceOffsetTransfers);
         OnTransferStatusEvent($"Aims: Step 5/8..");
@@ -132,7 +132,7 @@ public sealed class TransferData2Server
             return null;
         }
         //adjustmentsources
-        var adjustmentSourceTransfers = await data3.GetAdjustmentSourceTransfers();
+        var adjustmentSourceTransfers = await exportData.GetAdjustmentSourceTransfers();
         success =
             await dataExchange.PostAdjustmentSources(adjustmentSourceTransfers);
         OnTransferStatusEvent($"Aims: Step 6/8..");
@@ -141,7 +141,7 @@ public sealed class TransferData2Server
             return null;
         }
         //adjustmentfactors
-        var adjustmentFactorTransfers = await data3.GetAdjustmentFactorTransfers();
+        var adjustmentFactorTransfers = await exportData.GetAdjustmentFactorTransfers();
         success = await dataExchange.PostAdjustmentFactors(adjustmentFactorTransfers);
         OnTransferStatusEvent($"Aims: Step 7/8..");
         if (success < 0)
@@ -149,14 +149,14 @@ public sealed class TransferData2Server
             return null;
         }
         //aimssources
-        var aimsSourceTransfers = await data3.GetAimsSourceTransfers(missingAimssIds);
+        var aimsSourceTransfers = await exportData.GetAimsSourceTransfers(missingAimsIds);
         success = await dataExchange.PostAimsSources(aimsSourceTransfers);
         OnTransferStatusEvent($"Aims: Step 8/8..");
         if (success < 0)
         {
             return null;
         }
-        var aimTransfers = await data3.GetAimsTransfers(missingAimssIds);
+        var aimTransfers = await exportData.GetAimsTransfers(missingAimsIds);
         success =
             await dataExchange.PostAims(aimTransfers);
         // The ids are stamped as sent only when PostAims did not report a negative count.
@@ -164,9 +164,9 @@ public sealed class TransferData2Server
         {
             return null;
         }
-        await data3.SetAimsDateSent(missingAimssIds, DateTime.Now);
+        await exportData.SetAimsDateSent(missingAimsIds, DateTime.Now);
         OnTransferStatusEvent($"{success} Aims: Complete");
-        return missingAimssIds;
+        return missingAimsIds;
     }
 
     /// <summary>
@@ -174,7 +174,7 @@ public sealed class TransferData2Server
     /// posted and their sent date set. A null list returns false. Empty input returns true with "No
     /// new data".
     /// </summary>
-    private async SendData SendResults(ExportData data3,
+    private async SendData SendResults(ExportData exportData,
         DataExchange dataExchange, IList<ResultsSourceTransfer> resultsSources)
     {
 
@@ -195,18 +195,18 @@ public sealed class TransferData2Server
             OnTransferStatusEvent($" {successList.Count} Results: step 2/4 ");
             IList<ResultTransfer> resultsTransfers = new List<ResultTransfer>();
             if (successList.Any())
-                resultsTransfers = await data3.GetResultsTransfer(successList);
+                resultsTransfers = await exportData.GetResultsTransfer(successList);
 
             if (resultsTransfers.Any())
                 await dataExchange.PostResults(resultsTransfers);
                 
 
             OnTransferStatusEvent("  Results: step 3/4");
-            var calculationTransfers = await data3.GetCalculationsTransfer(successList);
+            var calculationTransfers = await exportData.GetCalculationsTransfer(successList);
             if(calculationTransfers.Any())
                 await dataExchange.PostCalculations(calculationTransfers);
             OnTransferStatusEvent("  Results: step 4/4");
-            await data3.SetResultsDateSent( successList, DateTime.Now);
+            await exportData.SetResultsDateSent( successList, DateTime.Now);
         }
         else
         {
@@ -220,17 +220,17 @@ public sealed class TransferData2Server
     /// An exception for one lab is shown and the loop moves on, so a single failing lab does not
     /// stop the others. This method always returns true.
     /// </summary>
-    private async SendData SendResults(ExportData data3,
+    private async SendData SendResults(ExportData exportData,
         DataExchange dataExchange, bool allData, IList<Guid> aimsourceIds)
     {
-        var labsSiteIds = await data3.GetLabDetailsIdSiteIds(null);
+        var labsSiteIds = await exportData.GetLabDetailsIdSiteIds(null);
 
        
         foreach (var labId in labsSiteIds)
         {
             try
             {
-                await SendResult(data3, dataExchange, allData, labId,aimsourceIds);
+                await SendResult(exportData, dataExchange, allData, labId,aimsourceIds);
             }
             catch (Exception e)
             {
@@ -248,14 +248,14 @@ public sealed class TransferData2Server
     /// When the server returns no aims data, nothing is sent and an empty list comes back. Every
     /// result is then filtered out later.
     /// </summary>
-    private async Task<IList<Guid>?> SendAims(ExportData data3,
+    private async Task<IList<Guid>?> SendAims(ExportData exportData,
         DataExchange dataExchange, bool allData, Guid siteId)
     {
         List<Guid> updatedAims = new List<Guid>();
         
         //local
-        AimsDataTransfer localdataTransfer = await data3.GetAimsTransfer(siteId);
-        NewResults localnewresults=await data3.GetNewAims(siteId);
+        AimsDataTransfer localdataTransfer = await exportData.GetAimsTransfer(siteId);
+        NewResults localnewresults=await exportData.GetNewAims(siteId);
 
         //online
         var onlinedataTransfer = await dataExchange.GetAimsData(siteId);
@@ -282,7 +282,7 @@ public sealed class TransferData2Server
             if (missingaimsIds.Any())
             {
                 OnTransferStatusEvent("Updating  aims");
-                var success = await SendAims(data3, dataExchange, missingaimsIds);
+                var success = await SendAims(exportData, dataExchange, missingaimsIds);
                 if (success != null)
                     updatedAims.AddRange(success);
             }
@@ -294,15 +294,15 @@ public sealed class TransferData2Server
     /// <summary>
     /// labId.Key is the lab id. The whole KeyValuePair is passed only to GetNewResults.
     /// </summary>
-    private async SendData SendResult(ExportData data3,
+    private async SendData SendResult(ExportData exportData,
         DataExchange dataExchange, bool allData, KeyValuePair<Guid, Guid> labId,IList<Guid> aimsourceIds)
     {
         //local
-        ResultsDataTransfer localdataTransfer = await data3.GetResultsTransfer(labId.Key);
+        ResultsDataTransfer localdataTransfer = await exportData.GetResultsTransfer(labId.Key);
       
         OnTransferStatusEvent("Looking for " + localdataTransfer.LabName + " updates");
       
-        var localnewresults=await data3.GetNewResults(labId);
+        var localnewresults=await exportData.GetNewResults(labId);
         // Only the lab's new results take part in the comparison below.
         localdataTransfer.ResultsSourceIds = localnewresults.ResultIds;
         //online
@@ -313,19 +313,19 @@ public sealed class TransferData2Server
             return false;
         }
 
-        var labNo = onlinedataTransfer.LabId.HasValue;
-        var dateNo = localdataTransfer.DateSent.HasValue;
+        var labOnline = onlinedataTransfer.LabId.HasValue;
+        var labSent = localdataTransfer.DateSent.HasValue;
        
         // Lab details are sent when the server has no lab id or the local lab was never sent. The
         // online data is then read again so the comparisons use the server's current state.
-        if (!labNo || !dateNo)
+        if (!labOnline || !labSent)
         {
             OnTransferStatusEvent("Updating " + localdataTransfer.LabName);
-            var success=await SendLabDetails(data3, dataExchange, labId.Key);
+            var success=await SendLabDetails(exportData, dataExchange, labId.Key);
             if(!success)
                 System.Windows.MessageBox.Show(localdataTransfer.LabName + " could not be added");
             else
-                await data3.UpdateLabDetailsDateSent(DateTime.Now);
+                await exportData.UpdateLabDetailsDateSent(DateTime.Now);
             
             onlinedataTransfer = await dataExchange.GetResultsData(labId.Key);
 
@@ -357,9 +357,9 @@ public sealed class TransferData2Server
                     resonline = onlinedataTransfer.ResultsSourceIds.Any(p => p == resultSourceId)
                 }).Where(a => a.resonline == false).Select(a => a.resultSourceId).ToList();
         }
-        catch (Exception aim)
+        catch (Exception e)
         {
-            Console.WriteLine(aim);
+            Console.WriteLine(e);
             throw;
         }
         
@@ -382,15 +382,15 @@ public sealed class TransferData2Server
         
         if (missingequipmentids.Any())
         {
-            var equipmentTransfers = await data3.GetEquipmentsTransfers(missingequipmentids);
+            var equipmentTransfers = await exportData.GetEquipmentsTransfers(missingequipmentids);
             OnTransferStatusEvent("Updating " + localdataTransfer.LabName + " equipment");
-            await SendEquipment(data3, dataExchange, equipmentTransfers);
+            await SendEquipment(exportData, dataExchange, equipmentTransfers);
         }
 //send new results
         if (missingResultsIds.Any())
         {
             IList<ResultsSourceTransfer> resultsList = new List<ResultsSourceTransfer>();
-            var missingResultsList = await data3.GetResultsSourceTransfer(missingResultsIds);
+            var missingResultsList = await exportData.GetResultsSourceTransfer(missingResultsIds);
             OnTransferStatusEvent("Updating " + localdataTransfer.LabName + " results");
             foreach (var resultsSourceTransfer in missingResultsList)
             {
@@ -402,7 +402,7 @@ public sealed class TransferData2Server
 
             if (resultsList.Any())
             {
-                var success = await SendResults(data3, dataExchange, resultsList);
+                var success = await SendResults(exportData, dataExchange, resultsList);
                 if (success)
                     OnTransferStatusEvent("Updated " + localdataTransfer.LabName + " results");
             }

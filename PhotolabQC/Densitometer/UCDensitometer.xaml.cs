@@ -16,7 +16,7 @@ namespace PhotoLabQc.Densitometer;
 /// </summary>
 public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
 {
-    private DensInput? _densDensInput;
+    private DensInput? _densInput;
     private string? lastComport;
     private bool _terminal;
     /// <summary>
@@ -46,9 +46,9 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
     /// </summary>
     private static void OnComPort(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is UCDensitometer densitometerH)
+        if (d is UCDensitometer densitometer)
         {
-            densitometerH.ComPort = (string) e.NewValue;
+            densitometer.ComPort = (string) e.NewValue;
         }
     }
 
@@ -56,9 +56,9 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
 
     private static void OnBaud(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is UCDensitometer densitometerH)
+        if (d is UCDensitometer densitometer)
         {
-            densitometerH.Baud = (string)e.NewValue;
+            densitometer.Baud = (string)e.NewValue;
 
         }
     }
@@ -70,13 +70,13 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
     private static void OpenChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
 
-        if (d is UCDensitometer densitometerH)
+        if (d is UCDensitometer densitometer)
         {
             try
             {
                 // OnOpenPort(bool) assigns OpenPort again. A dependency property calls back only
                 // when its value changes, so this does not recurse.
-                densitometerH.OnOpenPort((bool) e.NewValue);
+                densitometer.OnOpenPort((bool) e.NewValue);
             }
             catch (Exception exception)
             {
@@ -148,19 +148,19 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
     {
         // OpenPort may still be true from before an unload closed the port. Assigning it the value
         // it already holds raises no callback, so the port is opened again directly.
-        if (Densitometer > 0 && OpenPort && _densDensInput?.IsOpen() != true)
+        if (Densitometer > 0 && OpenPort && _densInput?.IsOpen() != true)
             OnOpenPort(true);
         ((RelayCommand)OpenCommand).NotifyCanExecuteChanged();
     }
 
     private void UCDensitometer_OnUnloaded(object sender, RoutedEventArgs e)
     {
-        _densDensInput?.ClosePort();
+        _densInput?.ClosePort();
     }
 
   
 
-    private void DensDensInputDataInReceived(object sender, string rawData)
+    private void DensInputDataInReceived(object sender, string rawData)
     {
         OnDataReceived(rawData);
     }
@@ -179,7 +179,7 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
 
     public void OnTest()
     {
-        _densDensInput?.TestPaperLines();
+        _densInput?.TestPaperLines();
     }
 
     private bool CanGetPorts()
@@ -214,7 +214,7 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
     {
         if(Baud==null || ComPort==null)
             return;
-        if (_densDensInput != null && _densDensInput.IsOpen())
+        if (_densInput != null && _densInput.IsOpen())
         {
             OpenPort = false;
         }
@@ -237,12 +237,12 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
             return;
         if (!open)
         {
-            if (_densDensInput == null)
+            if (_densInput == null)
                 return;
             // The handler is removed before ClosePort so that no data arriving during the close is
             // forwarded.
-            _densDensInput.DataInReceived -= DensDensInputDataInReceived;
-            if (_densDensInput.ClosePort())
+            _densInput.DataInReceived -= DensInputDataInReceived;
+            if (_densInput.ClosePort())
             {
                 OpenContent = "Open port";
                 lastComport = ComPort;
@@ -253,14 +253,14 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
         else
         {
             // The DensInput instance is created once and reused for later opens.
-            if(_densDensInput==null)
-                _densDensInput = new DensInput();
+            if(_densInput==null)
+                _densInput = new DensInput();
             // Unhooked first, so a reopen after an unload hooks the handler once.
-            _densDensInput.DataInReceived -= DensDensInputDataInReceived;
-            _densDensInput.DataInReceived += DensDensInputDataInReceived;
+            _densInput.DataInReceived -= DensInputDataInReceived;
+            _densInput.DataInReceived += DensInputDataInReceived;
             // int.Parse throws on a non-numeric string. Every BaudList entry parses.
             var baud = int.Parse(Baud);
-            if (_densDensInput.OpenPort(ComPort, baud))
+            if (_densInput.OpenPort(ComPort, baud))
             {
                 OpenContent = "Close port";
                 OpenPort = true;
@@ -276,7 +276,7 @@ public sealed partial class UCDensitometer:UserControl, INotifyPropertyChanged
 
     public void Dispose()
     {
-        _densDensInput?.Dispose();
+        _densInput?.Dispose();
     }
     /// <summary>
     /// The collection is refilled in place so that bindings keep the same instance. The method

@@ -76,7 +76,7 @@ namespace PhotoLabQc.Input
         private string? _adjustName;
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(LastDate))]
-        private DateTime? _lastProcesseDateTime;
+        private DateTime? _lastProcessedDateTime;
         [ObservableProperty]
         [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
         private IList<DensitySettingValue> _densitySettingResultValues = [];
@@ -247,7 +247,7 @@ namespace PhotoLabQc.Input
             if ((string)obj == "next")
             {
                 OnInputFinished(CloseAction.Next);
-                LastProcesseDateTime = ProcessedDateTime;
+                LastProcessedDateTime = ProcessedDateTime;
                 // Setting the date also recomputes ProcessedDateTime via
                 // OnSelectedDateTimeChanged, keeping the earlier selected time.
                 SelectedDateTime = DateTime.Now;
@@ -577,16 +577,16 @@ namespace PhotoLabQc.Input
             }
         }
 
-        private DateTime? ie;
+        private DateTime? _enteredDateTime;
         public DateTime? EnteredDateTime
         {
             get
             { 
-                return ie; 
+                return _enteredDateTime; 
             }
             private set
             {
-                if (SetProperty(ref ie, value))
+                if (SetProperty(ref _enteredDateTime, value))
                 {
                     OnPropertyChanged(nameof(EnteredDateTimeString));
                 }
@@ -671,11 +671,11 @@ namespace PhotoLabQc.Input
         {
             get
             {
-                if (!LastProcesseDateTime.HasValue)
+                if (!LastProcessedDateTime.HasValue)
                 {
                     return "No previous results";
                 }
-                return "Last date: " + LastProcesseDateTime.Value.ToShortDateString();
+                return "Last date: " + LastProcessedDateTime.Value.ToShortDateString();
             }
         }
 
@@ -700,7 +700,7 @@ namespace PhotoLabQc.Input
             // The result list is fetched separately from the calc list so the two are distinct
             // objects in new-entry mode.
             DensitySettingResultValues = data.ControlResultsValues(controlStripId);
-            LastProcesseDateTime = await data.GetLastDateAsync(EquipmentId);
+            LastProcessedDateTime = await data.GetLastDateAsync(EquipmentId);
         }
 
         private void InputViewData_PropertyChanged(object? sender, PropertyChangedEventArgs e)

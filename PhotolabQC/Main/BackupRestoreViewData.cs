@@ -17,7 +17,7 @@ public class BackupRestoreViewData : ObservableObject
     /// <summary>
     /// Default cut-off six months before the window opens.
     /// </summary>
-    private DateTime _selecteDateTime = DateTime.Now.AddMonths(-6);
+    private DateTime _selectedDateTime = DateTime.Now.AddMonths(-6);
     private bool _canClose = true;
     private bool _progressVisible;
     private BackupProgress _progress = new BackupProgress();

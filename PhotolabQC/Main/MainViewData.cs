@@ -43,9 +43,9 @@ namespace PhotoLabQc.Main
         private RegistrationUser _registrationUser;
         private RegistryData _registryData;
         private const string Datafile = "QCData3.db";
-        private UCLabEquipmentTab? ic;
+        private UCLabEquipmentTab? _selectedLabTab;
         private static RegistryItems? _regItems;
-        public event EventHandler? CloseEvant;
+        public event EventHandler? CloseEvent;
 
         #region Commands
 
@@ -98,7 +98,7 @@ namespace PhotoLabQc.Main
 
         private void OnClose()
         {
-            CloseEvant?.Invoke(this, EventArgs.Empty);
+            CloseEvent?.Invoke(this, EventArgs.Empty);
         }
         private bool CanSendData()
         {
@@ -825,8 +825,8 @@ namespace PhotoLabQc.Main
 
         public UCLabEquipmentTab? SelectedLabTab
         {
-            get => ic;
-            set => SetProperty(ref ic, value);
+            get => _selectedLabTab;
+            set => SetProperty(ref _selectedLabTab, value);
         }
 
 

@@ -48,14 +48,14 @@ public partial class MainWindow : Window
         AppDomain.CurrentDomain.SetData("DataDirectory", path);
         Directory.CreateDirectory(path);
         _mainViewData = mainViewData;
-        _mainViewData.CloseEvant += _mainViewData_CloseEvant;
+        _mainViewData.CloseEvent += _mainViewData_CloseEvent;
         DataContext = _mainViewData;
         Title = _mainViewData.Title;
         _logger = logger;
         _appUpdater = appUpdater;
     }
 
-    private void _mainViewData_CloseEvant(object sender, EventArgs e)
+    private void _mainViewData_CloseEvent(object sender, EventArgs e)
     {
         Close();
     }
@@ -76,11 +76,11 @@ public partial class MainWindow : Window
         Cursor = Cursors.Wait;
         _logger.LogInformation("Datafile= " + Properties.Settings.Default.DataFile);
         // Loaded cannot await, so the async work runs here. Its exceptions are caught, logged and
-        // shown inside Initialize1Async.
-        Initialize1Async();
+        // shown inside InitializeWindowAsync.
+        InitializeWindowAsync();
     }
 
-    private async Task Initialize1Async()
+    private async Task InitializeWindowAsync()
     {
         try
         {

@@ -36,8 +36,7 @@ public static class AverageCalcs
         decimal GetAverage(IList<decimal> numbers)
         {
             var count = numbers.Count();
-            var average = numbers.Sum() / count;
-            return average;
+            return numbers.Sum() / count;
         }
 
         foreach (var tab in tabItems)
@@ -84,44 +83,44 @@ public static class AverageCalcs
 
         foreach (var step in steps)
         {
-            var list = crossRedDensities
+            var redValues = crossRedDensities
                 .Where(p => p.Item1 == step)
                 .Select(p => p.Item2).ToArray();
-            if (list.Any())
+            if (redValues.Any())
             {
-                var average = GetAverage(list);
+                var average = GetAverage(redValues);
                 
                 // Item2 is true when the readings for this step spread by more than 0.02; e.g.
                 // 1.20, 1.23 and 1.21 average to 1.2133 with a spread of 0.03, so the cell is
                 // flagged as Alert.
-                redDensities.Add(step, new Tuple<decimal, bool>(average, list.Max() - list.Min() > 0.02m));
+                redDensities.Add(step, new Tuple<decimal, bool>(average, redValues.Max() - redValues.Min() > 0.02m));
             }
 
-            var list1 = crossGreenDensities
+            var greenValues = crossGreenDensities
                 .Where(p => p.Item1 == step)
                 .Select(p => p.Item2).ToArray();
-            if (list1.Any())
+            if (greenValues.Any())
             {
-                var average = GetAverage(list1);
-                greenDensities.Add(step, new Tuple<decimal, bool>(average, list1.Max() - list1.Min() > 0.02m));
+                var average = GetAverage(greenValues);
+                greenDensities.Add(step, new Tuple<decimal, bool>(average, greenValues.Max() - greenValues.Min() > 0.02m));
             }
 
-            var list2 = crossBlueDensities
+            var blueValues = crossBlueDensities
                 .Where(p => p.Item1 == step)
                 .Select(p => p.Item2).ToArray();
-            if (list2.Any())
+            if (blueValues.Any())
             {
-                var average = GetAverage(list2);
-                blueDensities.Add(step, new Tuple<decimal, bool>(average, list2.Max() - list2.Min() > 0.02m));
+                var average = GetAverage(blueValues);
+                blueDensities.Add(step, new Tuple<decimal, bool>(average, blueValues.Max() - blueValues.Min() > 0.02m));
             }
 
-            var list3 = crossDenDensities
+            var denValues = crossDenDensities
                 .Where(p => p.Item1 == step)
                 .Select(p => p.Item2).ToArray();
-            if (list3.Any())
+            if (denValues.Any())
             {
-                var average = GetAverage(list3);
-                denDensities.Add(step, new Tuple<decimal, bool>(average, list3.Max() - list3.Min() > 0.02m));
+                var average = GetAverage(denValues);
+                denDensities.Add(step, new Tuple<decimal, bool>(average, denValues.Max() - denValues.Min() > 0.02m));
             }
         }
 
@@ -198,14 +197,14 @@ public static class AverageCalcs
         // Flags a reading more than 0.02 from the average, in either direction; e.g. 1.18 against
         // 1.2133 differs by 0.0333 and is flagged. A missing value on either side never raises an
         // alert.
-        bool GetAlert(decimal? item1, decimal? item2)
+        bool GetAlert(decimal? reading, decimal? average)
         {
-            if (item1 == null || item2 == null)
+            if (reading == null || average == null)
             {
                 return false;
             }
 
-            var difference = item1 - item2;
+            var difference = reading - average;
             if (Math.Abs((decimal)difference) > 0.02m)
             {
                 return true;

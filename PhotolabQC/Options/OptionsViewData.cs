@@ -108,8 +108,8 @@ public class OptionsViewData : ObservableObject
     private void OnControlStrip()
     {
         CSView = true;
-        var dm = new DataManage();
-        dm.ShowDialog();
+        var dataManage = new DataManage();
+        dataManage.ShowDialog();
         CSView = false;
     }
 

@@ -23,7 +23,7 @@ public sealed class PostDataViewData : ObservableObject
 
     private bool CanPostData(object arg) { return CanPost; }
 
-    public ObservableCollection<PhotoLabQc.DataTransfer.TransferEventArgs> ProgessCollection { get; set; } =
+    public ObservableCollection<PhotoLabQc.DataTransfer.TransferEventArgs> ProgressCollection { get; set; } =
         new ObservableCollection<PhotoLabQc.DataTransfer.TransferEventArgs>();
 
     private bool CanPost
@@ -60,7 +60,7 @@ public sealed class PostDataViewData : ObservableObject
         CanPost = false;
         transfer = new PhotoLabQc.DataTransfer.TransferData2Server();
         // Clears progress from the previous run before new events arrive.
-        ProgessCollection.Clear();
+        ProgressCollection.Clear();
 
         transfer.TransferStatusEvent += Transfer_TransferStatusEvent;
         try
@@ -79,7 +79,7 @@ public sealed class PostDataViewData : ObservableObject
     private void Transfer_TransferStatusEvent(object? sender, PhotoLabQc.DataTransfer.TransferEventArgs transferEventArgs)
     {
         // The handler updates the UI collection, so events must arrive on the UI thread.
-        ProgessCollection.Add(transferEventArgs);
+        ProgressCollection.Add(transferEventArgs);
         if (PostData.listBoxProgress != null)
             PostData.listBoxProgress.ScrollIntoView(transferEventArgs);
     }
