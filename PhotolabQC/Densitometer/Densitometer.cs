@@ -1,5 +1,4 @@
 using DensitometerInput;
-using DensitometerInput;
 using System.Collections.Generic;
 using System.Windows;
 

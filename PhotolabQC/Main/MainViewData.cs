@@ -49,7 +49,7 @@ namespace PhotoLabQc.Main
 
         #region Commands
 
-        public required IRelayCommand<object> EqupmentMenuCommand { get; init; }
+        public required IRelayCommand<object> EquipmentMenuCommand { get; init; }
         public required IRelayCommand<object> EquipmentActionCommand { get; init; }
         public required IRelayCommand<object> OptionsCommand { get; init; }
         public required IRelayCommand<object> OpenFileCommand { get; init; }
@@ -77,7 +77,7 @@ namespace PhotoLabQc.Main
             LabDetailsCommand = new AsyncRelayCommand<object>(OnLabDetails);
             EquipmentActionCommand = new AsyncRelayCommand<object>(OnEquipmentAction, CanEquipmentAction);
 
-            EqupmentMenuCommand = new AsyncRelayCommand<object>(OnEquipmentMenu);
+            EquipmentMenuCommand = new AsyncRelayCommand<object>(OnEquipmentMenu);
             OpenFileCommand = new AsyncRelayCommand<object>(OnOpenFile, CanOpenFile);
             AimsCommand = new RelayCommand<object>(OnAims, CanAims);
             OptionsCommand = new RelayCommand<object>(OnOptions, CanOptions);
@@ -243,7 +243,7 @@ namespace PhotoLabQc.Main
                 Settings.Default.Save();
 
             }
-            await CheckFirData(Settings.Default.DataFile);
+            await CheckFirstData(Settings.Default.DataFile);
 
             if (!File.Exists(Settings.Default.DataFile))
             {
@@ -252,7 +252,7 @@ namespace PhotoLabQc.Main
             }
             OnPropertyChanged(nameof(DataFile));
         }
-        private async Task CheckFirData(string dataFile)
+        private async Task CheckFirstData(string dataFile)
         {
             int value = await _data.SetupDbData(dataFile);
             switch (value)
@@ -418,12 +418,12 @@ namespace PhotoLabQc.Main
             if (obj == null) return;
 
             KeyValuePair<UCEquipmentDetails, string> parameter = (KeyValuePair<UCEquipmentDetails, string>)obj;
-            UCEquipmentDetails equipmentId = parameter.Key;
+            UCEquipmentDetails equipmentTile = parameter.Key;
 
             EquipmentDetails? equipmentDetails = null;
             try
             {
-                equipmentDetails = await _data.GetEquipmentDetailsAsync(equipmentId.EquipmentId);
+                equipmentDetails = await _data.GetEquipmentDetailsAsync(equipmentTile.EquipmentId);
             }
             catch (Exception ex)
             {
@@ -438,12 +438,12 @@ namespace PhotoLabQc.Main
             {
                 case "Chart":
 
-                    if (await _data.GetStatusAsync(equipmentId.EquipmentId) is null)
+                    if (await _data.GetStatusAsync(equipmentTile.EquipmentId) is null)
                     {
                         MessageBox.Show("No results to view.", "Invalid", MessageBoxButton.OK, MessageBoxImage.Information);
                         return;
                     }
-                    await OpenChart(equipmentId.EquipmentId, equipmentDetails.LabName);
+                    await OpenChart(equipmentTile.EquipmentId, equipmentDetails.LabName);
                     break;
                 case "Aim":
                     AimSelect aimSelect;
@@ -463,7 +463,7 @@ namespace PhotoLabQc.Main
                         }
                     }
                     aimSelect.ShowDialog();
-                    await UpdateEquipmentAsync(equipmentId);
+                    await UpdateEquipmentAsync(equipmentTile);
                     break;
                 case "Input":
                     if (equipmentDetails.AimId is null)
@@ -667,11 +667,10 @@ namespace PhotoLabQc.Main
 
         private async Task AddLabEquipmentAsync(Guid labDataId)
         {
-            var data = _data;
-            var labName = await data.GetLabNameAsync(labDataId);
+            var labName = await _data.GetLabNameAsync(labDataId);
             if (labName is null) return;
 
-            IList<EquipmentDetails> eqDetails = await data.EquipmentListAsync(labDataId);
+            IList<EquipmentDetails> eqDetails = await _data.EquipmentListAsync(labDataId);
             UCLabEquipmentTab? lab = LabDetailsTabs.SingleOrDefault(p => p.LabId == labDataId);
             if (lab is null)
             {
@@ -679,7 +678,7 @@ namespace PhotoLabQc.Main
                 {
                     LabId = labDataId,
                     LabName = labName,
-                    EquipmentCommand = EqupmentMenuCommand,
+                    EquipmentCommand = EquipmentMenuCommand,
                     LabDetailsCommand = LabDetailsCommand
                 };
                 lab.DataContext = lab;
@@ -692,17 +691,7 @@ namespace PhotoLabQc.Main
                 UCEquipmentDetails? equip = lab.EquipmentDetails.FirstOrDefault(p => p.EquipmentId == equipment.Id);
                 if (equip is null)
                 {
-                    List<UCEquipmentDetails> l = [];
-                    var eq = GetEquipmentDetails(equipment);
-                    l.Add(eq);
-                    foreach (var e in l)
-                    {
-                        lab.EquipmentDetails.Add(e);
-                        e.LastDateTime = eq.LastDateTime;
-                        e.Aim = eq.Aim;
-                        e.Status = eq.Status;
-                        e.Count = eq.Count;
-                    }
+                    lab.EquipmentDetails.Add(GetEquipmentDetails(equipment));
                 }
             }
         }
@@ -717,24 +706,17 @@ namespace PhotoLabQc.Main
                     LabId = labDataId,
                     LabName = labName,
                     LabParameter = new KeyValuePair<Guid, string>(labDataId, labName),
-                    EquipmentCommand = EqupmentMenuCommand,
+                    EquipmentCommand = EquipmentMenuCommand,
                     LabDetailsCommand = LabDetailsCommand,
                     Name = "labName"
                 };
                 labTab.DataContext = labTab;
 
             }
-            var data = _data;
             labTab.EquipmentDetails = [];
-            foreach (EquipmentDetails equipment in await data.EquipmentListAsync(labDataId))
+            foreach (EquipmentDetails equipment in await _data.EquipmentListAsync(labDataId))
             {
-                List<UCEquipmentDetails> list = [];
-                var eq = GetEquipmentDetails(equipment);
-                list.Add(eq);
-                foreach (var d in list)
-                {
-                    labTab.EquipmentDetails.Add(d);
-                }
+                labTab.EquipmentDetails.Add(GetEquipmentDetails(equipment));
             }
             return labTab;
         }
