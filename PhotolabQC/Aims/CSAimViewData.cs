@@ -55,11 +55,11 @@ public class CSAimViewData : ObservableObject
     
     private List<DensityReading> AimValuesOriginal { get; set; } = [];
     private MultiInput.InputDensities? inputDensities;
-    private string? ip;
+    private string? _processType;
     public string? ProcessType
     {
-        get => ip;
-        set => SetProperty(ref ip, value);
+        get => _processType;
+        set => SetProperty(ref _processType, value);
     }
 
     private IList<DensitySettingValue> _refDensitySettingInputValues = [];
@@ -76,11 +76,11 @@ public class CSAimViewData : ObservableObject
         set => SetProperty(ref _correctionValues, value);
     }
 
-    private IList<DensitySettingValue> it = [];
+    private IList<DensitySettingValue> _adjustmentValues = [];
     public IList<DensitySettingValue> AdjustmentValues
     {
-        get => it;
-        set => SetProperty(ref it, value);
+        get => _adjustmentValues;
+        set => SetProperty(ref _adjustmentValues, value);
     }
 
     private IList<DensitySettingValue> _aimValues = [];
@@ -90,18 +90,18 @@ public class CSAimViewData : ObservableObject
         set => SetProperty(ref _aimValues, value);
     }
 
-    private Dictionary<Guid, string> iv = [];
+    private Dictionary<Guid, string> _adjustNames = [];
     public Dictionary<Guid, string> AdjustNames
     {
-        get => iv;
-        set => SetProperty(ref iv, value);
+        get => _adjustNames;
+        set => SetProperty(ref _adjustNames, value);
     }
 
-    private Dictionary<Guid, string> iw = [];
+    private Dictionary<Guid, string> _references = [];
     public Dictionary<Guid, string> References
     {
-        get => iw;
-        set => SetProperty(ref iw, value);
+        get => _references;
+        set => SetProperty(ref _references, value);
     }
 
     private IList<DensitySettingValue> _aimCalcValues = [];
@@ -111,13 +111,13 @@ public class CSAimViewData : ObservableObject
         set => SetProperty(ref _aimCalcValues, value);
     }
 
-    private string? iy;
+    private string? _aim;
     public string? Aim
     {
-        get => iy;
+        get => _aim;
         set
         {
-            SetProperty(ref iy, value);
+            SetProperty(ref _aim, value);
             OnPropertyChanged(nameof(CsCode));
             SaveCommand.NotifyCanExecuteChanged();
         }
@@ -130,13 +130,13 @@ public class CSAimViewData : ObservableObject
         set => SetProperty(ref _aimMessage, value);
     }
 
-    private string? ja;
+    private string? _csCode;
     public string? CsCode
     {
-        get => ja;
+        get => _csCode;
         set
         {
-            SetProperty(ref ja, value);
+            SetProperty(ref _csCode, value);
             SaveCommand.NotifyCanExecuteChanged();
         }
     }
@@ -190,12 +190,12 @@ public class CSAimViewData : ObservableObject
         AimMessage = string.Empty;
     }
 
-    private KeyValuePair<Guid, string>? jd;
+    private KeyValuePair<Guid, string>? _selectedAdjust;
 
     public KeyValuePair<Guid, string>? SelectedAdjust
     {
-        get => jd;
-        private set => SetProperty(ref jd, value);
+        get => _selectedAdjust;
+        private set => SetProperty(ref _selectedAdjust, value);
     }
 
     /// <summary>
@@ -236,18 +236,18 @@ public class CSAimViewData : ObservableObject
         set => SetProperty(ref _csName, value);
     }
 
-    private string? jf = string.Empty;
+    private string? _variantName = string.Empty;
     public string? VariantName
     {
-        get => jf;
-        set => SetProperty(ref jf, value);
+        get => _variantName;
+        set => SetProperty(ref _variantName, value);
     }
 
-    private Dictionary<Guid, string> jg = [];
+    private Dictionary<Guid, string> _csVariants = [];
     public Dictionary<Guid, string> CsVariants
     {
-        get => jg;
-        set => SetProperty(ref jg, value);
+        get => _csVariants;
+        set => SetProperty(ref _csVariants, value);
     }
 
     private bool _useCorFactors;
@@ -319,13 +319,13 @@ public class CSAimViewData : ObservableObject
         CalcResultsAim();
     }
 
-    private string? jj;
+    private string? _selectedAdjustName;
     public string? SelectedAdjustName
     {
-        get => jj;
+        get => _selectedAdjustName;
         set
         {
-            SetProperty(ref jj, value);
+            SetProperty(ref _selectedAdjustName, value);
             OnSelectedAdjustNameChanged(value);
         }
     }
