@@ -318,7 +318,7 @@ namespace PhotoLabQc.Aims
             var details = await _data.ControlStripNameAsync(selectedControlStripId.Value);
             if (details != null)
             {
-                SelectedControlstripName = details.Value.Item1;
+                SelectedControlstripName = details.Value.name;
             }
 
             var controlstripVariants = await _data.GetVariantsAsync(selectedControlStripId.Value);
