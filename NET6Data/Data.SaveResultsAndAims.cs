@@ -243,14 +243,14 @@ namespace NET6Data
         public bool UpdateDateSentResultsSource(Guid id, DateTime dateSent)
         {
             using var qcData3Entities = GetEntity();
-            var results = qcData3Entities.ResultsSources.FirstOrDefault(p => p.Id == id);
+            var resultsSource = qcData3Entities.ResultsSources.FirstOrDefault(p => p.Id == id);
             // An unknown id returns false without saving anything.
-            if (results == null)
+            if (resultsSource == null)
             {
                 return false;
             }
 
-            results.DateSent = dateSent;
+            resultsSource.DateSent = dateSent;
             return SaveEntity(qcData3Entities, nameof(UpdateDateSentResultsSource));
         }
 

@@ -26,14 +26,14 @@ public static class DensParse
 
     private static string GetMarkedInput(string newInput)
     {
-        var ss = newInput.ToCharArray().AsSpan();
-        ss.Replace('\n', marker);
-        ss.Replace('\r', marker);
-        ss.Replace('\t', marker);              
-        ss.Replace(' ', marker);
+        var chars = newInput.ToCharArray().AsSpan();
+        chars.Replace('\n', marker);
+        chars.Replace('\r', marker);
+        chars.Replace('\t', marker);              
+        chars.Replace(' ', marker);
         // Asterisks are read as zeros.
-        ss.Replace('*', '0');
-        return ProcessInput(ss);
+        chars.Replace('*', '0');
+        return ProcessInput(chars);
     }
     private static string ProcessInput(ReadOnlySpan<char> input)
     {
@@ -76,14 +76,14 @@ public static class DensParse
         // input stays buffered.
         int lastMarkerIndex = input.LastIndexOf(marker) + 1;
         ReadOnlySpan<char> relevantInput = input.Slice(0, lastMarkerIndex);
-        var ss = relevantInput.Split(marker);
-        foreach (var val in ss)
+        var ranges = relevantInput.Split(marker);
+        foreach (var range in ranges)
          {
-             var res = relevantInput[val].ToString();
+             var piece = relevantInput[range].ToString();
              // Empty pieces, such as the one before a leading marker, are dropped.
-             if (!string.IsNullOrEmpty(res))
+             if (!string.IsNullOrEmpty(piece))
              {
-                 parsed.Add(res);
+                 parsed.Add(piece);
              }
          }
          // With | as the marker, "A1.2|B0.8|C0." parses "A1.2" and "B0.8" and keeps "C0." for the
@@ -98,12 +98,12 @@ public static class DensParse
     private static List<DensData> ParseList(List<string> parsed)
     {
         var outList = new List<DensData>();
-        foreach (var m in parsed)
+        foreach (var piece in parsed)
         {
             var densData = new DensData();
             outList.Add(densData);
             var index = 0;
-            foreach (var c in m)
+            foreach (var c in piece)
             {
                 if (char.IsLetter(c))
                 {
@@ -113,12 +113,12 @@ public static class DensParse
                 {
                     // Every earlier character is a letter, so the first occurrence of c is its own
                     // position.
-                    index = Array.IndexOf(m.ToCharArray(), c);
+                    index = Array.IndexOf(piece.ToCharArray(), c);
                     break;
                 }
             }
 
-            densData.Data = m.Substring(index);
+            densData.Data = piece.Substring(index);
         }
 
         return outList;
