@@ -17,13 +17,13 @@ public partial class Data : IData
 	/// Matches an aim by its name together with its control strip, so the same name on another
 	/// strip creates a separate row. Nothing is saved here; the caller has to call SaveChanges.
 	/// </summary>
-	private static async Task<Guid> AddUpdateAimSource(QCDataEntities qcData3Entities, Guid controlStripId, Guid? refStripSourceID, Guid? adjustmentFactorId, Guid? controlStripVariantId, Guid? refOffsetSourceId, DateTime dateTime, string aimName, string code, string comment, Guid siteId)
+	private static async Task<Guid> AddUpdateAimSource(QCDataEntities qcDataEntities, Guid controlStripId, Guid? refStripSourceID, Guid? adjustmentFactorId, Guid? controlStripVariantId, Guid? refOffsetSourceId, DateTime dateTime, string aimName, string code, string comment, Guid siteId)
 	{
-		AimsSource? aimsSource = await qcData3Entities.AimsSources.FirstOrDefaultAsync(p => p.Aim == aimName && p.ControlStripId == controlStripId);
+		AimsSource? aimsSource = await qcDataEntities.AimsSources.FirstOrDefaultAsync(p => p.Aim == aimName && p.ControlStripId == controlStripId);
 		if (aimsSource == null)
 		{
 			aimsSource = new AimsSource { Id = Guid.NewGuid(), Aim = aimName, ControlStripId = controlStripId };
-			qcData3Entities.AimsSources.Add(aimsSource);
+			qcDataEntities.AimsSources.Add(aimsSource);
 		}
 		aimsSource.Code = code;
 		aimsSource.SiteDetailId = siteId;
@@ -88,9 +88,9 @@ public partial class Data : IData
 	{
 		Guid resultSourceId;
 		IList<Calculation> calculationValues;
-		using (QCDataEntities qcData3Entities = GetEntity())
+		using (QCDataEntities qcDataEntities = GetEntity())
 		{
-			using (IDbContextTransaction transaction = qcData3Entities.Database.BeginTransaction())
+			using (IDbContextTransaction transaction = qcDataEntities.Database.BeginTransaction())
 			{
 				ResultsSource? resultsource;
 				// A null or empty id creates a new results source with fresh calculation rows. Any
@@ -98,20 +98,20 @@ public partial class Data : IData
 				if (resultSourceIdCurrent == null || resultSourceIdCurrent == Guid.Empty)
 				{
 					resultsource = GetAddResultSource(aimsourceId, equipmentId, datetime, dateEntered, comment);
-					qcData3Entities.ResultsSources.Add(resultsource);
+					qcDataEntities.ResultsSources.Add(resultsource);
 					calculationValues = GetCalculation(resultsource.Id, calculations, results);
-					qcData3Entities.Calculations.AddRange(calculationValues);
+					qcDataEntities.Calculations.AddRange(calculationValues);
 					resultSourceId = resultsource.Id;
 				}
 				else
 				{
 					resultSourceId = (Guid)resultSourceIdCurrent;
-					resultsource = qcData3Entities.ResultsSources.FirstOrDefault(p => p.Id == resultSourceId);
+					resultsource = qcDataEntities.ResultsSources.FirstOrDefault(p => p.Id == resultSourceId);
 					if (resultsource == null)
 						return false;
 					UpdateResultSource(resultsource, aimsourceId, datetime, dateEntered, comment);
 					calculationValues = new List<Calculation>();
-					IQueryable<Calculation> storedCalculations = qcData3Entities.Calculations.Where(p=>p.ResultsSourceId == resultSourceId);
+					IQueryable<Calculation> storedCalculations = qcDataEntities.Calculations.Where(p=>p.ResultsSourceId == resultSourceId);
 					foreach (DensityReading densityReading in calculations)
 					{
 						// Every step in calculations must already have a row for this source. A
@@ -132,14 +132,14 @@ public partial class Data : IData
 				}
 				// Result rows are upserted by step in both paths. Steps not present in values keep
 				// their stored readings.
-				AddResult(qcData3Entities, resultSourceId, values);
-				AimsSource? aimsSource = qcData3Entities.AimsSources.FirstOrDefault(p=>p.Id == aimsourceId);
+				AddResult(qcDataEntities, resultSourceId, values);
+				AimsSource? aimsSource = qcDataEntities.AimsSources.FirstOrDefault(p=>p.Id == aimsourceId);
 				// Status and score are set only when the aim exists. Otherwise the previous values
 				// stay on the record.
 				if (aimsSource != null)
 				{
 					Guid controlstripId = aimsSource.ControlStripId;
-					List<ControlStripLimit> controlStripLimit = qcData3Entities.ControlStripLimits.Where(p => p.ControlStripId == controlstripId).ToList();
+					List<ControlStripLimit> controlStripLimit = qcDataEntities.ControlStripLimits.Where(p => p.ControlStripId == controlstripId).ToList();
 					(int status, int score) = CalculateStatus(calculationValues, controlStripLimit);
 					resultsource.Status = (byte)status;
 					resultsource.Score = score;
@@ -147,7 +147,7 @@ public partial class Data : IData
 				}
 				// A failed SaveChanges is logged inside SaveEntity and then rolled back here, so
 				// the caller only sees false.
-				bool saved = SaveEntity(qcData3Entities, "SaveHistoryResult");
+				bool saved = SaveEntity(qcDataEntities, "SaveHistoryResult");
 				if (!saved)
 				{
 					transaction.Rollback();
@@ -161,16 +161,16 @@ public partial class Data : IData
 		}
 	}
 
-	private static void AddResult(QCDataEntities qcData3Entities, Guid resultSourceId, List<DensityReading> values)
+	private static void AddResult(QCDataEntities qcDataEntities, Guid resultSourceId, List<DensityReading> values)
 	{
-		List<Result> results = qcData3Entities.Results.Where(p => p.ResultsSourceId == resultSourceId).ToList();
+		List<Result> results = qcDataEntities.Results.Where(p => p.ResultsSourceId == resultSourceId).ToList();
 		foreach (DensityReading densityReading in values)
 		{
 			Result? result = results.FirstOrDefault(p => p.Step == densityReading.Step);
 			if (result == null)
 			{
 				result = new Result { Id = Guid.NewGuid(), ResultsSourceId = resultSourceId };
-				qcData3Entities.Results.Add(result);
+				qcDataEntities.Results.Add(result);
 			}
 			GetResult(result, resultSourceId, densityReading.Step, densityReading.BDensityValue, densityReading.GDensityValue, densityReading.RDensityValue, densityReading.DDensityValue);
 		}
@@ -310,8 +310,8 @@ public partial class Data : IData
 
 	public async Task<bool> DeleteAimAsync(Guid dataId)
 	{
-		await using var qcData3Entities = GetEntity();
-		AimsSource? aimsSource = await qcData3Entities.AimsSources.FirstOrDefaultAsync(p => p.Id == dataId);
+		await using var qcDataEntities = GetEntity();
+		AimsSource? aimsSource = await qcDataEntities.AimsSources.FirstOrDefaultAsync(p => p.Id == dataId);
 		if (aimsSource == null)
 		{
 			// An unknown id is logged as an error and reported as false, with no save attempted.
@@ -320,8 +320,8 @@ public partial class Data : IData
 		}
 
 		_logger.LogInformation("Deleting aim: {name}", aimsSource.Aim);
-		qcData3Entities.AimsSources.Remove(aimsSource);
-		return await SaveEntityAsync(qcData3Entities);
+		qcDataEntities.AimsSources.Remove(aimsSource);
+		return await SaveEntityAsync(qcDataEntities);
 	}
 
 	/// <summary>
@@ -331,14 +331,14 @@ public partial class Data : IData
 	public async Task<IList<Guid>?> DeleteAimsAsync(IList<Guid> dataIds)
 	{
 		IList<Guid> removedIds = new List<Guid>();
-		await using var qcData3Entities = GetEntity();
+		await using var qcDataEntities = GetEntity();
 		foreach (Guid oldDataId in dataIds)
 		{
-			AimsSource? aimsSource = await qcData3Entities.AimsSources.FirstOrDefaultAsync(p => p.Id == oldDataId);
+			AimsSource? aimsSource = await qcDataEntities.AimsSources.FirstOrDefaultAsync(p => p.Id == oldDataId);
 			if (aimsSource != null)
 			{
 				_logger.LogInformation("Deleting aim: {name}", aimsSource.Aim);
-				qcData3Entities.AimsSources.Remove(aimsSource);
+				qcDataEntities.AimsSources.Remove(aimsSource);
 				removedIds.Add(oldDataId);
 			}
 			else
@@ -347,7 +347,7 @@ public partial class Data : IData
 			}
 		}
 
-		bool saved = await SaveEntityAsync(qcData3Entities);
+		bool saved = await SaveEntityAsync(qcDataEntities);
 		if (saved)
 			return removedIds;
 		else
@@ -357,14 +357,14 @@ public partial class Data : IData
 	public async Task<IList<Guid>?> DeleteResultsAsync(IList<Guid> dataIds)
 	{
 		IList<Guid> removedIds = new List<Guid>();
-		await using var qcData3Entities = GetEntity();
+		await using var qcDataEntities = GetEntity();
 		foreach (Guid oldDataId in dataIds)
 		{
-			ResultsSource? resultsSource = await qcData3Entities.ResultsSources.FirstOrDefaultAsync(p => p.Id == oldDataId);
+			ResultsSource? resultsSource = await qcDataEntities.ResultsSources.FirstOrDefaultAsync(p => p.Id == oldDataId);
 			if (resultsSource != null)
 			{
 				_logger.LogInformation("Deleting result: {id}", resultsSource.Id);
-				qcData3Entities.ResultsSources.Remove(resultsSource);
+				qcDataEntities.ResultsSources.Remove(resultsSource);
 				removedIds.Add(oldDataId);
 			}
 			else
@@ -373,7 +373,7 @@ public partial class Data : IData
 			}
 		}
 
-		bool saved = await SaveEntityAsync(qcData3Entities);
+		bool saved = await SaveEntityAsync(qcDataEntities);
 		if (saved)
 			return removedIds;
 		else
@@ -382,8 +382,8 @@ public partial class Data : IData
 	public async Task<EquipmentChartInfo> GetEquipmentChartInfo(Guid equipmentId)
 	{
 		Dictionary<int, ResultsSourceData> resultsSourcesDict = await GetResultsSourcesDictAsync(equipmentId);
-		using var qcData3Entities = GetEntity();
-		string? name = (await qcData3Entities.Equipments.FirstOrDefaultAsync(p=>p.Id == equipmentId))?.Name;
+		using var qcDataEntities = GetEntity();
+		string? name = (await qcDataEntities.Equipments.FirstOrDefaultAsync(p=>p.Id == equipmentId))?.Name;
 		return new EquipmentChartInfo { Records = resultsSourcesDict, EquipmentID = equipmentId, EquipmentName = name}; 
 	}
 
@@ -404,9 +404,9 @@ public partial class Data : IData
 	
 	private static List<ResultsSource> GetResultsSources(Guid equipmentId, out Guid controlStripId)
 	{
-		using (QCDataEntities qcData3Entities = GetEntity())
+		using (QCDataEntities qcDataEntities = GetEntity())
 		{
-			List<ResultsSource> resultsSources = qcData3Entities.ResultsSources.Include(p => p.AimsSource).Where(p => p.EquipmentId == equipmentId).OrderBy(p => p.DateTime).ToList();
+			List<ResultsSource> resultsSources = qcDataEntities.ResultsSources.Include(p => p.AimsSource).Where(p => p.EquipmentId == equipmentId).OrderBy(p => p.DateTime).ToList();
 			if (!resultsSources.Any())
 			{
 				controlStripId = new Guid();
@@ -421,21 +421,21 @@ public partial class Data : IData
 
 	private static async Task<List<ResultsSourceData>> GetResultsSourcesAsync(Guid equipmentId)
 	{
-		using QCDataEntities qcData3Entities = GetEntity();
-		List<ResultsSource> resultsSources = await qcData3Entities.ResultsSources.Include(p => p.AimsSource).Include(p => p.Results).Include(p => p.Calculations).Where(p=>p.EquipmentId == equipmentId).OrderBy(p=>p.DateTime).ToListAsync();
+		using QCDataEntities qcDataEntities = GetEntity();
+		List<ResultsSource> resultsSources = await qcDataEntities.ResultsSources.Include(p => p.AimsSource).Include(p => p.Results).Include(p => p.Calculations).Where(p=>p.EquipmentId == equipmentId).OrderBy(p=>p.DateTime).ToListAsync();
 		if (!resultsSources.Any())
 			return new List<ResultsSourceData>();
 		
 		List<ResultsSourceData> resultsSourcesData = new();
 
-		string? siteName = await qcData3Entities.Equipments.Where(p => p.Id == equipmentId).Select(p => p.LabDetail!.SiteDetail!.Name).FirstOrDefaultAsync();
+		string? siteName = await qcDataEntities.Equipments.Where(p => p.Id == equipmentId).Select(p => p.LabDetail!.SiteDetail!.Name).FirstOrDefaultAsync();
 		// The newest record's control strip is used for names, neighbours and limits across all
 		// records, including older ones on another strip.
 		Guid controlStripId = resultsSources.Select(p => p.AimsSource.ControlStripId).Last();
 		(string controlStripName, string equipmentName, string npr) = GetChartData(equipmentId, controlStripId);
 		// This must run after the empty check above, because GetHiddenResults throws on an empty
 		// list.
-		GetHiddenResults(qcData3Entities, resultsSources, controlStripId);
+		GetHiddenResults(qcDataEntities, resultsSources, controlStripId);
 		
 		foreach (ResultsSource resultsSource in resultsSources)
 		{
@@ -479,10 +479,10 @@ public partial class Data : IData
 	
 	private static (string, string, string) GetChartData(Guid equipmentId, Guid controlStripId)
 	{
-		using QCDataEntities qcData3Entities = GetEntity();
-		string? controlStripName = qcData3Entities.ControlStrips.FirstOrDefault(p => p.Id == controlStripId)?.Name;
-		string? equipmentName = qcData3Entities.Equipments.FirstOrDefault(p => p.Id == equipmentId)?.Name;
-		string? npr = qcData3Entities.Equipments.FirstOrDefault(p => p.Id == equipmentId)?.NPR;
+		using QCDataEntities qcDataEntities = GetEntity();
+		string? controlStripName = qcDataEntities.ControlStrips.FirstOrDefault(p => p.Id == controlStripId)?.Name;
+		string? equipmentName = qcDataEntities.Equipments.FirstOrDefault(p => p.Id == equipmentId)?.Name;
+		string? npr = qcDataEntities.Equipments.FirstOrDefault(p => p.Id == equipmentId)?.NPR;
 		// Missing strip or equipment names become empty strings, so the chart never receives null
 		// here.
 		controlStripName ??= string.Empty;
@@ -491,11 +491,11 @@ public partial class Data : IData
 		return (controlStripName, equipmentName, npr);
 	}
 
-	internal static void GetLimits(QCDataEntities qcData3Entities, ParameterData parameterData, Guid controlstripId, short step)
+	internal static void GetLimits(QCDataEntities qcDataEntities, ParameterData parameterData, Guid controlstripId, short step)
 	{
 		// Each limit is copied only when it is set, so unset limits keep the defaults of
 		// DataLimits.
-		ControlStripLimit? controlStripLimit = qcData3Entities.ControlStripLimits.FirstOrDefault(p=> p.ControlStripId == controlstripId && p.Step == step);
+		ControlStripLimit? controlStripLimit = qcDataEntities.ControlStripLimits.FirstOrDefault(p=> p.ControlStripId == controlstripId && p.Step == step);
 		if (controlStripLimit != null)
 		{
 			if (controlStripLimit.LAction != null)
@@ -522,7 +522,7 @@ public partial class Data : IData
 	/// and strip, each flagged Hidden = 1. FirstOrDefault has no ordering, so the neighbour picked
 	/// is not necessarily the nearest one.
 	/// </summary>
-	private static void GetHiddenResults(QCDataEntities qcData3Entities, List<ResultsSource> resultsources, Guid controlstripId)
+	private static void GetHiddenResults(QCDataEntities qcDataEntities, List<ResultsSource> resultsources, Guid controlstripId)
 	{
 		ResultsSource? first = resultsources.FirstOrDefault();
 		ResultsSource? last = resultsources.LastOrDefault();
@@ -532,7 +532,7 @@ public partial class Data : IData
 			throw new Exception("Invalid data");
 		}
 		Guid equipmentId = first.EquipmentId;
-		ResultsSource? resultsSourceFirst = qcData3Entities.ResultsSources.FirstOrDefault(p => p.EquipmentId == equipmentId && p.AimsSource.ControlStripId == controlstripId && p.DateTime < first.DateTime);
+		ResultsSource? resultsSourceFirst = qcDataEntities.ResultsSources.FirstOrDefault(p => p.EquipmentId == equipmentId && p.AimsSource.ControlStripId == controlstripId && p.DateTime < first.DateTime);
 		if (resultsSourceFirst != null)
 		{
 			// This changes a tracked entity. The flag persists only if this context is saved
@@ -542,7 +542,7 @@ public partial class Data : IData
 		}
 
 		equipmentId = last.EquipmentId;
-		ResultsSource? resultsSourceLast = qcData3Entities.ResultsSources.FirstOrDefault(p => p.EquipmentId == equipmentId && p.AimsSource.ControlStripId == controlstripId && p.DateTime > last.DateTime);
+		ResultsSource? resultsSourceLast = qcDataEntities.ResultsSources.FirstOrDefault(p => p.EquipmentId == equipmentId && p.AimsSource.ControlStripId == controlstripId && p.DateTime > last.DateTime);
 		if (resultsSourceLast != null)
 		{
 			resultsSourceLast.Hidden = 1;
@@ -555,11 +555,11 @@ public partial class Data : IData
 	/// Turns any save exception into a logged false. The caller name is filled in automatically for
 	/// the log entry.
 	/// </summary>
-	private bool SaveEntity(QCDataEntities qcData3Entities, [CallerMemberName] string? caller = null)
+	private bool SaveEntity(QCDataEntities qcDataEntities, [CallerMemberName] string? caller = null)
 	{
 		try
 		{
-			qcData3Entities.SaveChanges();
+			qcDataEntities.SaveChanges();
 			return true;
 		}
 #pragma warning disable 168
@@ -575,11 +575,11 @@ public partial class Data : IData
 	/// Async counterpart of SaveEntity, with the same contract of logging and returning false on
 	/// failure.
 	/// </summary>
-	private async Task<bool> SaveEntityAsync(QCDataEntities qcData3Entities, [CallerMemberName] string? caller = null)
+	private async Task<bool> SaveEntityAsync(QCDataEntities qcDataEntities, [CallerMemberName] string? caller = null)
 	{
 		try
 		{
-			await qcData3Entities.SaveChangesAsync();
+			await qcDataEntities.SaveChangesAsync();
 			return true;
 		}
 #pragma warning disable 168

@@ -15,14 +15,14 @@ namespace NET6Data
     {
         public async Task<IList<EquipmentDetails>> EquipmentListAsync(Guid labId)
         {
-            QCDataEntities qcData3Entities = GetEntity();
+            QCDataEntities qcDataEntities = GetEntity();
             try
             {
                 var equipmentDetailsList = new List<EquipmentDetails>();
                 try
                 {
 
-                    var query = qcData3Entities.Equipments.AsNoTracking()
+                    var query = qcDataEntities.Equipments.AsNoTracking()
                         .Include(p => p.ControlStrip)
                         .Include(p => p.AimsSource)
                         .Include(p => p.LabDetail)
@@ -52,7 +52,7 @@ namespace NET6Data
 
                         // Takes the newest result by DateTime for this equipment, which gives the
                         // list its last date and status.
-                        var result = await qcData3Entities.ResultsSources
+                        var result = await qcDataEntities.ResultsSources
                             .OrderByDescending(p => p.DateTime)
                             .Where(p => p.EquipmentId == equipmentDetails.Id).FirstOrDefaultAsync();
 
@@ -72,7 +72,7 @@ namespace NET6Data
                         // Counts every stored result set for the equipment, separate from the
                         // newest-result query above, so each piece of equipment costs two extra
                         // queries.
-                        equipmentDetails.Count = await qcData3Entities.ResultsSources.Where(p => p.EquipmentId == equipmentDetails.Id).CountAsync();
+                        equipmentDetails.Count = await qcDataEntities.ResultsSources.Where(p => p.EquipmentId == equipmentDetails.Id).CountAsync();
                         equipmentDetailsList.Add(equipmentDetails);
                     }
 
@@ -91,18 +91,18 @@ namespace NET6Data
             {
                 // Disposal sits in finally so the context is released on both the normal return
                 // and the error return.
-                if (qcData3Entities != null)
+                if (qcDataEntities != null)
                 {
-                    await qcData3Entities.DisposeAsync();
+                    await qcDataEntities.DisposeAsync();
                 }
             }
         }
 
         public async Task<DateTime?> GetLastDateAsync(Guid eqId)
         {
-            using var qcData3Entities = GetEntity();
+            using var qcDataEntities = GetEntity();
             // With no results for the equipment this returns null.
-            return await qcData3Entities.ResultsSources
+            return await qcDataEntities.ResultsSources
                 .OrderByDescending(p => p.DateTime)
                 .Where(p => p.EquipmentId == eqId)
                 .Select(p => (DateTime?)p.DateTime)
@@ -242,8 +242,8 @@ namespace NET6Data
 
         public bool UpdateDateSentResultsSource(Guid id, DateTime dateSent)
         {
-            using var qcData3Entities = GetEntity();
-            var resultsSource = qcData3Entities.ResultsSources.FirstOrDefault(p => p.Id == id);
+            using var qcDataEntities = GetEntity();
+            var resultsSource = qcDataEntities.ResultsSources.FirstOrDefault(p => p.Id == id);
             // An unknown id returns false without saving anything.
             if (resultsSource == null)
             {
@@ -251,12 +251,12 @@ namespace NET6Data
             }
 
             resultsSource.DateSent = dateSent;
-            return SaveEntity(qcData3Entities, nameof(UpdateDateSentResultsSource));
+            return SaveEntity(qcDataEntities, nameof(UpdateDateSentResultsSource));
         }
 
         public bool AddResult(DateTime date, Guid equipmentId, Guid aimssource, List<DensitySettingValue> resultValues, List<DensitySettingValue> inputValues, List<DensitySettingValue> calculationValues)
         {
-            using var qcData3Entities = GetEntity();
+            using var qcDataEntities = GetEntity();
             ResultsSource resultSet = new();
             resultSet.Id = Guid.NewGuid();
             resultSet.AimsSourceId = aimssource;
@@ -266,11 +266,11 @@ namespace NET6Data
 
             // The result source and its child rows are only added to the context here; nothing
             // reaches the database until SaveEntity runs, so a failed save stores none of them.
-            qcData3Entities.ResultsSources.Add(resultSet);
-            qcData3Entities.Results.AddRange(GetResults(resultValues, resultSet.Id));
-            qcData3Entities.Calculations.AddRange(GetCalcs(inputValues, calculationValues, resultSet.Id));
+            qcDataEntities.ResultsSources.Add(resultSet);
+            qcDataEntities.Results.AddRange(GetResults(resultValues, resultSet.Id));
+            qcDataEntities.Calculations.AddRange(GetCalcs(inputValues, calculationValues, resultSet.Id));
 
-            if (!SaveEntity(qcData3Entities, nameof(AddResult)))
+            if (!SaveEntity(qcDataEntities, nameof(AddResult)))
             {
                 return false;
             }
@@ -329,9 +329,9 @@ namespace NET6Data
 
         public async Task<Dictionary<Guid, string>> AdjustmentNamesAsync(Guid csId)
         {
-            using var qcData3Entities = GetEntity();
+            using var qcDataEntities = GetEntity();
             // ToDictionaryAsync throws if two rows share an Id; the value is the adjustment name.
-            return await (from p in qcData3Entities.AdjustmentSources
+            return await (from p in qcDataEntities.AdjustmentSources
                           where p.ControlStripId == csId
                           select p).ToDictionaryAsync(p => p.Id, p => p.AdjustName);
         }
@@ -357,16 +357,16 @@ namespace NET6Data
 
         public async Task<Dictionary<Guid, string>> VariantsAsync(Guid csId)
         {
-            using var qcData3Entities = GetEntity();
-            return await (from p in qcData3Entities.ControlStripVariants
+            using var qcDataEntities = GetEntity();
+            return await (from p in qcDataEntities.ControlStripVariants
                           where p.ControlStripId == csId
                           select p).ToDictionaryAsync(p => p.Id, p => p.Name);
         }
 
         public async Task<Dictionary<Guid, string>> CorrectionFactorsNamesAsync(Guid csId)
         {
-            using var qcData3Entities = GetEntity();
-            return await (from p in qcData3Entities.RefOffsetsSources
+            using var qcDataEntities = GetEntity();
+            return await (from p in qcDataEntities.RefOffsetsSources
                           where p.ControlStripId == csId
                           select p).ToDictionaryAsync(p => p.Id, p => p.Code);
         }
@@ -377,8 +377,8 @@ namespace NET6Data
 
         public IList<ControlStripItem> ControlStrips()
         {
-            using var qcData3Entities = GetEntity();
-            var controlStrips = from c in qcData3Entities.ControlStrips.AsNoTracking()
+            using var qcDataEntities = GetEntity();
+            var controlStrips = from c in qcDataEntities.ControlStrips.AsNoTracking()
                                 select new ControlStripItem
                                 (
                                     id: c.Id,
@@ -397,8 +397,8 @@ namespace NET6Data
 
         public async Task<IList<ControlStripItem>> ControlStripsAsync()
         {
-            using var qcData3Entities = GetEntity();
-            IQueryable<ControlStripItem> controlStrips = from c in qcData3Entities.ControlStrips.AsNoTracking()
+            using var qcDataEntities = GetEntity();
+            IQueryable<ControlStripItem> controlStrips = from c in qcDataEntities.ControlStrips.AsNoTracking()
                                                          select new ControlStripItem
                                                          (
                                                              id: c.Id,
@@ -416,14 +416,14 @@ namespace NET6Data
 
         public async Task<Dictionary<Guid, string>> ControlStripDict()
         {
-            using var qcData3Entities = GetEntity();
-            return await qcData3Entities.ControlStrips.ToDictionaryAsync(p => p.Id, p => p.Name);
+            using var qcDataEntities = GetEntity();
+            return await qcDataEntities.ControlStrips.ToDictionaryAsync(p => p.Id, p => p.Name);
         }
 
         public bool UpdateDateSentAimsSource(Guid id, DateTime dateSent)
         {
-            using var qcData3Entities = GetEntity();
-            var aim = qcData3Entities.AimsSources.FirstOrDefault(p => p.Id == id);
+            using var qcDataEntities = GetEntity();
+            var aim = qcDataEntities.AimsSources.FirstOrDefault(p => p.Id == id);
             // An unknown id returns false without saving anything.
             if (aim == null)
             {
@@ -431,17 +431,17 @@ namespace NET6Data
             }
 
             aim.DateSent = dateSent;
-            return SaveEntity(qcData3Entities, nameof(UpdateDateSentAimsSource));
+            return SaveEntity(qcDataEntities, nameof(UpdateDateSentAimsSource));
         }
 
         public async Task<Guid?> SaveAdjust(Guid controlStripId, Guid? adjustId, IList<DensityReading> referenceAdjustReading, string? name, string? description)
         {
             var dateTime = DateTime.Now;
-            using var qcData3Entities = GetEntity();
-            var adjustmentSourceId = await ReferenceAdjustments.AddOrUpdateAdjusts(qcData3Entities, adjustId, referenceAdjustReading, controlStripId, name, description, dateTime);
+            using var qcDataEntities = GetEntity();
+            var adjustmentSourceId = await ReferenceAdjustments.AddOrUpdateAdjusts(qcDataEntities, adjustId, referenceAdjustReading, controlStripId, name, description, dateTime);
             // Null tells the caller the save failed; otherwise the id of the added or updated
             // adjustment source is returned.
-            if (!await SaveEntityAsync(qcData3Entities, nameof(SaveAdjust)))
+            if (!await SaveEntityAsync(qcDataEntities, nameof(SaveAdjust)))
             {
                 return null;
             }
@@ -451,13 +451,13 @@ namespace NET6Data
         public async Task<bool> SaveAim(Guid siteId, string? aimName, string? code, string? comment, Guid controlStripId, Guid? refstripId, Guid? variantId, Guid? refOffsetId, Guid? adjustId, IList<DensityReading> aimDensityReading, IList<DensityReading> referenceStripReading, IList<DensityReading> referenceOffsetsReading)
         {
             DateTime dateTime = DateTime.Now;
-            using var qcData3Entities = GetEntity();
+            using var qcDataEntities = GetEntity();
             // The reference strip is saved inside the transaction before the offsets and the aim
             // source are added, so the rows written there can be rolled back if the final save
             // fails.
-            using var dbcxtransaction = await qcData3Entities.Database.BeginTransactionAsync();
+            using var dbcxtransaction = await qcDataEntities.Database.BeginTransactionAsync();
 
-            var referenceStripSourceId = await ReferenceStripUpdate.AddOrUpdateRefStrips(qcData3Entities, refstripId, referenceStripReading, controlStripId, code, dateTime);
+            var referenceStripSourceId = await ReferenceStripUpdate.AddOrUpdateRefStrips(qcDataEntities, refstripId, referenceStripReading, controlStripId, code, dateTime);
             // An early return disposes the transaction without a commit, so the reference strip
             // changes saved above are not kept.
             if (null == referenceStripSourceId)
@@ -465,23 +465,23 @@ namespace NET6Data
                 return false;
             }
 
-            await qcData3Entities.SaveChangesAsync();
+            await qcDataEntities.SaveChangesAsync();
 
             Guid? referenceOffsetsSourceId = null;
             // Offsets are optional; with no readings the aim source is stored with a null offsets
             // id.
             if (referenceOffsetsReading != null)
             {
-                referenceOffsetsSourceId = await ReferenceOffsets.AddOrUpdateRefOffsets(qcData3Entities, refOffsetId, referenceOffsetsReading, controlStripId, variantId, code, dateTime);
+                referenceOffsetsSourceId = await ReferenceOffsets.AddOrUpdateRefOffsets(qcDataEntities, refOffsetId, referenceOffsetsReading, controlStripId, variantId, code, dateTime);
                 if (null == referenceOffsetsSourceId)
                 {
                     return false;
                 }
             }
-            var aimsSourceId = await AddUpdateAimSource(qcData3Entities, controlStripId, referenceStripSourceId.Value, adjustId, variantId, referenceOffsetsSourceId, dateTime, aimName, code, comment, siteId);
-            await AddAims(qcData3Entities, aimDensityReading, aimsSourceId);
+            var aimsSourceId = await AddUpdateAimSource(qcDataEntities, controlStripId, referenceStripSourceId.Value, adjustId, variantId, referenceOffsetsSourceId, dateTime, aimName, code, comment, siteId);
+            await AddAims(qcDataEntities, aimDensityReading, aimsSourceId);
 
-            if (!await SaveEntityAsync(qcData3Entities, nameof(SaveAim)))
+            if (!await SaveEntityAsync(qcDataEntities, nameof(SaveAim)))
             {
                 await dbcxtransaction.RollbackAsync();
                 return false;
@@ -493,23 +493,23 @@ namespace NET6Data
 
         public IList<Guid> GetAimsSourceNoDateSent()
         {
-            using var qcData3Entities = GetEntity();
+            using var qcDataEntities = GetEntity();
             // Only aim sources never marked as sent are returned; UpdateDateSentAimsSource takes
             // them out of this list.
-            var ids = from p in qcData3Entities.AimsSources
+            var ids = from p in qcDataEntities.AimsSources
                       where p.DateSent == null
                       select p.Id;
 
             return ids.ToList();
         }
 
-        private static async Task AddAims(QCDataEntities qcData3Entities, IList<DensityReading> aimDensityReading, Guid aimsSourceId)
+        private static async Task AddAims(QCDataEntities qcDataEntities, IList<DensityReading> aimDensityReading, Guid aimsSourceId)
         {
             foreach (var densityResult in aimDensityReading)
             {
                 // Looks up an existing aim by source and step, so saving again for the same step
                 // overwrites it rather than adding a duplicate row.
-                var aim = await qcData3Entities.Aims.FirstOrDefaultAsync(p => p.AimsSourceId == aimsSourceId && p.Step == densityResult.Step);
+                var aim = await qcDataEntities.Aims.FirstOrDefaultAsync(p => p.AimsSourceId == aimsSourceId && p.Step == densityResult.Step);
                 if (null == aim)
                 {
                     aim = new Aim
@@ -518,7 +518,7 @@ namespace NET6Data
                         AimsSourceId = aimsSourceId,
                         Step = densityResult.Step
                     };
-                    qcData3Entities.Aims.Add(aim);
+                    qcDataEntities.Aims.Add(aim);
                 }
                 aim.Blue = densityResult.BDensityValue;
                 aim.Green = densityResult.GDensityValue;

@@ -111,9 +111,9 @@ namespace NET6Data
         /// </summary>
         public async Task<Guid?> GetSiteId(string userName)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
-                var site = await qcData3Entities.SiteDetails.Where(p => p.Name == userName).FirstOrDefaultAsync();
+                var site = await qcDataEntities.SiteDetails.Where(p => p.Name == userName).FirstOrDefaultAsync();
                 return site?.Id;
             }
         }
@@ -182,80 +182,80 @@ namespace NET6Data
 
         public async Task<(Guid? labId, int equipmentCount)> GetLabCountAsync()
         {
-            var qcData3Entities = GetEntity();
+            var qcDataEntities = GetEntity();
 
             try
             {
-                var lab = await qcData3Entities.LabDetails.FirstOrDefaultAsync();
+                var lab = await qcDataEntities.LabDetails.FirstOrDefaultAsync();
                 // With no labs the equipment count is skipped and reported as zero.
                 if (lab == null)
                 {
                     return (null, 0);
                 }
 
-                var equips = await qcData3Entities.Equipments.CountAsync();
+                var equips = await qcDataEntities.Equipments.CountAsync();
                 return (lab?.Id, equips);
             }
             finally
             {
                 // Disposed in finally so the connection to the data file is released even if a
                 // query throws.
-                if (qcData3Entities != null)
+                if (qcDataEntities != null)
                 {
-                    await qcData3Entities.DisposeAsync();
+                    await qcDataEntities.DisposeAsync();
                 }
             }
         }
 
         public async Task<(int labCount, int equipmentCount)> GetLabCountEqAsync()
         {
-            var qcData3Entities = GetEntity();
+            var qcDataEntities = GetEntity();
 
             try
             {
-                var labs = await qcData3Entities.LabDetails.CountAsync();
+                var labs = await qcDataEntities.LabDetails.CountAsync();
                 // Equipment is not counted when there are no labs, so (0, 0) is returned.
                 if (labs == 0)
                 {
                     return (0, 0);
                 }
 
-                var equips = await qcData3Entities.Equipments.CountAsync();
+                var equips = await qcDataEntities.Equipments.CountAsync();
                 return (labs, equips);
             }
             finally
             {
-                if (qcData3Entities != null)
+                if (qcDataEntities != null)
                 {
-                    await qcData3Entities.DisposeAsync();
+                    await qcDataEntities.DisposeAsync();
                 }
             }
         }
 
         public async Task<Dictionary<Guid, string>> GetLabsDictAsync(int maxLabs)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
                 // ToDictionaryAsync throws if two labs share an Id; maxLabs caps how many are
                 // read.
-                return await qcData3Entities.LabDetails.Take(maxLabs).ToDictionaryAsync(p => p.Id, p => p.LabName);
+                return await qcDataEntities.LabDetails.Take(maxLabs).ToDictionaryAsync(p => p.Id, p => p.LabName);
             }
         }
         public async Task<KeyValuePair<Guid, string>> GetLabKeyValueAsync(Guid labId)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
                 // SingleOrDefaultAsync gives a default pair with Guid.Empty and a null name when
                 // the lab is not found.
-                return await qcData3Entities.LabDetails.Where(p => p.Id == labId).Select(p => new KeyValuePair<Guid, string>(p.Id, p.LabName)).SingleOrDefaultAsync();
+                return await qcDataEntities.LabDetails.Where(p => p.Id == labId).Select(p => new KeyValuePair<Guid, string>(p.Id, p.LabName)).SingleOrDefaultAsync();
             }
         }
 
         public async Task<LabData> GetLabAsync(Guid id)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
-                var lab = await qcData3Entities.LabDetails.FirstOrDefaultAsync(p => p.Id == id);
+                var lab = await qcDataEntities.LabDetails.FirstOrDefaultAsync(p => p.Id == id);
 
                 return new LabData()
                 {
@@ -271,10 +271,10 @@ namespace NET6Data
 
         public List<LabData> GetLabsNoDateSent()
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
                 // Labs with a null DateSent are the ones returned here.
-                return qcData3Entities.LabDetails.Where(p => p.DateSent == null)
+                return qcDataEntities.LabDetails.Where(p => p.DateSent == null)
                     .Select(p => new LabData()
                     {
                         Id = p.Id,
@@ -289,35 +289,35 @@ namespace NET6Data
 
         public async Task<List<string>> GetLabNamesAsync()
         {
-            var qcData3Entities = GetEntity();
+            var qcDataEntities = GetEntity();
             try
             {
 
-                return await qcData3Entities.LabDetails.Select(p => p.LabName).ToListAsync();
+                return await qcDataEntities.LabDetails.Select(p => p.LabName).ToListAsync();
             }
             finally
             {
-                if (qcData3Entities != null)
+                if (qcDataEntities != null)
                 {
-                    await qcData3Entities.DisposeAsync();
+                    await qcDataEntities.DisposeAsync();
                 }
             }
         }
         public async Task<string?> GetLabNameAsync(Guid id)
         {
-            var qcData3Entities = GetEntity();
+            var qcDataEntities = GetEntity();
             try
             {
                 // SingleOrDefaultAsync throws if more than one lab has this Id.
-                var labData = await qcData3Entities.LabDetails.SingleOrDefaultAsync(p => p.Id == id);
+                var labData = await qcDataEntities.LabDetails.SingleOrDefaultAsync(p => p.Id == id);
 
                 return labData?.LabName;
             }
             finally
             {
-                if (qcData3Entities != null)
+                if (qcDataEntities != null)
                 {
-                    await qcData3Entities.DisposeAsync();
+                    await qcDataEntities.DisposeAsync();
                 }
             }
         }
@@ -325,22 +325,22 @@ namespace NET6Data
 
         public async Task<bool> AddUpdateSiteDetails(Guid siteId, string key, string name)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
-                var siteDetail = await qcData3Entities.SiteDetails.FirstOrDefaultAsync(p => p.Id == siteId);
+                var siteDetail = await qcDataEntities.SiteDetails.FirstOrDefaultAsync(p => p.Id == siteId);
 
                 if (siteDetail == null)
                 {
                     // Creates the site with the caller's Id when it is not found; DateTime is set
                     // only here.
                     siteDetail = new SiteDetail() { Id = siteId, DateTime = DateTime.Now };
-                    await qcData3Entities.SiteDetails.AddAsync(siteDetail);
+                    await qcDataEntities.SiteDetails.AddAsync(siteDetail);
                 }
 
                 siteDetail.Key = key;
                 siteDetail.Name = name;
 
-                return await SaveEntityAsync(qcData3Entities, nameof(AddUpdateSiteDetails));
+                return await SaveEntityAsync(qcDataEntities, nameof(AddUpdateSiteDetails));
             }
         }
 
@@ -353,15 +353,15 @@ namespace NET6Data
                string email,
                string labAddress)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
-                var labDetail = qcData3Entities.LabDetails.FirstOrDefault(p => p.Id == id);
+                var labDetail = qcDataEntities.LabDetails.FirstOrDefault(p => p.Id == id);
 
                 if (labDetail == null)
                 {
                     labDetail = new LabDetail { Id = id };
 
-                    qcData3Entities.LabDetails.Add(labDetail);
+                    qcDataEntities.LabDetails.Add(labDetail);
 
                 }
 
@@ -375,19 +375,19 @@ namespace NET6Data
                 labDetail.LabAddress = labAddress;
 
                 // Returns the id passed in on success and null when the save fails.
-                return await SaveEntityAsync(qcData3Entities, "AddUpdateLabsAsync") ? id : null;
+                return await SaveEntityAsync(qcDataEntities, "AddUpdateLabsAsync") ? id : null;
             }
         }
 
         public async Task<bool> UpdateLabGroupsAsync(Dictionary<Guid, Guid?> checkedItemsDictionary)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
                 // Ids with no matching lab are skipped silently; a null value clears the lab's
                 // group.
                 foreach (var kvp in checkedItemsDictionary)
                 {
-                    var lab = await qcData3Entities.LabDetails.FirstOrDefaultAsync(p => p.Id == kvp.Key);
+                    var lab = await qcDataEntities.LabDetails.FirstOrDefaultAsync(p => p.Id == kvp.Key);
                     if (lab != null)
                     {
                         // Changes are held in the context and saved together in one call below.
@@ -396,16 +396,16 @@ namespace NET6Data
 
                 }
 
-                return await SaveEntityAsync(qcData3Entities, nameof(UpdateLabGroupsAsync));
+                return await SaveEntityAsync(qcDataEntities, nameof(UpdateLabGroupsAsync));
 
             }
         }
 
         public async Task<bool> DeleteLabAsync(Guid id)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
-                var lab = await qcData3Entities.LabDetails.FirstOrDefaultAsync(p => p.Id == id);
+                var lab = await qcDataEntities.LabDetails.FirstOrDefaultAsync(p => p.Id == id);
 
                 // False covers both a missing lab and a failed save.
                 if (lab == null)
@@ -413,9 +413,9 @@ namespace NET6Data
                     return false;
                 }
 
-                qcData3Entities.LabDetails.Remove(lab);
+                qcDataEntities.LabDetails.Remove(lab);
 
-                if (await SaveEntityAsync(qcData3Entities, nameof(DeleteLabAsync)))
+                if (await SaveEntityAsync(qcDataEntities, nameof(DeleteLabAsync)))
                 {
                     return true;
                 }
@@ -428,11 +428,11 @@ namespace NET6Data
         #region Other Methods
         public async Task<(Guid, string, DateTime)> ControlStripIdFromResultAsync(Guid resultId)
         {
-            var qcData3Entities = GetEntity();
+            var qcDataEntities = GetEntity();
             try
             {
 
-                var result = await qcData3Entities.ResultsSources
+                var result = await qcDataEntities.ResultsSources
                     .Include(p => p.Equipment)
                     .Include(p => p.AimsSource)
                     .FirstOrDefaultAsync(p => p.Id == resultId);
@@ -447,19 +447,19 @@ namespace NET6Data
             }
             finally
             {
-                if (qcData3Entities != null)
+                if (qcDataEntities != null)
                 {
-                    await qcData3Entities.DisposeAsync();
+                    await qcDataEntities.DisposeAsync();
                 }
             }
         }
 
         public Guid AimIdFromResult(Guid resultId)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
                 // Gives Guid.Empty when no result matches.
-                return qcData3Entities.ResultsSources.Where(p => p.Id == resultId).Select(p => p.AimsSource.Id)
+                return qcDataEntities.ResultsSources.Where(p => p.Id == resultId).Select(p => p.AimsSource.Id)
                     .FirstOrDefault();
             }
         }
@@ -469,9 +469,9 @@ namespace NET6Data
         /// </summary>
         public async Task<Guid?> AimAdjustFromResultAsync(Guid resultId)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
-                var adId = await qcData3Entities.ResultsSources.Include(p => p.AimsSource)
+                var adId = await qcDataEntities.ResultsSources.Include(p => p.AimsSource)
                     .Where(p => p.Id == resultId)
                     .Select(p => p.AimsSource.Id).FirstOrDefaultAsync();
 
@@ -491,9 +491,9 @@ namespace NET6Data
 
         public async Task<string?> AdjustNameFromAimAsync(Guid aimId)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
-                return await qcData3Entities.AimsSources.Include(p => p.AdjustmentSource)
+                return await qcDataEntities.AimsSources.Include(p => p.AdjustmentSource)
                     .Where(p => p.Id == aimId).Select(p => p.AdjustmentSource.AdjustName).FirstOrDefaultAsync();
             }
         }
@@ -501,9 +501,9 @@ namespace NET6Data
 
         public async Task<(string? name, string? npr)?> ControlStripNameAsync(Guid csId)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
-                var controlStrip = await qcData3Entities.ControlStrips.FirstOrDefaultAsync(p => p.Id == csId);
+                var controlStrip = await qcDataEntities.ControlStrips.FirstOrDefaultAsync(p => p.Id == csId);
 
                 // Null means no control strip has this Id; otherwise the name and NPR are returned
                 // as a pair.
@@ -521,10 +521,10 @@ namespace NET6Data
 
         public async Task<IList<string>> GetLabsUsingAim(Guid aimId)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
                 // Distinct removes repeats when several equipments of the same lab use this aim.
-                return await qcData3Entities.AimsSources.Where(p => p.Id == aimId)
+                return await qcDataEntities.AimsSources.Where(p => p.Id == aimId)
                     .SelectMany(p => p.Equipments).Select(p => p.LabDetail.LabName).Distinct().ToListAsync();
             }
         }
@@ -540,10 +540,10 @@ namespace NET6Data
         {
             var csNames = new List<(string name, string npr)>();
 
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
                 // Enumerates all control strips synchronously while the context is still open.
-                foreach (var cs in qcData3Entities.ControlStrips)
+                foreach (var cs in qcDataEntities.ControlStrips)
                 {
                     csNames.Add(new(cs.Name, cs.NPR));
                 }
@@ -556,9 +556,9 @@ namespace NET6Data
 
         public async Task<Dictionary<Guid, string>> GetVariantsAsync(int csIndex)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
-                return await qcData3Entities.ControlStripVariants
+                return await qcDataEntities.ControlStripVariants
                     .Where(p => p.ControlStrip.Index == csIndex).OrderBy(p => p.Sort)
                     .ToDictionaryAsync(p => p.Id, p => p.Name);
             }
@@ -566,9 +566,9 @@ namespace NET6Data
 
         public async Task<Dictionary<Guid, string>> GetVariantsAsync(Guid csId)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
-                return await qcData3Entities.ControlStripVariants
+                return await qcDataEntities.ControlStripVariants
                     .Where(p => p.ControlStrip.Id == csId).OrderBy(p => p.Sort)
                     .ToDictionaryAsync(p => p.Id, p => p.Name);
             }
@@ -578,9 +578,9 @@ namespace NET6Data
 
         public async Task<Dictionary<Guid, string>> GetAdjustsAsync(Guid csId)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
-                return await qcData3Entities.AdjustmentSources
+                return await qcDataEntities.AdjustmentSources
                     .Where(p => p.ControlStrip.Id == csId)
                     .ToDictionaryAsync(p => p.Id, p => p.AdjustName);
             }
@@ -590,16 +590,16 @@ namespace NET6Data
 
         public async Task<bool> SaveFactors(Guid id, Guid controlStripId, string name, Guid? variantId, IList<DensitySettingValue> inputValues)
         {
-            using (var qcData3Entities = new QCDataEntities(DataManager.DataFile))
+            using (var qcDataEntities = new QCDataEntities(DataManager.DataFile))
             {
-                var refOffsetsSource = await qcData3Entities.RefOffsetsSources.FirstOrDefaultAsync(p => p.Id == id);
+                var refOffsetsSource = await qcDataEntities.RefOffsetsSources.FirstOrDefaultAsync(p => p.Id == id);
 
                 if (refOffsetsSource == null)
                 {
                     refOffsetsSource = new RefOffsetsSource();
                     refOffsetsSource.Id = id;
                     refOffsetsSource.DateTime = DateTime.Now;
-                    qcData3Entities.RefOffsetsSources.Add(refOffsetsSource);
+                    qcDataEntities.RefOffsetsSources.Add(refOffsetsSource);
                 }
 
                 // Code, control strip and variant are overwritten on every save, whether the
@@ -610,7 +610,7 @@ namespace NET6Data
 
                 // Loaded after the source row is added or found, but keyed on the id argument, so
                 // a new source with the same id still matches no rows here.
-                var offsetList = await qcData3Entities.ReferenceOffsets.Where(p => p.RefOffsetsSourceId == id).ToListAsync();
+                var offsetList = await qcDataEntities.ReferenceOffsets.Where(p => p.RefOffsetsSourceId == id).ToListAsync();
 
 
                 // When offsets already exist, each input step is matched by Step and updated in
@@ -623,7 +623,7 @@ namespace NET6Data
                         var offset = offsetList.FirstOrDefault(p => p.Step == densitySettingValue.Step);
                         if (offset == null)
                         {
-                            qcData3Entities.ReferenceOffsets.Add(OffsetAssign(densitySettingValue, refOffsetsSource.Id));
+                            qcDataEntities.ReferenceOffsets.Add(OffsetAssign(densitySettingValue, refOffsetsSource.Id));
                         }
                         else
                         {
@@ -642,14 +642,14 @@ namespace NET6Data
                     // source Id.
                     foreach (var densitySettingValue in inputValues)
                     {
-                        qcData3Entities.ReferenceOffsets.Add(OffsetAssign(densitySettingValue, refOffsetsSource.Id));
+                        qcDataEntities.ReferenceOffsets.Add(OffsetAssign(densitySettingValue, refOffsetsSource.Id));
                     }
                 }
 
 
 
 
-                return await SaveEntityAsync(qcData3Entities, nameof(SaveFactors));
+                return await SaveEntityAsync(qcDataEntities, nameof(SaveFactors));
             }
         }
 

@@ -22,8 +22,8 @@ namespace NET6Data
         public event Progress progress;
         private readonly string _source;
         private readonly string _dest;
-        private QCDataEntities qcData3EntitiesSource;
-        private QCDataEntities qcData3EntitiesDest;
+        private QCDataEntities qcDataEntitiesSource;
+        private QCDataEntities qcDataEntitiesDest;
         /// <summary>
         /// Both paths are handed as they are to the QCDataEntities constructor, which opens each
         /// database. No context is created until NewFile or BackUp runs.
@@ -58,8 +58,8 @@ namespace NET6Data
         {
             try
             {
-                qcData3EntitiesDest?.Dispose();
-                qcData3EntitiesDest = GetDestEntities(_dest);
+                qcDataEntitiesDest?.Dispose();
+                qcDataEntitiesDest = GetDestEntities(_dest);
             }
             catch (System.Exception)
             {
@@ -72,12 +72,12 @@ namespace NET6Data
             {
                 return false;
             }
-            if (qcData3EntitiesDest != null)
+            if (qcDataEntitiesDest != null)
             {
                 // The whole file is sent as one raw command, so the script must be valid for the
                 // destination provider as a single batch.
                 var sql = await File.ReadAllTextAsync(create);
-                await qcData3EntitiesDest.Database.ExecuteSqlRawAsync(sql);
+                await qcDataEntitiesDest.Database.ExecuteSqlRawAsync(sql);
                 return true;
             }
             return false;
@@ -114,11 +114,11 @@ namespace NET6Data
             {
                 if (_source != null)
                 {
-                    qcData3EntitiesSource?.Dispose();
-                    qcData3EntitiesSource = GetSourceEntities(_source);
+                    qcDataEntitiesSource?.Dispose();
+                    qcDataEntitiesSource = GetSourceEntities(_source);
                 }
-                qcData3EntitiesDest?.Dispose();
-                qcData3EntitiesDest = GetDestEntities(_dest);
+                qcDataEntitiesDest?.Dispose();
+                qcDataEntitiesDest = GetDestEntities(_dest);
             }
             catch (System.Exception)
             {
@@ -224,19 +224,19 @@ namespace NET6Data
         /// </summary>
         private async Task<bool> BackupSettings(Dictionary<string, string> settings)
         {
-            using var transaction = qcData3EntitiesDest.Database.BeginTransaction();
+            using var transaction = qcDataEntitiesDest.Database.BeginTransaction();
             foreach (var setting in settings)
             {
                 // Each key costs one database round trip. The lookup reads the database, not rows
                 // added earlier in this loop, so a key must appear only once. A Dictionary already
                 // ensures this.
-                var settingEntity = await qcData3EntitiesDest.Settings.FirstOrDefaultAsync(p => p.Setting1 == setting.Key);
+                var settingEntity = await qcDataEntitiesDest.Settings.FirstOrDefaultAsync(p => p.Setting1 == setting.Key);
                 if (settingEntity == null)
                 {
                     settingEntity = new Setting();
                     settingEntity.Setting1 = setting.Key;
                     settingEntity.Id = Guid.NewGuid();
-                    qcData3EntitiesDest.Settings.Add(settingEntity);
+                    qcDataEntitiesDest.Settings.Add(settingEntity);
                 }
                 settingEntity.Value = setting.Value ?? "";
             }
@@ -256,7 +256,7 @@ namespace NET6Data
         /// </summary>
         private async Task<bool> BackupControlStripsAsync()
         {
-            using var transaction = qcData3EntitiesDest.Database.BeginTransaction();
+            using var transaction = qcDataEntitiesDest.Database.BeginTransaction();
 
             await BackupProcessNamesAsync();
             await BackupProcessesAsync();
@@ -280,7 +280,7 @@ namespace NET6Data
         }
         private async Task<bool> BackupSiteAsync()
         {
-            using var transaction = qcData3EntitiesDest.Database.BeginTransaction();
+            using var transaction = qcDataEntitiesDest.Database.BeginTransaction();
 
             await BackupSiteDetailsAsync();
             await BackupLabDetailsAsync();
@@ -301,7 +301,7 @@ namespace NET6Data
         /// </summary>
         private async Task<bool> BackupAllAimsAsync()
         {
-            using var transaction = qcData3EntitiesDest.Database.BeginTransaction();
+            using var transaction = qcDataEntitiesDest.Database.BeginTransaction();
 
             await BackupRefStripsSourcesAsync();
             OnProgress(20, "Ref strips");
@@ -343,7 +343,7 @@ namespace NET6Data
         }
         private async Task<bool> BackupResultsSourceAsync(CancellationToken token)
         {
-            using var transaction = qcData3EntitiesDest.Database.BeginTransaction();
+            using var transaction = qcDataEntitiesDest.Database.BeginTransaction();
             await BackupResultsSourcesAsync();
             // Returning here skips both commit and rollback. The transaction is disposed
             // uncommitted, so the rows tracked for this stage are not saved. They remain in the
@@ -364,7 +364,7 @@ namespace NET6Data
         }
         private async Task<bool> BackupResultsCalcsAsync(CancellationToken token)
         {
-            using var transaction = qcData3EntitiesDest.Database.BeginTransaction();
+            using var transaction = qcDataEntitiesDest.Database.BeginTransaction();
 
             // Calculations and results are written together in one save. A failure in either
             // leaves neither in the destination.
@@ -387,7 +387,7 @@ namespace NET6Data
         }
         private async Task<bool> BackupAllEquipmentsAsync()
         {
-            using var transaction = qcData3EntitiesDest.Database.BeginTransaction();
+            using var transaction = qcDataEntitiesDest.Database.BeginTransaction();
             await BackupEquipmentsAsync();
             OnProgress(70, "Equipment");
             if (await SaveAsync())
@@ -406,7 +406,7 @@ namespace NET6Data
         /// </summary>
         private async Task BackupCsAsync()
         {
-            var controlStrips = qcData3EntitiesSource.ControlStrips;
+            var controlStrips = qcDataEntitiesSource.ControlStrips;
             // The source query is enumerated while the destination is queried. This works because
             // the two are separate contexts, each with its own connection.
             foreach (var controlStrip in controlStrips)
@@ -414,14 +414,14 @@ namespace NET6Data
                 // One destination query runs per source row, so the time grows with the row count.
                 // An Id added earlier in this same pass would not be found, because the lookup
                 // goes to the database and not to the tracker.
-                var destStrip = await qcData3EntitiesDest.ControlStrips.FirstOrDefaultAsync(p => p.Id == controlStrip.Id);
+                var destStrip = await qcDataEntitiesDest.ControlStrips.FirstOrDefaultAsync(p => p.Id == controlStrip.Id);
                 if (destStrip == null)
                 {
                     destStrip = new ControlStrip();
                     // The source Id is kept so that rows in later tables still point to the right
                     // parent.
                     destStrip.Id = controlStrip.Id;
-                    qcData3EntitiesDest.ControlStrips.Add(destStrip);
+                    qcDataEntitiesDest.ControlStrips.Add(destStrip);
                 }
                 destStrip.Name = controlStrip.Name;
                 destStrip.Description = controlStrip.Description;
@@ -443,15 +443,15 @@ namespace NET6Data
         /// </summary>
         private async Task BackupCsInputsAsync()
         {
-            var controlStripInputs = qcData3EntitiesSource.ControlStripInputs;
+            var controlStripInputs = qcDataEntitiesSource.ControlStripInputs;
             foreach (var controlStripInput in controlStripInputs)
             {
-                var csi = await qcData3EntitiesDest.ControlStripInputs.FirstOrDefaultAsync(p => p.Id == controlStripInput.Id);
+                var csi = await qcDataEntitiesDest.ControlStripInputs.FirstOrDefaultAsync(p => p.Id == controlStripInput.Id);
                 if (csi == null)
                 {
                     csi = new ControlStripInput();
                     csi.Id = controlStripInput.Id;
-                    qcData3EntitiesDest.ControlStripInputs.Add(csi);
+                    qcDataEntitiesDest.ControlStripInputs.Add(csi);
                 }
                 csi.Value = controlStripInput.Value;
                 csi.ControlStripId = controlStripInput.ControlStripId;
@@ -466,15 +466,15 @@ namespace NET6Data
         }
         private async Task BackupCsResultsAsync()
         {
-            var controlStripResults = qcData3EntitiesSource.ControlStripResults;
+            var controlStripResults = qcDataEntitiesSource.ControlStripResults;
             foreach (var controlStripResult in controlStripResults)
             {
-                var csr = await qcData3EntitiesDest.ControlStripResults.FirstOrDefaultAsync(p => p.Id == controlStripResult.Id);
+                var csr = await qcDataEntitiesDest.ControlStripResults.FirstOrDefaultAsync(p => p.Id == controlStripResult.Id);
                 if (csr == null)
                 {
                     csr = new ControlStripResult();
                     csr.Id = controlStripResult.Id;
-                    qcData3EntitiesDest.ControlStripResults.Add(csr);
+                    qcDataEntitiesDest.ControlStripResults.Add(csr);
                 }
                 csr.Value = controlStripResult.Value;
                 csr.ControlStripId = controlStripResult.ControlStripId;
@@ -489,15 +489,15 @@ namespace NET6Data
         }
         private async Task BackupCsVariantsAsync()
         {
-            var controlStripVariants = qcData3EntitiesSource.ControlStripVariants;
+            var controlStripVariants = qcDataEntitiesSource.ControlStripVariants;
             foreach (var controlStripVariant in controlStripVariants)
             {
-                var csv = await qcData3EntitiesDest.ControlStripVariants.FirstOrDefaultAsync(p => p.Id == controlStripVariant.Id);
+                var csv = await qcDataEntitiesDest.ControlStripVariants.FirstOrDefaultAsync(p => p.Id == controlStripVariant.Id);
                 if (csv == null)
                 {
                     csv = new ControlStripVariant();
                     csv.Id = controlStripVariant.Id;
-                    qcData3EntitiesDest.ControlStripVariants.Add(csv);
+                    qcDataEntitiesDest.ControlStripVariants.Add(csv);
                 }
                 csv.ControlStripId = controlStripVariant.ControlStripId;
                 csv.Name = controlStripVariant.Name;
@@ -510,15 +510,15 @@ namespace NET6Data
         /// </summary>
         private async Task BackupProcessNamesAsync()
         {
-            var processNames = qcData3EntitiesSource.ProcessNames;
+            var processNames = qcDataEntitiesSource.ProcessNames;
             foreach (var process in processNames)
             {
-                var processName = await qcData3EntitiesDest.ProcessNames.FirstOrDefaultAsync(p => p.Id == process.Id);
+                var processName = await qcDataEntitiesDest.ProcessNames.FirstOrDefaultAsync(p => p.Id == process.Id);
                 if (processName == null)
                 {
                     processName = new ProcessName();
                     processName.Id = process.Id;
-                    qcData3EntitiesDest.ProcessNames.Add(processName);
+                    qcDataEntitiesDest.ProcessNames.Add(processName);
                 }
                 processName.NPR = process.NPR;
                 processName.Name = process.Name;
@@ -526,15 +526,15 @@ namespace NET6Data
         }
         private async Task BackupProcessesAsync()
         {
-            var processes = qcData3EntitiesSource.Processes;
+            var processes = qcDataEntitiesSource.Processes;
             foreach (var process in processes)
             {
-                var destProcess = await qcData3EntitiesDest.Processes.FirstOrDefaultAsync(p => p.Id == process.Id);
+                var destProcess = await qcDataEntitiesDest.Processes.FirstOrDefaultAsync(p => p.Id == process.Id);
                 if (destProcess == null)
                 {
                     destProcess = new Process();
                     destProcess.Id = process.Id;
-                    qcData3EntitiesDest.Processes.Add(destProcess);
+                    qcDataEntitiesDest.Processes.Add(destProcess);
                 }
                 destProcess.DateTime = process.DateTime;
                 destProcess.Description = process.Description;
@@ -543,15 +543,15 @@ namespace NET6Data
         }
         private async Task BackupCsStepsAsync()
         {
-            var controlStripSteps = qcData3EntitiesSource.ControlStripSteps;
+            var controlStripSteps = qcDataEntitiesSource.ControlStripSteps;
             foreach (var controlStripStep in controlStripSteps)
             {
-                var css = await qcData3EntitiesDest.ControlStripSteps.FirstOrDefaultAsync(p => p.Id == controlStripStep.Id);
+                var css = await qcDataEntitiesDest.ControlStripSteps.FirstOrDefaultAsync(p => p.Id == controlStripStep.Id);
                 if (css == null)
                 {
                     css = new ControlStripStep();
                     css.Id = controlStripStep.Id;
-                    qcData3EntitiesDest.ControlStripSteps.Add(css);
+                    qcDataEntitiesDest.ControlStripSteps.Add(css);
                 }
                 css.ControlStripId = controlStripStep.ControlStripId;
                 css.NPR = controlStripStep.NPR;
@@ -562,15 +562,15 @@ namespace NET6Data
         }
         private async Task BackupCsLimitsAsync()
         {
-            var controlStripLimits = qcData3EntitiesSource.ControlStripLimits;
+            var controlStripLimits = qcDataEntitiesSource.ControlStripLimits;
             foreach (var controlStripLimit in controlStripLimits)
             {
-                var csl = await qcData3EntitiesDest.ControlStripLimits.FirstOrDefaultAsync(p => p.Id == controlStripLimit.Id);
+                var csl = await qcDataEntitiesDest.ControlStripLimits.FirstOrDefaultAsync(p => p.Id == controlStripLimit.Id);
                 if (csl == null)
                 {
                     csl = new ControlStripLimit();
                     csl.Id = controlStripLimit.Id;
-                    qcData3EntitiesDest.ControlStripLimits.Add(csl);
+                    qcDataEntitiesDest.ControlStripLimits.Add(csl);
                 }
                 csl.ControlStripId = controlStripLimit.ControlStripId;
                 csl.Step = controlStripLimit.Step;
@@ -584,15 +584,15 @@ namespace NET6Data
         }
         private async Task BackupAdjustmentSourcesAsync()
         {
-            var adjustmentSources = qcData3EntitiesSource.AdjustmentSources;
+            var adjustmentSources = qcDataEntitiesSource.AdjustmentSources;
             foreach (var adjustmentSource in adjustmentSources)
             {
-                var s = await qcData3EntitiesDest.AdjustmentSources.FirstOrDefaultAsync(p => p.Id == adjustmentSource.Id);
+                var s = await qcDataEntitiesDest.AdjustmentSources.FirstOrDefaultAsync(p => p.Id == adjustmentSource.Id);
                 if (s == null)
                 {
                     s = new AdjustmentSource();
                     s.Id = adjustmentSource.Id;
-                    qcData3EntitiesDest.AdjustmentSources.Add(s);
+                    qcDataEntitiesDest.AdjustmentSources.Add(s);
                 }
                 s.ControlStripId = adjustmentSource.ControlStripId;
                 s.AdjustName = adjustmentSource.AdjustName;
@@ -606,15 +606,15 @@ namespace NET6Data
         /// </summary>
         private async Task BackupAdjustmentFactorsAsync()
         {
-            var adjustmentFactors = qcData3EntitiesSource.AdjustmentFactors;
+            var adjustmentFactors = qcDataEntitiesSource.AdjustmentFactors;
             foreach (var adjustmentFactor in adjustmentFactors)
             {
-                var s = await qcData3EntitiesDest.AdjustmentFactors.FirstOrDefaultAsync(p => p.Id == adjustmentFactor.Id);
+                var s = await qcDataEntitiesDest.AdjustmentFactors.FirstOrDefaultAsync(p => p.Id == adjustmentFactor.Id);
                 if (s == null)
                 {
                     s = new AdjustmentFactor();
                     s.Id = adjustmentFactor.Id;
-                    qcData3EntitiesDest.AdjustmentFactors.Add(s);
+                    qcDataEntitiesDest.AdjustmentFactors.Add(s);
                 }
                 s.Blue = adjustmentFactor.Blue;
                 s.Red = adjustmentFactor.Red;
@@ -631,15 +631,15 @@ namespace NET6Data
         /// </summary>
         private async Task BackupAimsSourcesAsync()
         {
-            var aimsSources = qcData3EntitiesSource.AimsSources;
+            var aimsSources = qcDataEntitiesSource.AimsSources;
             foreach (var aimsSource in aimsSources)
             {
-                var s = await qcData3EntitiesDest.AimsSources.FirstOrDefaultAsync(p => p.Id == aimsSource.Id);
+                var s = await qcDataEntitiesDest.AimsSources.FirstOrDefaultAsync(p => p.Id == aimsSource.Id);
                 if (s == null)
                 {
                     s = new AimsSource();
                     s.Id = aimsSource.Id;
-                    qcData3EntitiesDest.AimsSources.Add(s);
+                    qcDataEntitiesDest.AimsSources.Add(s);
                 }
                 s.ControlStripId = aimsSource.ControlStripId;
                 s.ControlStripVariantId = aimsSource.ControlStripVariantId;
@@ -661,15 +661,15 @@ namespace NET6Data
         /// </summary>
         private async Task BackupAimsAsync()
         {
-            var aims = qcData3EntitiesSource.Aims;
+            var aims = qcDataEntitiesSource.Aims;
             foreach (var aim in aims)
             {
-                var s = await qcData3EntitiesDest.Aims.FirstOrDefaultAsync(p => p.Id == aim.Id);
+                var s = await qcDataEntitiesDest.Aims.FirstOrDefaultAsync(p => p.Id == aim.Id);
                 if (s == null)
                 {
                     s = new Aim();
                     s.Id = aim.Id;
-                    qcData3EntitiesDest.Aims.Add(s);
+                    qcDataEntitiesDest.Aims.Add(s);
                 }
                 s.Blue = aim.Blue;
                 s.AimsSourceId = aim.AimsSourceId;
@@ -682,15 +682,15 @@ namespace NET6Data
         }
         private async Task BackupRefStripsSourcesAsync()
         {
-            var refStripsSources = qcData3EntitiesSource.RefStripsSources;
+            var refStripsSources = qcDataEntitiesSource.RefStripsSources;
             foreach (var refStripsSource in refStripsSources)
             {
-                var s = await qcData3EntitiesDest.RefStripsSources.FirstOrDefaultAsync(p => p.Id == refStripsSource.Id);
+                var s = await qcDataEntitiesDest.RefStripsSources.FirstOrDefaultAsync(p => p.Id == refStripsSource.Id);
                 if (s == null)
                 {
                     s = new RefStripsSource();
                     s.Id = refStripsSource.Id;
-                    qcData3EntitiesDest.RefStripsSources.Add(s);
+                    qcDataEntitiesDest.RefStripsSources.Add(s);
                 }
 
                 s.Average = refStripsSource.Average;
@@ -702,15 +702,15 @@ namespace NET6Data
         }
         private async Task BackupRefOffsetsSourcesAsync()
         {
-            var refOffsetsSources = qcData3EntitiesSource.RefOffsetsSources;
+            var refOffsetsSources = qcDataEntitiesSource.RefOffsetsSources;
             foreach (var refOffsetsSource in refOffsetsSources)
             {
-                var s = await qcData3EntitiesDest.RefOffsetsSources.FirstOrDefaultAsync(p => p.Id == refOffsetsSource.Id);
+                var s = await qcDataEntitiesDest.RefOffsetsSources.FirstOrDefaultAsync(p => p.Id == refOffsetsSource.Id);
                 if (s == null)
                 {
                     s = new RefOffsetsSource();
                     s.Id = refOffsetsSource.Id;
-                    qcData3EntitiesDest.RefOffsetsSources.Add(s);
+                    qcDataEntitiesDest.RefOffsetsSources.Add(s);
                 }
                 s.Code = refOffsetsSource.Code;
                 s.ControlStripId = refOffsetsSource.ControlStripId;
@@ -720,15 +720,15 @@ namespace NET6Data
         }
         private async Task BackupReferenceOffsetsAsync()
         {
-            var referenceOffsets = qcData3EntitiesSource.ReferenceOffsets;
+            var referenceOffsets = qcDataEntitiesSource.ReferenceOffsets;
             foreach (var referenceOffset in referenceOffsets)
             {
-                var s = await qcData3EntitiesDest.ReferenceOffsets.FirstOrDefaultAsync(p => p.Id == referenceOffset.Id);
+                var s = await qcDataEntitiesDest.ReferenceOffsets.FirstOrDefaultAsync(p => p.Id == referenceOffset.Id);
                 if (s == null)
                 {
                     s = new ReferenceOffset();
                     s.Id = referenceOffset.Id;
-                    qcData3EntitiesDest.ReferenceOffsets.Add(s);
+                    qcDataEntitiesDest.ReferenceOffsets.Add(s);
                 }
                 s.Blue = referenceOffset.Blue;
                 s.Density = referenceOffset.Density;
@@ -744,15 +744,15 @@ namespace NET6Data
         /// </summary>
         private async Task BackupReferenceStripsAsync()
         {
-            var referenceStrips = qcData3EntitiesSource.ReferenceStrips;
+            var referenceStrips = qcDataEntitiesSource.ReferenceStrips;
             foreach (var referenceStrip in referenceStrips)
             {
-                var s = await qcData3EntitiesDest.ReferenceStrips.FirstOrDefaultAsync(p => p.Id == referenceStrip.Id);
+                var s = await qcDataEntitiesDest.ReferenceStrips.FirstOrDefaultAsync(p => p.Id == referenceStrip.Id);
                 if (s == null)
                 {
                     s = new ReferenceStrip();
                     s.Id = referenceStrip.Id;
-                    qcData3EntitiesDest.ReferenceStrips.Add(s);
+                    qcDataEntitiesDest.ReferenceStrips.Add(s);
                 }
                 s.Blue = referenceStrip.Blue;
                 s.Density = referenceStrip.Density;
@@ -768,15 +768,15 @@ namespace NET6Data
         /// </summary>
         private async Task BackupSiteDetailsAsync()
         {
-            var siteDetails = qcData3EntitiesSource.SiteDetails;
+            var siteDetails = qcDataEntitiesSource.SiteDetails;
             foreach (var siteDetail in siteDetails)
             {
-                var site = await qcData3EntitiesDest.SiteDetails.FirstOrDefaultAsync(p => p.Id == siteDetail.Id);
+                var site = await qcDataEntitiesDest.SiteDetails.FirstOrDefaultAsync(p => p.Id == siteDetail.Id);
                 if (site == null)
                 {
                     site = new SiteDetail();
                     site.Id = siteDetail.Id;
-                    qcData3EntitiesDest.SiteDetails.Add(site);
+                    qcDataEntitiesDest.SiteDetails.Add(site);
                 }
                 site.DateTime = siteDetail.DateTime;
                 site.Key = siteDetail.Key;
@@ -787,15 +787,15 @@ namespace NET6Data
         {
             // ToList loads all lab details into memory before the loop, instead of streaming them
             // as the other tables do.
-            var labDetails = qcData3EntitiesSource.LabDetails.ToList();
+            var labDetails = qcDataEntitiesSource.LabDetails.ToList();
             foreach (var labDetail in labDetails)
             {
-                var lab = await qcData3EntitiesDest.LabDetails.FirstOrDefaultAsync(p => p.Id == labDetail.Id);
+                var lab = await qcDataEntitiesDest.LabDetails.FirstOrDefaultAsync(p => p.Id == labDetail.Id);
                 if (lab == null)
                 {
                     lab = new LabDetail();
                     lab.Id = labDetail.Id;
-                    qcData3EntitiesDest.LabDetails.Add(lab);
+                    qcDataEntitiesDest.LabDetails.Add(lab);
                 }
                 lab.AgentId = labDetail.AgentId;
                 lab.ContactName = labDetail.ContactName;
@@ -823,15 +823,15 @@ namespace NET6Data
         /// </summary>
         private async Task BackupEquipmentsAsync()
         {
-            var equipments = qcData3EntitiesSource.Equipments;
+            var equipments = qcDataEntitiesSource.Equipments;
             foreach (var equipment in equipments)
             {
-                var equip = await qcData3EntitiesDest.Equipments.FirstOrDefaultAsync(p => p.Id == equipment.Id);
+                var equip = await qcDataEntitiesDest.Equipments.FirstOrDefaultAsync(p => p.Id == equipment.Id);
                 if (equip == null)
                 {
                     equip = new Equipment();
                     equip.Id = equipment.Id;
-                    qcData3EntitiesDest.Equipments.Add(equip);
+                    qcDataEntitiesDest.Equipments.Add(equip);
                 }
                 equip.AimsSourceId = equipment.AimsSourceId;
                 equip.ControlStripId = equipment.ControlStripId;
@@ -848,15 +848,15 @@ namespace NET6Data
         /// </summary>
         private async Task BackupResultsSourcesAsync()
         {
-            var resultsSources = qcData3EntitiesSource.ResultsSources;
+            var resultsSources = qcDataEntitiesSource.ResultsSources;
             foreach (var resultsSource in resultsSources)
             {
-                var source = await qcData3EntitiesDest.ResultsSources.FirstOrDefaultAsync(p => p.Id == resultsSource.Id);
+                var source = await qcDataEntitiesDest.ResultsSources.FirstOrDefaultAsync(p => p.Id == resultsSource.Id);
                 if (source == null)
                 {
                     source = new ResultsSource();
                     source.Id = resultsSource.Id;
-                    qcData3EntitiesDest.ResultsSources.Add(source);
+                    qcDataEntitiesDest.ResultsSources.Add(source);
                 }
                 source.AimsSourceId = resultsSource.AimsSourceId;
                 source.Comment = resultsSource.Comment;
@@ -876,15 +876,15 @@ namespace NET6Data
         /// </summary>
         private async Task BackupResultsAsync()
         {
-            var results = qcData3EntitiesSource.Results;
+            var results = qcDataEntitiesSource.Results;
             foreach (var sourceResult in results)
             {
-                var result = await qcData3EntitiesDest.Results.FirstOrDefaultAsync(p => p.Id == sourceResult.Id);
+                var result = await qcDataEntitiesDest.Results.FirstOrDefaultAsync(p => p.Id == sourceResult.Id);
                 if (result == null)
                 {
                     result = new Result();
                     result.Id = sourceResult.Id;
-                    qcData3EntitiesDest.Results.Add(result);
+                    qcDataEntitiesDest.Results.Add(result);
                 }
                 result.RBlue = sourceResult.RBlue;
                 result.RDensity = sourceResult.RDensity;
@@ -896,15 +896,15 @@ namespace NET6Data
         }
         private async Task BackupCalculationsAsync()
         {
-            var calculations = qcData3EntitiesSource.Calculations;
+            var calculations = qcDataEntitiesSource.Calculations;
             foreach (var calculation in calculations)
             {
-                var calc = await qcData3EntitiesDest.Calculations.FirstOrDefaultAsync(p => p.Id == calculation.Id);
+                var calc = await qcDataEntitiesDest.Calculations.FirstOrDefaultAsync(p => p.Id == calculation.Id);
                 if (calc == null)
                 {
                     calc = new Calculation();
                     calc.Id = calculation.Id;
-                    qcData3EntitiesDest.Calculations.Add(calc);
+                    qcDataEntitiesDest.Calculations.Add(calc);
                 }
                 calc.CBlue = calculation.CBlue;
                 calc.CDensity = calculation.CDensity;
@@ -926,7 +926,7 @@ namespace NET6Data
         {
             try
             {
-                await qcData3EntitiesDest.SaveChangesAsync();
+                await qcDataEntitiesDest.SaveChangesAsync();
                 return true;
             }
             catch (System.Exception)
@@ -948,8 +948,8 @@ namespace NET6Data
         /// </summary>
         public void Dispose()
         {
-            qcData3EntitiesSource?.Dispose();
-            qcData3EntitiesDest?.Dispose();
+            qcDataEntitiesSource?.Dispose();
+            qcDataEntitiesDest?.Dispose();
         }
     }
 }

@@ -49,19 +49,19 @@ namespace NET6Data
 
         public async Task<Dictionary<Guid, Guid>> GetLabDetailsIdSiteIds(Guid? labId)
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 // With a lab id the dictionary holds at most one entry, or none when the lab is
                 // missing. Without one it holds every lab. A repeated Id would throw in either
                 // branch.
                 if (labId != null)
                 {
-                    return await qcData3Entities.LabDetails.Where(p => p.Id == labId).ToDictionaryAsync(p => p.Id, p => p.SiteDetailId);
+                    return await qcDataEntities.LabDetails.Where(p => p.Id == labId).ToDictionaryAsync(p => p.Id, p => p.SiteDetailId);
                 }
                 else
                 {
                     var labDictionary = new Dictionary<Guid, Guid>();
-                    foreach (var p in await qcData3Entities.LabDetails.ToListAsync())
+                    foreach (var p in await qcDataEntities.LabDetails.ToListAsync())
                     {
                         labDictionary.Add(p.Id, p.SiteDetailId);
                     };
@@ -72,11 +72,11 @@ namespace NET6Data
 
         public async Task<Transfer.LabDetailTransfer> GetLabDetail(Guid labId)
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 // This returns null when no lab has this id, because the mapper passes null
                 // through.
-                var labDetail = await qcData3Entities.LabDetails.Where(p => p.Id == labId).FirstOrDefaultAsync();
+                var labDetail = await qcDataEntities.LabDetails.Where(p => p.Id == labId).FirstOrDefaultAsync();
                 return GetLabDetailTransfer(labDetail);
             }
         }
@@ -138,11 +138,11 @@ namespace NET6Data
 
         public List<Transfer.ControlStripTransfer> GetControlStripsList()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 // The projection runs inside the query, and ToList must complete before the
                 // context is disposed at the end of the using block.
-                return qcData3Entities.ControlStrips.Select(p => new Transfer.ControlStripTransfer
+                return qcDataEntities.ControlStrips.Select(p => new Transfer.ControlStripTransfer
                 {
                     Id = p.Id,
                     Aim = p.Aim,
@@ -162,9 +162,9 @@ namespace NET6Data
 
         public List<Transfer.ControlStripVariantTransfer> GetControlStripVariantsList()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
-                return qcData3Entities.ControlStripVariants.Select(p => new Transfer.ControlStripVariantTransfer
+                return qcDataEntities.ControlStripVariants.Select(p => new Transfer.ControlStripVariantTransfer
                 {
                     Id = p.Id,
                     ControlStripId = p.ControlStripId,
@@ -177,9 +177,9 @@ namespace NET6Data
 
         public List<Transfer.ControlStripStepTransfer> GetControlStripStepsList()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
-                return qcData3Entities.ControlStripSteps.Select(p => new Transfer.ControlStripStepTransfer
+                return qcDataEntities.ControlStripSteps.Select(p => new Transfer.ControlStripStepTransfer
                 {
                     Id = p.Id,
                     ControlStripId = p.ControlStripId,
@@ -193,9 +193,9 @@ namespace NET6Data
 
         public List<Transfer.ControlStripInputTransfer> GetControlStripInputsList()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
-                return qcData3Entities.ControlStripInputs.Select(p => new Transfer.ControlStripInputTransfer
+                return qcDataEntities.ControlStripInputs.Select(p => new Transfer.ControlStripInputTransfer
                 {
                     Id = p.Id,
                     ControlStripId = p.ControlStripId,
@@ -213,9 +213,9 @@ namespace NET6Data
 
         public List<Transfer.ControlStripResultTransfer> GetControlStripResultsList()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
-                return qcData3Entities.ControlStripResults.Select(p => new Transfer.ControlStripResultTransfer
+                return qcDataEntities.ControlStripResults.Select(p => new Transfer.ControlStripResultTransfer
                 {
                     Id = p.Id,
                     ControlStripId = p.ControlStripId,
@@ -233,9 +233,9 @@ namespace NET6Data
 
         public List<Transfer.ControlStripLimitTransfer> GetControlStripLimitsList()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
-                return qcData3Entities.ControlStripLimits.Select(p => new Transfer.ControlStripLimitTransfer
+                return qcDataEntities.ControlStripLimits.Select(p => new Transfer.ControlStripLimitTransfer
                 {
                     Id = p.Id,
                     ControlStripId = p.ControlStripId,
@@ -251,9 +251,9 @@ namespace NET6Data
 
         public List<Transfer.SiteDetailTransfer> GetSiteDetailTransfers()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
-                return qcData3Entities.SiteDetails.Select(p => new Transfer.SiteDetailTransfer
+                return qcDataEntities.SiteDetails.Select(p => new Transfer.SiteDetailTransfer
                 {
                     Id = p.Id,
                     Name = p.Name,
@@ -265,9 +265,9 @@ namespace NET6Data
 
         public async Task<List<Transfer.RefStripsSourceTransfer>> GetRefStripsSourceTransfers()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
-                return await qcData3Entities.RefStripsSources.Select(p => new Transfer.RefStripsSourceTransfer
+                return await qcDataEntities.RefStripsSources.Select(p => new Transfer.RefStripsSourceTransfer
                 {
                     Id = p.Id,
                     DateTime = p.DateTime,
@@ -281,9 +281,9 @@ namespace NET6Data
 
         public async Task<List<Transfer.RefOffsetsSourceTransfer>> GetRefOffsetsSourceTransfers()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
-                return await qcData3Entities.RefOffsetsSources.Select(p => new Transfer.RefOffsetsSourceTransfer
+                return await qcDataEntities.RefOffsetsSources.Select(p => new Transfer.RefOffsetsSourceTransfer
                 {
                     Id = p.Id,
                     DateTime = p.DateTime,
@@ -295,9 +295,9 @@ namespace NET6Data
         }
         public async Task<List<Transfer.ReferenceOffsetTransfer>> GetReferenceOffsetTransfers()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
-                return await qcData3Entities.ReferenceOffsets.Select(p => new Transfer.ReferenceOffsetTransfer
+                return await qcDataEntities.ReferenceOffsets.Select(p => new Transfer.ReferenceOffsetTransfer
                 {
                     Id = p.Id,
                     RefOffsetsSourceId = p.RefOffsetsSourceId,
@@ -312,9 +312,9 @@ namespace NET6Data
 
         public async Task<List<Transfer.ReferenceStripTransfer>> GetReferenceStripTransfers()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
-                return await qcData3Entities.ReferenceStrips.Select(p => new Transfer.ReferenceStripTransfer
+                return await qcDataEntities.ReferenceStrips.Select(p => new Transfer.ReferenceStripTransfer
                 {
                     Id = p.Id,
                     RefStripsSourceId = p.RefStripsSourceId,
@@ -328,9 +328,9 @@ namespace NET6Data
         }
         public async Task<List<Transfer.AdjustmentSourceTransfer>> GetAdjustmentSourceTransfers()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
-                return await qcData3Entities.AdjustmentSources.Select(p => new Transfer.AdjustmentSourceTransfer
+                return await qcDataEntities.AdjustmentSources.Select(p => new Transfer.AdjustmentSourceTransfer
                 {
                     Id = p.Id,
                     DateTime = p.DateTime,
@@ -343,9 +343,9 @@ namespace NET6Data
 
         public async Task<List<Transfer.AdjustmentFactorTransfer>> GetAdjustmentFactorTransfers()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
-                return await qcData3Entities.AdjustmentFactors.Select(p => new Transfer.AdjustmentFactorTransfer
+                return await qcDataEntities.AdjustmentFactors.Select(p => new Transfer.AdjustmentFactorTransfer
                 {
                     Id = p.Id,
                     Step = p.Step,
@@ -361,12 +361,12 @@ namespace NET6Data
         public async Task<IList<Transfer.AimTransfer>> GetAimsTransfers(IList<Guid> missingAimsIds)
         {
             IList<Transfer.AimTransfer> aimTransfers = new List<Transfer.AimTransfer>();
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 // Every aim is loaded and filtered in memory. IList.Contains is a linear scan, so
                 // the cost grows as aims times ids; for example, 2,000 aims and 50 ids give up to
                 // 100,000 comparisons.
-                var aims = await qcData3Entities.Aims.ToListAsync();
+                var aims = await qcDataEntities.Aims.ToListAsync();
                 foreach (var aim in aims)
                 {
                     if (missingAimsIds.Contains(aim.AimsSourceId))
@@ -389,13 +389,13 @@ namespace NET6Data
         }
         public async Task<List<Transfer.AimsSourceTransfer>> GetAimsSourceTransfers(bool allData, DateTime dt)
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 // With allData set, rows already sent are exported again. Otherwise only rows
                 // whose DateSent is still null are exported.
                 var aimsSources = allData ?
-                    await qcData3Entities.AimsSources.ToListAsync() :
-                    await qcData3Entities.AimsSources.Where(p => !p.DateSent.HasValue).ToListAsync();
+                    await qcDataEntities.AimsSources.ToListAsync() :
+                    await qcDataEntities.AimsSources.Where(p => !p.DateSent.HasValue).ToListAsync();
 
                 if (aimsSources.Any())
                 {
@@ -410,13 +410,13 @@ namespace NET6Data
         public async Task<List<Transfer.AimsSourceTransfer>> GetAimsSourceTransfers(List<Guid> aimsSourceIDs)
         {
             List<Transfer.AimsSourceTransfer> aimsSources = new List<Transfer.AimsSourceTransfer>();
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 foreach (var aimsSourceID in aimsSourceIDs)
                 {
                     // One query runs per id. Ids with no row are skipped, so the result can be
                     // shorter than aimsSourceIDs.
-                    var aimsSource = await qcData3Entities.AimsSources.FirstOrDefaultAsync(p => p.Id == aimsSourceID);
+                    var aimsSource = await qcDataEntities.AimsSources.FirstOrDefaultAsync(p => p.Id == aimsSourceID);
                     if (aimsSource != null)
                     {
                         // The DateSent stamp is taken per row at mapping time, so rows in one call
@@ -429,11 +429,11 @@ namespace NET6Data
         }
         public async Task<bool> SetAimsDateSent(IList<Guid> missingAimsIds, DateTime dt)
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 // All aims sources are loaded and tracked, and only those whose Id is in the list
                 // are changed. Ids with no row are ignored.
-                var aims = await qcData3Entities.AimsSources.ToListAsync();
+                var aims = await qcDataEntities.AimsSources.ToListAsync();
                 foreach (var aim in aims)
                 {
                     if (missingAimsIds.Contains(aim.Id))
@@ -441,33 +441,33 @@ namespace NET6Data
                         aim.DateSent = dt;
                     }
                 }
-                return await SaveEntityAsync(qcData3Entities);
+                return await SaveEntityAsync(qcDataEntities);
             }
         }
 
         public async Task<bool> SetResultsDateSent(IList<Guid> resultsSourceIds, DateTime dt)
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 foreach (var id in resultsSourceIds)
                 {
                     // One synchronous lookup runs per id. Ids with no row are skipped without
                     // error.
-                    var resultsSource = qcData3Entities.ResultsSources.FirstOrDefault(p => p.Id == id);
+                    var resultsSource = qcDataEntities.ResultsSources.FirstOrDefault(p => p.Id == id);
                     if (resultsSource != null)
                     {
                         resultsSource.DateSent = dt;
                     }
                 }
-                return await SaveEntityAsync(qcData3Entities);
+                return await SaveEntityAsync(qcDataEntities);
             }
         }
 
-        private async Task<bool> SaveEntityAsync(QCDataEntities qcData3Entities, [System.Runtime.CompilerServices.CallerMemberName] string caller = null)
+        private async Task<bool> SaveEntityAsync(QCDataEntities qcDataEntities, [System.Runtime.CompilerServices.CallerMemberName] string caller = null)
         {
             try
             {
-                await qcData3Entities.SaveChangesAsync();
+                await qcDataEntities.SaveChangesAsync();
                 return true;
             }
             catch (Exception e)
@@ -480,12 +480,12 @@ namespace NET6Data
         public async Task<List<Transfer.EquipmentTransfer>> GetEquipmentsTransfers(List<Guid> eqIds)
         {
             List<Transfer.EquipmentTransfer> eqs = new List<Transfer.EquipmentTransfer>();
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 foreach (var eqId in eqIds)
                 {
 
-                    var equipment = await qcData3Entities.Equipments.Where(p => p.Id == eqId)
+                    var equipment = await qcDataEntities.Equipments.Where(p => p.Id == eqId)
                         .Select(p => new Transfer.EquipmentTransfer
                         {
                             Id = p.Id,
@@ -507,58 +507,58 @@ namespace NET6Data
 
         public async Task<bool> UpdateLabDetailsDateSent(DateTime dateSent)
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 // Every lab in the database is stamped, not just the ones that were sent.
-                foreach (var labDetail in qcData3Entities.LabDetails)
+                foreach (var labDetail in qcDataEntities.LabDetails)
                 {
                     labDetail.DateSent = dateSent;
                 }
-                return await SaveEntityAsync(qcData3Entities);
+                return await SaveEntityAsync(qcDataEntities);
             }
         }
 
         public async Task<Guid> UpdateSiteDetails(string userName, string key)
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 // The site table is treated as holding a single row. The first row found is
                 // overwritten, and a new one is created only when the table is empty.
-                var siteDetail = await qcData3Entities.SiteDetails.FirstOrDefaultAsync();
+                var siteDetail = await qcDataEntities.SiteDetails.FirstOrDefaultAsync();
                 if (siteDetail == null)
                 {
                     siteDetail = new SiteDetail();
                     siteDetail.Id = Guid.NewGuid();
                     siteDetail.DateTime = DateTime.Now;
-                    qcData3Entities.SiteDetails.Add(siteDetail);
+                    qcDataEntities.SiteDetails.Add(siteDetail);
                 }
                 siteDetail.Name = userName;
                 siteDetail.Key = key;
                 // This saves directly, so unlike SaveEntityAsync a failed save throws to the
                 // caller.
-                await qcData3Entities.SaveChangesAsync();
+                await qcDataEntities.SaveChangesAsync();
                 return siteDetail.Id;
             }
         }
 
         public async Task<Guid> GetSiteDetailsId()
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 // This returns the default Guid when no site row exists.
-                return await qcData3Entities.SiteDetails.Select(p => p.Id).FirstOrDefaultAsync();
+                return await qcDataEntities.SiteDetails.Select(p => p.Id).FirstOrDefaultAsync();
             }
         }
 
         public async Task<IList<Transfer.ResultsSourceTransfer>> GetResultsSourceTransfer(List<Guid> resultsSourceIds)
         {
             // The context is disposed asynchronously here, unlike the other methods.
-            await using (var qcData3Entities = Data.GetEntity())
+            await using (var qcDataEntities = Data.GetEntity())
             {
                 List<ResultsSource> results = new List<ResultsSource>();
                 foreach (var resultsSourceId in resultsSourceIds)
                 {
-                    var resultsSource = await qcData3Entities.ResultsSources
+                    var resultsSource = await qcDataEntities.ResultsSources
                         .Where(p => p.Id == resultsSourceId && p.DateTime > SendDataAfter)
                         .FirstOrDefaultAsync();
                     if (resultsSource != null)
@@ -572,11 +572,11 @@ namespace NET6Data
 
         public async Task<IList<Transfer.CalculationTransfer>> GetCalculationsTransfer(IList<Guid> idList)
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 // Contains on the id list runs as a single query, so an empty idList returns an
                 // empty list.
-                var calculations = await qcData3Entities.Calculations.Where(p => idList.Contains(p.ResultsSourceId)).ToListAsync();
+                var calculations = await qcDataEntities.Calculations.Where(p => idList.Contains(p.ResultsSourceId)).ToListAsync();
                 if (calculations.Any())
                 {
                     return GetCalculationsTransfer(calculations);
@@ -605,44 +605,44 @@ namespace NET6Data
         public async Task<Transfer.ResultsDataTransfer> GetResultsTransfer(Guid labId)
         {
             Transfer.ResultsDataTransfer resultsData = new Transfer.ResultsDataTransfer();
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
-                var lab = await qcData3Entities.LabDetails.Where(p => p.Id == labId).FirstOrDefaultAsync();
+                var lab = await qcDataEntities.LabDetails.Where(p => p.Id == labId).FirstOrDefaultAsync();
                 resultsData.LabName = lab.LabName;
                 resultsData.DateSent = lab.DateSent;
                 // Ids of all equipment registered to this lab, whether or not it has results.
-                resultsData.EquipmentIds = await qcData3Entities.Equipments.Where(p => p.LabDetailId == labId).Select(p => p.Id).ToListAsync();
+                resultsData.EquipmentIds = await qcDataEntities.Equipments.Where(p => p.LabDetailId == labId).Select(p => p.Id).ToListAsync();
                 // SiteId comes from a second query on the same lab rather than from lab.
-                resultsData.SiteId = await qcData3Entities.LabDetails.Where(p => p.Id == labId).Select(p => p.SiteDetailId).FirstOrDefaultAsync();
+                resultsData.SiteId = await qcDataEntities.LabDetails.Where(p => p.Id == labId).Select(p => p.SiteDetailId).FirstOrDefaultAsync();
                 return resultsData;
             }
         }
 
         public async Task<int> UpdateBlankAims(Guid siteId)
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 // Only aims sources with no site assigned are claimed for siteId. Rows that
                 // already have a site are left alone.
-                var aims = qcData3Entities.AimsSources.Where(p => p.SiteDetailId == null);
+                var aims = qcDataEntities.AimsSources.Where(p => p.SiteDetailId == null);
                 foreach (var aim in aims)
                 {
                     aim.SiteDetailId = siteId;
                 }
                 // This returns the number of rows SaveChanges wrote, so 0 means there were no
                 // unassigned rows.
-                return await qcData3Entities.SaveChangesAsync();
+                return await qcDataEntities.SaveChangesAsync();
             }
         }
 
         public async Task<Transfer.AimsDataTransfer> GetAimsTransfer(Guid siteId)
         {
             Transfer.AimsDataTransfer aimsData = new Transfer.AimsDataTransfer();
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 aimsData.SiteId = siteId;
                 // Only ids are returned here; the aims themselves are fetched later by id.
-                aimsData.AimsSourceIds = await qcData3Entities.AimsSources.Where(p => siteId != null && p.SiteDetailId == siteId).Select(p => p.Id).ToListAsync();
+                aimsData.AimsSourceIds = await qcDataEntities.AimsSources.Where(p => siteId != null && p.SiteDetailId == siteId).Select(p => p.Id).ToListAsync();
                 return aimsData;
             }
         }
@@ -651,25 +651,25 @@ namespace NET6Data
         {
             // This cutoff is taken per call, independently of SendDataAfter.
             DateTime dt = DateTime.Now.AddYears(-1);
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 NewResults newResults = new NewResults();
                 // Key is the lab id and Value is the site id, as built by GetLabDetailsIdSiteIds.
                 // Results are limited to unsent ones from this lab's equipment within one year of
                 // this call, while aims below have no age limit.
-                newResults.ResultIds = await qcData3Entities.ResultsSources.Where(p => p.Equipment.LabDetailId == labId.Key && p.DateSent == null && p.DateTime > dt).Select(p => p.Id).ToListAsync();
-                newResults.AimIds = await qcData3Entities.AimsSources.Where(p => p.SiteDetailId == labId.Value && p.DateSent == null).Select(p => p.Id).ToListAsync();
+                newResults.ResultIds = await qcDataEntities.ResultsSources.Where(p => p.Equipment.LabDetailId == labId.Key && p.DateSent == null && p.DateTime > dt).Select(p => p.Id).ToListAsync();
+                newResults.AimIds = await qcDataEntities.AimsSources.Where(p => p.SiteDetailId == labId.Value && p.DateSent == null).Select(p => p.Id).ToListAsync();
                 return newResults;
             }
         }
 
         public async Task ResetSent(IList<Guid> resultSourceIds, DateTime dateTime)
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 foreach (var resultId in resultSourceIds)
                 {
-                    var result = qcData3Entities.ResultsSources.FirstOrDefault(p => p.Id == resultId);
+                    var result = qcDataEntities.ResultsSources.FirstOrDefault(p => p.Id == resultId);
                     if (result != null)
                     {
                         result.DateSent = dateTime;
@@ -677,28 +677,28 @@ namespace NET6Data
                 }
                 // Failures propagate here, unlike SetResultsDateSent, and no success flag is
                 // returned. Ids with no row are ignored.
-                await qcData3Entities.SaveChangesAsync();
+                await qcDataEntities.SaveChangesAsync();
             }
         }
 
         public async Task<NewResults> GetNewAims(Guid siteId)
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 NewResults newResults = new NewResults();
                 // Only AimIds is filled, and ResultIds keeps whatever NewResults starts with.
-                newResults.AimIds = await qcData3Entities.AimsSources.Where(p => p.SiteDetailId == siteId && p.DateSent == null).Select(p => p.Id).ToListAsync();
+                newResults.AimIds = await qcDataEntities.AimsSources.Where(p => p.SiteDetailId == siteId && p.DateSent == null).Select(p => p.Id).ToListAsync();
                 return newResults;
             }
         }
 
         public async Task<IList<Transfer.ResultTransfer>> GetResultsTransfer(IList<Guid> idList)
         {
-            using (var qcData3Entities = Data.GetEntity())
+            using (var qcDataEntities = Data.GetEntity())
             {
                 // Results are selected by their source id, so one source id can bring back several
                 // step rows.
-                var results = await qcData3Entities.Results.Where(p => idList.Contains(p.ResultsSourceId)).ToListAsync();
+                var results = await qcDataEntities.Results.Where(p => idList.Contains(p.ResultsSourceId)).ToListAsync();
                 if (results.Any())
                 {
                     return GetResultsTransfer(results);

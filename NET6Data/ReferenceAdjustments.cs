@@ -4,7 +4,7 @@ namespace NET6Data;
 
 public static class ReferenceAdjustments
 {
-    public static async Task<Guid?> AddOrUpdateAdjusts(QCDataEntities qcData3Entities, Guid? adjustId, IList<DensityReading>? referenceAdjustReading,
+    public static async Task<Guid?> AddOrUpdateAdjusts(QCDataEntities qcDataEntities, Guid? adjustId, IList<DensityReading>? referenceAdjustReading,
         Guid controlStripId, string adjustName, string description, DateTime dateTime)
     {
         if (referenceAdjustReading == null)
@@ -13,11 +13,11 @@ public static class ReferenceAdjustments
         }
         // A null or Guid.Empty id both create a new source, so an unsaved default id never reaches
         // the update lookup.
-        var adjustSourceId = adjustId is null || adjustId == Guid.Empty ? await AddAdjustsSource(qcData3Entities, controlStripId, adjustName, description, dateTime) 
-            : await UpdateAdjustsSource(qcData3Entities, adjustId.Value, controlStripId, adjustName, description, dateTime);
+        var adjustSourceId = adjustId is null || adjustId == Guid.Empty ? await AddAdjustsSource(qcDataEntities, controlStripId, adjustName, description, dateTime) 
+            : await UpdateAdjustsSource(qcDataEntities, adjustId.Value, controlStripId, adjustName, description, dateTime);
         // Steps are written only after the source id is known, so each factor row points at the
         // new or existing source.
-        await AddOrUpdateAdjusts(qcData3Entities, adjustSourceId, referenceAdjustReading);
+        await AddOrUpdateAdjusts(qcDataEntities, adjustSourceId, referenceAdjustReading);
         return adjustSourceId;
     }
 
@@ -53,13 +53,13 @@ public static class ReferenceAdjustments
     /// Upserts one factor per step: an existing row with the same source and step is overwritten,
     /// otherwise one is added.
     /// </summary>
-    private static async Task AddOrUpdateAdjusts(QCDataEntities qcData3Entities, Guid adjustSourceId, IList<DensityReading> referenceAdjustReading)
+    private static async Task AddOrUpdateAdjusts(QCDataEntities qcDataEntities, Guid adjustSourceId, IList<DensityReading> referenceAdjustReading)
     {
         foreach (var densityReading in referenceAdjustReading)
         {
             // The query reads the database, not rows added earlier in this loop, so two readings
             // with the same step both insert a row.
-            var adjustFactor = await qcData3Entities.AdjustmentFactors.FirstOrDefaultAsync(p => 
+            var adjustFactor = await qcDataEntities.AdjustmentFactors.FirstOrDefaultAsync(p => 
                 p.AdjustmentSourceId == adjustSourceId && p.Step == densityReading.Step);
             if (adjustFactor == null)
             {
@@ -69,7 +69,7 @@ public static class ReferenceAdjustments
                     AdjustmentSourceId = adjustSourceId,
                     Step = densityReading.Step
                 };
-                qcData3Entities.AdjustmentFactors.Add(adjustFactor);
+                qcDataEntities.AdjustmentFactors.Add(adjustFactor);
             }
             // Runs for new and existing rows alike, so all four channel values always come from
             // the reading.

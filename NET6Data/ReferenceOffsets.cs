@@ -4,7 +4,7 @@ namespace NET6Data;
 
 public static class ReferenceOffsets
 {
-    public static async Task<Guid?> AddOrUpdateRefOffsets(QCDataEntities qcData3Entities, Guid? refOffsetId, IList<DensityReading>? referenceOffsetsReading,
+    public static async Task<Guid?> AddOrUpdateRefOffsets(QCDataEntities qcDataEntities, Guid? refOffsetId, IList<DensityReading>? referenceOffsetsReading,
         Guid controlStripId, Guid? variantId, string code, DateTime dateTime)
     {
         if (referenceOffsetsReading == null)
@@ -13,9 +13,9 @@ public static class ReferenceOffsets
         }
         // Unlike adjustments, only null creates a new source; Guid.Empty goes to the update lookup
         // and throws.
-        var refOffsetSourceId = refOffsetId is null ? await AddRefOffsetsSource(qcData3Entities, controlStripId, variantId, code, dateTime) 
-            : await UpdateRefOffsetsSource(qcData3Entities, refOffsetId.Value, controlStripId, variantId, code, dateTime);
-        await AddOrUpdateRefOffsets(qcData3Entities, refOffsetSourceId, referenceOffsetsReading);
+        var refOffsetSourceId = refOffsetId is null ? await AddRefOffsetsSource(qcDataEntities, controlStripId, variantId, code, dateTime) 
+            : await UpdateRefOffsetsSource(qcDataEntities, refOffsetId.Value, controlStripId, variantId, code, dateTime);
+        await AddOrUpdateRefOffsets(qcDataEntities, refOffsetSourceId, referenceOffsetsReading);
         return refOffsetSourceId;
     }
 
@@ -45,13 +45,13 @@ public static class ReferenceOffsets
         return refOffset.Id;
     }
 
-    private static async Task AddOrUpdateRefOffsets(QCDataEntities qcData3Entities, Guid refOffsetSourceId, IList<DensityReading> referenceOffsetsReading)
+    private static async Task AddOrUpdateRefOffsets(QCDataEntities qcDataEntities, Guid refOffsetSourceId, IList<DensityReading> referenceOffsetsReading)
     {
         foreach (var densityReading in referenceOffsetsReading)
         {
             // Matches on source and step against saved rows only, so duplicate steps in one
             // reading list add duplicate rows.
-            var refOffset = await qcData3Entities.ReferenceOffsets.FirstOrDefaultAsync(p => 
+            var refOffset = await qcDataEntities.ReferenceOffsets.FirstOrDefaultAsync(p => 
                 p.RefOffsetsSourceId == refOffsetSourceId && p.Step == densityReading.Step);
             if (refOffset == null)
             {
@@ -61,7 +61,7 @@ public static class ReferenceOffsets
                     RefOffsetsSourceId = refOffsetSourceId,
                     Step = densityReading.Step
                 };
-                qcData3Entities.ReferenceOffsets.Add(refOffset);
+                qcDataEntities.ReferenceOffsets.Add(refOffset);
             }
             // Overwrites every channel, including with null when the reading lacks a value.
             UpdateOffset(refOffset, densityReading);

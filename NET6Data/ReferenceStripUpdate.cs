@@ -7,7 +7,7 @@ namespace NET6Data;
 /// </summary>
 public static class ReferenceStripUpdate
 {
-    public static async Task<Guid?> AddOrUpdateRefStrips(QCDataEntities qcData3Entities, Guid? refStripId, IList<DensityReading>? referenceStripReading,
+    public static async Task<Guid?> AddOrUpdateRefStrips(QCDataEntities qcDataEntities, Guid? refStripId, IList<DensityReading>? referenceStripReading,
         Guid controlStripId, string code, DateTime dateTime)
     {
         // A null reading list changes nothing and returns null; an empty list still creates or
@@ -16,20 +16,20 @@ public static class ReferenceStripUpdate
             return null;
         // Densitometer and Average are always passed as null here, so updating clears any stored
         // values.
-        Guid refStripsSourceId = refStripId is null ? await AddRefStripsSource(qcData3Entities, controlStripId,null, code, dateTime, null) 
-            : await UpdateRefStripsSource(qcData3Entities, refStripId.Value, controlStripId, null, code, dateTime, null);
-        await AddUpdateReferenceStrips(qcData3Entities, referenceStripReading, refStripsSourceId);
+        Guid refStripsSourceId = refStripId is null ? await AddRefStripsSource(qcDataEntities, controlStripId,null, code, dateTime, null) 
+            : await UpdateRefStripsSource(qcDataEntities, refStripId.Value, controlStripId, null, code, dateTime, null);
+        await AddUpdateReferenceStrips(qcDataEntities, referenceStripReading, refStripsSourceId);
         return refStripsSourceId;
     }
 
-    private static async Task<Guid> UpdateRefStripsSource(QCDataEntities qcData3Entities, Guid id, Guid controlStripId, Guid? densitometerId, string code, DateTime dateTime, byte? average)
+    private static async Task<Guid> UpdateRefStripsSource(QCDataEntities qcDataEntities, Guid id, Guid controlStripId, Guid? densitometerId, string code, DateTime dateTime, byte? average)
     {
-        var refStripsSource = await qcData3Entities.RefStripsSources.FirstOrDefaultAsync(p => p.Id == id) ??throw new Exception("Item not found");
+        var refStripsSource = await qcDataEntities.RefStripsSources.FirstOrDefaultAsync(p => p.Id == id) ??throw new Exception("Item not found");
         UpdateRefStripsSource(refStripsSource, controlStripId, densitometerId, code, dateTime, average);
         return refStripsSource.Id;
     }
 
-    private static async Task<Guid> AddRefStripsSource(QCDataEntities qcData3Entities, Guid controlStripId, 
+    private static async Task<Guid> AddRefStripsSource(QCDataEntities qcDataEntities, Guid controlStripId, 
         Guid? densitometerId,
         string code, DateTime dateTime, byte? average)
     {
@@ -39,17 +39,17 @@ public static class ReferenceStripUpdate
         };
         // Tracked before its fields are set; EF Core picks up the later changes when the context
         // is saved.
-        await qcData3Entities.RefStripsSources.AddAsync(refStripsSource);
+        await qcDataEntities.RefStripsSources.AddAsync(refStripsSource);
         UpdateRefStripsSource(refStripsSource, controlStripId, densitometerId, code, dateTime, average);
         return refStripsSource.Id;
     }
 
-    private static async Task AddUpdateReferenceStrips(QCDataEntities qcData3Entities, IList<DensityReading> referenceStripReading, Guid refStripsSourceId)
+    private static async Task AddUpdateReferenceStrips(QCDataEntities qcDataEntities, IList<DensityReading> referenceStripReading, Guid refStripsSourceId)
     {
         foreach (var densityResult in referenceStripReading)
         {
             // Looks up saved rows only, so a step repeated in the input inserts twice.
-            var referenceStrip = await qcData3Entities.ReferenceStrips.FirstOrDefaultAsync(p => 
+            var referenceStrip = await qcDataEntities.ReferenceStrips.FirstOrDefaultAsync(p => 
                 p.RefStripsSourceId == refStripsSourceId && p.Step == densityResult.Step);
             if (referenceStrip == null)
             {
@@ -59,7 +59,7 @@ public static class ReferenceStripUpdate
                     RefStripsSourceId = refStripsSourceId,
                     Step = densityResult.Step
                 };
-                qcData3Entities.ReferenceStrips.Add(referenceStrip);
+                qcDataEntities.ReferenceStrips.Add(referenceStrip);
             }
             referenceStrip.Blue = densityResult.BDensityValue;
             referenceStrip.Green = densityResult.GDensityValue;

@@ -98,10 +98,10 @@ namespace Upgrade
             string message = string.Empty;
             if (db != null)
                 DataManager.DataFile = db;
-            using QCDataEntities qcData3Entities = Data.GetEntity()!;
+            using QCDataEntities qcDataEntities = Data.GetEntity()!;
             // Everything below runs in one transaction. Nothing is written until SaveEntityAsync
             // succeeds, and a failed save rolls back the removals as well as the upserts.
-            using var dbcxtransaction = qcData3Entities.Database.BeginTransaction();
+            using var dbcxtransaction = qcDataEntities.Database.BeginTransaction();
             var controlStrips = csDownloaded.controlStrips;
             var variants = csDownloaded.variants;
             var inputs = csDownloaded.inputs;
@@ -112,47 +112,47 @@ namespace Upgrade
                 return (false, "Control strip error");
 
             OnUpdateDb(60, "Updating Control strips ");
-            var addControlStrips = await AddControlStripsAsync(controlStrips, qcData3Entities);
+            var addControlStrips = await AddControlStripsAsync(controlStrips, qcDataEntities);
 
             // Removal runs after the upsert pass on the same context. Strips are matched here by
             // Name, while AddControlStripsAsync matches them by Id.
-            int removed = await RemoveControlstripsAsync(controlStrips, qcData3Entities);
+            int removed = await RemoveControlstripsAsync(controlStrips, qcDataEntities);
 
             // csIds holds the downloaded strips that are not hidden, the ones kept above. Child
             // rows whose ControlStripId is not in this list are skipped.
             var csIds = controlStrips.Where(p => p.Hidden != 1).Select(p => p.Id).ToList();
-            var localCsIds = qcData3Entities.ControlStrips.Select(p => p.Id).ToList();
+            var localCsIds = qcDataEntities.ControlStrips.Select(p => p.Id).ToList();
 
             int varCount = 0;
             if (variants != null)
             {
                 OnUpdateDb(65, $"Control strips {variants.Count} {addControlStrips}");
-                varCount = await AddControlStripVariantsAsync(variants, csIds, qcData3Entities);
+                varCount = await AddControlStripVariantsAsync(variants, csIds, qcDataEntities);
                 OnUpdateDb(70, $"Variants {variants.Count} {varCount}");
             }
 
             int inputCount = 0;
             if (inputs != null)
             {
-                inputCount = await AddProcessInputsAsync(inputs, csIds, qcData3Entities);
+                inputCount = await AddProcessInputsAsync(inputs, csIds, qcDataEntities);
                 OnUpdateDb(75, $"Inputs {inputs.Count} {inputCount}");
             }
 
             int resultCount = 0;
             if (results != null)
             {
-                resultCount = await AddProcessResultsAsync(results, csIds, qcData3Entities);
+                resultCount = await AddProcessResultsAsync(results, csIds, qcDataEntities);
                 OnUpdateDb(90, $"Results {results.Count} {resultCount}");
             }
 
             int limitCount = 0;
             if (limits != null)
             {
-                limitCount = await AddProcessLimitsAsync(limits, csIds, qcData3Entities, 1);
+                limitCount = await AddProcessLimitsAsync(limits, csIds, qcDataEntities, 1);
                 OnUpdateDb(100, $"Limits {limits.Count} {limitCount}");
             }
 
-            if (await SaveEntityAsync(qcData3Entities))
+            if (await SaveEntityAsync(qcDataEntities))
             {
                 await dbcxtransaction.CommitAsync();
                 message = $"added:{Environment.NewLine}{addControlStrips} control strips {Environment.NewLine}{varCount} variants {Environment.NewLine}{inputCount} inputs {Environment.NewLine}{resultCount} results {Environment.NewLine}{limitCount} limits {Environment.NewLine}removed: {removed}";
@@ -170,11 +170,11 @@ namespace Upgrade
         /// Any exception from SaveChangesAsync is logged with the calling member's name and turned
         /// into false. The caller decides between commit and rollback from this result.
         /// </summary>
-        private async Task<bool> SaveEntityAsync(QCDataEntities qcData3Entities, [CallerMemberName] string caller = "")
+        private async Task<bool> SaveEntityAsync(QCDataEntities qcDataEntities, [CallerMemberName] string caller = "")
         {
             try
             {
-                await qcData3Entities.SaveChangesAsync();
+                await qcDataEntities.SaveChangesAsync();
                 return true;
             }
             catch (Exception ex)
@@ -183,45 +183,45 @@ namespace Upgrade
                 return false;
             }
         }
-        private static async Task<int> RemoveControlstripsAsync(List<ControlStripTransfer> controlstrips, QCDataEntities qcData3Entities)
+        private static async Task<int> RemoveControlstripsAsync(List<ControlStripTransfer> controlstrips, QCDataEntities qcDataEntities)
         {
             int count = 0;
-            var localControlstrips = await qcData3Entities.ControlStrips.ToListAsync();
+            var localControlstrips = await qcDataEntities.ControlStrips.ToListAsync();
             foreach (var localControlstrip in localControlstrips)
             {
                 // A strip referenced by any AimsSources row is never removed, even when it is
                 // missing from the download or marked hidden.
-                if (!qcData3Entities.AimsSources.Any(p => p.ControlStripId == localControlstrip.Id))
+                if (!qcDataEntities.AimsSources.Any(p => p.ControlStripId == localControlstrip.Id))
                 {
                     // Compares by Name. Two downloaded strips with the same name resolve to the
                     // first one in the list.
                     var controlstrip = controlstrips.FirstOrDefault(p => p.Name == localControlstrip.Name);
                     if (controlstrip == null)
                     {
-                        qcData3Entities.ControlStrips.Remove(localControlstrip);
+                        qcDataEntities.ControlStrips.Remove(localControlstrip);
                         count++;
                     }
                     else
                         if (controlstrip.Hidden != null && controlstrip.Hidden == 1)
                     {
-                        qcData3Entities.ControlStrips.Remove(localControlstrip);
+                        qcDataEntities.ControlStrips.Remove(localControlstrip);
                         count++;
                     }
                 }
             }
-            if(qcData3Entities.ChangeTracker.HasChanges())
+            if(qcDataEntities.ChangeTracker.HasChanges())
             {
-                var changes = qcData3Entities.ChangeTracker.Entries().Where(p=>p.State != EntityState.Unchanged).ToList();
+                var changes = qcDataEntities.ChangeTracker.Entries().Where(p=>p.State != EntityState.Unchanged).ToList();
             }
             return count;
         }
-        private static async Task RemoveControlStrips(QCDataEntities qcData3Entities)
+        private static async Task RemoveControlStrips(QCDataEntities qcDataEntities)
         {
-            var existingProcessControlstrips = qcData3Entities.ControlStrips;
-            qcData3Entities.ControlStrips.RemoveRange(existingProcessControlstrips);
-            await qcData3Entities.SaveChangesAsync();
+            var existingProcessControlstrips = qcDataEntities.ControlStrips;
+            qcDataEntities.ControlStrips.RemoveRange(existingProcessControlstrips);
+            await qcDataEntities.SaveChangesAsync();
         }
-        private static async Task<int> AddControlStripsAsync(List<ControlStripTransfer> controlstrips, QCDataEntities qcData3Entities)
+        private static async Task<int> AddControlStripsAsync(List<ControlStripTransfer> controlstrips, QCDataEntities qcDataEntities)
         {
             int count = 0;
             Dictionary<int, Guid> controlStripDictionary = [];
@@ -234,14 +234,14 @@ namespace Upgrade
                         continue;
                 // This query hits the database, so it finds committed rows only. Strips added
                 // earlier in this loop and not yet saved are not seen here.
-                var localControlstrip = await qcData3Entities.ControlStrips.Where(p => p.Id == serverControlstrip.Id).FirstOrDefaultAsync();
+                var localControlstrip = await qcDataEntities.ControlStrips.Where(p => p.Id == serverControlstrip.Id).FirstOrDefaultAsync();
                 if (localControlstrip == null)
                 {
                     localControlstrip = new ControlStrip
                     {
                         Id = serverControlstrip.Id
                     };
-                    qcData3Entities.ControlStrips.Add(localControlstrip);
+                    qcDataEntities.ControlStrips.Add(localControlstrip);
                     count++;
                 }
                 localControlstrip.Name = serverControlstrip.Name;
@@ -278,16 +278,16 @@ namespace Upgrade
         /// steps on the same context are counted again. It returns 0 when the tracker reports no
         /// changes.
         /// </summary>
-        private static int DetectChanges(QCDataEntities qcData3Entities)
+        private static int DetectChanges(QCDataEntities qcDataEntities)
         {
-            if (qcData3Entities.ChangeTracker.HasChanges())
+            if (qcDataEntities.ChangeTracker.HasChanges())
             {
-                return qcData3Entities.ChangeTracker.Entries().Where(p => p.State != EntityState.Unchanged).Count();
+                return qcDataEntities.ChangeTracker.Entries().Where(p => p.State != EntityState.Unchanged).Count();
             }
             return 0;
         }
 
-        private static async Task<int> AddControlStripVariantsAsync(IList<ControlStripVariantTransfer> controlstripVariants, List<Guid> csIds, QCDataEntities qcData3Entities)
+        private static async Task<int> AddControlStripVariantsAsync(IList<ControlStripVariantTransfer> controlstripVariants, List<Guid> csIds, QCDataEntities qcDataEntities)
         {
             int count = 0;
             foreach (ControlStripVariantTransfer serverVariant in controlstripVariants)
@@ -296,7 +296,7 @@ namespace Upgrade
                     continue;
                 // Variants are keyed by ControlStripId plus Index. The server Id is taken only by a
                 // new row, since an existing row's key cannot change.
-                var localVariant = await qcData3Entities.ControlStripVariants.Where(p => p.ControlStripId == serverVariant.ControlStripId && p.Index == serverVariant.Index).FirstOrDefaultAsync();
+                var localVariant = await qcDataEntities.ControlStripVariants.Where(p => p.ControlStripId == serverVariant.ControlStripId && p.Index == serverVariant.Index).FirstOrDefaultAsync();
                 if (localVariant == null)
                 {
                     localVariant = new ControlStripVariant
@@ -305,7 +305,7 @@ namespace Upgrade
                         ControlStripId = serverVariant.ControlStripId,
                         Index = serverVariant.Index,
                     };
-                    qcData3Entities.ControlStripVariants.Add(localVariant);
+                    qcDataEntities.ControlStripVariants.Add(localVariant);
                     count++;
                 }
                 localVariant.Name = serverVariant.Name;
@@ -314,7 +314,7 @@ namespace Upgrade
                 return count;
         }
 
-        private static async Task<int> AddProcessInputsAsync(IList<ControlStripInputTransfer> serverProcessInputs, List<Guid> csIds, QCDataEntities qcData3Entities)
+        private static async Task<int> AddProcessInputsAsync(IList<ControlStripInputTransfer> serverProcessInputs, List<Guid> csIds, QCDataEntities qcDataEntities)
         {
             int count = 0;
             foreach (ControlStripInputTransfer input in serverProcessInputs)
@@ -323,7 +323,7 @@ namespace Upgrade
                     continue;
                 // Inputs are keyed by ControlStripId plus Step. Step is widened to short when a
                 // new row is created.
-                var localProcessInput = await qcData3Entities.ControlStripInputs.FirstOrDefaultAsync(p => p.ControlStripId == input.ControlStripId && p.Step == input.Step);
+                var localProcessInput = await qcDataEntities.ControlStripInputs.FirstOrDefaultAsync(p => p.ControlStripId == input.ControlStripId && p.Step == input.Step);
                 if (localProcessInput == null)
                 {
                     localProcessInput = new ControlStripInput
@@ -332,7 +332,7 @@ namespace Upgrade
                         Step = input.Step,
                         Id = input.Id
                     };
-                    qcData3Entities.ControlStripInputs.Add(localProcessInput);
+                    qcDataEntities.ControlStripInputs.Add(localProcessInput);
                     count++;
                 }
                 localProcessInput.Value = input.Value;
@@ -346,7 +346,7 @@ namespace Upgrade
                 return count;
         }
 
-        private static async Task<int> AddProcessResultsAsync(IList<ControlStripResultTransfer> serverProcessOutputs, List<Guid> csIds, QCDataEntities qcData3Entities)
+        private static async Task<int> AddProcessResultsAsync(IList<ControlStripResultTransfer> serverProcessOutputs, List<Guid> csIds, QCDataEntities qcDataEntities)
         {
             int count = 0;
             foreach (ControlStripResultTransfer output in serverProcessOutputs)
@@ -355,7 +355,7 @@ namespace Upgrade
                     continue;
                 // Results use the same ControlStripId plus Step key as inputs. Step is set again
                 // after the values are copied.
-                var localProcessOutput = await qcData3Entities.ControlStripResults.FirstOrDefaultAsync(p => p.ControlStripId == output.ControlStripId && p.Step == output.Step);
+                var localProcessOutput = await qcDataEntities.ControlStripResults.FirstOrDefaultAsync(p => p.ControlStripId == output.ControlStripId && p.Step == output.Step);
                 if (localProcessOutput == null)
                 {
                     localProcessOutput = new ControlStripResult
@@ -364,7 +364,7 @@ namespace Upgrade
                         ControlStripId = output.ControlStripId,
                         Step = output.Step
                     };
-                    qcData3Entities.ControlStripResults.Add(localProcessOutput);
+                    qcDataEntities.ControlStripResults.Add(localProcessOutput);
                     count++;
                 }
                 localProcessOutput.Value = output.Value;
@@ -380,7 +380,7 @@ namespace Upgrade
                 return count;
         }
 
-        private static async Task<int> AddProcessLimitsAsync(IList<ControlStripLimitTransfer> serverProcessLimits, List<Guid> csIds, QCDataEntities qcData3Entities, int divider = 1)
+        private static async Task<int> AddProcessLimitsAsync(IList<ControlStripLimitTransfer> serverProcessLimits, List<Guid> csIds, QCDataEntities qcDataEntities, int divider = 1)
         {
             int count = 0;
             foreach (ControlStripLimitTransfer processLimit in serverProcessLimits)
@@ -390,14 +390,14 @@ namespace Upgrade
 
                 // Limits use the ControlStripId plus Step key. Id is set only when a row is
                 // created, so an existing row keeps its local Id.
-                var localProcessLimit = await qcData3Entities.ControlStripLimits.Where(p => p.ControlStripId == processLimit.ControlStripId && p.Step == processLimit.Step).FirstOrDefaultAsync();
+                var localProcessLimit = await qcDataEntities.ControlStripLimits.Where(p => p.ControlStripId == processLimit.ControlStripId && p.Step == processLimit.Step).FirstOrDefaultAsync();
                 if (localProcessLimit == null)
                 {
                     localProcessLimit = new ControlStripLimit();
                     localProcessLimit.Id = processLimit.Id;
                     localProcessLimit.ControlStripId = processLimit.ControlStripId;
                     localProcessLimit.Step = processLimit.Step;
-                    qcData3Entities.ControlStripLimits.Add(localProcessLimit);
+                    qcDataEntities.ControlStripLimits.Add(localProcessLimit);
                     count++;
                 }
                 // A value of 0 is stored as null instead of 0. Any other value is divided by
