@@ -20,10 +20,10 @@ public class AdjustmentSource
     /// <summary>
     /// SQLite gives any declared type containing CHAR text affinity, so this column stores text.
     /// </summary>
-    [Column(TypeName = "NAVARCHAR")]
+    [Column(TypeName = "NVARCHAR")]
     public string? AdjustName { get; set; }
 
-    [Column(TypeName = "NAVARCHAR")]
+    [Column(TypeName = "NVARCHAR")]
     public string? Description { get; set; }
 
     public ICollection<AdjustmentFactor>? AdjustmentFactors { get; set; }

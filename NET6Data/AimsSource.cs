@@ -44,10 +44,10 @@ public class AimsSource
     /// <summary>
     /// This is a text column, separate from the Aim rows held in Aims.
     /// </summary>
-    [Column(TypeName = "NAVARCHAR")]
+    [Column(TypeName = "NVARCHAR")]
     public string? Aim { get; set; }
 
-    [Column(TypeName = "NAVARCHAR")]
+    [Column(TypeName = "NVARCHAR")]
     public string? Code { get; set; }
 
     /// <summary>
@@ -55,7 +55,7 @@ public class AimsSource
     /// </summary>
     public DateTime? ExpiryDate { get; set; }
 
-    [Column(TypeName = "NAVARCHAR")]
+    [Column(TypeName = "NVARCHAR")]
     public string? Comment { get; set; }
 
     public DateTime? DateSent { get; set; }
