@@ -288,9 +288,9 @@ namespace PhotoLabQc.Aims
         public async Task GetLabsUsingAim(Guid id)
         {
             UsagesList.Clear();
-            foreach (var u in await _data.GetLabsUsingAim(id))
+            foreach (var labName in await _data.GetLabsUsingAim(id))
             {
-                UsagesList.Add(u);
+                UsagesList.Add(labName);
             }
 
             DeleteAimCommand.NotifyCanExecuteChanged();
